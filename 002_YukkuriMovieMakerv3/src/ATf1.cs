@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows;
+
+namespace YukkuriMovieMaker_v3
+{
+    class ATf1 : AquesTalk
+    {
+        /// <summary>
+        /// Each voice lives in its own DLL folder. Because a DllImport path is fixed per
+        /// declaration, every voice needs its own class.
+        /// </summary>
+        [DllImport(@"AquesTalk\\f1\\AquesTalk.dll")]
+        protected static extern IntPtr AquesTalk_Synthe(string koe, int iSpeed, out int size);
+
+        [DllImport(@"AquesTalk\\f1\\AquesTalk.dll")]
+        protected static extern void AquesTalk_FreeWave(IntPtr wav);
+
+        internal int CreateWave(string serif, string filename, VoiceParameter param)
+        {
+            try
+            {
+                // The speed value is passed straight to the engine. A size of 0 or less means
+                // synthesis failed, and -1 is returned.
+                IntPtr ip = AquesTalk_Synthe(serif, (int)param.Speed.Value, out int size);
+                if (size <= 0)
+                {
+                    return -1;
+                }
+                byte[] buf = new byte[size];
+                // The wave is copied into managed memory before editing, because the engine's
+                // buffer must be given back with FreeWave.
+                Marshal.Copy(ip, buf, 0, size);
+
+                BufEditer(buf, param, out byte[] buf2);
+                using (FileStream fout = new FileStream(filename, FileMode.Create))
+                {
+                    fout.Write(buf2, 0, buf2.Length);
+                    fout.Flush();
+                    fout.Close();
+                }
+                // The engine buffer is freed only after the file is written. If an exception
+                // occurs earlier, this line is skipped.
+                AquesTalk_FreeWave(ip);
+                return 0;
+            }
+            catch (Exception e)
+            {
+                // Failures are reported to the user with the script line and return -1 instead of
+                // throwing.
+                MessageBox.Show("ゆっくりボイス生成エラー「" + serif + "」\r\n" + e.Message);
+                return -1;
+            }
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows;
+
+namespace YukkuriMovieMaker_v3
+{
+    class ATm1 : AquesTalk
+    {
+        /// <summary>
+        /// Same flow as ATf1, bound to the m1 voice DLL.
+        /// </summary>
+        [DllImport(@"AquesTalk\\m1\\AquesTalk.dll")]
+        protected static extern IntPtr AquesTalk_Synthe(string koe, int iSpeed, out int size);
+
+        [DllImport(@"AquesTalk\\m1\\AquesTalk.dll")]
+        protected static extern void AquesTalk_FreeWave(IntPtr wav);
+
+        internal int CreateWave(string serif, string filename, VoiceParameter param)
+        {
+            try
+            {
+                // A size of 0 or less means synthesis failed, and -1 is returned.
+                IntPtr ip = AquesTalk_Synthe(serif, (int)param.Speed.Value, out int size);
+                if (size <= 0)
+                {
+                    return -1;
+                }
+                byte[] buf = new byte[size];
+                // The wave is copied to managed memory so the engine buffer can be released with
+                // FreeWave.
+                Marshal.Copy(ip, buf, 0, size);
+
+                BufEditer(buf, param, out byte[] buf2);
+                using (FileStream fout = new FileStream(filename, FileMode.Create))
+                {
+                    fout.Write(buf2, 0, buf2.Length);
+                    fout.Flush();
+                    fout.Close();
+                }
+                // Freed after writing. An exception before this point skips the release.
+                AquesTalk_FreeWave(ip);
+                return 0;
+            }
+            catch (Exception e)
+            {
+                // The script line and error are shown, and -1 is returned instead of throwing.
+                MessageBox.Show("ゆっくりボイス生成エラー「" + serif + "」\r\n" + e.Message);
+                return -1;
+            }
+        }
+    }
+}

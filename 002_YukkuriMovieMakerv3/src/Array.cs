@@ -1,0 +1,69 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Xml.Serialization;
+using System.Xml.Schema;
+using System.Xml;
+using System.Windows;
+
+namespace YukkuriMovieMaker_v3
+{
+    /// <summary>
+    /// Observable collection written to XML as a plain sequence of Tvalue elements, each via its
+    /// own XmlSerializer.
+    /// </summary>
+    public class Array<Tvalue> : ObservableCollection<Tvalue>, IXmlSerializable
+    {
+        #region IXmlSerializable メンバ
+
+        public XmlSchema GetSchema()
+        {
+            return (null);
+        }
+        public void ReadXml(XmlReader reader)
+        {
+            XmlSerializer valueSerializer = new XmlSerializer(typeof(Tvalue));
+
+            // An empty element such as <X/> holds no items and has no end tag to consume.
+            if (reader.IsEmptyElement)
+            {
+                return;
+            }
+
+            // Steps from the start tag to the first item.
+            reader.Read();
+            try
+            {
+                while (reader.NodeType != XmlNodeType.EndElement)
+                {
+                    // Deserialize moves the reader past one whole item. The loop ends at the
+                    // parent's end tag. Results that are not Tvalue are skipped.
+                    object obj = valueSerializer.Deserialize(reader);
+                    if (obj is Tvalue && obj != null)
+                    {
+                        Add((Tvalue)obj);
+                    }
+                }
+
+            }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
+            // Consumes the parent's end tag, so the outer reader continues after this element.
+            reader.Read();
+        }
+
+        /// <summary>
+        /// No wrapper element is written here. The enclosing serializer writes this collection's
+        /// own element.
+        /// </summary>
+        public void WriteXml(XmlWriter writer)
+        {
+            XmlSerializer valueSerializer = new XmlSerializer(typeof(Tvalue));
+
+            foreach (Tvalue obj in this)
+            {
+                valueSerializer.Serialize(writer, obj);
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using YukkuriMovieMaker_v3.IME;
+
+namespace YukkuriMovieMaker_v3
+{
+    /// <summary>
+    /// Gets readings from the system input method through ImeLanguage.
+    /// </summary>
+    class IMESpeakableTextConverter : SpeakableTextConverterBase
+    {
+        protected override string MainConvert(string text, bool isYokuyou)
+        {
+            var retText = "";
+
+            var imeLanguage = new ImeLanguage();
+
+            // Text over 100 characters is split at 。, then 、, then ".", then ",", and pieces that
+            // are still too long are cut into 100-character chunks; each piece is read separately
+            // and the readings are joined.
+            if (text.Length > 100)
+            {
+                var devideds = new List<string>();
+                var str1 = text.Split('。');
+                foreach (var s1 in str1)
+                {
+                    if (s1.Length <= 100)
+                    {
+                        // The split delimiter is put back on, so a final piece with no delimiter
+                        // also gets one; "あ。い" gives "あ。" and "い。".
+                        devideds.Add(s1 + "。");
+                        continue;
+                    }
+                    var str2 = s1.Split('、');
+                    foreach (var s2 in str2)
+                    {
+                        if (s2.Length <= 100)
+                        {
+                            devideds.Add(s2 + "、");
+                            continue;
+                        }
+                        var str3 = s2.Split('.');
+                        foreach (var s3 in str3)
+                        {
+                            if (s3.Length <= 100)
+                            {
+                                devideds.Add(s3 + ".");
+                                continue;
+                            }
+                            var str4 = s3.Split(',');
+                            foreach (var s4 in str4)
+                            {
+                                if (s4.Length <= 100)
+                                {
+                                    devideds.Add(s4 + ",");
+                                    continue;
+                                }
+                                // A 250-character piece gives chunks of 100, 100 and 50; when the
+                                // length is an exact multiple of 100, the guard stops an empty
+                                // final chunk.
+                                for (var j = 0; j < s4.Length / 100 + 1; j++)
+                                {
+                                    if (s4.Length > j * 100)
+                                    {
+                                        devideds.Add(s4.Substring(j * 100, Math.Min(100, s4.Length - j * 100)));
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                foreach (var s in devideds)
+                {
+                    retText += imeLanguage.GetYomi(s, isYokuyou);
+                }
+            }
+            else
+            {
+                retText = imeLanguage.GetYomi(text, isYokuyou);
+
+            }
+            SpeakableTextConverterBase.ConvertResult = retText;
+            return retText;
+        }
+    }
+}
