@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using AquesTalkPlayCS5_ATLIB_NET;
 
 namespace YukkuriMovieMaker_v3
 {

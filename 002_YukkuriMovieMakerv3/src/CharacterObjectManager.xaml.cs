@@ -11,7 +11,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using WPFMediaKit;
 using System.Windows.Threading;
 
 namespace YukkuriMovieMaker_v3

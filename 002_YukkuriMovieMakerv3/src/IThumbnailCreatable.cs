@@ -75,6 +75,7 @@ namespace YukkuriMovieMaker_v3
         AdditionalItem,
         CharacterSozai,
         Jimaku,
+        None,
     }
     public enum PlayStatus
     {

@@ -19,7 +19,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Data;
-using WPFMediaKit.DirectShow.Controls;
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using System.Windows.Data;
@@ -676,7 +675,7 @@ namespace YukkuriMovieMaker_v3
             }
 
             // 読み変換用の辞書が無ければ、IMEに切り替える。
-            if ( ( AppSetting.GetInstance().SpeakableTextConverter == SpeakableTextConverter.Mecab_Ipadic
+            if ( ( AppSetting.GetInstance().SpeakableTextConverter == SpeakableTextConverter.Mecab
                 && !File.Exists(AppSetting.ExeDirectory+"\\dic\\ipadic\\sys.dic") )
                 ||
                 ( AppSetting.GetInstance().SpeakableTextConverter == SpeakableTextConverter.Mecab_Unidic
@@ -2494,8 +2493,8 @@ namespace YukkuriMovieMaker_v3
             ChangeAddModeCommand = new DelegateCommand(() =>
             {
                 VoiceAddMode nmd = AppSetting.GetInstance().AddMode;
-                // AddMode cycles through the enum and wraps from Last back to None.
-                if (nmd < VoiceAddMode.Last)
+                // AddMode cycles through the enum and wraps from Tan back to None.
+                if (nmd < VoiceAddMode.Tan)
                 {
                     AppSetting.GetInstance().AddMode += 1;
                 }

@@ -8,8 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Windows.Documents.Serialization;
-using WpfVideoLib;
-using System.Windows.Xps.Serialization;
 using System.Windows;
 
 namespace YukkuriMovieMaker_v3
@@ -35,7 +33,7 @@ namespace YukkuriMovieMaker_v3
 
             // Only images already measured by CreateJimakuImage have an entry here; otherwise the
             // configured Zoom is returned unchanged.
-            if (JimakuSetting.AutoResize != AutoResize.NONE && JimakuSizes.ContainsKey(filePath))
+            if (JimakuSetting.AutoResize != AutoResize.None && JimakuSizes.ContainsKey(filePath))
             {
                 Rect jimakuSize = JimakuSizes[filePath];
                 if (JimakuSetting.AutoResize == AutoResize.Both || JimakuSetting.AutoResize == AutoResize.WidthOnly)

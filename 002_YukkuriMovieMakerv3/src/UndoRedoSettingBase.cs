@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace YukkuriMovieMaker_v3
 {
@@ -7,7 +8,7 @@ namespace YukkuriMovieMaker_v3
     {
         public event EventHandler<UndoPointCreatedArgs> UndoPointCreated;
 
-        protected void PropertySetter<T>(Action<T> act, T undoVal, T redoVal, string propertyName)
+        protected void PropertySetter<T>(Action<T> act, T undoVal, T redoVal, [CallerMemberName] string propertyName = null)
         {
             // With no listeners, no command is built and the change cannot be undone.
             if (UndoPointCreated != null)

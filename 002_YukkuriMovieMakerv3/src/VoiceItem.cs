@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Windows;
-using YukkuriMovieMaker_v3.Core.Voice;
-using YukkuriMovieMaker_v3.CompositeRendering;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Xml.Serialization;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.IO;
-using Ionic.Zip;
 using Microsoft.Win32;
 using System.Xml.Serialization;
 using System.Security.Cryptography;

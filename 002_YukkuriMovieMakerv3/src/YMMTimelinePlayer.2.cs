@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
-using YukkuriMovieMaker_v3.Commons;
-using YukkuriMovieMaker_v3.Exo;
 
 namespace YukkuriMovieMaker_v3
 {

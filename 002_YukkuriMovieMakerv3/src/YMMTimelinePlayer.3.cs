@@ -5,12 +5,6 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using YukkuriMovieMaker.ExEdit.Utiiities;
-using YukkuriMovieMaker.Player;
-using YukkuriMovieMaker.Player.Audio;
-using YukkuriMovieMaker.Player.Video;
-using YukkuriMovieMaker.Project;
-using YukkuriMovieMaker.ExEdit;
 
 namespace YukkuriMovieMaker_v3
 {

@@ -51,7 +51,7 @@ namespace YukkuriMovieMaker_v3
             if(voiceItem != null && voiceItem.Character != null)
             {
                 //字幕アイテムを比較
-                if (voiceItem.UseJimaku == UseJimakuSetting.Default && voiceItem.Character.UseJimaku || voiceItem.UseJimaku == UseJimakuSetting.Use)
+                if (voiceItem.UseJimaku == UseJimakuSetting.UseDefault && voiceItem.Character.UseJimaku || voiceItem.UseJimaku == UseJimakuSetting.Use)
                 {
                     // The subtitle image is rebuilt only for properties that change its text or
                     // look, plus "ALL". Moves and timing changes skip this costly regeneration.
@@ -245,7 +245,7 @@ namespace YukkuriMovieMaker_v3
                     if (playingImagePlayers.TryGetValue(voiceItem, out image))
                     {
                         //静止画素材を消す
-                        if (voiceItem.UseJimaku == UseJimakuSetting.NotUse || (voiceItem.UseJimaku == UseJimakuSetting.Default && !voiceItem.Character.UseJimaku))
+                        if (voiceItem.UseJimaku == UseJimakuSetting.NotUse || (voiceItem.UseJimaku == UseJimakuSetting.UseDefault && !voiceItem.Character.UseJimaku))
                         {
                             preview.Children.Remove(image);
                             playingImagePlayers.Remove(voiceItem);
@@ -254,7 +254,7 @@ namespace YukkuriMovieMaker_v3
                     else
                     {
                         //静止画を生成する
-                        if(voiceItem.UseJimaku == UseJimakuSetting.Use || voiceItem.UseJimaku == UseJimakuSetting.UseOriginalSetting || (voiceItem.UseJimaku == UseJimakuSetting.Default && voiceItem.Character.UseJimaku))
+                        if(voiceItem.UseJimaku == UseJimakuSetting.Use || voiceItem.UseJimaku == UseJimakuSetting.UseOriginalSetting || (voiceItem.UseJimaku == UseJimakuSetting.UseDefault && voiceItem.Character.UseJimaku))
                         {
                             Image imagePlayerControl = new Image();
                             imagePlayerControl.PreviewMouseLeftButtonDown += previewPlayerControl_PreviewMouseLeftButtonDown;
@@ -623,7 +623,7 @@ namespace YukkuriMovieMaker_v3
                 else if (voiceItem != null && voiceItem.Character != null)
                 {
                     //字幕表示フラグが同じならすぐ動かす
-                    if (voiceItem.UseJimaku == UseJimakuSetting.Use || (voiceItem.UseJimaku == UseJimakuSetting.Default && voiceItem.Character.UseJimaku))
+                    if (voiceItem.UseJimaku == UseJimakuSetting.Use || (voiceItem.UseJimaku == UseJimakuSetting.UseDefault && voiceItem.Character.UseJimaku))
                     {
                         // Voice subtitles use a fixed layer of 60000 instead of getBaseLayer.
                         setJimakuControl(voiceItem, voiceItem.Character.JimakuItemSetting, imageControl, e.PropertyName == "Character" || e.PropertyName == "JimakuSetting" || e.PropertyName == "JimakuItemSetting" || e.PropertyName == "Serihu" || e.PropertyName == "UseJimaku" || e.PropertyName == "ALL", voiceItem.Length, Position - voiceItem.TimelineX, 60000);

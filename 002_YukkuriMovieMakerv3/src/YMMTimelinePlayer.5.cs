@@ -7,7 +7,6 @@ using System.Windows.Media.Effects;
 using System.Speech.Synthesis;
 using System.Windows.Media.Imaging;
 using System.IO;
-using WPFMediaKit.DirectShow.MediaPlayers;
 
 namespace YukkuriMovieMaker_v3
 {
@@ -333,7 +332,7 @@ namespace YukkuriMovieMaker_v3
                 player.VideoHeight = VideoHeight;
                 double width = 0;
                 double height = 0;
-                if (item.ShapeType == Core.ShapeType.BackGroundStick)
+                if (item.ShapeType == ShapeType.Background)
                 {
                     // For the background stick the aspect is snapped: above 99 it becomes 100,
                     // which gives width 0; below -99 it becomes -100, which gives height 0;

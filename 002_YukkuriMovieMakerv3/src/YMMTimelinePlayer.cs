@@ -8,10 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WPFMediaKit.DirectShow.Controls;
-using YukkuriMovieMaker_v3.Controls.PropertyControl;
-using YukkuriMovieMaker_v3.CustomCommand;
-using YukkuriMovieMaker_v3.Plugin.Item;
 
 namespace YukkuriMovieMaker_v3
 {

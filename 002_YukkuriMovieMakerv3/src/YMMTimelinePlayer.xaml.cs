@@ -484,7 +484,7 @@ namespace YukkuriMovieMaker_v3
                                     }
                                     // && binds tighter than ||, so this reads: NotUse, or
                                     // BuildInSetting while the character has subtitles turned off.
-                                    if (viceitem.UseJimaku == UseJimakuSetting.NotUse || viceitem.UseJimaku == UseJimakuSetting.BuildInSetting && !viceitem.Character.UseJimaku)
+                                    if (viceitem.UseJimaku == UseJimakuSetting.NotUse || viceitem.UseJimaku == UseJimakuSetting.UseDefault && !viceitem.Character.UseJimaku)
                                     {
                                         //字幕不使用なら字幕画面から削除
                                         this.Dispatcher.Invoke(new Action(() =>
@@ -520,7 +520,7 @@ namespace YukkuriMovieMaker_v3
                                                     // item says Use, or BuildInSetting while the
                                                     // character has subtitles on. UseOriginalSetting
                                                     // uses the item's own subtitle setting instead.
-                                                    if (viceitem.UseJimaku == UseJimakuSetting.Use || (viceitem.UseJimaku == UseJimakuSetting.BuildInSetting && viceitem.Character.UseJimaku))
+                                                    if (viceitem.UseJimaku == UseJimakuSetting.Use || (viceitem.UseJimaku == UseJimakuSetting.UseDefault && viceitem.Character.UseJimaku))
                                                     {
                                                         //プリセットの取り込み
                                                         this.setJimakuControl(viceitem, viceitem.Character.JimakuItemSetting, this.playingImagePlayers[viceitem], false, viceitem.Length, this.Position - viceitem.TimelineX, 60000);
@@ -541,7 +541,7 @@ namespace YukkuriMovieMaker_v3
 
                                                     // A new Image is added to the preview even when
                                                     // neither subtitle setting applies.
-                                                    if (viceitem.UseJimaku == UseJimakuSetting.Use || (viceitem.UseJimaku == UseJimakuSetting.BuildInSetting && viceitem.Character.UseJimaku))
+                                                    if (viceitem.UseJimaku == UseJimakuSetting.Use || (viceitem.UseJimaku == UseJimakuSetting.UseDefault && viceitem.Character.UseJimaku))
                                                     {
                                                         //プリセットの取り込み
                                                         this.setJimakuControl(viceitem, viceitem.Character.JimakuItemSetting, p, true, viceitem.Length, this.Position - viceitem.TimelineX, 60000);
