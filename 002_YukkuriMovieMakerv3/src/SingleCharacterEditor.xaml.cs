@@ -1,0 +1,167 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+
+namespace YukkuriMovieMaker_v3
+{
+    /// <summary>
+    /// SingleCharacterEditor.xaml の相互作用ロジック
+    /// DataContextは編集するキャラクター（CharacterSetting）
+    /// </summary>
+    public partial class SingleCharacterEditor : UserControl
+    {
+        #region プロパティ
+
+        public double Volume
+        {
+            get { return (double)GetValue(VolumeProperty); }
+            set { SetValue(VolumeProperty, value); }
+        }
+
+        public static readonly DependencyProperty VolumeProperty = DependencyProperty.Register(
+            "Volume", typeof(double), typeof(SingleCharacterEditor), new PropertyMetadata(1.0));
+
+        public int VideoWidth
+        {
+            get { return (int)GetValue(VideoWidthProperty); }
+            set { SetValue(VideoWidthProperty, value); }
+        }
+
+        public static readonly DependencyProperty VideoWidthProperty = DependencyProperty.Register(
+            "VideoWidth", typeof(int), typeof(SingleCharacterEditor), new PropertyMetadata(0));
+
+        public int VideoHeight
+        {
+            get { return (int)GetValue(VideoHeightProperty); }
+            set { SetValue(VideoHeightProperty, value); }
+        }
+
+        public static readonly DependencyProperty VideoHeightProperty = DependencyProperty.Register(
+            "VideoHeight", typeof(int), typeof(SingleCharacterEditor), new PropertyMetadata(0));
+
+        /// <summary>
+        /// キャラ素材のフォルダ。設定すると素材名の候補を読み直す
+        /// </summary>
+        public string CharacterSozaiPath
+        {
+            get { return characterSozaiPath; }
+            set
+            {
+                characterSozaiPath = value;
+                // キャラフォルダがある場合はその下のフォルダが素材
+                string path = Directory.Exists(value + "\\キャラ") ? value + "\\キャラ" : value;
+                if (TimelineUtil.IsPath(path) && Path.IsPathRooted(path) && Directory.Exists(path))
+                {
+                    SozaiNameCB.ItemsSource = Directory.GetDirectories(path).Select(x => Path.GetFileName(x)).Where(x => x != "小道具" && x != "立ち絵").ToList();
+                }
+                else
+                {
+                    SozaiNameCB.ItemsSource = null;
+                }
+            }
+        }
+        string characterSozaiPath;
+
+        /// <summary>
+        /// 追加アイテムの元にするタイムラインのアイテム
+        /// </summary>
+        public ObservableCollection<CommonItem> TimelineItems { get; set; }
+
+        public UndoRedoManager URManager { get; set; }
+
+        #endregion プロパティ
+
+        static ISoundPlayer previewPlayer = null;
+        static int previewCount = 0;
+
+        public SingleCharacterEditor()
+        {
+            InitializeComponent();
+            StyleCB.ItemsSource = Enum.GetValues(typeof(TextStyle)).Cast<TextStyle>().ToDictionary(x => x, x => x.ToStringEx());
+            PosBaseCB.ItemsSource = Enum.GetValues(typeof(PosBase)).Cast<PosBase>().ToDictionary(x => x, x => x.ToStringEx());
+            AutoResizeCB.ItemsSource = Enum.GetValues(typeof(AutoResize)).Cast<AutoResize>().ToDictionary(x => x, x => x.ToStringEx());
+        }
+
+        /// <summary>
+        /// 試聴の文をキャラクターの声で読み上げる（音量はタイムラインの再生と同じくキャラクターの音量×Volume）
+        /// 再生中のファイルに書き込まないように毎回別のファイルに作る（一時フォルダは終了時に消される）
+        /// </summary>
+        private void PlayButton_Click(object sender, RoutedEventArgs e)
+        {
+            var character = DataContext as CharacterSetting;
+            if (character == null) return;
+
+            var vc = VoiceCreatorCreater.Create(character.Voice.API);
+            var text = SampleText.Text;
+            if (!vc.IsSpeakableText(character.Voice.Arg, text))
+            {
+                text = vc.ConvertText(text, character.Voice.Arg, AppSetting.GetInstance().IsYokuyou, SpeakableTextConverterCreater.Create(AppSetting.GetInstance().SpeakableTextConverter));
+            }
+            if (previewPlayer != null)
+            {
+                previewPlayer.Stop();
+                previewPlayer.Close();
+            }
+            else
+            {
+                previewPlayer = SoundPlayerCreater.Create(AppSetting.GetInstance().YukkuriVoicePreview);
+            }
+            var result = vc.CreateVoice(character.Voice.Arg, new VoiceParameter
+            {
+                Pan = character.Pan,
+                Rate = character.Rate,
+                Speed = character.Speed,
+                Volume = character.Volume
+            }, text, AppSetting.GetInstance().TmpPath + "character - " + previewCount++ + ".wav");
+
+            previewPlayer.Volume = character.Volume * Volume;
+            previewPlayer.Open(result.FilePath);
+            previewPlayer.Play();
+        }
+
+        private void TimelineItemsCB_DropDownOpened(object sender, EventArgs e)
+        {
+            TimelineItemsCB.ItemsSource = TimelineItems?.Where(x => x is ImageItem || x is JimakuItem || x is ShapeItem).ToList();
+        }
+
+        /// <summary>
+        /// 選んだタイムラインのアイテムの複製を追加アイテムにする
+        /// </summary>
+        private void AddItemButton_Click(object sender, RoutedEventArgs e)
+        {
+            var character = DataContext as CharacterSetting;
+            var item = TimelineItemsCB.SelectedItem as CommonItem;
+            if (character == null || item == null) return;
+            URManager.Add(item.GetClone(), character.AdditionalItems);
+        }
+
+        private void RemoveItemButton_Click(object sender, RoutedEventArgs e)
+        {
+            var character = DataContext as CharacterSetting;
+            var item = AdditionalItemsList.SelectedItem as CommonItem;
+            if (character == null || item == null) return;
+            URManager.Remove(item, character.AdditionalItems);
+        }
+    }
+
+    /// <summary>
+    /// 動画の幅・高さを座標の最小値（符号を反転した値）にするコンバーター
+    /// </summary>
+    public class CharacterEditorNegativeConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return -System.Convert.ToDouble(value);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
