@@ -308,7 +308,7 @@ namespace YukkuriMovieMaker_v3
                 case "目":
                 case "口":
                     {
-                        // 目は目パチ、口はセリフの間の口パクで 番号→a→…→e→…→a と往復する
+                        // 目は目パチ、口はセリフの間の口パクで 番号→a→…→e→…→a と往復する(コマはCurrentPositionで決まる)
                         var frames = new List<string> { head + ".png" };
                         foreach (char c in "abcde")
                         {
@@ -325,7 +325,7 @@ namespace YukkuriMovieMaker_v3
                         }
                         else if (FacePosition < VoiceLength && FacePosition < FaceLength)
                         {
-                            step = FacePosition.TotalSeconds * setting.KuchipakuSpeed;
+                            step = CurrentPosition.TotalSeconds * setting.KuchipakuSpeed;
                         }
                         int k = n == 0 ? 0 : (int)step % (2 * n);
                         add(frames[k <= n ? k : 2 * n - k], AnimationResult.AdditionalInfo.None);
