@@ -48,8 +48,9 @@ namespace YukkuriMovieMaker_v3
                 if (colorDiag.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // FromRgb always yields an opaque colour with alpha 255. For example, a picked
-                    // R=10, G=20, B=30 becomes #FF0A141E.
-                    sd.Fill = new SolidColorBrush(Color.FromRgb(colorDiag.Color.R, colorDiag.Color.G, colorDiag.Color.B));
+                    // R=10, G=20, B=30 becomes #FF0A141E. The swatch shows it through its binding.
+                    var color = Color.FromRgb(colorDiag.Color.R, colorDiag.Color.G, colorDiag.Color.B);
+                    if (sd == HeadColorRec) HeadColor = color; else FootColor = color;
                 }
             }
         }

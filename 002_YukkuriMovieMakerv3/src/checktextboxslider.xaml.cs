@@ -24,7 +24,7 @@ namespace YukkuriMovieMaker_v3
             "Maximum", typeof(double), typeof(CheckTextboxSlider),
             new FrameworkPropertyMetadata(100.0));
 
-        public double Minimun
+        public double Minimum
         {
             get { return (double)GetValue(MinimumProperty); }
             set { SetValue(MinimumProperty, value); }
