@@ -167,8 +167,7 @@ namespace YukkuriMovieMaker_v3
         }
 
         /// <summary>
-        /// Plays the voice the item has made, at the editor's volume, as the dictionary preview
-        /// plays its reading.
+        /// Plays the voice the item has made, as the dictionary preview plays its reading.
         /// </summary>
         private void PlayButton_Click(object sender, RoutedEventArgs e)
         {
@@ -183,8 +182,8 @@ namespace YukkuriMovieMaker_v3
             {
                 previewPlayer = SoundPlayerCreater.Create(AppSetting.GetInstance().YukkuriVoicePreview);
             }
-            // Volume is a rate (1 = as is); the players take 0 to 100.
-            previewPlayer.Volume = Volume * 100;
+            // The same volume the timeline plays it at: the item's, else its character's, times Volume.
+            previewPlayer.Volume = (item.Volume ?? item.Character.Volume) * Volume;
             previewPlayer.Open(item.VoiceFilePath);
             previewPlayer.Play();
         }
