@@ -167,6 +167,21 @@ namespace YukkuriMovieMaker_v3
         }
 
         /// <summary>
+        /// A new line is also given as the reading, which the item converts and voices; both
+        /// changes make one undo step.
+        /// </summary>
+        private void Serihu_LostFocus(object sender, RoutedEventArgs e)
+        {
+            var item = DataContext as VoiceItem;
+            var text = ((TextBox)sender).Text;
+            if (item == null || item.Serihu == text) return;
+            if (URManager != null) URManager.IsReserving = true;
+            item.Serihu = text;
+            item.Hatsuon = text;
+            if (URManager != null) URManager.IsReserving = false;
+        }
+
+        /// <summary>
         /// Plays the voice the item has made, as the dictionary preview plays its reading.
         /// </summary>
         private void PlayButton_Click(object sender, RoutedEventArgs e)
