@@ -1,11 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 
 namespace YukkuriMovieMaker_v3
 {
@@ -146,22 +144,6 @@ namespace YukkuriMovieMaker_v3
             var item = AdditionalItemsList.SelectedItem as CommonItem;
             if (character == null || item == null) return;
             URManager.Remove(item, character.AdditionalItems);
-        }
-    }
-
-    /// <summary>
-    /// 動画の幅・高さを座標の最小値（符号を反転した値）にするコンバーター
-    /// </summary>
-    public class CharacterEditorNegativeConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return -System.Convert.ToDouble(value);
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
         }
     }
 }
