@@ -466,7 +466,8 @@ namespace YukkuriMovieMaker_v3
                 time = voiceEnds.Where(x => x <= time).DefaultIfEmpty(time).Max();
 
             var item = new VoiceItem() { VoiceInterval = setting.VoiceInterval, Character = character, Serihu = text, Hatsuon = text };
-            if (item.ItemEnd == TimeSpan.Zero) item.ItemEnd = setting.VoiceLength;
+            // 声が無いときは既定の長さにする
+            if (item.VoiceSpan == TimeSpan.Zero) item.ItemEnd = setting.VoiceLength;
             addItem(project, item, time, layer < 0 ? setting.VoiceLayer : layer);
             SerihuTextBox.Clear();
 
