@@ -339,13 +339,15 @@ namespace YukkuriMovieMaker_v3
                 string defaultFile = buttonName == "AddVideoButton" ? setting.VideoDefault.FilePath : buttonName == "AddImageButton" ? setting.ImageDefault.FilePath : setting.AudioDefault.FilePath;
                 if (setting.IsShowDialogWhenAddItem)
                 {
-                    var dialog = new OpenFileDialog() { Multiselect = true, Filter = "対応ファイル|*" + string.Join(";*", fileExtensions[buttonName]) };
-                    if (dialog.ShowDialog() == true) files = dialog.FileNames;
+                    var dialog = new OpenFileDialog() { Multiselect = true, FileName = defaultFile, Filter = "対応ファイル|*" + string.Join(";*", fileExtensions[buttonName]) };
+                    if (dialog.ShowDialog() != true) return;
+                    files = dialog.FileNames;
                 }
                 else if (!string.IsNullOrEmpty(defaultFile))
                 {
                     files = new[] { defaultFile };
                 }
+                // ダイアログを出さず既定のファイルも無いときは、許可されていればファイルの無いアイテムにする
                 if (files != null)
                     AddFileToTimeline(files, time, layer);
                 else if (setting.AllowEmptyFileItem)
