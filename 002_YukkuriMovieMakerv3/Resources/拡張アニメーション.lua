@@ -1,7 +1,7 @@
 -- ゆっくりMovieMaker3 が出力するキャラ素材の拡張アニメーション。
 -- @キャラ素材.anm の @立ち絵 から読み込まれ、パーツごとの定期アニメーションの
 -- 画像名の後ろに付く文字列(例: km03)を …String, AryMaeKumiString, AryUshiroKumiString, MarkString に入れる。
--- 【拡張アニメーション】と【拡張アニメーション（マーク）】は設定の拡張アニメーションで置き換えられる。
+-- 下の KakuchouAnimation と KakuchouAnimationMark の中身は、設定の拡張アニメーションで置き換えられる。
 
 TeikiMark = false
 
