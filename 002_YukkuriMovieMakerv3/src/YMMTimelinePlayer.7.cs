@@ -63,7 +63,9 @@ namespace YukkuriMovieMaker_v3
                         var o = exoObject(exo, ref index, item, layer, true);
                         o.Section("音声ファイル", "再生位置=" + voice.ItemOffset.TotalSeconds.ToString("F2"), "再生速度=100.0", "ループ再生=0", "動画ファイルと連携=0", "file=" + file);
                         o.Fade("音声フェード", voice.FadeIn ?? voice.Character.FadeIn, voice.FadeOut ?? voice.Character.FadeOut);
-                        o.Section("標準再生", "音量=100.0", "左右=0.0");
+                        // AquesTalk の音声には音量と左右が入らないので、プレビューと同じく再生で付ける
+                        o.Section("標準再生", "音量=" + exoTrack(voice.Volume ?? voice.Character.Volume, voice.Volume2, voice.VolumeAnm, "F1"),
+                            "左右=" + exoTrack(voice.Pan ?? voice.Character.Pan, voice.Pan2, voice.PanAnm, "F1"));
                     }
                     if (voice.UseJimaku == UseJimakuSetting.Use || voice.UseJimaku == UseJimakuSetting.UseOriginalSetting
                         || (voice.UseJimaku == UseJimakuSetting.UseDefault && voice.Character.UseJimaku))
@@ -88,7 +90,9 @@ namespace YukkuriMovieMaker_v3
                 else if (item is VideoItem video)
                 {
                     var o = exoObject(exo, ref index, item, layer, false);
-                    o.Section("動画ファイル", "再生位置=" + TimelineUtil.TimespanToFrame(video.ItemOffset, VideoFPS), "再生速度=" + (video.SpeedRate * 100).ToString("F1"),
+                    // 再生位置は動画ファイル自身のフレーム(フレームレートが分からなければプロジェクトのもの)
+                    double sourceFPS = VideoStatusManager.GetStatus(video.FilePath).FPS;
+                    o.Section("動画ファイル", "再生位置=" + TimelineUtil.TimespanToFrame(video.ItemOffset, sourceFPS > 0 ? sourceFPS : VideoFPS), "再生速度=" + (video.SpeedRate * 100).ToString("F1"),
                         "ループ再生=0", "アルファチャンネルを読み込む=0", "file=" + video.FilePath);
                     if (video.IsReversed) o.Section("反転", "上下反転=0", "左右反転=1", "輝度反転=0", "色相反転=0", "透明度反転=0");
                     o.Fade("フェード", video.FadeIn, video.FadeOut);
