@@ -102,7 +102,7 @@ namespace YukkuriMovieMaker_v3
         private double? etc;
 
         /// <summary>
-        /// アクセサリー(小道具\アクセサリ\番号.png、後ろは番号u.png)。0はなし
+        /// アクセサリー(小道具\アクセサリ\(番号-1).png、後ろは(番号-1)u.png)。0はなし
         /// </summary>
         public double Accessory { get { return accessory; } set { set(ref accessory, value); } }
         private double accessory;
@@ -206,7 +206,7 @@ namespace YukkuriMovieMaker_v3
         public double ChakuchiMa { get { return chakuchiMa; } set { set(ref chakuchiMa, value); } }
         private double chakuchiMa;
         /// <summary>
-        /// マーク(小道具\マーク\番号.png)。0はなし
+        /// マーク(小道具\マーク\(番号-1).png)。0はなし
         /// </summary>
         public double Mark { get { return mark; } set { set(ref mark, value); } }
         private double mark;
@@ -438,7 +438,7 @@ namespace YukkuriMovieMaker_v3
             double h = characterCanvas.Height;
 
             //アクセサリー
-            string accessoryPath = BasePath + "\\小道具\\アクセサリ\\" + ((int)Accessory).ToString("D2");
+            string accessoryPath = BasePath + "\\小道具\\アクセサリ\\" + ((int)Accessory - 1).ToString("D2");
             placeProp(backAccessoryImage, Accessory > 0 ? accessoryPath + "u.png" : null, AccessoryShikisou, w / 2 + AccessoryX, h / 2 + AccessoryY, AccessoryZoom / 100, IsAccessoryReversed, 0);
             placeProp(accessoryImage, Accessory > 0 ? accessoryPath + ".png" : null, AccessoryShikisou, w / 2 + AccessoryX, h / 2 + AccessoryY, AccessoryZoom / 100, IsAccessoryReversed, 0);
 
@@ -516,7 +516,7 @@ namespace YukkuriMovieMaker_v3
                 mx = MarkEffectBaseX + (MarkX - MarkEffectBaseX) * ft * MarkSokudo / 10;
                 my = MarkEffectBaseY + (MarkY - MarkEffectBaseY) * ft * MarkSokudo / 10;
             }
-            placeProp(markImage, Mark > 0 ? BasePath + "\\小道具\\マーク\\" + ((int)Mark).ToString("D2") + ".png" : null,
+            placeProp(markImage, Mark > 0 ? BasePath + "\\小道具\\マーク\\" + ((int)Mark - 1).ToString("D2") + ".png" : null,
                 MarkShikisou, Width / 2 + mx, Height / 2 + my, MarkZoom / 100, IsMarkReversed, angle);
             markShadowEffect.Opacity = Math.Min(MarkShadow, 1);
             markImage.Effect = MarkShadow > 0 ? markShadowEffect : null;
