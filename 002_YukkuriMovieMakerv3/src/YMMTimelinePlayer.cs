@@ -43,7 +43,7 @@ namespace YukkuriMovieMaker_v3
         private FrameworkElement draggingControl = null;
         private CommonItem draggingItem = null;
 
-        private Cursor rotationCursor = new Cursor(Application.GetContentStream(new Uri("pack://application:,,,/Resources/rotation.cur")).Stream);
+        private Cursor rotationCursor = new Cursor(Application.GetResourceStream(new Uri("pack://application:,,,/Resources/rotation.cur")).Stream);
 
         private UIElement wheelingControl = null;
         private CommonItem wheelingItem = null;
