@@ -2658,7 +2658,7 @@ namespace YukkuriMovieMaker_v3
                 {
                     if (windows[i].IsActive)
                     {
-                        i += 1;
+                        i = (i + 1) % windows.Length;
                         while (!windows[i].IsVisible)
                         {
                             i += 1;
