@@ -1,0 +1,172 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+
+namespace YukkuriMovieMaker_v3
+{
+    /// <summary>
+    /// SettingWindow.xaml の相互作用ロジック
+    /// </summary>
+    public partial class SettingWindow : Window
+    {
+        /// <summary>
+        /// 編集する設定
+        /// </summary>
+        private AppSetting setting;
+
+        /// <summary>
+        /// 試聴に使っているプレイヤー
+        /// </summary>
+        private ISoundPlayer samplePlayer;
+
+        /// <summary>
+        /// 動画の幅
+        /// </summary>
+        private int videoWidth;
+
+        /// <summary>
+        /// 動画の高さ
+        /// </summary>
+        private int videoHeight;
+
+        public SettingWindow(AppSetting setting)
+        {
+            InitializeComponent();
+            this.setting = setting;
+            DataContext = setting;
+        }
+
+        /// <summary>
+        /// 動画の幅。既定アイテムの横位置と図形のサイズの範囲になる
+        /// </summary>
+        public int VideoWidth
+        {
+            get { return videoWidth; }
+            set
+            {
+                videoWidth = value;
+                foreach (var slider in new[] { JimakuX, VideoX, ImageX, ShapeX })
+                {
+                    slider.Minimun = -value;
+                    slider.Maximum = value;
+                }
+                ShapeSize.Maximum = value;
+            }
+        }
+
+        /// <summary>
+        /// 動画の高さ。既定アイテムの縦位置の範囲になる
+        /// </summary>
+        public int VideoHeight
+        {
+            get { return videoHeight; }
+            set
+            {
+                videoHeight = value;
+                foreach (var slider in new[] { JimakuY, VideoY, ImageY, ShapeY })
+                {
+                    slider.Minimun = -value;
+                    slider.Maximum = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 試聴の音量
+        /// </summary>
+        public double Volume { get; set; }
+
+        /// <summary>
+        /// 参照ボタンのTagにあるテキストボックスへ、選んだフォルダを入れる
+        /// </summary>
+        private void FolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            var box = (TextBox)((Button)sender).Tag;
+            var dialog = new System.Windows.Forms.FolderBrowserDialog();
+            dialog.SelectedPath = box.Text;
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                setPath(box, dialog.SelectedPath);
+            }
+        }
+
+        /// <summary>
+        /// 参照ボタンのTagにあるテキストボックスへ、選んだAviUtlの実行ファイルを入れる
+        /// </summary>
+        private void FileButton_Click(object sender, RoutedEventArgs e)
+        {
+            var box = (TextBox)((Button)sender).Tag;
+            var dialog = new System.Windows.Forms.OpenFileDialog();
+            dialog.Filter = "AviUtl|aviutl.exe|実行ファイル|*.exe";
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                setPath(box, dialog.FileName);
+            }
+        }
+
+        /// <summary>
+        /// テキストボックスのバインディングはフォーカスを失うまで設定へ書き戻さないので、すぐに書き戻す
+        /// </summary>
+        private void setPath(TextBox box, string path)
+        {
+            box.Text = path;
+            box.GetBindingExpression(TextBox.TextProperty).UpdateSource();
+        }
+
+        /// <summary>
+        /// 試聴テキストを、いまの読み変換の設定で変換してデフォルトキャラクターの声で再生する
+        /// </summary>
+        private void SampleButton_Click(object sender, RoutedEventArgs e)
+        {
+            var character = setting.CharacterDefault;
+            var vc = VoiceCreatorCreater.Create(character.Voice.API);
+            var text = SampleText.Text;
+            if (vc.IsSpeakableText(character.Voice.Arg, text) == false)
+            {
+                text = vc.ConvertText(text, character.Voice.Arg, setting.IsYokuyou
+                    , SpeakableTextConverterCreater.Create(setting.SpeakableTextConverter));
+            }
+            // 前の試聴を閉じてから同じファイルへ書き出す。プレイヤーの設定が変わっていることもあるので毎回作る
+            if (samplePlayer != null)
+            {
+                samplePlayer.Stop();
+                samplePlayer.Close();
+            }
+            samplePlayer = SoundPlayerCreater.Create(setting.YukkuriVoicePreview);
+            var result = vc.CreateVoice(character.Voice.Arg, new VoiceParameter
+            {
+                Pan = character.Pan,
+                Rate = character.Rate,
+                Speed = character.Speed,
+                Volume = 100
+            }, text, setting.TmpPath + "setting.wav");
+            samplePlayer.Volume = Volume;
+            samplePlayer.Open(result.FilePath);
+            samplePlayer.Play();
+        }
+    }
+
+    /// <summary>
+    /// 設定画面で列挙型の値をEnumEx.ToStringExの表示名にするコンバータ。
+    /// 列挙型のTypeを渡すと、その型の値の一覧を返す。
+    /// </summary>
+    public class SettingWindowEnumConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            var type = value as Type;
+            if (type != null)
+            {
+                return Enum.GetValues(type);
+            }
+            return typeof(EnumEx).GetMethod("ToStringEx", new[] { value.GetType() }).Invoke(null, new[] { value });
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
