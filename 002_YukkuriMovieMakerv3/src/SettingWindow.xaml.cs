@@ -17,9 +17,9 @@ namespace YukkuriMovieMaker_v3
         private AppSetting setting;
 
         /// <summary>
-        /// 試聴に使っているプレイヤー
+        /// 試聴に使っているプレイヤー。前に開いた設定画面のものも次の試聴で閉じるよう、共有する
         /// </summary>
-        private ISoundPlayer samplePlayer;
+        private static ISoundPlayer samplePlayer;
 
         /// <summary>
         /// 動画の幅
