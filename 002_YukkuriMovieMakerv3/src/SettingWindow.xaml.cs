@@ -161,7 +161,9 @@ namespace YukkuriMovieMaker_v3
             {
                 return Enum.GetValues(type);
             }
-            return typeof(EnumEx).GetMethod("ToStringEx", new[] { value.GetType() }).Invoke(null, new[] { value });
+            // 表示名の無い値（選択が無いときの空文字や数値など）はそのまま返す
+            var method = value == null ? null : typeof(EnumEx).GetMethod("ToStringEx", new[] { value.GetType() });
+            return method == null ? value : method.Invoke(null, new[] { value });
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
