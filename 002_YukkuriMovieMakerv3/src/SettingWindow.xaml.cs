@@ -21,16 +21,6 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         private static ISoundPlayer samplePlayer;
 
-        /// <summary>
-        /// 動画の幅
-        /// </summary>
-        private int videoWidth;
-
-        /// <summary>
-        /// 動画の高さ
-        /// </summary>
-        private int videoHeight;
-
         public SettingWindow(AppSetting setting)
         {
             InitializeComponent();
@@ -43,35 +33,22 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         public int VideoWidth
         {
-            get { return videoWidth; }
-            set
-            {
-                videoWidth = value;
-                foreach (var slider in new[] { JimakuX, VideoX, ImageX, ShapeX })
-                {
-                    slider.Minimun = -value;
-                    slider.Maximum = value;
-                }
-                ShapeSize.Maximum = value;
-            }
+            get { return (int)GetValue(VideoWidthProperty); }
+            set { SetValue(VideoWidthProperty, value); }
         }
+        public static readonly DependencyProperty VideoWidthProperty =
+            DependencyProperty.Register("VideoWidth", typeof(int), typeof(SettingWindow), new FrameworkPropertyMetadata(0));
 
         /// <summary>
         /// 動画の高さ。既定アイテムの縦位置の範囲になる
         /// </summary>
         public int VideoHeight
         {
-            get { return videoHeight; }
-            set
-            {
-                videoHeight = value;
-                foreach (var slider in new[] { JimakuY, VideoY, ImageY, ShapeY })
-                {
-                    slider.Minimun = -value;
-                    slider.Maximum = value;
-                }
-            }
+            get { return (int)GetValue(VideoHeightProperty); }
+            set { SetValue(VideoHeightProperty, value); }
         }
+        public static readonly DependencyProperty VideoHeightProperty =
+            DependencyProperty.Register("VideoHeight", typeof(int), typeof(SettingWindow), new FrameworkPropertyMetadata(0));
 
         /// <summary>
         /// 試聴の音量
