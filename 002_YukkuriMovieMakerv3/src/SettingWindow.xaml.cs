@@ -56,6 +56,14 @@ namespace YukkuriMovieMaker_v3
         public double Volume { get; set; }
 
         /// <summary>
+        /// テキストボックスはフォーカスを失うときに設定へ書き戻すので、入力中のものもフォーカスを外して書き戻してから閉じる
+        /// </summary>
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            Focus();
+        }
+
+        /// <summary>
         /// 参照ボタンのTagにあるテキストボックスへ、選んだフォルダを入れる
         /// </summary>
         private void FolderButton_Click(object sender, RoutedEventArgs e)
