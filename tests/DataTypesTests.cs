@@ -83,6 +83,8 @@ namespace Tests
         [InlineData("shift_jis")]
         [InlineData("utf-8")]
         [InlineData("euc-jp")]
+        [InlineData("utf-16")]
+        [InlineData("utf-16BE")]
         public void EncodingCheckerDetectsJapaneseText(string name)
         {
             Encoding encoding = Encoding.GetEncoding(name);
