@@ -62,7 +62,15 @@ namespace WPFMediaKit.DirectShow.Controls
         public void Play() => media.Play();
         public void Pause() => media.Pause();
         public void Stop() => media.Stop();
-        public void Close() => media.Close();
+        /// <summary>
+        /// The source is dropped too: a MediaElement reopens its source on the Pause that the unloaded behaviour
+        /// applies when the closed player leaves the preview, while a closed WPFMediaKit player stays closed.
+        /// </summary>
+        public void Close()
+        {
+            media.Close();
+            media.Source = null;
+        }
 
         private void apply(MediaState state)
         {
