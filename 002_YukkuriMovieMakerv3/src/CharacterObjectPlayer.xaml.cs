@@ -259,7 +259,6 @@ namespace YukkuriMovieMaker_v3
             }
         }
 
-        private string lastKey = null;
         private readonly DropShadowEffect shadow = new DropShadowEffect { Opacity = 0.5 };
         private readonly DropShadowEffect markShadowEffect = new DropShadowEffect { ShadowDepth = 3 };
 
@@ -283,7 +282,7 @@ namespace YukkuriMovieMaker_v3
         {
             // キャラ\素材名\体\00.png があればその配置(CharacterObjectBaseSetting.GetAllPartsSetと同じ)
             string path = BasePath + "\\キャラ\\" + CharacterName;
-            return File.Exists(path + "\\体\\00.png") ? path : BasePath + "\\" + CharacterName;
+            return exists(path + "\\体\\00.png") ? path : BasePath + "\\" + CharacterName;
         }
 
         /// <summary>
@@ -295,7 +294,7 @@ namespace YukkuriMovieMaker_v3
             string head = characterPath() + "\\" + (parts == "前" ? "後" : parts == "髪2" ? "髪" : parts) + "\\" + number.ToString("D2");
             Action<string, AnimationResult.AdditionalInfo> add = (path, info) =>
             {
-                if (File.Exists(path)) ret.Add(new AnimationResult { Path = path, Info = info });
+                if (exists(path)) ret.Add(new AnimationResult { Path = path, Info = info });
             };
             switch (parts)
             {
@@ -312,7 +311,7 @@ namespace YukkuriMovieMaker_v3
                         var frames = new List<string> { head + ".png" };
                         foreach (char c in "abcde")
                         {
-                            if (File.Exists(head + c + ".png")) frames.Add(head + c + ".png");
+                            if (exists(head + c + ".png")) frames.Add(head + c + ".png");
                         }
                         int n = frames.Count - 1;
                         double step = 0;
@@ -336,9 +335,9 @@ namespace YukkuriMovieMaker_v3
                     {
                         for (int i = 9; i >= 1; i--) add(head + "u" + i + ".png", AnimationResult.AdditionalInfo.None);
                     }
-                    if (File.Exists(head + "k.png"))
+                    if (exists(head + "k.png"))
                         add(head + "k.png", AnimationResult.AdditionalInfo.HasKuchiHosei);
-                    else if (File.Exists(head + "m.png"))
+                    else if (exists(head + "m.png"))
                         add(head + "m.png", AnimationResult.AdditionalInfo.HasMayu);
                     else
                         add(head + ".png", AnimationResult.AdditionalInfo.None);
@@ -386,7 +385,7 @@ namespace YukkuriMovieMaker_v3
                 COAllPartsSet set = null;
                 if (All > 0) AllPartsSet?.TryGetValue((int)All, out set);
                 string allPicture = characterPath() + "\\全\\" + ((int)All).ToString("D2") + ".png";
-                if (set == null && All > 0 && File.Exists(allPicture))
+                if (set == null && All > 0 && exists(allPicture))
                 {
                     layers.Add(new KeyValuePair<string, AnimationResult>("全", new AnimationResult { Path = allPicture }));
                 }
@@ -412,11 +411,12 @@ namespace YukkuriMovieMaker_v3
                     && !(x.Key == "顔" && multiply) && !(x.Key == "顔2" && !multiply);
             }).Select(x => x.Value).ToList();
 
-            //重ねる
+            //重ねる(口パク・目パチのコマごとに重ね直さないよう、重ねた結果を覚えておく)
             string key = string.Join("|", parts.Select(x => x.Path)) + "|" + FuchiWidth + FuchiColor;
-            if (key != lastKey)
+            BitmapSource composed;
+            if (!composedCache.TryGetValue(key, out composed))
             {
-                lastKey = key;
+                if (composedCache.Count > 30) composedCache.Clear();
                 var images = parts.Select(x => load(x.Path)).ToList();
                 var pix = new Pix(images.Select(x => x.W).DefaultIfEmpty(0).Max(), images.Select(x => x.H).DefaultIfEmpty(0).Max());
                 for (int i = 0; i < parts.Count; i++)
@@ -430,10 +430,12 @@ namespace YukkuriMovieMaker_v3
                 {
                     pix = outline(pix, r, FuchiColor);
                 }
-                characterImage.Source = toSource(pix);
-                characterCanvas.Width = pix.W;
-                characterCanvas.Height = pix.H;
+                composed = toSource(pix);
+                composedCache[key] = composed;
             }
+            characterImage.Source = composed;
+            characterCanvas.Width = composed?.PixelWidth ?? 0;
+            characterCanvas.Height = composed?.PixelHeight ?? 0;
             double w = characterCanvas.Width;
             double h = characterCanvas.Height;
 
@@ -539,7 +541,7 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         private static void placeProp(Image image, string path, double hue, double x, double y, double zoom, bool reversed, double angle)
         {
-            image.Source = path != null && File.Exists(path) ? propSource(path, hue) : null;
+            image.Source = path != null && exists(path) ? propSource(path, hue) : null;
             if (image.Source == null) return;
             double w = image.Source.Width, h = image.Source.Height;
             Canvas.SetLeft(image, x - w / 2);
@@ -562,23 +564,56 @@ namespace YukkuriMovieMaker_v3
 
         private static readonly Dictionary<string, Pix> pixCache = new Dictionary<string, Pix>();
         private static readonly Dictionary<string, BitmapSource> propCache = new Dictionary<string, BitmapSource>();
+        private static readonly Dictionary<string, BitmapSource> composedCache = new Dictionary<string, BitmapSource>();
+        private static readonly Dictionary<string, KeyValuePair<DateTime, HashSet<string>>> folderCache = new Dictionary<string, KeyValuePair<DateTime, HashSet<string>>>();
 
+        /// <summary>
+        /// ファイルがあるか。再生中は毎コマ呼ばれるので、フォルダのファイル名を1秒ごとに読み直して調べる
+        /// </summary>
+        private static bool exists(string path)
+        {
+            try
+            {
+                string folder = Path.GetDirectoryName(path);
+                KeyValuePair<DateTime, HashSet<string>> files;
+                if (!folderCache.TryGetValue(folder, out files) || (DateTime.Now - files.Key).TotalSeconds > 1)
+                {
+                    files = new KeyValuePair<DateTime, HashSet<string>>(DateTime.Now, new HashSet<string>(
+                        Directory.Exists(folder) ? Directory.GetFiles(folder).Select(Path.GetFileName) : new string[0], StringComparer.OrdinalIgnoreCase));
+                    folderCache[folder] = files;
+                }
+                return files.Value.Contains(Path.GetFileName(path));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 画像を読む。読めない画像は大きさ0にする(毎コマ例外にしない)
+        /// </summary>
         private static Pix load(string path)
         {
             string key = path + "|" + File.GetLastWriteTimeUtc(path).Ticks;
             Pix pix;
             if (!pixCache.TryGetValue(key, out pix))
             {
-                if (pixCache.Count > 300) pixCache.Clear();
-                var image = new BitmapImage();
-                image.BeginInit();
-                image.CacheOption = BitmapCacheOption.OnLoad;
-                image.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                image.UriSource = new Uri(Path.GetFullPath(path));
-                image.EndInit();
-                var bgra = new FormatConvertedBitmap(image, PixelFormats.Bgra32, null, 0);
-                pix = new Pix(bgra.PixelWidth, bgra.PixelHeight);
-                bgra.CopyPixels(pix.P, pix.W * 4, 0);
+                if (pixCache.Count > 100) pixCache.Clear();
+                try
+                {
+                    using (var stream = File.OpenRead(path))
+                    {
+                        var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.IgnoreImageCache, BitmapCacheOption.OnLoad).Frames[0];
+                        var bgra = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+                        pix = new Pix(bgra.PixelWidth, bgra.PixelHeight);
+                        bgra.CopyPixels(pix.P, pix.W * 4, 0);
+                    }
+                }
+                catch (Exception)
+                {
+                    pix = new Pix(0, 0);
+                }
                 pixCache[key] = pix;
             }
             return pix;
