@@ -494,12 +494,14 @@ namespace YukkuriMovieMaker_v3
                 ^ (effect == AnimationStatus.StartingEffect && InReversed) ^ (effect == AnimationStatus.EndingEffect && OutReversed);
 
             // 反転・着地のつぶれ → 動き → 拡大(左上基準) → 回転(中心基準)。Width/Heightは拡大後の大きさ
-            Width = w * Zoom;
-            Height = h * Zoom;
+            // (ホイールで負になった拡大率は0とする。負のWidthは例外になる)
+            double zoom = Math.Max(Zoom, 0);
+            Width = w * zoom;
+            Height = h * zoom;
             var g = new TransformGroup();
             g.Children.Add(new ScaleTransform(reversed ? -1 : 1, squash, w / 2, h));
             g.Children.Add(new TranslateTransform(dx, dy));
-            g.Children.Add(new ScaleTransform(Zoom, Zoom));
+            g.Children.Add(new ScaleTransform(zoom, zoom));
             g.Children.Add(new RotateTransform(RotationAngle, Width / 2, Height / 2));
             characterCanvas.RenderTransform = g;
             characterCanvas.Opacity = opacity;
