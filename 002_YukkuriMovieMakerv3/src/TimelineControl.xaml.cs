@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
-using System.Windows.Media;
 using Microsoft.Win32;
 
 namespace YukkuriMovieMaker_v3
@@ -121,7 +120,6 @@ namespace YukkuriMovieMaker_v3
         private void TimelineScroll_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             LayerScroll.ScrollToVerticalOffset(e.VerticalOffset);
-            ((TranslateTransform)Resources["TrackTransform"]).X = -e.HorizontalOffset;
             var project = DataContext as YukkuriMovieMakerProject;
             if (project != null) project.TimelineViewOffset = TimeSpan.FromMilliseconds(e.HorizontalOffset / TimespanToDoubleConverter.SizeRate);
         }
@@ -271,9 +269,10 @@ namespace YukkuriMovieMaker_v3
                 if (origin.TimelineX + delta < TimeSpan.Zero) delta = -origin.TimelineX;
                 // 素材の先頭より前まで伸ばすときは、その分を終わりの側で伸ばす
                 var offset = dragOffset + TimeSpan.FromMilliseconds(delta.TotalMilliseconds * speed);
+                // 長さを変えるときに空きレイヤーを探すので、先に開始位置を動かしておく
+                dragItem.TimelineX = origin.TimelineX + delta;
                 dragItem.ItemEnd = offset < TimeSpan.Zero ? dragEnd - offset : dragEnd;
                 dragItem.ItemOffset = offset < TimeSpan.Zero ? TimeSpan.Zero : offset;
-                dragItem.TimelineX = origin.TimelineX + delta;
             }
         }
 
@@ -284,7 +283,12 @@ namespace YukkuriMovieMaker_v3
 
         private void Item_LostMouseCapture(object sender, MouseEventArgs e)
         {
-            if (dragOrigins != null) URManager.IsReserving = false;
+            if (dragOrigins != null)
+            {
+                URManager.IsReserving = false;
+                // 移動先のレイヤーのミュートを反映する
+                (DataContext as YukkuriMovieMakerProject)?.FilterUpdate(null, null);
+            }
             dragItem = null;
             dragOrigins = null;
         }
@@ -495,6 +499,8 @@ namespace YukkuriMovieMaker_v3
             item.TimelineX = time;
             item.TimelineY = TimelineUtil.GetTimelineY(project.TimelineItems, item, layer, time);
             URManager.Add(item, project.TimelineItems);
+            // ミュートしているレイヤーに置いたときはミュートする
+            project.FilterUpdate(null, null);
             if (AppSetting.GetInstance().IsShowEditWindowWhenAddItem) Body.SelectedItem = item;
         }
         #endregion
