@@ -99,7 +99,8 @@ namespace YukkuriMovieMaker_v3
         private void AddButton_Click(object sender, RoutedEventArgs e)
         {
             if (characters == null) return;
-            var character = new CharacterSetting();
+            // 新しいキャラクターは設定のデフォルトキャラクターから作る（既定アイテムと同じく複製）
+            var character = AppSetting.GetInstance().CharacterDefault.GetClone();
             character.Name = getNewName("新しいキャラクター");
             character.COBaseSetting.Initialize();
             insertCharacter(characters.Count, character);
@@ -112,6 +113,8 @@ namespace YukkuriMovieMaker_v3
             // 複製は元と同じ名前になるので、使われていない名前に付け替える
             var character = source.GetClone();
             character.Name = getNewName(source.Name);
+            // 複製は素材のパーツ数を持たないので読み直す
+            character.COBaseSetting.Initialize();
             insertCharacter(CharacterList.SelectedIndex + 1, character);
         }
 

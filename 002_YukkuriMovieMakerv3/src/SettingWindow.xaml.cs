@@ -20,6 +20,7 @@ namespace YukkuriMovieMaker_v3
         /// 試聴に使っているプレイヤー。前に開いた設定画面のものも次の試聴で閉じるよう、共有する
         /// </summary>
         private static ISoundPlayer samplePlayer;
+        private static int sampleCount = 0;
 
         public SettingWindow(AppSetting setting)
         {
@@ -113,7 +114,7 @@ namespace YukkuriMovieMaker_v3
                 text = vc.ConvertText(text, character.Voice.Arg, setting.IsYokuyou
                     , SpeakableTextConverterCreater.Create(setting.SpeakableTextConverter));
             }
-            // 前の試聴を閉じてから同じファイルへ書き出す。プレイヤーの設定が変わっていることもあるので毎回作る
+            // 前の試聴を閉じ、閉じたファイルがまだ使われていても書けるよう毎回別のファイルへ書き出す。プレイヤーの設定が変わっていることもあるので毎回作る
             if (samplePlayer != null)
             {
                 samplePlayer.Stop();
@@ -126,7 +127,7 @@ namespace YukkuriMovieMaker_v3
                 Rate = character.Rate,
                 Speed = character.Speed,
                 Volume = 100
-            }, text, setting.TmpPath + "setting.wav");
+            }, text, setting.TmpPath + "setting - " + sampleCount++ + ".wav");
             samplePlayer.Volume = Volume;
             samplePlayer.Open(result.FilePath);
             samplePlayer.Play();
