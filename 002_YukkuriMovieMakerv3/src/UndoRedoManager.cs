@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Linq;
 
 namespace YukkuriMovieMaker_v3
 {
@@ -113,7 +114,8 @@ namespace YukkuriMovieMaker_v3
                         () => { for (int i = group.Count - 1; i >= 0; i--) group[i].Undo(); },
                         () => group.ForEach(c => c.Redo())));
                 }
-                if (reserved.Count == 0 || !TryConnect(reserved[reserved.Count - 1], command))
+                // まとめて戻すので、同じ対象・プロパティの変更がまとまりの中にあればそこへつなげる
+                if (!reserved.Any(c => TryConnect(c, command)))
                     reserved.Add(command);
                 return;
             }
