@@ -456,10 +456,11 @@ namespace YukkuriMovieMaker_v3
         private void DetTextbox_LostFocus(object sender, RoutedEventArgs e)
         {
             // When focus leaves, the TextBox's two-way binding writes the typed text into the
-            // slider, and this flag lets the resulting ValueChanged reach Value. If the text
-            // leaves the slider value unchanged, no ValueChanged occurs and the flag stays set
-            // until the next change.
+            // slider, and this flag lets the resulting ValueChanged reach Value. The flag is
+            // cleared once the focus change is done, so a text left unchanged does not let a later
+            // outside change (another item, an undo) be written back to Value.
             this.detTextUpdateFlag = true;
+            Dispatcher.BeginInvoke(new Action(() => detTextUpdateFlag = false));
         }
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
