@@ -369,13 +369,15 @@ namespace YukkuriMovieMaker_v3
         }
 
         /// <summary>
-        /// Set when the text box commits. The next slider change then comes from the typed text and
-        /// must be written to Value.
+        /// Set when the text box commits. The slider change that the typed text makes must be
+        /// written to Value; the flag is cleared once the focus change is done, so an unchanged
+        /// text does not let a later outside change be written back.
         /// </summary>
         bool detTextUpdateFlag = false;
         private void DetTextbox_LostFocus(object sender, RoutedEventArgs e)
         {
             detTextUpdateFlag = true;
+            Dispatcher.BeginInvoke(new Action(() => detTextUpdateFlag = false));
         }
 
         bool valueChanging = false;
