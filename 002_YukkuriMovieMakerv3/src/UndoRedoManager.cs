@@ -104,6 +104,8 @@ namespace YukkuriMovieMaker_v3
         {
             // アンドゥ/やり直しの実行中に連鎖して起きた変更は記録しない
             if (isUndoing) return;
+            // 変更が記録されたプロジェクトは未保存になる(終了時の確認とバックアップがこれを見る)
+            project.IsSaved = false;
             redoStack.Clear();
             if (isReserving)
             {
@@ -156,6 +158,7 @@ namespace YukkuriMovieMaker_v3
         void Run(Action action)
         {
             isUndoing = true;
+            project.IsSaved = false;
             try { action(); }
             finally { isUndoing = false; }
         }
