@@ -483,7 +483,7 @@ namespace YukkuriMovieMaker_v3
                                         throw new Exception("プレビュー再生中に例外が発生しました。", timerException);
                                     }
                                     // && binds tighter than ||, so this reads: NotUse, or
-                                    // BuildInSetting while the character has subtitles turned off.
+                                    // UseDefault while the character has subtitles turned off.
                                     if (viceitem.UseJimaku == UseJimakuSetting.NotUse || viceitem.UseJimaku == UseJimakuSetting.UseDefault && !viceitem.Character.UseJimaku)
                                     {
                                         //字幕不使用なら字幕画面から削除
@@ -517,7 +517,7 @@ namespace YukkuriMovieMaker_v3
                                                 if (this.playingImagePlayers.ContainsKey(viceitem))
                                                 {
                                                     // The character's subtitle preset is used when the
-                                                    // item says Use, or BuildInSetting while the
+                                                    // item says Use, or UseDefault while the
                                                     // character has subtitles on. UseOriginalSetting
                                                     // uses the item's own subtitle setting instead.
                                                     if (viceitem.UseJimaku == UseJimakuSetting.Use || (viceitem.UseJimaku == UseJimakuSetting.UseDefault && viceitem.Character.UseJimaku))
