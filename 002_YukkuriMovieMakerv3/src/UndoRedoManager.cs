@@ -18,13 +18,10 @@ namespace YukkuriMovieMaker_v3
         List<IUndoRedoCommand> reserved;
         bool isReserving;
         bool isUndoing;
-        // 最後に作られたマネージャー(開いているプロジェクトのもの)
-        static UndoRedoManager latest;
 
         public UndoRedoManager(YukkuriMovieMakerProject project)
         {
             this.project = project;
-            latest = this;
         }
 
         /// <summary>
@@ -78,27 +75,12 @@ namespace YukkuriMovieMaker_v3
 
         void Target_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (Unlisten(sender)) return;
             Listen(sender as UndoRedoSettingBase);
         }
 
         void Target_UndoPointCreated(object sender, UndoPointCreatedArgs e)
         {
-            if (Unlisten(sender)) return;
             Record(e.Command);
-        }
-
-        /// <summary>
-        /// キャラクターはプロジェクトを開き直しても同じものが登録されるので、前のプロジェクトのマネージャーは
-        /// 次に通知を受けたときに監視をやめる(開き直すたびに監視が増えないように)。
-        /// </summary>
-        bool Unlisten(object sender)
-        {
-            if (latest == this) return false;
-            var target = (UndoRedoSettingBase)sender;
-            target.UndoPointCreated -= Target_UndoPointCreated;
-            target.PropertyChanged -= Target_PropertyChanged;
-            return true;
         }
 
         public void Add(CommonItem item, ObservableCollection<CommonItem> target)
