@@ -3263,7 +3263,7 @@ namespace YukkuriMovieMaker_v3
                             {
                                 Dispatcher.Invoke(new Action(() =>
                                 {
-                                    voice.Hatsuon = VoiceCreatorCreater.Create(voice.Character.Voice.Arg).ConvertText(voice.Serihu, voice.Character.Voice.Arg, AppSetting.GetInstance().IsYokuyou, SpeakableTextConverterCreater.Create(AppSetting.GetInstance().SpeakableTextConverter));
+                                    voice.Hatsuon = VoiceCreatorCreater.Create(voice.Character.Voice.API).ConvertText(voice.Serihu, voice.Character.Voice.Arg, AppSetting.GetInstance().IsYokuyou, SpeakableTextConverterCreater.Create(AppSetting.GetInstance().SpeakableTextConverter));
                                 }));
                             }
                             Dispatcher.Invoke(new Action(()=>
