@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 
 namespace YukkuriMovieMaker_v3
 {
@@ -68,14 +69,26 @@ namespace YukkuriMovieMaker_v3
             target.PropertyChanged += Target_PropertyChanged;
             foreach (var p in target.GetType().GetProperties())
             {
-                if (typeof(UndoRedoSettingBase).IsAssignableFrom(p.PropertyType) && !typeof(CharacterSetting).IsAssignableFrom(p.PropertyType) && p.GetIndexParameters().Length == 0)
+                if (isSetting(p))
                     Listen(p.GetValue(target) as UndoRedoSettingBase);
             }
         }
 
+        /// <summary>
+        /// 監視する設定を持つプロパティか(キャラクターへの参照は除く)
+        /// </summary>
+        static bool isSetting(PropertyInfo p)
+        {
+            return typeof(UndoRedoSettingBase).IsAssignableFrom(p.PropertyType) && !typeof(CharacterSetting).IsAssignableFrom(p.PropertyType) && p.GetIndexParameters().Length == 0;
+        }
+
+        /// <summary>
+        /// 設定のプロパティが変わったときだけ、新しい設定を監視する
+        /// </summary>
         void Target_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            Listen(sender as UndoRedoSettingBase);
+            var p = sender.GetType().GetProperties().FirstOrDefault(x => x.Name == e.PropertyName && isSetting(x));
+            if (p != null) Listen(p.GetValue(sender) as UndoRedoSettingBase);
         }
 
         void Target_UndoPointCreated(object sender, UndoPointCreatedArgs e)
