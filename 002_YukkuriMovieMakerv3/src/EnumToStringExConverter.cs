@@ -5,22 +5,21 @@ using System.Windows.Data;
 namespace YukkuriMovieMaker_v3
 {
     /// <summary>
-    /// 列挙値をEnumEx.ToStringExの表示名にするコンバーター
+    /// 列挙値をEnumEx.ToStringExの表示名にするコンバーター。
+    /// 列挙型のTypeを渡すと、その型の値の一覧を返す。
     /// </summary>
     public class EnumToStringExConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            switch (value)
+            var type = value as Type;
+            if (type != null)
             {
-                case TextStyle e: return e.ToStringEx();
-                case PosBase e: return e.ToStringEx();
-                case ShapeType e: return e.ToStringEx();
-                case OverThan e: return e.ToStringEx();
-                case AutoResize e: return e.ToStringEx();
-                case UseJimakuSetting e: return e.ToStringEx();
+                return Enum.GetValues(type);
             }
-            return value?.ToString();
+            // 表示名の無い値（選択が無いときの空文字や数値など）は文字列にして返す
+            var method = value == null ? null : typeof(EnumEx).GetMethod("ToStringEx", new[] { value.GetType() });
+            return method == null ? value?.ToString() : method.Invoke(null, new[] { value });
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -131,30 +130,6 @@ namespace YukkuriMovieMaker_v3
             samplePlayer.Volume = Volume;
             samplePlayer.Open(result.FilePath);
             samplePlayer.Play();
-        }
-    }
-
-    /// <summary>
-    /// 設定画面で列挙型の値をEnumEx.ToStringExの表示名にするコンバータ。
-    /// 列挙型のTypeを渡すと、その型の値の一覧を返す。
-    /// </summary>
-    public class SettingWindowEnumConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            var type = value as Type;
-            if (type != null)
-            {
-                return Enum.GetValues(type);
-            }
-            // 表示名の無い値（選択が無いときの空文字や数値など）はそのまま返す
-            var method = value == null ? null : typeof(EnumEx).GetMethod("ToStringEx", new[] { value.GetType() });
-            return method == null ? value : method.Invoke(null, new[] { value });
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException();
         }
     }
 }
