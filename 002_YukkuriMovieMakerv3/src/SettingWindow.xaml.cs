@@ -15,12 +15,6 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         private AppSetting setting;
 
-        /// <summary>
-        /// 試聴に使っているプレイヤー。前に開いた設定画面のものも次の試聴で閉じるよう、共有する
-        /// </summary>
-        private static ISoundPlayer samplePlayer;
-        private static int sampleCount = 0;
-
         public SettingWindow(AppSetting setting)
         {
             InitializeComponent();
@@ -105,31 +99,7 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         private void SampleButton_Click(object sender, RoutedEventArgs e)
         {
-            var character = setting.CharacterDefault;
-            var vc = VoiceCreatorCreater.Create(character.Voice.API);
-            var text = SampleText.Text;
-            if (vc.IsSpeakableText(character.Voice.Arg, text) == false)
-            {
-                text = vc.ConvertText(text, character.Voice.Arg, setting.IsYokuyou
-                    , SpeakableTextConverterCreater.Create(setting.SpeakableTextConverter));
-            }
-            // 前の試聴を閉じ、閉じたファイルがまだ使われていても書けるよう毎回別のファイルへ書き出す。プレイヤーの設定が変わっていることもあるので毎回作る
-            if (samplePlayer != null)
-            {
-                samplePlayer.Stop();
-                samplePlayer.Close();
-            }
-            samplePlayer = SoundPlayerCreater.Create(setting.YukkuriVoicePreview);
-            var result = vc.CreateVoice(character.Voice.Arg, new VoiceParameter
-            {
-                Pan = character.Pan,
-                Rate = character.Rate,
-                Speed = character.Speed,
-                Volume = 100
-            }, text, setting.TmpPath + "setting - " + sampleCount++ + ".wav");
-            samplePlayer.Volume = Volume;
-            samplePlayer.Open(result.FilePath);
-            samplePlayer.Play();
+            SingleCharacterEditor.PlaySample(setting.CharacterDefault, SampleText.Text, 100, Volume);
         }
     }
 }

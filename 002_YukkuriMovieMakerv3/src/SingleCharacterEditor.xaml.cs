@@ -87,37 +87,42 @@ namespace YukkuriMovieMaker_v3
 
         /// <summary>
         /// 試聴の文をキャラクターの声で読み上げる（音量はタイムラインの再生と同じくキャラクターの音量×Volume）
-        /// 再生中のファイルに書き込まないように毎回別のファイルに作る（一時フォルダは終了時に消される）
         /// </summary>
         private void PlayButton_Click(object sender, RoutedEventArgs e)
         {
             var character = DataContext as CharacterSetting;
             if (character == null) return;
+            PlaySample(character, SampleText.Text, character.Volume, character.Volume * Volume);
+        }
 
+        /// <summary>
+        /// 文をキャラクターの声で読み上げる。voiceVolume は声を作るときの音量、playerVolume は再生の音量。
+        /// 再生中のファイルに書き込まないように毎回別のファイルに作り（一時フォルダは終了時に消される）、
+        /// プレイヤーの設定が変わっていることもあるのでプレイヤーも毎回作る。
+        /// </summary>
+        internal static void PlaySample(CharacterSetting character, string text, double voiceVolume, double playerVolume)
+        {
+            var setting = AppSetting.GetInstance();
             var vc = VoiceCreatorCreater.Create(character.Voice.API);
-            var text = SampleText.Text;
             if (!vc.IsSpeakableText(character.Voice.Arg, text))
             {
-                text = vc.ConvertText(text, character.Voice.Arg, AppSetting.GetInstance().IsYokuyou, SpeakableTextConverterCreater.Create(AppSetting.GetInstance().SpeakableTextConverter));
+                text = vc.ConvertText(text, character.Voice.Arg, setting.IsYokuyou, SpeakableTextConverterCreater.Create(setting.SpeakableTextConverter));
             }
             if (previewPlayer != null)
             {
                 previewPlayer.Stop();
                 previewPlayer.Close();
             }
-            else
-            {
-                previewPlayer = SoundPlayerCreater.Create(AppSetting.GetInstance().YukkuriVoicePreview);
-            }
+            previewPlayer = SoundPlayerCreater.Create(setting.YukkuriVoicePreview);
             var result = vc.CreateVoice(character.Voice.Arg, new VoiceParameter
             {
                 Pan = character.Pan,
                 Rate = character.Rate,
                 Speed = character.Speed,
-                Volume = character.Volume
-            }, text, AppSetting.GetInstance().TmpPath + "character - " + previewCount++ + ".wav");
+                Volume = voiceVolume
+            }, text, setting.TmpPath + "sample - " + previewCount++ + ".wav");
 
-            previewPlayer.Volume = character.Volume * Volume;
+            previewPlayer.Volume = playerVolume;
             previewPlayer.Open(result.FilePath);
             previewPlayer.Play();
         }
