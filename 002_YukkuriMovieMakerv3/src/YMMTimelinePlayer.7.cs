@@ -82,7 +82,7 @@ namespace YukkuriMovieMaker_v3
                 {
                     var o = exoObject(exo, ref index, item, layer, false);
                     o.Section("画像ファイル", "file=" + image.FilePath);
-                    if (image.IsReversed) o.Section("反転", "上下反転=0", "左右反転=1", "輝度反転=0", "色相反転=0", "透明度反転=0");
+                    o.Reverse(image.IsReversed);
                     o.Fade("フェード", image.FadeIn, image.FadeOut);
                     exoDraw(o, image.DrawX, image.DrawX2, image.DrawY, image.DrawY2, image.DrawAnm, image.Zoom, image.Zoom2, image.ZoomAnm,
                         image.Opacity, image.Opacity2, image.OpacityAnm, image.RotationAngle, image.RotationAngle2, image.RotationAngleAnm);
@@ -94,7 +94,7 @@ namespace YukkuriMovieMaker_v3
                     double sourceFPS = VideoStatusManager.GetStatus(video.FilePath).FPS;
                     o.Section("動画ファイル", "再生位置=" + TimelineUtil.TimespanToFrame(video.ItemOffset, sourceFPS > 0 ? sourceFPS : VideoFPS), "再生速度=" + (video.SpeedRate * 100).ToString("F1"),
                         "ループ再生=0", "アルファチャンネルを読み込む=0", "file=" + video.FilePath);
-                    if (video.IsReversed) o.Section("反転", "上下反転=0", "左右反転=1", "輝度反転=0", "色相反転=0", "透明度反転=0");
+                    o.Reverse(video.IsReversed);
                     o.Fade("フェード", video.FadeIn, video.FadeOut);
                     exoDraw(o, video.DrawX, video.DrawX2, video.DrawY, video.DrawY2, video.DrawAnm, video.Zoom, video.Zoom2, video.ZoomAnm,
                         video.Opacity, video.Opacity2, video.OpacityAnm, video.RotationAngle, video.RotationAngle2, video.RotationAngleAnm);
@@ -196,11 +196,12 @@ namespace YukkuriMovieMaker_v3
         {
             var faces = items.Where(x => (x as FaceSetItem)?.Character == baseItem.Character || (x as VoiceItem)?.Character == baseItem.Character).ToList();
             TimeSpan start = baseItem.TimelineX, end = baseItem.TimelineX + baseItem.Length;
+            Func<int, TimeSpan> faceEnd = j => fillUp && j + 1 < faces.Count ? faces[j + 1].TimelineX : faces[j].TimelineX + faces[j].Length;
             var bounds = new SortedSet<TimeSpan> { start, end };
             for (int i = 0; i < faces.Count; i++)
             {
                 bounds.Add(faces[i].TimelineX);
-                bounds.Add(fillUp && i + 1 < faces.Count ? faces[i + 1].TimelineX : faces[i].TimelineX + faces[i].Length);
+                bounds.Add(faceEnd(i));
             }
             var points = bounds.Where(x => x >= start && x <= end).ToList();
             for (int i = 0; i + 1 < points.Count; i++)
@@ -209,8 +210,7 @@ namespace YukkuriMovieMaker_v3
                 CommonItem face = null;
                 for (int j = 0; j < faces.Count; j++)
                 {
-                    TimeSpan faceEnd = fillUp && j + 1 < faces.Count ? faces[j + 1].TimelineX : faces[j].TimelineX + faces[j].Length;
-                    if (faces[j].TimelineX <= from && from < faceEnd) face = faces[j];
+                    if (faces[j].TimelineX <= from && from < faceEnd(j)) face = faces[j];
                 }
                 if (!(baseItem.COBaseSetting.SerihunashiHyouji ?? baseItem.Character.COBaseSetting.SerihunashiHyouji ?? true) && !(face is VoiceItem)) continue;
                 // 1フレームに満たない区間は、隣の区間と同じフレームに重なるので出さない
@@ -256,7 +256,7 @@ namespace YukkuriMovieMaker_v3
             o.Section("アニメーション効果", "track0=" + (cObj.MepachiStart ?? cChara.MepachiStart ?? 0).ToString("F2"), "track1=" + (cObj.MepachiSpan ?? cChara.MepachiSpan ?? 0).ToString("F2"),
                 "track2=0.00", "track3=0.00", "check0=1", "type=0", "filter=2", "name=立ち絵@キャラ素材", "param=" + param);
             // 表情の反転はキャラクター素材の反転をさらに反転する
-            if ((fs?.IsReversed ?? false) != (cObj.IsReversed ?? cChara.IsReversed ?? false)) o.Section("反転", "上下反転=0", "左右反転=1", "輝度反転=0", "色相反転=0", "透明度反転=0");
+            o.Reverse((fs?.IsReversed ?? false) != (cObj.IsReversed ?? cChara.IsReversed ?? false));
             // 動きはキャラクター素材アイテム全体に渡るので、区間の始めと終わりの割合を渡す
             double length = baseItem.Length.TotalSeconds;
             exoDraw(o, cObj.DrawX ?? cChara.DrawX ?? 0, cObj.DrawX2, cObj.DrawY ?? cChara.DrawY ?? 0, cObj.DrawY2, cObj.DrawAnm,
@@ -349,6 +349,14 @@ namespace YukkuriMovieMaker_v3
             {
                 exo.Append("[" + index + "." + section++ + "]\r\n_name=" + name + "\r\n");
                 foreach (var v in values) exo.Append(v + "\r\n");
+            }
+
+            /// <summary>
+            /// 左右反転
+            /// </summary>
+            public void Reverse(bool isReversed)
+            {
+                if (isReversed) Section("反転", "上下反転=0", "左右反転=1", "輝度反転=0", "色相反転=0", "透明度反転=0");
             }
 
             public void Fade(string name, double fadeIn, double fadeOut)
