@@ -160,5 +160,29 @@ namespace Tests
 
             Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(dst));
         }
+
+        private class EchoedAquesTalk : AquesTalk
+        {
+            internal byte[] Edit(byte[] buf, VoiceParameter param)
+            {
+                BufEditer(buf, param, out byte[] bufout);
+                return bufout;
+            }
+        }
+
+        [Fact]
+        public void AquesTalkEchoKeepsRiffAndDataSizesInStep()
+        {
+            var samples = new short[8000];
+            samples[0] = 1000;
+            WriteWav(8000, samples);
+
+            var file = new EchoedAquesTalk().Edit(File.ReadAllBytes(src),
+                new VoiceParameter { Rate = 100, EchoTime = 1.0, EchoSpan = 0.5, EchoRate = 50 });
+
+            Assert.Equal(44 + (8000 + 12000) * 2, file.Length);
+            Assert.Equal(file.Length - 8, BitConverter.ToInt32(file, 4));
+            Assert.Equal(file.Length - 44, BitConverter.ToInt32(file, 40));
+        }
     }
 }

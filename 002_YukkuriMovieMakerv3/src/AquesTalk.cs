@@ -276,8 +276,10 @@ namespace YukkuriMovieMaker_v3
                 }
 
                 this.DATA = tmpdata;
-                // Keeps the data chunk size in step with the longer data. FileSize is not updated.
+                // Keeps the data chunk size and FileSize (the file length less 8) in step with the
+                // longer data.
                 this.DATACByte = UintToByte((uint)this.DATA.Length, 4);
+                this.FileSize = UintToByte((uint)(GetLength() - 8), 4);
             }
 
             /// <summary>

@@ -1096,12 +1096,9 @@ namespace YukkuriMovieMaker_v3
 
                         if (loadFilename != "" && File.Exists(loadFilename))
                         {
-                            loadProjectFile(loadFilename);
+                            loadProjectFile(loadFilename, isBackupFlag);
                             if (isBackupFlag)
                             {
-                                // A restored backup gets an empty path, so a later save asks for a
-                                // file name instead of overwriting the backup.
-                                ViewModel.ProjectPath = "";
                                 MessageBox.Show("バックアップから復元しました。");
                             }
                             else
@@ -1753,7 +1750,10 @@ namespace YukkuriMovieMaker_v3
         /// プロジェクトファイルを開く
         /// </summary>
         /// <param name="path">プロジェクトファイルのパス</param>
-        private void loadProjectFile(string path)
+        /// <param name="isBackup">A restored backup gets an empty path, so a later save asks for
+        /// a file name instead of overwriting the backup, and it is not added to the recent
+        /// projects.</param>
+        private void loadProjectFile(string path, bool isBackup = false)
         {
             // A second load is refused while loadProjectTask is non-null. This covers menu, drop,
             // startup and backup entry points alike, so two loads never race to replace ViewModel.
@@ -1767,7 +1767,7 @@ namespace YukkuriMovieMaker_v3
                 // sets it inside loadProject.
                 CommonItem.TargetTimelineItems = null;
 
-                addRecentProject(path);
+                if (!isBackup) addRecentProject(path);
 
                 // ロードの開始
                 disableUI();
@@ -2060,7 +2060,7 @@ namespace YukkuriMovieMaker_v3
                         item.TimelineY = TimelineUtil.GetTimelineY(project.TimelineItems, item, item.TimelineY, item.TimelineX, item.Length, false);
                     }
 
-                    project.ProjectPath = path;
+                    project.ProjectPath = isBackup ? "" : path;
                     // loadProject touches controls and bindings, so it runs on the UI thread.
                     // TLManager.LoadProject runs on this worker afterwards, so heavy rendering
                     // does not freeze the window.
@@ -3313,12 +3313,7 @@ namespace YukkuriMovieMaker_v3
                         item.Header = time.ToString("yyyy/MM/dd HH:mm");
                         item.Click += (s, a) =>
                         {
-                            loadProjectFile(file);
-                            // A backup opened from the menu gets an empty path so it is never
-                            // overwritten by a plain save. loadProjectFile returns before the load
-                            // finishes, so this runs against the project that is current at that
-                            // moment.
-                            ViewModel.ProjectPath = "";
+                            loadProjectFile(file, true);
                         };
                         BackupedProjectFilesMenu.Items.Add(item);
                     }

@@ -38,7 +38,10 @@ namespace WPFMediaKit.DirectShow.Controls
         public bool Loop { get; set; }
 
         public Stretch Stretch { get => media.Stretch; set => media.Stretch = value; }
-        public double Volume { get => media.Volume; set => media.Volume = value; }
+        /// <summary>
+        /// NaN (the player's log scale below zero) is taken as silence, since MediaElement throws on it.
+        /// </summary>
+        public double Volume { get => media.Volume; set => media.Volume = double.IsNaN(value) ? 0 : value; }
         public double SpeedRatio { get => media.SpeedRatio; set => media.SpeedRatio = value; }
 
         /// <summary>
