@@ -1248,7 +1248,7 @@ namespace YukkuriMovieMaker_v3
 		public bool ShouldSerializeDropShadow() { return this.DropShadow.HasValue; }
 
 		/// <summary>
-		/// セリフなしを非表示にする
+		/// セリフなしでも表示する
 		/// </summary>
 		public bool? SerihunashiHyouji
 		{
@@ -1266,7 +1266,7 @@ namespace YukkuriMovieMaker_v3
 			}
 		}
 		/// <summary>
-		/// セリフなしを非表示にする(Xml用)
+		/// セリフなしでも表示する(Xml用)
 		/// </summary>
 		/// <returns></returns>
 		public bool ShouldSerializeSerihunashiHyouji() { return this.SerihunashiHyouji.HasValue; }
@@ -1619,7 +1619,7 @@ namespace YukkuriMovieMaker_v3
 			this.huyuuSpan = (this.huyuuSpan ?? 2);
 			this.dropShadow = (this.dropShadow ?? false);
 			this.shadowWidth = (this.shadowWidth ?? 0);
-			// Defaults to true, which hides the object when there is no line.
+			// Defaults to true, which shows the object even when there is no line.
 			this.serihunashiHyouji = (this.serihunashiHyouji ?? true);
 			this.fuchiWidth = (this.fuchiWidth ?? 0);
 			// Transparent stands for unset, so it becomes Black. See the same rule in

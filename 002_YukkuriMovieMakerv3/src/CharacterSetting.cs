@@ -468,11 +468,14 @@ namespace YukkuriMovieMaker_v3
         /// <summary>
         /// The constructor listens to its own PropertyChanged. When JimakuItemSetting or
         /// COBaseSetting is replaced, the new object's changes are then forwarded as
-        /// DefaultJimakuUpdated or COBaseSettingUpdated.
+        /// DefaultJimakuUpdated or COBaseSettingUpdated. The objects made by the field
+        /// initializers are listened to here.
         /// </summary>
         public CharacterSetting() : base()
         {
             this.PropertyChanged += myPropertyChanged;
+            this.jimakuItemSetting.PropertyChanged += jimakuItemSetting_PropertyChanged;
+            this.coBaseSetting.PropertyChanged += COBaseSetting_PropertyChanged;
             // This handler is attached to the collection created by the field initializer.
             // Replacing AdditionalItems through the setter does not attach it to the new
             // collection.
@@ -569,6 +572,8 @@ namespace YukkuriMovieMaker_v3
             cs.jimakuItemSetting = this.jimakuItemSetting.GetClone();
             cs.useCharacterObject = this.useCharacterObject;
             cs.coBaseSetting = this.coBaseSetting.GetClone();
+            cs.jimakuItemSetting.PropertyChanged += cs.jimakuItemSetting_PropertyChanged;
+            cs.coBaseSetting.PropertyChanged += cs.COBaseSetting_PropertyChanged;
             // Items are cloned in order, because DeepEquals compares them by index.
             foreach (CommonItem item in this.additionalItems)
             {

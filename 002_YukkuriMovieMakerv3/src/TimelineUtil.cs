@@ -1037,9 +1037,9 @@ namespace YukkuriMovieMaker_v3
 
                 // Backslashes in folder paths are doubled and one trailing "\\" is added so they
                 // stay valid inside the script's string literals.
-                result = System.Text.RegularExpressions.Regex.Replace(result, "【動画素材フォルダ】", System.Text.RegularExpressions.Regex.Replace(AppSetting.GetInstance().VideoSozaiPath, @"\\", @"\\") + @"\\");
+                result = System.Text.RegularExpressions.Regex.Replace(result, "【動画素材フォルダ】", System.Text.RegularExpressions.Regex.Replace(AppSetting.GetInstance().VideoSozaiPath ?? "", @"\\", @"\\") + @"\\");
                 result = System.Text.RegularExpressions.Regex.Replace(result, "【キャラ素材フォルダ】", System.Text.RegularExpressions.Regex.Replace(AppSetting.GetInstance().CharacterSozaiPath, @"\\", @"\\") + @"\\");
-                result = System.Text.RegularExpressions.Regex.Replace(result, "【挿絵フォルダ】", System.Text.RegularExpressions.Regex.Replace(AppSetting.GetInstance().SasieSozaiPath, @"\\", @"\\") + @"\\");
+                result = System.Text.RegularExpressions.Regex.Replace(result, "【挿絵フォルダ】", System.Text.RegularExpressions.Regex.Replace(AppSetting.GetInstance().SasieSozaiPath ?? "", @"\\", @"\\") + @"\\");
 
                 result = System.Text.RegularExpressions.Regex.Replace(result, "【音量ボーダー】", AppSetting.GetInstance().OnryouBorder.ToString("F0"));
                 result = System.Text.RegularExpressions.Regex.Replace(result, "【目パチ時間】", AppSetting.GetInstance().MepachiTime.ToString("F2"));
