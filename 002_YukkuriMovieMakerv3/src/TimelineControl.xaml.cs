@@ -124,6 +124,15 @@ namespace YukkuriMovieMaker_v3
             if (project != null) project.TimelineViewOffset = TimeSpan.FromMilliseconds(e.HorizontalOffset / TimespanToDoubleConverter.SizeRate);
         }
 
+        /// <summary>
+        /// レイヤーの列の上のホイールはタイムラインをスクロールし、レイヤーのボタンを行にそろえたままにする
+        /// </summary>
+        private void LayerScroll_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            e.Handled = true;
+            TimelineScroll.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = MouseWheelEvent });
+        }
+
         private void TimelineScroll_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
             if (Keyboard.Modifiers != ModifierKeys.Control) return;
@@ -160,8 +169,13 @@ namespace YukkuriMovieMaker_v3
         #region 選択・ミュート・キャラクター
         private void Items_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (IsSelectionSkipping || e.AddedItems.Count == 0 || EditControl == null) return;
-            EditControl.DataContext = e.AddedItems[e.AddedItems.Count - 1];
+            if (e.AddedItems.Count > 0) showInEditor(e.AddedItems[e.AddedItems.Count - 1]);
+        }
+
+        private void showInEditor(object item)
+        {
+            if (IsSelectionSkipping || EditControl == null) return;
+            EditControl.DataContext = item;
             if (EditWindow != null) EditWindow.Show();
         }
 
@@ -170,6 +184,31 @@ namespace YukkuriMovieMaker_v3
             var project = DataContext as YukkuriMovieMakerProject;
             var button = (ToggleButton)sender;
             if (project != null) project.Filter.CharacterFilter[(CharacterSetting)button.Tag] = button.IsChecked == true;
+        }
+
+        /// <summary>
+        /// トラックが作り直されたときも、ボタンにフィルターのミュートを出す
+        /// </summary>
+        private void CharacterMuteButton_Loaded(object sender, RoutedEventArgs e)
+        {
+            var project = DataContext as YukkuriMovieMakerProject;
+            var button = (ToggleButton)sender;
+            var character = button.Tag as CharacterSetting;
+            button.IsChecked = project != null && character != null && project.Filter.CharacterFilter.ContainsKey(character) && project.Filter.CharacterFilter[character];
+        }
+
+        /// <summary>
+        /// キャラクタートラックの一覧(COBaseTimelineTrackListBox)
+        /// </summary>
+        private IEnumerable<ListBox> trackLists()
+        {
+            for (int i = 0; i < COBaseTimeline.Items.Count; i++)
+            {
+                var container = COBaseTimeline.ItemContainerGenerator.ContainerFromIndex(i) as ListBoxItem;
+                var presenter = container == null ? null : ControlUtil.FindVisualChild<ContentPresenter>(container);
+                var list = presenter == null ? null : COBaseTimeline.ItemTemplate.FindName("COBaseTimelineTrackListBox", presenter) as ListBox;
+                if (list != null) yield return list;
+            }
         }
 
         /// <summary>
@@ -202,7 +241,14 @@ namespace YukkuriMovieMaker_v3
             var list = (ListBox)ItemsControl.ItemsControlFromItemContainer(container);
             // 選択はここで行い、ListBox のドラッグによる範囲選択を起こさない
             if (Keyboard.Modifiers == ModifierKeys.Control) container.IsSelected = !container.IsSelected;
-            else if (!container.IsSelected) list.SelectedItem = container.DataContext;
+            else
+            {
+                // 本体と全トラックを通して一つの選択にする。選択中のアイテムを押したときは、まとめて動かせるよう
+                // その一覧の選択を残し、動かさずに離したときに押したアイテムだけにする
+                foreach (var other in trackLists().Concat(new[] { Body }).Where(x => x != list)) other.UnselectAll();
+                if (!container.IsSelected) list.SelectedItem = container.DataContext;
+                else showInEditor(container.DataContext);
+            }
             e.Handled = true;
             container.Focus();
             if (!container.IsSelected) return;
@@ -242,6 +288,18 @@ namespace YukkuriMovieMaker_v3
                 int layerDelta = timeline == project.TimelineItems ? origin.TimelineY + (int)Math.Round(d.Y / LayerHeight) - dragItem.TimelineY : 0;
                 // 他のアイテムと重なるときは動かさない
                 if (!TimelineUtil.CheckAndSnapTimelineItemCompete(snapTargets, dragOrigins.Keys, project.CurrentPosition, TimelineZoom, ref layerDelta, ref dragTime)) return;
+                // 結モードでは、同じレイヤーでつながったボイスとの境目も動かしてつなげたままにする
+                // (動かすボイスの前のボイスの終わりは dragTime 伸ばし、後ろにつながる動かすボイスの終わりは dragTime 縮める)
+                var joins = new List<KeyValuePair<CommonItem, TimeSpan>>();
+                if (layerDelta == 0 && AppSetting.GetInstance().AddMode == VoiceAddMode.Renketsu)
+                    foreach (var voice in dragOrigins.Keys.OfType<VoiceItem>())
+                        foreach (var other in timeline.OfType<VoiceItem>().Where(x => !dragOrigins.ContainsKey(x) && x.TimelineY == voice.TimelineY))
+                        {
+                            if (other.TimelineX + other.Length == voice.TimelineX) joins.Add(new KeyValuePair<CommonItem, TimeSpan>(other, dragTime));
+                            if (voice.TimelineX + voice.Length == other.TimelineX) joins.Add(new KeyValuePair<CommonItem, TimeSpan>(voice, -dragTime));
+                        }
+                // 長さを変えると重なりで別のレイヤーへ移るので、縮めるのは動かす前、伸ばすのは動かした後にする
+                foreach (var join in joins.Where(x => x.Value < TimeSpan.Zero)) join.Key.ItemEnd += join.Value;
                 // 移動先を空けておくため、動かす向きの先にあるアイテムから動かす
                 var items = layerDelta > 0 ? dragOrigins.Keys.OrderByDescending(x => x.TimelineY) : dragOrigins.Keys.OrderBy(x => x.TimelineY);
                 foreach (var item in items.ToList())
@@ -249,6 +307,7 @@ namespace YukkuriMovieMaker_v3
                     item.TimelineX += dragTime;
                     item.TimelineY += layerDelta;
                 }
+                foreach (var join in joins.Where(x => x.Value > TimeSpan.Zero)) join.Key.ItemEnd += join.Value;
                 return;
             }
 
@@ -278,6 +337,11 @@ namespace YukkuriMovieMaker_v3
 
         private void Item_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            if (dragItem != null && dragOrigins == null && Keyboard.Modifiers != ModifierKeys.Control && dragList.SelectedItems.Count > 1)
+            {
+                dragList.UnselectAll();
+                dragList.SelectedItem = dragItem;
+            }
             ((ListBoxItem)sender).ReleaseMouseCapture();
         }
 
