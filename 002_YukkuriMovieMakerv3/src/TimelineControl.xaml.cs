@@ -59,6 +59,8 @@ namespace YukkuriMovieMaker_v3
         private Dictionary<CommonItem, TimelinePosition> dragOrigins;
         private TimeSpan dragOffset;
         private TimeSpan dragEnd;
+        // Ctrl を押さずに押したか(動かさずに離したときに押したアイテムだけを選ぶ)
+        private bool dragIsPlainClick;
 
         // 右クリックした位置(コンテキストメニューからの追加先)
         private Point menuPoint;
@@ -255,6 +257,7 @@ namespace YukkuriMovieMaker_v3
 
             dragItem = (CommonItem)container.DataContext;
             dragList = list;
+            dragIsPlainClick = Keyboard.Modifiers != ModifierKeys.Control;
             var edge = e.OriginalSource as FrameworkElement;
             dragMode = edge != null && edge.Tag is DragMode ? (DragMode)edge.Tag : DragMode.Normal;
             dragStart = e.GetPosition(this);
@@ -337,7 +340,7 @@ namespace YukkuriMovieMaker_v3
 
         private void Item_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (dragItem != null && dragOrigins == null && Keyboard.Modifiers != ModifierKeys.Control && dragList.SelectedItems.Count > 1)
+            if (dragItem != null && dragOrigins == null && dragIsPlainClick && dragList.SelectedItems.Count > 1)
             {
                 dragList.UnselectAll();
                 dragList.SelectedItem = dragItem;

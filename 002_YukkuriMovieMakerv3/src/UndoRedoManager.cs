@@ -129,8 +129,9 @@ namespace YukkuriMovieMaker_v3
                         () => { for (int i = group.Count - 1; i >= 0; i--) group[i].Undo(); },
                         () => group.ForEach(c => c.Redo())));
                 }
-                // まとめて戻すので、同じ対象・プロパティの変更がまとまりの中にあればそこへつなげる
-                if (!reserved.Any(c => TryConnect(c, command)))
+                // 直前の変更と同じ対象・プロパティならつなげる。前の変更へつなげると戻す順が入れ替わり、
+                // 長さやレイヤーの変更が途中で重なって別のレイヤーへ移ることがある
+                if (reserved.Count == 0 || !TryConnect(reserved[reserved.Count - 1], command))
                     reserved.Add(command);
                 return;
             }
