@@ -2417,12 +2417,8 @@ namespace YukkuriMovieMaker_v3
                     selected.Clear();
 
                     // キャラクタートラック
-                    for (int i = 0; i < TLControl.COBaseTimeline.Items.Count; i++)
+                    foreach (ListBox cobParentListBox in TLControl.TrackLists())
                     {
-                        ListBoxItem c = TLControl.COBaseTimeline.ItemContainerGenerator.ContainerFromIndex(i) as ListBoxItem;
-
-                        ContentPresenter presenter = ControlUtil.FindVisualChild<ContentPresenter>(c);
-                        var cobParentListBox = TLControl.COBaseTimeline.ItemTemplate.FindName("COBaseTimelineTrackListBox", presenter) as ListBox;
                         foreach (CommonItem c2 in cobParentListBox.SelectedItems)
                         {
                             selected.Add(c2);

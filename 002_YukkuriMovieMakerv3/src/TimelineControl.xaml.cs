@@ -202,7 +202,7 @@ namespace YukkuriMovieMaker_v3
         /// <summary>
         /// キャラクタートラックの一覧(COBaseTimelineTrackListBox)
         /// </summary>
-        private IEnumerable<ListBox> trackLists()
+        internal IEnumerable<ListBox> TrackLists()
         {
             for (int i = 0; i < COBaseTimeline.Items.Count; i++)
             {
@@ -247,7 +247,7 @@ namespace YukkuriMovieMaker_v3
             {
                 // 本体と全トラックを通して一つの選択にする。選択中のアイテムを押したときは、まとめて動かせるよう
                 // その一覧の選択を残し、動かさずに離したときに押したアイテムだけにする
-                foreach (var other in trackLists().Concat(new[] { Body }).Where(x => x != list)) other.UnselectAll();
+                foreach (var other in TrackLists().Concat(new[] { Body }).Where(x => x != list)) other.UnselectAll();
                 if (!container.IsSelected) list.SelectedItem = container.DataContext;
                 else showInEditor(container.DataContext);
             }
