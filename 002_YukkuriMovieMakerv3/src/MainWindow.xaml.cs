@@ -2721,6 +2721,7 @@ namespace YukkuriMovieMaker_v3
             TLControl.DeleteButton.Command = DeleteCommand; //ボタンからも使えるように
             TLControl.SaveProjectButton.Command = SaveOverwriteCommand;
             TLControl.OutputExoButton.Command = OutputExoCommand;
+            TLControl.ModeChangeButton.Command = ChangeAddModeCommand;
             TLControl.InputBindings.Add(ib15);
             TLControl.InputBindings.Add(ib14);
             TLControl.InputBindings.Add(ib13);

@@ -224,16 +224,6 @@ namespace YukkuriMovieMaker_v3
             CEWindow.Show();
             CEWindow.Activate();
         }
-
-        /// <summary>
-        /// Ctrl+M と同じく次の追加モードにする
-        /// </summary>
-        private void ModeChangeButton_Click(object sender, RoutedEventArgs e)
-        {
-            var setting = AppSetting.GetInstance();
-            setting.AddMode = setting.AddMode < VoiceAddMode.Tan ? setting.AddMode + 1 : VoiceAddMode.None;
-            ModeChangeButton.Content = EnumEx.ToStringEx(setting.AddMode);
-        }
         #endregion
 
         #region ドラッグ(移動・長さの変更)
