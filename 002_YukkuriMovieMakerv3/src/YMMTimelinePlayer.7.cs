@@ -38,13 +38,20 @@ namespace YukkuriMovieMaker_v3
             int index = 0;
             var items = project.TimelineItems.Where(x => !x.IsMuted).OrderBy(x => x.TimelineX).ToList();
             var usedCharacters = project.COBaseItems.Where(x => x.Value.OfType<CharacterBaseItem>().Any(y => !y.IsMuted && y.Character != null)).Select(x => x.Key).ToList();
-            // プレビューの重なり順: アイテムは getBaseLayer + 行、キャラクター素材は 30000 + キャラクター一覧の順番、ボイスの字幕は 60000 + 行
+            // プレビューの重なり順: アイテムは getBaseLayer + 行、キャラクター素材は 30000 + キャラクター一覧の順番、ボイスの字幕は 60000 + 行、
+            // キャラクターの付属アイテムは自分の行 + 10000(キャラクター素材より上なら 40000、字幕より上なら 70000)
             Func<CharacterSetting, int> characterZIndex = c => 30000 + CharacterSetting.Characters.TakeWhile(x => x != c).Count();
+            Func<CommonItem, int> additionalZIndex = x => x.TimelineY + (x.IsShownOver && x.OverThan == OverThan.CharacterSozai ? 40000 : x.IsShownOver && x.OverThan == OverThan.Jimaku ? 70000 : 10000);
+            Func<VoiceItem, IEnumerable<CommonItem>> additionalItems = v => v.UseAdditionalItems && v.Character?.AdditionalItems != null ? v.Character.AdditionalItems : Enumerable.Empty<CommonItem>();
             var zIndexes = new SortedSet<int>(usedCharacters.Select(characterZIndex));
             foreach (var item in items)
             {
                 zIndexes.Add(getBaseLayer(item) + item.TimelineY);
-                if (item is VoiceItem) zIndexes.Add(60000 + item.TimelineY);
+                if (item is VoiceItem v)
+                {
+                    zIndexes.Add(60000 + item.TimelineY);
+                    zIndexes.UnionWith(additionalItems(v).Select(additionalZIndex));
+                }
             }
             var zList = zIndexes.ToList();
             Func<int, int> layerOf = z => zList.IndexOf(z) * 2 + 1;
@@ -73,19 +80,10 @@ namespace YukkuriMovieMaker_v3
                         var jimaku = voice.UseJimaku == UseJimakuSetting.UseOriginalSetting ? voice.JimakuSetting : voice.Character.JimakuItemSetting;
                         exoJimaku(exo, ref index, item, layerOf(60000 + item.TimelineY), voice.Serihu, jimaku, voiceDir);
                     }
-                }
-                else if (item is JimakuItem jimakuItem)
-                {
-                    exoJimaku(exo, ref index, item, layer, jimakuItem.JimakuSetting.Text, jimakuItem.JimakuSetting, voiceDir);
-                }
-                else if (item is ImageItem image)
-                {
-                    var o = exoObject(exo, ref index, item, layer, false);
-                    o.Section("画像ファイル", "file=" + image.FilePath);
-                    o.Reverse(image.IsReversed);
-                    o.Fade("フェード", image.FadeIn, image.FadeOut);
-                    exoDraw(o, image.DrawX, image.DrawX2, image.DrawY, image.DrawY2, image.DrawAnm, image.Zoom, image.Zoom2, image.ZoomAnm,
-                        image.Opacity, image.Opacity2, image.OpacityAnm, image.RotationAngle, image.RotationAngle2, image.RotationAngleAnm);
+                    foreach (var additional in additionalItems(voice))
+                    {
+                        exoShownItem(exo, ref index, additional, layerOf(additionalZIndex(additional)), voiceDir, voice);
+                    }
                 }
                 else if (item is VideoItem video)
                 {
@@ -111,14 +109,9 @@ namespace YukkuriMovieMaker_v3
                     o.Fade("音声フェード", audio.FadeIn, audio.FadeOut);
                     o.Section("標準再生", "音量=" + exoTrack(audio.Volume, audio.Volume2, audio.VolumeAnm, "F1"), "左右=0.0");
                 }
-                else if (item is ShapeItem shape)
+                else
                 {
-                    var o = exoObject(exo, ref index, item, layer, false);
-                    o.Section("図形", "サイズ=" + exoTrack(shape.Size, shape.Size2, shape.SizeAnm, "F0"), "縦横比=" + exoTrack(shape.Aspect, shape.Aspect2, shape.AspectAnm, "F1"),
-                        "ライン幅=" + exoTrack(shape.StrokeThickness, shape.StrokeThickness2, shape.StrokeThicknessAnm, "F0"), "type=" + (int)shape.ShapeType, "color=" + exoColor(shape.Stroke), "name=");
-                    o.Fade("フェード", shape.FadeIn, shape.FadeOut);
-                    exoDraw(o, shape.DrawX, shape.DrawX2, shape.DrawY, shape.DrawY2, shape.DrawAnm, 1, null, AnimationMode.None,
-                        shape.Opacity, shape.Opacity2, shape.OpacityAnm, shape.RotationAngle, shape.RotationAngle2, shape.RotationAngleAnm);
+                    exoShownItem(exo, ref index, item, layer, voiceDir);
                 }
             }
 
@@ -127,7 +120,7 @@ namespace YukkuriMovieMaker_v3
             {
                 foreach (var baseItem in project.COBaseItems[chara].OfType<CharacterBaseItem>().Where(x => !x.IsMuted && x.Character != null))
                 {
-                    exoCharacter(exo, ref index, baseItem, layerOf(characterZIndex(chara)), items, voiceFiles, setting.IsFillUpFaceSetItems2);
+                    exoCharacter(exo, ref index, baseItem, layerOf(characterZIndex(chara)), items, voiceFiles, setting.IsFillUpFaceSetItems2, setting.IsOutputOldCOExo);
                 }
             }
 
@@ -154,16 +147,48 @@ namespace YukkuriMovieMaker_v3
         }
 
         /// <summary>
-        /// 字幕をテキストオブジェクトとして出力する。テキストオブジェクトにない柔らかい影のスタイルは字幕画像にする。
+        /// 字幕、画像、図形のアイテムを出力する。voice があればそのキャラクターの付属アイテムとして、
+        /// プレビューと同じくボイスの間に出し、フェードと動きもボイスの長さで付ける。
         /// </summary>
-        private void exoJimaku(StringBuilder exo, ref int index, CommonItem item, int layer, string text, JimakuSetting js, string voiceDir)
+        private void exoShownItem(StringBuilder exo, ref int index, CommonItem item, int layer, string voiceDir, VoiceItem voice = null)
         {
-            var o = exoObject(exo, ref index, item, layer, false);
+            if (item is JimakuItem jimakuItem)
+            {
+                exoJimaku(exo, ref index, item, layer, jimakuItem.JimakuSetting.Text, jimakuItem.JimakuSetting, voiceDir, voice);
+            }
+            else if (item is ImageItem image)
+            {
+                var o = exoObject(exo, ref index, voice ?? item, layer, false);
+                o.Section("画像ファイル", "file=" + image.FilePath);
+                o.Reverse(image.IsReversed);
+                o.Fade("フェード", image.FadeIn, image.FadeOut);
+                exoDraw(o, image.DrawX, image.DrawX2, image.DrawY, image.DrawY2, image.DrawAnm, image.Zoom, image.Zoom2, image.ZoomAnm,
+                    image.Opacity, image.Opacity2, image.OpacityAnm, image.RotationAngle, image.RotationAngle2, image.RotationAngleAnm);
+            }
+            else if (item is ShapeItem shape)
+            {
+                var o = exoObject(exo, ref index, voice ?? item, layer, false);
+                o.Section("図形", "サイズ=" + exoTrack(shape.Size, shape.Size2, shape.SizeAnm, "F0"), "縦横比=" + exoTrack(shape.Aspect, shape.Aspect2, shape.AspectAnm, "F1"),
+                    "ライン幅=" + exoTrack(shape.StrokeThickness, shape.StrokeThickness2, shape.StrokeThicknessAnm, "F0"), "type=" + (int)shape.ShapeType, "color=" + exoColor(shape.Stroke), "name=");
+                o.Fade("フェード", shape.FadeIn, shape.FadeOut);
+                exoDraw(o, shape.DrawX, shape.DrawX2, shape.DrawY, shape.DrawY2, shape.DrawAnm, 1, null, AnimationMode.None,
+                    shape.Opacity, shape.Opacity2, shape.OpacityAnm, shape.RotationAngle, shape.RotationAngle2, shape.RotationAngleAnm);
+            }
+        }
+
+        /// <summary>
+        /// 字幕をテキストオブジェクトとして出力する。テキストオブジェクトにない柔らかい影のスタイルは字幕画像にする。
+        /// voice があれば付属アイテムの字幕としてボイスの間に出す。
+        /// </summary>
+        private void exoJimaku(StringBuilder exo, ref int index, CommonItem item, int layer, string text, JimakuSetting js, string voiceDir, VoiceItem voice = null)
+        {
+            var o = exoObject(exo, ref index, voice ?? item, layer, false);
             // 拡大率はプレビューと同じく、自動調整の設定があれば字幕画像の大きさで縮める
             double zoom, dx = 0, dy = 0;
             if (js.Style >= TextStyle.SoftShadowDark)
             {
-                string bmp = voiceDir + item.ID + ".bmp";
+                // 付属アイテムはボイスごとに出すので、字幕画像もボイスごとに作る
+                string bmp = voiceDir + (voice == null ? "" : voice.ID + "_") + item.ID + ".bmp";
                 TimelineUtil.CreateJimakuBMP(text ?? "", js, bmp);
                 o.Section("画像ファイル", "file=" + bmp);
                 zoom = TimelineUtil.GetJimakuZoom(VideoWidth, VideoHeight, bmp, js);
@@ -190,13 +215,15 @@ namespace YukkuriMovieMaker_v3
         /// <summary>
         /// キャラクター素材アイテムを、その間の表情(差し絵セットアイテムとボイスの表情)ごとに区切って
         /// @キャラ素材.anm の立ち絵として出力する。補う設定のときは、表情が次の表情まで続く。
-        /// セリフなし表示でないときは、ボイスの間だけ出す。
+        /// セリフなし表示でないときは、ボイスの間だけ出す。従来のC.O.EXOでなければ、プレビューと同じくボイスが喋り終わるまで出す。
         /// </summary>
-        private void exoCharacter(StringBuilder exo, ref int index, CharacterBaseItem baseItem, int layer, List<CommonItem> items, Dictionary<CommonItem, string> voiceFiles, bool fillUp)
+        private void exoCharacter(StringBuilder exo, ref int index, CharacterBaseItem baseItem, int layer, List<CommonItem> items, Dictionary<CommonItem, string> voiceFiles, bool fillUp, bool oldCOExo)
         {
             var faces = items.Where(x => (x as FaceSetItem)?.Character == baseItem.Character || (x as VoiceItem)?.Character == baseItem.Character).ToList();
             TimeSpan start = baseItem.TimelineX, end = baseItem.TimelineX + baseItem.Length;
-            Func<int, TimeSpan> faceEnd = j => fillUp && j + 1 < faces.Count ? faces[j + 1].TimelineX : faces[j].TimelineX + faces[j].Length;
+            bool serihunashi = baseItem.COBaseSetting.SerihunashiHyouji ?? baseItem.Character.COBaseSetting.SerihunashiHyouji ?? true;
+            Func<int, TimeSpan> faceEnd = j => !serihunashi && !oldCOExo && faces[j] is VoiceItem v ? v.TimelineX + (v.VoiceSpan < v.Length ? v.VoiceSpan : v.Length)
+                : fillUp && j + 1 < faces.Count ? faces[j + 1].TimelineX : faces[j].TimelineX + faces[j].Length;
             var bounds = new SortedSet<TimeSpan> { start, end };
             for (int i = 0; i < faces.Count; i++)
             {
@@ -212,7 +239,7 @@ namespace YukkuriMovieMaker_v3
                 {
                     if (faces[j].TimelineX <= from && from < faceEnd(j)) face = faces[j];
                 }
-                if (!(baseItem.COBaseSetting.SerihunashiHyouji ?? baseItem.Character.COBaseSetting.SerihunashiHyouji ?? true) && !(face is VoiceItem)) continue;
+                if (!serihunashi && !(face is VoiceItem)) continue;
                 // 1フレームに満たない区間は、隣の区間と同じフレームに重なるので出さない
                 if (TimelineUtil.TimespanToFrame(to, VideoFPS) <= TimelineUtil.TimespanToFrame(from, VideoFPS)) continue;
                 exoCharacterPart(exo, ref index, baseItem, layer, from, to, face, voiceFiles);
