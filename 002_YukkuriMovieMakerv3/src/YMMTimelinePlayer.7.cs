@@ -43,18 +43,19 @@ namespace YukkuriMovieMaker_v3
             Func<CharacterSetting, int> characterZIndex = c => 30000 + CharacterSetting.Characters.TakeWhile(x => x != c).Count();
             Func<CommonItem, int> additionalZIndex = x => x.TimelineY + (x.IsShownOver && x.OverThan == OverThan.CharacterSozai ? 40000 : x.IsShownOver && x.OverThan == OverThan.Jimaku ? 70000 : 10000);
             Func<VoiceItem, IEnumerable<CommonItem>> additionalItems = v => v.UseAdditionalItems && v.Character?.AdditionalItems != null ? v.Character.AdditionalItems : Enumerable.Empty<CommonItem>();
-            var zIndexes = new SortedSet<int>(usedCharacters.Select(characterZIndex));
+            // 付属アイテムは同じ重なり順でも時間が重なることがあるので、ボイスの行と付属アイテムの順番ごとにレイヤーを分ける
+            var zIndexes = new SortedSet<(int, int, int)>(usedCharacters.Select(c => (characterZIndex(c), -1, -1)));
             foreach (var item in items)
             {
-                zIndexes.Add(getBaseLayer(item) + item.TimelineY);
+                zIndexes.Add((getBaseLayer(item) + item.TimelineY, -1, -1));
                 if (item is VoiceItem v)
                 {
-                    zIndexes.Add(60000 + item.TimelineY);
-                    zIndexes.UnionWith(additionalItems(v).Select(additionalZIndex));
+                    zIndexes.Add((60000 + item.TimelineY, -1, -1));
+                    zIndexes.UnionWith(additionalItems(v).Select((x, number) => (additionalZIndex(x), v.TimelineY, number)));
                 }
             }
             var zList = zIndexes.ToList();
-            Func<int, int> layerOf = z => zList.IndexOf(z) * 2 + 1;
+            int layerOf(int z, int voiceRow = -1, int number = -1) => zList.IndexOf((z, voiceRow, number)) * 2 + 1;
 
             var voiceFiles = new Dictionary<CommonItem, string>();
             foreach (var item in items)
@@ -80,9 +81,10 @@ namespace YukkuriMovieMaker_v3
                         var jimaku = voice.UseJimaku == UseJimakuSetting.UseOriginalSetting ? voice.JimakuSetting : voice.Character.JimakuItemSetting;
                         exoJimaku(exo, ref index, item, layerOf(60000 + item.TimelineY), voice.Serihu, jimaku, voiceDir);
                     }
+                    int number = 0;
                     foreach (var additional in additionalItems(voice))
                     {
-                        exoShownItem(exo, ref index, additional, layerOf(additionalZIndex(additional)), voiceDir, voice);
+                        exoShownItem(exo, ref index, additional, layerOf(additionalZIndex(additional), voice.TimelineY, number++), voiceDir, voice);
                     }
                 }
                 else if (item is VideoItem video)
@@ -222,13 +224,14 @@ namespace YukkuriMovieMaker_v3
             var faces = items.Where(x => (x as FaceSetItem)?.Character == baseItem.Character || (x as VoiceItem)?.Character == baseItem.Character).ToList();
             TimeSpan start = baseItem.TimelineX, end = baseItem.TimelineX + baseItem.Length;
             bool serihunashi = baseItem.COBaseSetting.SerihunashiHyouji ?? baseItem.Character.COBaseSetting.SerihunashiHyouji ?? true;
-            Func<int, TimeSpan> faceEnd = j => !serihunashi && !oldCOExo && faces[j] is VoiceItem v ? v.TimelineX + (v.VoiceSpan < v.Length ? v.VoiceSpan : v.Length)
-                : fillUp && j + 1 < faces.Count ? faces[j + 1].TimelineX : faces[j].TimelineX + faces[j].Length;
+            Func<int, TimeSpan> faceEnd = j => fillUp && j + 1 < faces.Count ? faces[j + 1].TimelineX : faces[j].TimelineX + faces[j].Length;
+            bool hideAfterVoice = !serihunashi && !oldCOExo;
             var bounds = new SortedSet<TimeSpan> { start, end };
             for (int i = 0; i < faces.Count; i++)
             {
                 bounds.Add(faces[i].TimelineX);
                 bounds.Add(faceEnd(i));
+                if (hideAfterVoice && faces[i] is VoiceItem v) bounds.Add(v.TimelineX + v.VoiceSpan);
             }
             var points = bounds.Where(x => x >= start && x <= end).ToList();
             for (int i = 0; i + 1 < points.Count; i++)
@@ -240,6 +243,8 @@ namespace YukkuriMovieMaker_v3
                     if (faces[j].TimelineX <= from && from < faceEnd(j)) face = faces[j];
                 }
                 if (!serihunashi && !(face is VoiceItem)) continue;
+                // 表情のボイスが喋り終わった後は出さない
+                if (hideAfterVoice && face is VoiceItem voice && voice.TimelineX + voice.VoiceSpan <= from) continue;
                 // 1フレームに満たない区間は、隣の区間と同じフレームに重なるので出さない
                 if (TimelineUtil.TimespanToFrame(to, VideoFPS) <= TimelineUtil.TimespanToFrame(from, VideoFPS)) continue;
                 exoCharacterPart(exo, ref index, baseItem, layer, from, to, face, voiceFiles);
