@@ -156,14 +156,14 @@ namespace YukkuriMovieMaker_v3
             }
         }
         /// <summary>
-        /// Expects a character to be attached when read. The name is the serialized link to the
+        /// Null when no character is attached. The name is the serialized link to the
         /// character, because Character is excluded by XmlIgnore.
         /// </summary>
         public string CharacterName
         {
             get
             {
-                return character.Name;
+                return character?.Name;
             }
             set
             {
@@ -240,6 +240,8 @@ namespace YukkuriMovieMaker_v3
                 // gets the forwarding handler.
                 this.PropertySetter((CharacterObjectBaseSetting x) =>
                 {
+                    if (coBaseSetting != null)
+                        coBaseSetting.PropertyChanged -= coBaseSetting_PropertyChanged;
                     coBaseSetting = x;
                     x.PropertyChanged += coBaseSetting_PropertyChanged;
                     OnPropertyChanged("COBaseSetting");

@@ -380,6 +380,8 @@ namespace YukkuriMovieMaker_v3
                 }
                 PropertySetter(x =>
                     {
+                        if (jimakuItemSetting != null)
+                            jimakuItemSetting.PropertyChanged -= jimakuItemSetting_PropertyChanged;
                         jimakuItemSetting = x;
                         OnPropertyChanged("JimakuItemSetting");
                         return;
@@ -426,6 +428,8 @@ namespace YukkuriMovieMaker_v3
                 }
                 PropertySetter(x =>
                     {
+                        if (coBaseSetting != null)
+                            coBaseSetting.PropertyChanged -= COBaseSetting_PropertyChanged;
                         coBaseSetting = x;
                         OnPropertyChanged("COBaseSetting");
                         OnCOBaseSettingUpdated();

@@ -147,9 +147,10 @@ namespace YukkuriMovieMaker_v3
             {
                 if (faceSetting == value)
                     return;
-                faceSetting = value;
                 this.PropertySetter(delegate (FaceSetSetting x)
                 {
+                    if (faceSetting != null)
+                        faceSetting.PropertyChanged -= faceSetting_PropertyChanged;
                     faceSetting = x;
                     x.PropertyChanged += faceSetting_PropertyChanged;
                     OnPropertyChanged("FaceSetting");

@@ -23,6 +23,8 @@ namespace YukkuriMovieMaker_v3
                     // attached it only to the first instance.
                     PropertySetter<JimakuSetting>((x) =>
                     {
+                        if (jimakuSetting != null)
+                            jimakuSetting.PropertyChanged -= JimakuSetting_PropertyChanged;
                         jimakuSetting = x;
                         x.PropertyChanged += JimakuSetting_PropertyChanged;
                         OnPropertyChanged("JimakuSetting");

@@ -575,8 +575,7 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         public JimakuSetting GetClone()
         {
-            // filePath is copied here but has no public property in this class. The two colours
-            // are rebuilt from their R, G and B channels rather than assigned.
+            // filePath is copied here but has no public property in this class.
             return new JimakuSetting()
             {
                 drawX = this.drawX,
@@ -603,8 +602,8 @@ namespace YukkuriMovieMaker_v3
                 size = size,
                 style = style,
                 posBase = posBase,
-                textColor = Color.FromRgb(textColor.R,textColor.G,textColor.B),
-                styleColor = Color.FromRgb(styleColor.R, styleColor.G, styleColor.B),
+                textColor = textColor,
+                styleColor = styleColor,
                 isBold = isBold,
                 isItalic = isItalic,
                 precision = precision,

@@ -132,7 +132,7 @@ namespace YukkuriMovieMaker_v3
                 if (newv <= 0) newv = 0;
                 if (newv >= 8) newv = 8;
 
-                PropertySetter(x => { zoom2 = x; OnPropertyChanged("Zoom2"); }, this.zoom2, value);
+                PropertySetter(x => { zoom2 = x; OnPropertyChanged("Zoom2"); }, this.zoom2, newv);
             }
         }
 

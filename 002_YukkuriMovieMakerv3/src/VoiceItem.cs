@@ -565,6 +565,8 @@ namespace YukkuriMovieMaker_v3
                     return;
                 PropertySetter(x =>
                 {
+                    if (jimakuSetting != null)
+                        jimakuSetting.PropertyChanged -= jimakuSetting_PropertyChanged;
                     jimakuSetting = x;
                     x.PropertyChanged += jimakuSetting_PropertyChanged;
                     OnPropertyChanged("JimakuSetting");
@@ -594,9 +596,10 @@ namespace YukkuriMovieMaker_v3
             set {
                 if (faceSetting == value)
                     return;
-                faceSetting = value;
                 PropertySetter(x =>
                 {
+                    if (faceSetting != null)
+                        faceSetting.PropertyChanged -= faceSetting_PropertyChanged;
                     faceSetting = x;
                     x.PropertyChanged += faceSetting_PropertyChanged;
                     OnPropertyChanged("FaceSetting");
