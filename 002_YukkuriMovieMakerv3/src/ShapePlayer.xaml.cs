@@ -145,14 +145,13 @@ namespace YukkuriMovieMaker_v3
                         var r = (size / 2) / Math.Cos((36d / 180d) * Math.PI);
                         var sr = r * Math.Sin((72d / 180d) * Math.PI);
                         var cr = r * Math.Cos((72d / 180d) * Math.PI);
-                        // The first point is repeated at the end to close the outline. The true
+                        // The start point is repeated at the end to close the outline. The true
                         // flag makes every segment stroked.
+                        //Center top
+                        shape.StartPoint = new Point(basePoint * sizeX,0);
                         shape.Segments.Add(new PolyLineSegment(
                             new Point[]
                             {
-                                //Center top
-                                new Point(basePoint * sizeX,0)
-                                ,
                                 //Left top
                                 new Point(0 * sizeX,h * sizeY)
                                 ,
@@ -193,12 +192,11 @@ namespace YukkuriMovieMaker_v3
                         var d = (r / 2) * Math.Tan((36d / 180d) * Math.PI);
                         // The points alternate between outer tips and inner notches. Their order
                         // matters, because reordering them makes the outline cross itself.
+                        //①
+                        shape.StartPoint = new Point(basePoint * sizeX,0);
                         shape.Segments.Add(new PolyLineSegment(
                             new Point[]
                             {
-                                //①
-                                new Point(basePoint * sizeX,0)
-                                ,
                                 //②
                                 new Point((basePoint - u)* sizeX,h * sizeY)
                                 ,
@@ -249,11 +247,10 @@ namespace YukkuriMovieMaker_v3
                         // within the square frame. For size 100, h ≈ 86.6, which leaves the bottom
                         // part of the frame unused before sizeY scaling.
                         var h = (size / 2) * Math.Tan((60d / 180d) * Math.PI);
+                        shape.StartPoint = new Point(basePoint * sizeX,0);
                         shape.Segments.Add(new PolyLineSegment(
                             new Point[]
                             {
-                                new Point(basePoint * sizeX,0)
-                                ,
                                 new Point(0 * sizeX, h * sizeY)
                                 ,
                                 new Point(2 * basePoint * sizeX, h * sizeY)
@@ -286,12 +283,11 @@ namespace YukkuriMovieMaker_v3
                         // The point labels in this list do not match the diagram above. The
                         // coordinates run top, upper-left, lower-left, bottom, lower-right and
                         // upper-right, then return to the top.
+                        //P2
+                        shape.StartPoint = new Point((x + w) * sizeX,0);
                         shape.Segments.Add(new PolyLineSegment(
                             new Point[]
                             {
-                                //P2
-                                new Point((x + w) * sizeX,0)
-                                ,
                                 //P0
                                 new Point(x*sizeX,h * sizeY)
                                 ,
