@@ -666,6 +666,7 @@ namespace YukkuriMovieMaker_v3
                 if (playingYukkuriVoicePlayers.ContainsKey(vi))
                 {
                     playingYukkuriVoicePlayers[vi].Stop();
+                    playingYukkuriVoicePlayers[vi].Close();
                     playingYukkuriVoicePlayers.Remove(vi);
                 }
                 if (vi.Character != null)

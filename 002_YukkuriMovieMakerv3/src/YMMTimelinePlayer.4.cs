@@ -492,10 +492,11 @@ namespace YukkuriMovieMaker_v3
                     {
                         // Within the five-second pre-roll, the voice player is only paused and
                         // kept, so it is ready when the playhead returns. Outside it, the player
-                        // is stopped and dropped.
+                        // is stopped, closed and dropped.
                         if (item.TimelineX - TimeSpan.FromSeconds(5) > Position || Position > item.TimelineX + item.Length)
                         {
                             voicePlayer2.Stop();
+                            voicePlayer2.Close();
                             playingYukkuriVoicePlayers.Remove(voiceItem);
                         }
                         else

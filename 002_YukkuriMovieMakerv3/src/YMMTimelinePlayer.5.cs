@@ -52,6 +52,7 @@ namespace YukkuriMovieMaker_v3
                 }
 
                 BitmapImage image = new BitmapImage();
+                FileStream fs = null;
                 try
                 {
                     image.BeginInit();
@@ -60,7 +61,7 @@ namespace YukkuriMovieMaker_v3
                         image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
                         // ReadWrite sharing lets the caption PNG be rewritten while this stream
                         // still holds it open.
-                        FileStream fs = new FileStream(AppSetting.GetInstance().TmpPath + (key.ID) + ".png", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        fs = new FileStream(AppSetting.GetInstance().TmpPath + (key.ID) + ".png", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         image.StreamSource = fs;
 
                     }
@@ -105,6 +106,7 @@ namespace YukkuriMovieMaker_v3
                 }
                 catch
                 {
+                    fs?.Dispose();
                     ic.Source = null;
                     ic.Effect = null;
                     ic.Width = 0;
@@ -244,6 +246,7 @@ namespace YukkuriMovieMaker_v3
                         }
                     }
                 }
+                FileStream fs = null;
                 try
                 {
                     BitmapImage image = new BitmapImage();
@@ -251,7 +254,7 @@ namespace YukkuriMovieMaker_v3
                     try
                     {
                         image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
-                        image.StreamSource = new FileStream(item.FilePath, FileMode.Open, FileAccess.Read, System.IO.FileShare.ReadWrite);
+                        image.StreamSource = fs = new FileStream(item.FilePath, FileMode.Open, FileAccess.Read, System.IO.FileShare.ReadWrite);
                     }
                     finally
                     {
@@ -263,6 +266,7 @@ namespace YukkuriMovieMaker_v3
                 }
                 catch
                 {
+                    fs?.Dispose();
                     ic.Source = null;
                     ic.Width = 0;
                     ic.Height = 0;
@@ -574,10 +578,11 @@ namespace YukkuriMovieMaker_v3
             {
                 if (playingYukkuriVoicePlayers.ContainsKey(key))
                 {
-                    // Voice players are stopped and removed instead of paused, so after a pause a
-                    // voice starts again from the beginning when playback resumes. Sounds and
-                    // clips keep their player and resume where they were paused.
+                    // Voice players are stopped, closed and removed instead of paused, so after a
+                    // pause a voice starts again from the beginning when playback resumes. Sounds
+                    // and clips keep their player and resume where they were paused.
                     playingYukkuriVoicePlayers[key].Stop();
+                    playingYukkuriVoicePlayers[key].Close();
                     playingYukkuriVoicePlayers.Remove(key);
                 }
                 else if (playingSoundPlayers.ContainsKey(key))
@@ -606,6 +611,7 @@ namespace YukkuriMovieMaker_v3
                 if (playingYukkuriVoicePlayers.ContainsKey(key))
                 {
                     playingYukkuriVoicePlayers[key].Stop();
+                    playingYukkuriVoicePlayers[key].Close();
                     playingYukkuriVoicePlayers.Remove(key);
                 }
                 else if (playingSoundPlayers.ContainsKey(key))
@@ -613,6 +619,7 @@ namespace YukkuriMovieMaker_v3
                     // Sound players are removed here but movie players stay in
                     // playingMoviePlayers, so a clip keeps its player and is only stopped.
                     playingSoundPlayers[key].Stop();
+                    playingSoundPlayers[key].Close();
                     playingSoundPlayers.Remove(key);
                 }
                 else if (playingMoviePlayers.ContainsKey(key))

@@ -1026,6 +1026,7 @@ namespace YukkuriMovieMaker_v3
                                                 if (TimeSpan.FromSeconds(5) < item.TimelineX - befor || item.TimelineX - befor <= TimeSpan.Zero)
                                                 {
                                                     this.playingYukkuriVoicePlayers[viceitem].Stop();
+                                                    this.playingYukkuriVoicePlayers[viceitem].Close();
                                                     this.playingYukkuriVoicePlayers.Remove(viceitem);
                                                 }
                                             }
@@ -1136,6 +1137,7 @@ namespace YukkuriMovieMaker_v3
                                                 if (TimeSpan.FromSeconds(5) < item.TimelineX - befor || item.TimelineX - befor <= TimeSpan.Zero)
                                                 {
                                                     this.playingSoundPlayers[aitem].Stop();
+                                                    this.playingSoundPlayers[aitem].Close();
                                                     this.playingSoundPlayers.Remove(aitem);
                                                 }
                                             }
