@@ -468,9 +468,12 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                         }
                         if (EnumEx.IsMoveVal2(item.JimakuSetting.RotationAngleAnm))
                         {
-                            //Mod2修飾＝45度単位
-                            if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
-                            item.JimakuSetting.RotationAngle2 = _2rot;
+                            if (item.JimakuSetting.RotationAngle2 != null)
+                            {
+                                //Mod2修飾＝45度単位
+                                if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
+                                item.JimakuSetting.RotationAngle2 = _2rot;
+                            }
                         }
                     }
                     else if (draggingItem is ImageItem)

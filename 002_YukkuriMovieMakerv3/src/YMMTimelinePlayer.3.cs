@@ -125,9 +125,9 @@ namespace YukkuriMovieMaker_v3
         {
             var control = sender as UIElement;
             // The item is looked up only when the wheel moves over a different control, and the
-            // result is kept in wheelingItem. A control that was re-bound to another item keeps
-            // the old item until a different control is wheeled.
-            if (wheelingControl != control)
+            // result is kept in wheelingItem. A shared character canvas is looked up every time,
+            // because its owning item changes with the playhead.
+            if (wheelingControl != control || control is Canvas)
             {
                 wheelingControl = control;
                 wheelingItem = getCommonItemByUIElement(control);
@@ -504,9 +504,9 @@ namespace YukkuriMovieMaker_v3
                 else if (resizeMarkerTargetItem is CharacterBaseItem)
                 {
                     var ii = (CharacterBaseItem)resizeMarkerTargetItem;
-                    // When neither the item nor the character sets a zoom, this falls back to 0,
-                    // which gives ItemZoom 0. The mouse-down handler uses 1 in the same case.
-                    var baseZoom = ii.COBaseSetting.Zoom == null ? (ii.Character.COBaseSetting.Zoom == null ? 0 : ii.Character.COBaseSetting.Zoom.Value) : ii.COBaseSetting.Zoom.Value;
+                    // When neither the item nor the character sets a zoom, this falls back to 1,
+                    // as the mouse-down handler does in the same case.
+                    var baseZoom = ii.COBaseSetting.Zoom == null ? (ii.Character.COBaseSetting.Zoom == null ? 1 : ii.Character.COBaseSetting.Zoom.Value) : ii.COBaseSetting.Zoom.Value;
                     var zoom = TimelineUtil.GetAnimationValue(baseZoom, ii.COBaseSetting.Zoom2, Position - ii.TimelineX, ii.Length, VideoFPS, ii.COBaseSetting.ZoomAnm);
 
                     var baseRotaion = ii.COBaseSetting.RotationAngle == null ? (ii.Character.COBaseSetting.RotationAngle == null ? 0 : ii.Character.COBaseSetting.RotationAngle.Value) : ii.COBaseSetting.RotationAngle.Value;
@@ -555,9 +555,10 @@ namespace YukkuriMovieMaker_v3
             if (e.OldItems != null)
             {
                 // Entries in COBaseItems are per-character collections. Removing an entry
-                // unregisters every item in it.
+                // unsubscribes it and unregisters every item in it.
                 foreach (KeyValuePair<CharacterSetting, System.Collections.ObjectModel.ObservableCollection<CommonItem>> item in e.OldItems)
                 {
+                    item.Value.CollectionChanged -= TimelineItems_CollectionChanged;
                     foreach(var sitem in item.Value)
                     {
                         this.remove(sitem);
