@@ -62,7 +62,7 @@ namespace YukkuriMovieMaker_v3
 
 
 
-        public event EventHandler SlideStarted
+        public event RoutedEventHandler SlideStarted
         {
             add { AddHandler(SlideStartedEvent, value); }
             remove { RemoveHandler(SlideStartedEvent, value); }
@@ -205,11 +205,11 @@ namespace YukkuriMovieMaker_v3
                 var v = (string)value;
                 if (Boolean.TryParse(v, out var v2))
                 {
-                    return v2 ? 1 : 0;
+                    return v2 ? 1.0 : 0.0;
                 }
                 else
                 {
-                    return new ValidationResult(false, "入力された文字列が不正です。");
+                    return DependencyProperty.UnsetValue;
                 }
             }
         }
@@ -225,7 +225,7 @@ namespace YukkuriMovieMaker_v3
             {
                 var v = (bool?)value;
                 bool v2 = v ?? DefValue;
-                return v2 ? 1 : 0;
+                return v2 ? 1.0 : 0.0;
             }
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
@@ -276,6 +276,7 @@ namespace YukkuriMovieMaker_v3
                 Mode = BindingMode.OneWay
             };
             slider.SetBinding(Slider.ValueProperty, binding3);
+            timer.Tick -= timer_Tick;
             timer.Tick += timer_Tick;
         }
 

@@ -224,7 +224,9 @@ namespace YukkuriMovieMaker_v3
             b2.Mode = BindingMode.TwoWay;
             DetTextbox2.SetBinding(TextBox.TextProperty, b2);
 
+            timer.Tick -= timer_Tick;
             timer.Tick += timer_Tick;
+            timer2.Tick -= timer_Tick2;
             timer2.Tick += timer_Tick2;
         }
 
@@ -415,7 +417,7 @@ namespace YukkuriMovieMaker_v3
         public static readonly RoutedEvent SlideStartedEvent = EventManager.RegisterRoutedEvent
             ("SlideStarted", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(CheckTextboxSlider));
 
-        public event EventHandler SlideStarted
+        public event RoutedEventHandler SlideStarted
         {
             add { this.AddHandler(SlideStartedEvent, value); }
             remove { this.RemoveHandler(SlideStartedEvent, value); }
