@@ -228,7 +228,7 @@ namespace YukkuriMovieMaker_v3
                     {
                         // FileMode.Open throws for a missing file. The catch below shows the
                         // message and the preview stays empty.
-                        using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                        using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
                             var encode = new EncodingChecker();
                             String text = "";
@@ -296,6 +296,7 @@ namespace YukkuriMovieMaker_v3
             if (!completeButton.IsEnabled)
             {
                 System.Windows.MessageBox.Show("未読のReadmeファイルがあります。\nウィンドウ下部の「次へ」ボタンを押し、すべてのReadmeファイルに目を通してください。");
+                e.Cancel = true;
             }
         }
     }
