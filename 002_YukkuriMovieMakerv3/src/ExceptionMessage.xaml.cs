@@ -80,10 +80,9 @@ namespace YukkuriMovieMaker_v3
                 if (AppSetting.GetInstance().AllowSendDebugTemplate && AppSetting.GetInstance().IsCheckUpdate)
                 {
                     WebClient wc = new WebClient();
-                    // The whole report goes in the query string, escaped with EscapeUriString.
-                    // Characters such as & or # inside the message are not escaped by that call,
-                    // so they can cut the msg parameter short.
-                    wc.DownloadData(AppSetting.GetInstance().UpdateBaseURL + "debug.php?v=" + Uri.EscapeUriString(AppSetting.Version.ToString(4)) + "&msg=" + Uri.EscapeUriString(errMsg) + "&catch=" + (isCatched ? "1" : "0"));
+                    // The whole report goes in the query string. The message is escaped with
+                    // EscapeDataString, so characters such as &, # or + inside it stay in msg.
+                    wc.DownloadData(AppSetting.GetInstance().UpdateBaseURL + "debug.php?v=" + Uri.EscapeUriString(AppSetting.Version.ToString(4)) + "&msg=" + Uri.EscapeDataString(errMsg) + "&catch=" + (isCatched ? "1" : "0"));
                 }
             }
             catch
