@@ -1023,7 +1023,8 @@ namespace YukkuriMovieMaker_v3
             try
             {
                 //既に存在しているか、オーバーライドしないフラグが立っているなら無視
-                if (System.IO.File.Exists(path + "@キャラ素材.anm") && AppSetting.GetInstance().IsNOTOverwriteScript) return;
+                // Only this file's write is skipped; the extended animation script below is still written.
+                if (System.IO.File.Exists(path + "@キャラ素材.anm") && AppSetting.GetInstance().IsNOTOverwriteScript) goto ExtendedAnimationScript;
 
                 fs = new System.IO.FileStream(path + "@キャラ素材.anm", System.IO.FileMode.Create);
 
@@ -1115,6 +1116,7 @@ namespace YukkuriMovieMaker_v3
                 if (fs != null) fs.Close();
             }
 
+            ExtendedAnimationScript:
             {
                 System.IO.FileStream fs2 = null;
                 System.IO.Stream s2 = null;
@@ -1216,7 +1218,7 @@ namespace YukkuriMovieMaker_v3
 		CHUKAN = " + anm.Chukan.ToString("F0") + @" -- 往復アニメーションの中間の割合（片道の場合は0）
 
 		FilePass = CHARA_SOZAI..CharaFolder..CN..""\\""..PARTS..""\\""..string.format(""%02d"",BANGOU)..MOJI..""01.png""
-		if os.rename(FilePass,FilePass) == nil then
+		if os.rename(FilePass,FilePass) ~= nil then
 			AryUshiroKumiString[0] = TeikiAnimation(BANGOU,MOJI,PARTS,TYPE,KAISHI,KANKAKU,JIKAN,CHUKAN) -- 定期アニメーション関数を適用
 		end
 		for Count = 1,9 do
