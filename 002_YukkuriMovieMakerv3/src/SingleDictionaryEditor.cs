@@ -489,10 +489,10 @@ namespace YukkuriMovieMaker_v3
                         var utf8 = Encoding.GetEncoding(65001);
                         var utf8bytes = Encoding.Convert(enc, utf8, enc.GetBytes(str));
                         str = utf8.GetString(utf8bytes);
-                        // Splitting on "\r\n" before "\r" keeps Windows line ends from leaving
-                        // empty pieces. A bare "\n" is not a separator here, so files that use
-                        // only LF come in as one line.
-                        var allData = str.Split(new string[] { "\r\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
+                        // Splitting on "\r\n" before "\r" and "\n" keeps Windows line ends from
+                        // leaving empty pieces, and files that use only LF or only CR still split
+                        // into lines.
+                        var allData = str.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (var item in allData)
                         {
                             var spl = item.Split('\t');
