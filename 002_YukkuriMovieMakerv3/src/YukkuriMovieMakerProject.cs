@@ -827,13 +827,14 @@ namespace YukkuriMovieMaker_v3
                                         // Profile2 is a comma list: width, height, fps, then a
                                         // field at index 3 that is not read, then Hz at index 4.
                                         // For example, "1280,720,30,x,48000" gives 1280x360
-                                        // replaced by 1280x720, 30 fps and 48000 Hz.
+                                        // replaced by 1280x720, 30 fps and 48000 Hz. With only
+                                        // width and height, the fps is left as it was.
                                         string[] tmp = v.InnerText.Split(',');
                                         if (tmp.Length >= 2)
                                         {
                                             ret.Width = int.Parse(tmp[0]);
                                             ret.Height = int.Parse(tmp[1]);
-                                            ret.FPS = double.Parse(tmp[2]);
+                                            if (tmp.Length > 2) ret.FPS = double.Parse(tmp[2]);
                                         }
                                         if (tmp.Length > 4)
                                         {
