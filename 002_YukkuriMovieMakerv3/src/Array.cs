@@ -31,9 +31,10 @@ namespace YukkuriMovieMaker_v3
 
             // Steps from the start tag to the first item.
             reader.Read();
-            try
+            while (reader.NodeType != XmlNodeType.EndElement && reader.ReadState == ReadState.Interactive)
             {
-                while (reader.NodeType != XmlNodeType.EndElement)
+                int depth = reader.Depth;
+                try
                 {
                     // Deserialize moves the reader past one whole item. The loop ends at the
                     // parent's end tag. Results that are not Tvalue are skipped.
@@ -43,9 +44,15 @@ namespace YukkuriMovieMaker_v3
                         Add((Tvalue)obj);
                     }
                 }
-
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                    // The rest of the item that failed is skipped, so the following items are
+                    // still read.
+                    while (reader.Depth > depth && reader.Read()) { }
+                    if (reader.Depth == depth) reader.Skip();
+                }
             }
-            catch (Exception ex) { MessageBox.Show(ex.Message); }
             // Consumes the parent's end tag, so the outer reader continues after this element.
             reader.Read();
         }
