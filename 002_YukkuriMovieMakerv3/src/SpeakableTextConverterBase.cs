@@ -107,13 +107,12 @@ namespace YukkuriMovieMaker_v3
                 if (AppSetting.GetInstance().IsUnifyToHiragana)
                 {
                     // Under unify-to-hiragana the first mark is kept and the second kana is given
-                    // back as hiragana. The other branch keeps only the katakana, so the first
-                    // syllable's mark and any '+' between the two are dropped.
+                    // back as hiragana. The other branch gives it back as katakana.
                     text = Regex.Replace(text, pattern, "${from}" + item[3]);
                 }
                 else
                 {
-                    text = Regex.Replace(text, pattern, item[2]);
+                    text = Regex.Replace(text, pattern, "${from}" + item[2]);
                 }
 
             }
@@ -350,8 +349,9 @@ namespace YukkuriMovieMaker_v3
 
         /// <summary>
         /// The first rows turn a doubled consonant into ッ plus one letter, so "kka" becomes "ッka"
-        /// before the "ka" row gives "ッカ". Three-letter syllables come before two-letter ones, and
-        /// those before the single-letter fallbacks.
+        /// before the "ka" row gives "ッカ". A double n is read ン instead, so its ッ row comes after
+        /// the "nn" row. Three-letter syllables come before two-letter ones, and those before the
+        /// single-letter fallbacks.
         /// </summary>
         private static string[][] AlphabetYomi = new[]{
             new []{"b{2,}","ッb"},
@@ -364,7 +364,6 @@ namespace YukkuriMovieMaker_v3
             new []{"k{2,}","ッk"},
             new []{"l{2,}","ッl"},
             new []{"m{2,}","ッm"},
-            new []{"n{2,}","ッn"},
             new []{"p{2,}","ッp"},
             new []{"q{2,}","ッq"},
             new []{"r{2,}","ッr"},
@@ -414,10 +413,10 @@ new []{"swu","スウ"},
 new []{"swe","スエ"},
 new []{"swo","スオ"},
 new []{"chi","チ"},
+new []{"ltsu","ッ"},
 new []{"tsu","ツ"},
 new []{"ltu","ッ"},
 new []{"xtu","ッ"},
-new []{"ltsu","ッ"},
 new []{"tya","チャ"},
 new []{"tyi","チ"},
 new []{"tyu","チュ"},
@@ -605,6 +604,7 @@ new []{"ro","ロ"},
 new []{"wa","ワ"},
 new []{"wo","ヲ"},
 new []{"nn","ン"},
+new []{"n{2,}","ッn"},
 new []{"xn","ン"},
 new []{"ga","ガ"},
 new []{"gi","ギ"},
@@ -701,9 +701,8 @@ new []{"y","イ"},
         };
 
         /// <summary>
-        /// Archaic or rare kana are rewritten to the kana that sound the same. The bare ゔ row comes
-        /// before the ゔぁ row, so the two-character ゔ rows are reached only if ゔ somehow survives.
-        /// The katakana ヴ rows come before bare ヴ. This table is also used as a check list in
+        /// Archaic or rare kana are rewritten to the kana that sound the same. The two-character ゔ
+        /// and ヴ rows come before bare ゔ and ヴ. This table is also used as a check list in
         /// removeUninterpretedWord.
         /// </summary>
         private static string[][] HiraganaKatakanaYomi = new[]{
@@ -711,11 +710,11 @@ new []{"y","イ"},
             new []{"づ","ず"},
             new []{"ゐ","い"},
             new []{"ゑ","え"},
-            new []{"ゔ","ぶ"},
             new []{"ゔぁ","ば"},
             new []{"ゔぅ","ぶ"},
             new []{"ゔぇ","べ"},
             new []{"ゔぉ","ぼ"},
+            new []{"ゔ","ぶ"},
             new []{"ゕ","か"},
             new []{"ゖ","け"},
             new []{"ヂ","ジ"},
@@ -794,47 +793,45 @@ new []{"y","イ"},
 
         /// <summary>
         /// Turns kana into romaji for voices that cannot read kana. Sokuon and yōon rows must come
-        /// before single kana, or "っきゃ" would become "っkiゃ". Each row in the first block matches っ
-        /// followed by ッ as a two-character sequence, not either sokuon alone; the later
-        /// single-kana sokuon rows use (っ|ッ).
+        /// before single kana, or "っきゃ" would become "っkiゃ". The sokuon rows take either っ or ッ.
         /// </summary>
         private static string[][] HiraganaKatakanaToAlphabet = new[]{
-            new []{@"(っッ)(きゃ|キャ)","kkya"},
-            new []{@"(っッ)(きゅ|キュ)","kkyu"},
-            new []{@"(っッ)(きょ|キョ)","kkyo"},
-            new []{@"(っッ)(ぎゃ|ギャ)","ggya"},
-            new []{@"(っッ)(ぎゅ|ギュ)","ggyu"},
-            new []{@"(っッ)(ぎょ|ギョ)","ggyo"},
-            new []{@"(っッ)(しゃ|シャ)","ssha"},
-            new []{@"(っッ)(しゅ|シュ)","sshu"},
-            new []{@"(っッ)(しょ|ショ)","ssho"},
-            new []{@"(っッ)(じゃ|ジャ)","jja"},
-            new []{@"(っッ)(じゅ|ジュ)","jju"},
-            new []{@"(っッ)(じょ|ジョ)","jjo"},
-            new []{@"(っッ)(ちゃ|チャ)","ccha"},
-            new []{@"(っッ)(ちゅ|チュ)","cchu"},
-            new []{@"(っッ)(ちょ|チョ)","ccho"},
-            new []{@"(っッ)(ぢゃ|ヂャ)","ddya"},
-            new []{@"(っッ)(ぢゅ|ヂュ)","ddyu"},
-            new []{@"(っッ)(ぢょ|ヂョ)","ddyo"},
-            new []{@"(っッ)(にゃ|ニャ)","nnya"},
-            new []{@"(っッ)(にゅ|ニュ)","nnyu"},
-            new []{@"(っッ)(にょ|ニョ)","nnyo"},
-            new []{@"(っッ)(ひゃ|ヒャ)","hhya"},
-            new []{@"(っッ)(ひゅ|ヒュ)","hhyu"},
-            new []{@"(っッ)(ひょ|ヒョ)","hhyo"},
-            new []{@"(っッ)(びゃ|ビャ)","bbya"},
-            new []{@"(っッ)(びゅ|ビュ)","bbyu"},
-            new []{@"(っッ)(びょ|ビョ)","bbyo"},
-            new []{@"(っッ)(ぴゃ|ピャ)","ppya"},
-            new []{@"(っッ)(ぴゅ|ピュ)","ppyu"},
-            new []{@"(っッ)(ぴょ|ピョ)","ppyo"},
-            new []{@"(っッ)(みゃ|ミャ)","mmya"},
-            new []{@"(っッ)(みゅ|ミュ)","mmyu"},
-            new []{@"(っッ)(みょ|ミョ)","mmyo"},
-            new []{@"(っッ)(りゃ|リャ)","rrya"},
-            new []{@"(っッ)(りゅ|リュ)","rryu"},
-            new []{@"(っッ)(りょ|リョ)","rryo"},
+            new []{@"(っ|ッ)(きゃ|キャ)","kkya"},
+            new []{@"(っ|ッ)(きゅ|キュ)","kkyu"},
+            new []{@"(っ|ッ)(きょ|キョ)","kkyo"},
+            new []{@"(っ|ッ)(ぎゃ|ギャ)","ggya"},
+            new []{@"(っ|ッ)(ぎゅ|ギュ)","ggyu"},
+            new []{@"(っ|ッ)(ぎょ|ギョ)","ggyo"},
+            new []{@"(っ|ッ)(しゃ|シャ)","ssha"},
+            new []{@"(っ|ッ)(しゅ|シュ)","sshu"},
+            new []{@"(っ|ッ)(しょ|ショ)","ssho"},
+            new []{@"(っ|ッ)(じゃ|ジャ)","jja"},
+            new []{@"(っ|ッ)(じゅ|ジュ)","jju"},
+            new []{@"(っ|ッ)(じょ|ジョ)","jjo"},
+            new []{@"(っ|ッ)(ちゃ|チャ)","ccha"},
+            new []{@"(っ|ッ)(ちゅ|チュ)","cchu"},
+            new []{@"(っ|ッ)(ちょ|チョ)","ccho"},
+            new []{@"(っ|ッ)(ぢゃ|ヂャ)","ddya"},
+            new []{@"(っ|ッ)(ぢゅ|ヂュ)","ddyu"},
+            new []{@"(っ|ッ)(ぢょ|ヂョ)","ddyo"},
+            new []{@"(っ|ッ)(にゃ|ニャ)","nnya"},
+            new []{@"(っ|ッ)(にゅ|ニュ)","nnyu"},
+            new []{@"(っ|ッ)(にょ|ニョ)","nnyo"},
+            new []{@"(っ|ッ)(ひゃ|ヒャ)","hhya"},
+            new []{@"(っ|ッ)(ひゅ|ヒュ)","hhyu"},
+            new []{@"(っ|ッ)(ひょ|ヒョ)","hhyo"},
+            new []{@"(っ|ッ)(びゃ|ビャ)","bbya"},
+            new []{@"(っ|ッ)(びゅ|ビュ)","bbyu"},
+            new []{@"(っ|ッ)(びょ|ビョ)","bbyo"},
+            new []{@"(っ|ッ)(ぴゃ|ピャ)","ppya"},
+            new []{@"(っ|ッ)(ぴゅ|ピュ)","ppyu"},
+            new []{@"(っ|ッ)(ぴょ|ピョ)","ppyo"},
+            new []{@"(っ|ッ)(みゃ|ミャ)","mmya"},
+            new []{@"(っ|ッ)(みゅ|ミュ)","mmyu"},
+            new []{@"(っ|ッ)(みょ|ミョ)","mmyo"},
+            new []{@"(っ|ッ)(りゃ|リャ)","rrya"},
+            new []{@"(っ|ッ)(りゅ|リュ)","rryu"},
+            new []{@"(っ|ッ)(りょ|リョ)","rryo"},
             new []{@"(きゃ|キャ)","kya"},
             new []{@"(きゅ|キュ)","kyu"},
             new []{@"(きょ|キョ)","kyo"},
@@ -1265,9 +1262,11 @@ new []{"y","イ"},
             if ((format & ReadableCharacter.Kanji) == ReadableCharacter.Kanji)
             {
                 patterns.Add("㐀-鿿");
-                patterns.Add("豈-﫿");
+                patterns.Add("\uF900-\uFAFF");
                 patterns.Add("㐀-䶿");
-                patterns.Add("\u20000-\u2FFFF");
+                // U+20000-U+2FFFF as UTF-16: its high surrogates, then any low surrogate. A low
+                // surrogate left without its high one by the first filter is dropped in patterns2.
+                patterns.Add("\uD840-\uD87F\uDC00-\uDFFF");
                 patterns.Add(@"々〇〻");
             }
             if ((format & ReadableCharacter.Number) == ReadableCharacter.Number || (format & ReadableCharacter.TaggedNumber) == ReadableCharacter.TaggedNumber)
@@ -1310,6 +1309,11 @@ new []{"y","イ"},
             }
 
             List<string> patterns2 = new List<string>();
+
+            if ((format & ReadableCharacter.Kanji) == ReadableCharacter.Kanji)
+            {
+                patterns2.Add(@"(?<![\uD840-\uD87F])[\uDC00-\uDFFF]");
+            }
 
             // Tag characters are allowed one by one above, so these lookarounds remove the same
             // letters and symbols wherever they are not inside a complete well-formed tag.
