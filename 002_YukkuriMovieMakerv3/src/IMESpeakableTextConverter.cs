@@ -27,8 +27,8 @@ namespace YukkuriMovieMaker_v3
                 {
                     if (s1.Length <= 100)
                     {
-                        // The split delimiter is put back on, so a final piece with no delimiter
-                        // also gets one; "あ。い" gives "あ。" and "い。".
+                        // The split delimiter is put back on; the one this gives the last piece is
+                        // taken off below.
                         devideds.Add(s1 + "。");
                         continue;
                     }
@@ -70,6 +70,12 @@ namespace YukkuriMovieMaker_v3
                         }
                     }
                 }
+                // Nothing follows the last piece in the text, so the delimiter put on it is taken
+                // off again; "あ。い" gives "あ。" and "い", and "あ。" gives "あ。" and "". A piece
+                // from the 100-character cut has no delimiter and ends in none of them.
+                var last = devideds[devideds.Count - 1];
+                if ("。、.,".IndexOf(last[last.Length - 1]) >= 0)
+                    devideds[devideds.Count - 1] = last.Substring(0, last.Length - 1);
                 foreach (var s in devideds)
                 {
                     retText += imeLanguage.GetYomi(s, isYokuyou);

@@ -366,10 +366,10 @@ namespace YukkuriMovieMaker_v3
                                         langACs++;
                                         break;
                                     case "P14":
-                                        if (accents[i][j].accentPos != 0)
+                                        // As with P1 and P2, a P14 rule on the last word has
+                                        // no next word, so the accent is left unchanged.
+                                        if (accents[i][j].accentPos != 0 && pas[i].Count > j + 1)
                                         {
-                                            // This reads the accent of the following word without
-                                            // checking that one exists.
                                             nAc = nacM + (pas[i][j].Length > 10 ? pas[i][j][10].Length : pas[i][j][0].Length) + accents[i][j + 1].accentPos;
                                         }
                                         break;
