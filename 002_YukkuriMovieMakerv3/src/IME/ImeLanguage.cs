@@ -13,6 +13,7 @@ namespace YukkuriMovieMaker_v3.IME
     public class ImeLanguage
     {
         const int S_OK = 0;
+        const int S_FALSE = 1;
         const int CLSCTX_LOCAL_SERVER = 0x4;
         const int CLSCTX_INPROC_SERVER = 0x1;
         const int CLSCTX_INPROC_HANDLER = 0x2;
@@ -158,11 +159,11 @@ namespace YukkuriMovieMaker_v3.IME
         /// </summary>
         public ImeLanguage()
         {
-            // CoInitialize returns S_OK only when this call initialized COM on the thread. Any
-            // other result leaves FInitialized false, so Dispose and the finalizer skip
-            // CoUninitialize.
+            // CoInitialize returns S_OK when this call initialized COM on the thread, and S_FALSE
+            // when COM was already initialized there; both add a count that Dispose must balance
+            // with CoUninitialize. A failure leaves FInitialized false.
             int val = CoInitialize(IntPtr.Zero);
-            if (val == S_OK)
+            if (val == S_OK || val == S_FALSE)
             {
                 FInitialized = true;
             }
@@ -173,22 +174,12 @@ namespace YukkuriMovieMaker_v3.IME
         /// </summary>
         public void Dispose()
         {
-            // The flag is cleared so CoUninitialize runs at most once here and the finalizer does
-            // not repeat it.
+            // The flag is cleared so CoUninitialize runs at most once. It must run on the thread
+            // that called CoInitialize, so there is no finalizer to do it on the finalizer thread.
             if (FInitialized)
             {
                 CoUninitialize();
                 FInitialized = false;
-            }
-        }
-        /// <summary>
-        /// デストラクタ(Disposeほぼ同一処理)
-        /// </summary>
-        ~ImeLanguage()
-        {
-            if (FInitialized)
-            {
-                CoUninitialize();
             }
         }
         /// <summary>
@@ -234,8 +225,11 @@ namespace YukkuriMovieMaker_v3.IME
              ppvを、IFELanguage型に変換して使います。
             */
             IFELanguage IFELang = Marshal.GetTypedObjectForIUnknown(ppv, typeof(IFELanguage)) as IFELanguage;
+            // The wrapper holds its own reference, so the one from CoCreateInstance is released.
+            Marshal.Release(ppv);
 
-            // Open must succeed before GetJMorphResult. Close is reached only on the success path.
+            // Open must succeed before GetJMorphResult. Once it has, Close is called on every
+            // path.
             arg = IFELang.Open();//失敗はCoUninitialize
             if (arg != S_OK)
             {
@@ -251,6 +245,7 @@ namespace YukkuriMovieMaker_v3.IME
             // A null result block counts as failure even when S_OK is returned.
             if (arg != S_OK || ppOutput == System.IntPtr.Zero)
             {
+                IFELang.Close();
                 Dispose();
                 return str;
             }
@@ -269,6 +264,8 @@ namespace YukkuriMovieMaker_v3.IME
                 // pointer. The address is built with ToInt32.
                 wddArray[i] = (WDD)Marshal.PtrToStructure(new IntPtr(morphResult.PtrToWDDArray.ToInt32() + 5 * 4 * i), typeof(WDD));
             }
+            // Everything needed is copied out, so the block the IME allocated is freed.
+            Marshal.FreeCoTaskMem(ppOutput);
 
             string readWord = "";
             foreach (var w in wddArray)
