@@ -202,13 +202,19 @@ namespace YukkuriMovieMaker_v3
 
         private void updateChecker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            this.updatedata = e.Result as UpdateData;
+            this.updatedata = e.Error == null ? e.Result as UpdateData : null;
             if (this.updatedata != null && new Version(this.updatedata.Version).CompareTo(AppSetting.Version) > 0 && this.FoundUpdate != null)
             {
                 this.Progress = 100.0;
                 this.Status = "利用可能な更新があります。（v" + AppSetting.Version.ToString() + " -> v" + this.updatedata.Version + "）";
                 this.IsUpdatable = true;
                 this.FoundUpdate(this, new EventArgs());
+            }
+            else if (e.Error != null)
+            {
+                this.Progress = 0.0;
+                this.Status = "更新チェックに失敗しました。（v" + AppSetting.Version.ToString() + "）";
+                this.IsCheckable = true;
             }
             else
             {
@@ -229,8 +235,11 @@ namespace YukkuriMovieMaker_v3
             {
                 worker.ReportProgress(50, "更新の有無をチェック中・・・");
                 //更新ファイル情報をダウンロード
-                WebClient wc = new WebClient();
-                byte[] updateFileData = wc.DownloadData(url + "?v=" + YukkuriMovieMaker_v3.AppSetting.Version + "&f=" + ((wait == 0.0) ? "1" : "0"));
+                byte[] updateFileData;
+                using (WebClient wc = new WebClient())
+                {
+                    updateFileData = wc.DownloadData(url + "?v=" + YukkuriMovieMaker_v3.AppSetting.Version + "&f=" + ((wait == 0.0) ? "1" : "0"));
+                }
                 worker.ReportProgress(99, "更新の有無をチェック中・・・");
 
                 XmlSerializer serializer = new XmlSerializer(typeof(UpdateData));
@@ -241,10 +250,10 @@ namespace YukkuriMovieMaker_v3
                 }
 
             }
-            catch
+            finally
             {
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
             }
-            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
             e.Result = data;
         }
 
@@ -279,7 +288,7 @@ namespace YukkuriMovieMaker_v3
                 int i = 0;
                 foreach (FileData df in ud.FileList)
                 {
-                    worker.ReportProgress((int)(10.0 + ((double)i * 100.0 / (double)ud.FileList.Count)), "ファイルの更新チェック中...\n" + df.Path);
+                    worker.ReportProgress((int)(10.0 + ((double)i * 90.0 / (double)ud.FileList.Count)), "ファイルの更新チェック中...\n" + df.Path);
                     if (!IsInsideFolder(base_path + @"\update\", base_path + @"\update\" + df.Path))
                     {
                         i++;
@@ -325,14 +334,16 @@ namespace YukkuriMovieMaker_v3
                             {
                                 if (j == 0)
                                 {
-                                    worker.ReportProgress((int)(10.0 + ((double)i * 100.0 / (double)ud.FileList.Count)), "ファイルのダウンロード中...\n" + df.Path);
+                                    worker.ReportProgress((int)(10.0 + ((double)i * 90.0 / (double)ud.FileList.Count)), "ファイルのダウンロード中...\n" + df.Path);
                                 }
                                 else
                                 {
-                                    worker.ReportProgress((int)(10.0 + ((double)i * 100.0 / (double)ud.FileList.Count)), "ファイルの再ダウンロード中...( " + j.ToString("D2") + "回目/10)\n" + df.Path);
+                                    worker.ReportProgress((int)(10.0 + ((double)i * 90.0 / (double)ud.FileList.Count)), "ファイルの再ダウンロード中...( " + j.ToString("D2") + "回目/10)\n" + df.Path);
                                 }
-                                WebClient wc = new WebClient();
-                                wc.DownloadFile(url + df.URL, base_path + @"\update\" + df.Path);
+                                using (WebClient wc = new WebClient())
+                                {
+                                    wc.DownloadFile(url + df.URL, base_path + @"\update\" + df.Path);
+                                }
 
                                 string local_hash = "";
                                 using (FileStream fs = new FileStream(base_path + @"\update\" + df.Path, FileMode.Open))
@@ -363,6 +374,9 @@ namespace YukkuriMovieMaker_v3
                         }
                         catch
                         {
+                            e.Cancel = true;
+                            e.Result = false;
+                            return;
                         }
                     }
                     i++;
