@@ -1753,13 +1753,14 @@ namespace YukkuriMovieMaker_v3
 				{
 					// The whole file is read into memory so its encoding can be detected before
 					// decoding. The bytes are converted to UTF-8 and decoded, so files in other
-					// detected encodings parse the same way.
+					// detected encodings parse the same way. A byte-order mark decodes to a
+					// leading U+FEFF, which is dropped so the first line's key still parses.
 					byte[] bytes = new byte[(int)fs.Length];
 					fs.Read(bytes, 0, (int)fs.Length);
 					var encodeOrg = new EncodingChecker().GetCode(bytes);
 					var encodeUTF8 = Encoding.GetEncoding("UTF-8");
 					var bytesUTF8 = Encoding.Convert(encodeOrg, encodeUTF8, bytes);
-					string source = encodeUTF8.GetString(bytesUTF8);
+					string source = encodeUTF8.GetString(bytesUTF8).TrimStart('\uFEFF');
 					// Splits on '\n' and strips any remaining '\r', so both CRLF and LF line
 					// endings work. Lines without exactly one '=' or without an integer key are
 					// skipped.

@@ -662,6 +662,13 @@ namespace YukkuriMovieMaker_v3
                         }
                     }
                     retBitmap.Save(characterSozaiPath + "\\" + sozai.Setting.SozaiName + "\\全\\" + filenum.ToString("D2") + ".png", System.Drawing.Imaging.ImageFormat.Png);
+                    // The canvas and the part images are released here, so the part files are
+                    // not left locked while the loop goes on.
+                    retBitmap.Dispose();
+                    foreach (var bitmap in bitmaps.Values)
+                    {
+                        bitmap.Dispose();
+                    }
                     filenum++;
                 }
                 putStatus("キャラ素材を再読み込み中...");
