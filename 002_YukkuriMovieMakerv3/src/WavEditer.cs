@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 
 namespace YukkuriMovieMaker_v3
 {
@@ -71,29 +72,26 @@ namespace YukkuriMovieMaker_v3
                     wavStream.Read(DataRate, 0, 4);
                     wavStream.Read(BlockSize, 0, 2);
                     wavStream.Read(BPS, 0, 2);
-                    byte[] Check = new byte[2];
-                    wavStream.Read(Check, 0, 2);
-                    // Two bytes after the fmt fields are peeked here. If they read "da" they start
-                    // the data chunk ID, so there is no extension block. Otherwise they are the
-                    // extension size, and that many bytes follow before the data chunk.
-                    if(Convert.ToChar(Check[0]) == 'd' && Convert.ToChar(Check[1]) == 'a')
-                    {
-                        byte[] Part = new byte[2];
-                        wavStream.Read(Part, 0, 2);
-                        DATAChunk = new byte[] { Check[0], Check[1], Part[0], Part[1] };
-                    }
-                    else
+                    // The fmt chunk holds an extension (its size and bytes) only when it is longer
+                    // than the 16 bytes read above.
+                    int FmtLength = ByteToInt(FMT_ChunkByte);
+                    if (FmtLength > 16)
                     {
                         HasExBlock = true;
-                        ExSize = Check;
-                        // The extension size is read little-endian, and the Ex buffer is sized to
-                        // exactly that many bytes.
-                        int size = ByteToInt(Check);
-                        Ex = new byte[size];
-                        wavStream.Read(Ex, 0, size);
-                        wavStream.Read(DATAChunk, 0, 4);
+                        wavStream.Read(ExSize, 0, 2);
+                        Ex = new byte[FmtLength - 18];
+                        wavStream.Read(Ex, 0, Ex.Length);
                     }
+                    wavStream.Read(DATAChunk, 0, 4);
                     wavStream.Read(DATAChunkByte, 0, 4);
+                    // Chunks before the data chunk other than fmt (LIST, fact and so on) are
+                    // skipped, with their pad byte, and are not written back.
+                    while (Encoding.ASCII.GetString(DATAChunk) != "data" && wavStream.Position < wavStream.Length)
+                    {
+                        wavStream.Seek(((uint)ByteToInt(DATAChunkByte) + 1L) & ~1L, SeekOrigin.Current);
+                        wavStream.Read(DATAChunk, 0, 4);
+                        wavStream.Read(DATAChunkByte, 0, 4);
+                    }
                     int DataLength = ByteToInt(DATAChunkByte);
                     Data = new byte[DataLength];
                     wavStream.Read(Data, 0, DataLength);
@@ -129,15 +127,16 @@ namespace YukkuriMovieMaker_v3
                 if (NPerSec == 1) return;
 
                 int samplingRate = ByteToInt(SamplingRate);
+                int channels = ByteToInt(Channel);
 
                 List<short> L = new List<short>();
                 List<int> L2 = new List<int>();
                 List<short> output = new List<short>();
 
                 // The buffer holds the original samples plus a tail of SpanSec * NPerSec seconds
-                // for the last echoes. Samples are counted as 16-bit values whatever the channel
-                // count.
-                for (int i = 0; i < (int)(Data.Length / 2 + samplingRate * SpanSec * NPerSec); i++) L2.Add(0); //領域確保
+                // for the last echoes. Samples are 16-bit values interleaved by channel, so a
+                // delay in frames spans that many samples times the channel count.
+                for (int i = 0; i < Data.Length / 2 + (int)(samplingRate * SpanSec * NPerSec) * channels; i++) L2.Add(0); //領域確保
                 for (int i = 0; i < (Data.Length / 2); i++) L.Add(ByteToShort(new byte[] { Data[i * 2], Data[i * 2 + 1] })); //変換
 
                 //重ね合わせ
@@ -150,8 +149,8 @@ namespace YukkuriMovieMaker_v3
                         double exponent = Math.Pow(A * 0.01, k);
                         // The sum is kept in int so overlapping copies can exceed the 16-bit range
                         // before normalizing.
-                        int A2 = (int)(L2[(int)(i + samplingRate * SpanSec * k)] + (L[i] * (exponent)));
-                        L2[(int)(i + samplingRate * SpanSec * k)] = A2;
+                        int A2 = (int)(L2[i + (int)(samplingRate * SpanSec * k) * channels] + (L[i] * (exponent)));
+                        L2[i + (int)(samplingRate * SpanSec * k) * channels] = A2;
                     }
                 }
                 //最大値探索
