@@ -34,11 +34,17 @@ namespace YukkuriMovieMaker_v3
                         f.Read(phontData, 0, phontData.Length);
                     }
                     // The phont bytes go into unmanaged memory for the native call, and that
-                    // memory is freed right after synthesis returns.
+                    // memory is freed right after synthesis, also when it throws.
                     IntPtr ph = Marshal.AllocHGlobal(phontData.Length);
-                    Marshal.Copy(phontData, 0, ph, phontData.Length);
-                    ip = AquesTalk2_Synthe(serif, (int)param.Speed.Value, out size, ph);
-                    Marshal.FreeHGlobal(ph);
+                    try
+                    {
+                        Marshal.Copy(phontData, 0, ph, phontData.Length);
+                        ip = AquesTalk2_Synthe(serif, (int)param.Speed.Value, out size, ph);
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(ph);
+                    }
                 }
                 else
                 {
@@ -52,7 +58,14 @@ namespace YukkuriMovieMaker_v3
                 byte[] buf = new byte[size];
                 // The wave is copied to managed memory so the engine buffer can be released with
                 // AquesTalk2_FreeWave.
-                Marshal.Copy(ip, buf, 0, size);
+                try
+                {
+                    Marshal.Copy(ip, buf, 0, size);
+                }
+                finally
+                {
+                    AquesTalk2_FreeWave(ip);
+                }
 
                 BufEditer(buf, param, out byte[] buf2);
                 using (FileStream fout = new FileStream(filename, FileMode.Create))
@@ -61,8 +74,6 @@ namespace YukkuriMovieMaker_v3
                     fout.Flush();
                     fout.Close();
                 }
-                // Freed after writing. An exception before this point skips the release.
-                AquesTalk2_FreeWave(ip);
                 return 0;
             }
             catch (Exception e)

@@ -31,7 +31,14 @@ namespace YukkuriMovieMaker_v3
                 byte[] buf = new byte[size];
                 // The wave is copied into managed memory before editing, because the engine's
                 // buffer must be given back with FreeWave.
-                Marshal.Copy(ip, buf, 0, size);
+                try
+                {
+                    Marshal.Copy(ip, buf, 0, size);
+                }
+                finally
+                {
+                    AquesTalk_FreeWave(ip);
+                }
 
                 BufEditer(buf, param, out byte[] buf2);
                 using (FileStream fout = new FileStream(filename, FileMode.Create))
@@ -40,9 +47,6 @@ namespace YukkuriMovieMaker_v3
                     fout.Flush();
                     fout.Close();
                 }
-                // The engine buffer is freed only after the file is written. If an exception
-                // occurs earlier, this line is skipped.
-                AquesTalk_FreeWave(ip);
                 return 0;
             }
             catch (Exception e)

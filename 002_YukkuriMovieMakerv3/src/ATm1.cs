@@ -29,7 +29,14 @@ namespace YukkuriMovieMaker_v3
                 byte[] buf = new byte[size];
                 // The wave is copied to managed memory so the engine buffer can be released with
                 // FreeWave.
-                Marshal.Copy(ip, buf, 0, size);
+                try
+                {
+                    Marshal.Copy(ip, buf, 0, size);
+                }
+                finally
+                {
+                    AquesTalk_FreeWave(ip);
+                }
 
                 BufEditer(buf, param, out byte[] buf2);
                 using (FileStream fout = new FileStream(filename, FileMode.Create))
@@ -38,8 +45,6 @@ namespace YukkuriMovieMaker_v3
                     fout.Flush();
                     fout.Close();
                 }
-                // Freed after writing. An exception before this point skips the release.
-                AquesTalk_FreeWave(ip);
                 return 0;
             }
             catch (Exception e)
