@@ -346,9 +346,9 @@ namespace YukkuriMovieMaker_v3
             /// </summary>
             internal TimeSpan GetVoiceSpan()
             {
-                // Milliseconds = data bytes * 1000 / byte rate. Example: 24000 bytes at 24000
-                // bytes/s gives 1000 ms.
-                return new TimeSpan(0, 0, 0, 0, (int)((DATA.Length * 1000) / ByteToUint(DataRate)));
+                // Milliseconds = data bytes * 1000 / byte rate, in long so long clips do not
+                // overflow. Example: 24000 bytes at 24000 bytes/s gives 1000 ms.
+                return new TimeSpan(0, 0, 0, 0, (int)(((long)DATA.Length * 1000) / ByteToUint(DataRate)));
             }
         }
     }
