@@ -28,7 +28,7 @@ namespace YukkuriMovieMaker_v3
                 if (File.Exists(phontPath))
                 {
                     byte[] phontData;
-                    using (FileStream f = new FileStream(phontPath, FileMode.Open))
+                    using (FileStream f = new FileStream(phontPath, FileMode.Open, FileAccess.Read))
                     {
                         phontData = new byte[f.Length];
                         f.Read(phontData, 0, phontData.Length);
