@@ -44,6 +44,10 @@ namespace YukkuriMovieMaker_v3
                     {
                         return scaleX;
                     }
+                    else if (!double.IsInfinity(scaleY) && !double.IsNaN(scaleY))
+                    {
+                        return scaleY;
+                    }
                     else
                     {
                         return 1d;

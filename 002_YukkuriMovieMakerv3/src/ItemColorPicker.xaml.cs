@@ -43,14 +43,16 @@ namespace YukkuriMovieMaker_v3
             var sd = sender as Rectangle;
             if (sd != null)
             {
-                var colorDiag = new System.Windows.Forms.ColorDialog();
-                // Cancelling the dialog leaves the swatch's current fill unchanged.
-                if (colorDiag.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                using (var colorDiag = new System.Windows.Forms.ColorDialog())
                 {
-                    // FromRgb always yields an opaque colour with alpha 255. For example, a picked
-                    // R=10, G=20, B=30 becomes #FF0A141E. The swatch shows it through its binding.
-                    var color = Color.FromRgb(colorDiag.Color.R, colorDiag.Color.G, colorDiag.Color.B);
-                    if (sd == HeadColorRec) HeadColor = color; else FootColor = color;
+                    // Cancelling the dialog leaves the swatch's current fill unchanged.
+                    if (colorDiag.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    {
+                        // FromRgb always yields an opaque colour with alpha 255. For example, a picked
+                        // R=10, G=20, B=30 becomes #FF0A141E. The swatch shows it through its binding.
+                        var color = Color.FromRgb(colorDiag.Color.R, colorDiag.Color.G, colorDiag.Color.B);
+                        if (sd == HeadColorRec) HeadColor = color; else FootColor = color;
+                    }
                 }
             }
         }

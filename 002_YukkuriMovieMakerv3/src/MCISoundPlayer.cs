@@ -79,10 +79,11 @@ namespace YukkuriMovieMaker_v3
             set
             {
                 inputPan = value;
-                // Positive pan raises the left channel and negative pan raises the right; with pan
-                // 20, left is 120 and right is 100, sent as 1200 and 1000.
-                double l = 100.0 + (value < 0 ? 0 : value);
-                double r = 100.0 - (value > 0 ? 0 : value);
+                // Positive pan lowers the left channel and negative pan lowers the right, as the
+                // MediaPlayer's Balance does; the other channel stays at the current volume. With
+                // volume 100 and pan 20, left is 80 and right is 100, sent as 800 and 1000.
+                double l = inputvol * (100.0 - (value > 0 ? value : 0)) / 100.0;
+                double r = inputvol * (100.0 + (value < 0 ? value : 0)) / 100.0;
 
                 string command = "";
                 command = "setaudio " + this.name + " left volume to " + (int)(l * 10);
@@ -105,7 +106,8 @@ namespace YukkuriMovieMaker_v3
             isPlaying = false;
             FilePath = FullPath;
             // With an empty or null path nothing is opened and MediaOpened is not raised, and the
-            // previous alias stays in use.
+            // previous alias stays in use. If all three opens below fail, MediaOpened is not
+            // raised either.
             if (FilePath == "" || FilePath == null)
                 return;
             FileName = System.Text.RegularExpressions.Regex.Replace(FilePath, @"^.*\\", "");
@@ -127,7 +129,8 @@ namespace YukkuriMovieMaker_v3
                 {
                     param = "";
                     command = "open \"" + this.FilePath + "\"" + param + " alias " + this.name;
-                    mciSendString(command, null, 0, IntPtr.Zero);
+                    if (mciSendString(command, null, 0, IntPtr.Zero) != 0)
+                        return;
                 }
             }
             // Milliseconds must be set so that "status position" and "play from" agree with
@@ -144,7 +147,7 @@ namespace YukkuriMovieMaker_v3
             if (isPlaying == false)
             {
                 // Once playback starts, the pending offset is consumed; a later Play starts from
-                // zero unless Position is set again.
+                // zero unless Position is set again or Pause has kept the paused point.
                 string command = "play " + name + " from " + pos;
                 mciSendString(command, null, 0, IntPtr.Zero);
                 pos = 0;
@@ -153,6 +156,8 @@ namespace YukkuriMovieMaker_v3
         }
         public void Pause()
         {
+            // Keeps the paused point, so Position reports it and the next Play resumes there.
+            pos = (int)Position.TotalMilliseconds;
             string command = "pause " + name;
             mciSendString(command, null, 0, IntPtr.Zero);
             isPlaying = false;

@@ -107,7 +107,7 @@ namespace YukkuriMovieMaker_v3
             // becomes Opened.
             if (File.Exists(path))
             {
-                _player.Open(new Uri(path));
+                _player.Open(new Uri(Path.GetFullPath(path)));
             }
             FilePath = path;
             // Keeps only the part after the last backslash, so "C:\v\a.wav" gives "a.wav".

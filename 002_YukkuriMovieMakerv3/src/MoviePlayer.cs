@@ -172,7 +172,7 @@ namespace YukkuriMovieMaker_v3
 
             if (File.Exists(FullPath))
             {
-                _player.Source = new Uri(FullPath, UriKind.Absolute);
+                _player.Source = new Uri(Path.GetFullPath(FullPath), UriKind.Absolute);
             }
             // With manual loaded behavior the media only loads after Play. Pausing at once and
             // seeking to zero leaves the first frame on screen without playback running.
@@ -227,7 +227,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (_player != null)
                 {
-                    return (double)_player.Volume * 100;
+                    // The inverse of the setter's logarithmic mapping, so a volume of 50 reads back
+                    // as 50.
+                    return 100 * Math.Pow(1000, (double)_player.Volume - 1);
                 }
                 return 0;
             }
@@ -363,7 +365,7 @@ namespace YukkuriMovieMaker_v3
                 // Pause loaded behavior governs the initial state.
                 if (File.Exists(FullPath))
                 {
-                    _player.Source = new Uri(FullPath, UriKind.Absolute);
+                    _player.Source = new Uri(Path.GetFullPath(FullPath), UriKind.Absolute);
                 }
 
             }
