@@ -86,6 +86,9 @@ namespace YukkuriMovieMaker_v3
                 retText = imeLanguage.GetYomi(text, isYokuyou);
 
             }
+            // CoUninitialize must run on this thread, the one that made the instance, not later
+            // on the finalizer thread.
+            imeLanguage.Dispose();
             SpeakableTextConverterBase.ConvertResult = retText;
             return retText;
         }

@@ -174,12 +174,23 @@ namespace YukkuriMovieMaker_v3.IME
         /// </summary>
         public void Dispose()
         {
-            // The flag is cleared so CoUninitialize runs at most once. It must run on the thread
-            // that called CoInitialize, so there is no finalizer to do it on the finalizer thread.
+            // The flag is cleared so CoUninitialize runs at most once here and the finalizer does
+            // not repeat it. The finalizer runs on its own thread, not the one that called
+            // CoInitialize, so the caller disposes the instance on its own thread.
             if (FInitialized)
             {
                 CoUninitialize();
                 FInitialized = false;
+            }
+        }
+        /// <summary>
+        /// デストラクタ(Disposeほぼ同一処理)
+        /// </summary>
+        ~ImeLanguage()
+        {
+            if (FInitialized)
+            {
+                CoUninitialize();
             }
         }
         /// <summary>
