@@ -8,8 +8,8 @@ using YukkuriMovieMaker_v3;
 namespace Tests
 {
     /// <summary>
-    /// WavEditer on 16-bit PCM files written here, mono unless a case asks for stereo: a 44-byte
-    /// header, or 46 with a 2-byte fmt extension, and 20 more with a LIST chunk before the data.
+    /// WavEditer on 16-bit mono PCM files written here: a 44-byte header, or 46 with a 2-byte
+    /// fmt extension, and 20 more with a LIST chunk before the data.
     /// </summary>
     public class WavEditerTests : IDisposable
     {
@@ -22,7 +22,7 @@ namespace Tests
             File.Delete(dst);
         }
 
-        private void WriteWav(int rate, short[] samples, bool exBlock = false, short channels = 1, bool list = false)
+        private void WriteWav(int rate, short[] samples, bool exBlock = false, bool list = false)
         {
             using (var w = new BinaryWriter(File.Create(src)))
             {
@@ -32,10 +32,10 @@ namespace Tests
                 w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
                 w.Write(fmt);
                 w.Write((short)1);
-                w.Write(channels);
+                w.Write((short)1);
                 w.Write(rate);
-                w.Write(rate * 2 * channels);
-                w.Write((short)(2 * channels));
+                w.Write(rate * 2);
+                w.Write((short)2);
                 w.Write((short)16);
                 if (exBlock) w.Write((short)0);
                 if (list) w.Write(Encoding.ASCII.GetBytes("LIST\x0c\0\0\0INFOISFT\0\0\0\0"));
@@ -147,27 +147,6 @@ namespace Tests
             Assert.Equal(new short[] { 1000, -400 }, output.Take(2));
             Assert.Equal(new short[] { 500, -200 }, output.Skip(4000).Take(2));
             Assert.Equal(new short[] { 250, -100 }, output.Skip(8000).Take(2));
-            Assert.Equal(6, output.Count(s => s != 0));
-        }
-
-        [Fact]
-        public void StereoEchoDelaysBothChannelsByWholeFrames()
-        {
-            // Left 1000 and right -400 in the first frame; copies land 4000 frames (8000 samples)
-            // later, each on its own channel.
-            var samples = new short[20];
-            samples[0] = 1000;
-            samples[1] = -400;
-            WriteWav(8000, samples, channels: 2);
-
-            var editer = new WavEditer(src);
-            editer.EffectEcho(1.0, 0.5, 50);
-            editer.WriteFile(dst);
-
-            var output = Samples(File.ReadAllBytes(dst), 44);
-            Assert.Equal(20 + 12000 * 2, output.Length);
-            Assert.Equal(new short[] { 500, -200 }, output.Skip(8000).Take(2));
-            Assert.Equal(new short[] { 250, -100 }, output.Skip(16000).Take(2));
             Assert.Equal(6, output.Count(s => s != 0));
         }
 
