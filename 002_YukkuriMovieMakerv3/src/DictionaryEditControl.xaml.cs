@@ -12,7 +12,7 @@ namespace YukkuriMovieMaker_v3
 
         public static readonly DependencyProperty VolumeProperty =
             DependencyProperty.Register("Volume", typeof(double), typeof(DictionaryEditControl)
-                , new PropertyMetadata((double)1d));
+                , new PropertyMetadata(1d));
 
         public double Volume
         {

@@ -22,7 +22,7 @@ namespace YukkuriMovieMaker_v3
 
         public static readonly DependencyProperty VolumeProperty =
             DependencyProperty.Register("Volume", typeof(double), typeof(SingleDictionaryEditor)
-                , new PropertyMetadata((double)1d));
+                , new PropertyMetadata(1d));
 
         public double Volume
         {
