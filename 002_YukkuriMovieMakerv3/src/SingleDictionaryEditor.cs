@@ -71,21 +71,21 @@ namespace YukkuriMovieMaker_v3
         private void DicDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var DicDataGrid = (DataGrid)sender;
-            var f1 = false;
-            var f2 = false;
-            var f3 = false;
+            var hasSelection = false;
+            var canMoveUp = false;
+            var canMoveDown = false;
 
             if (DicDataGrid.SelectedIndex != -1)
             {
-                f1 = true;
+                hasSelection = true;
             }
             if (DicDataGrid.SelectedIndex != -1 && DicDataGrid.SelectedIndex > 0)
             {
-                f2 = true;
+                canMoveUp = true;
             }
             if (DicDataGrid.SelectedIndex != -1 && DicDataGrid.SelectedIndex < DicDataGrid.Items.Count - 1)
             {
-                f3 = true;
+                canMoveDown = true;
             }
             if (DicDataGrid.SelectedItem != null)
             {
@@ -93,10 +93,10 @@ namespace YukkuriMovieMaker_v3
                 this.DicTo.Text = ((WordPair)DicDataGrid.SelectedItem).To;
                 this.Bikou.Text = ((WordPair)DicDataGrid.SelectedItem).Bikou;
             }
-            this.DicApply.IsEnabled = f1;
-            this.DicDelete.IsEnabled = f1;
-            this.DicUp.IsEnabled = f2;
-            this.DicDown.IsEnabled = f3;
+            this.DicApply.IsEnabled = hasSelection;
+            this.DicDelete.IsEnabled = hasSelection;
+            this.DicUp.IsEnabled = canMoveUp;
+            this.DicDown.IsEnabled = canMoveDown;
         }
         #endregion
         #region GetDic
@@ -120,7 +120,7 @@ namespace YukkuriMovieMaker_v3
             var b = (Button)sender;
             TextBox dicFrom = null, dicTo = null, bikou = null;
             DataGrid dataGrid = null; ObservableCollection<WordPair> dicList = null;
-            var i = this.DicButtonSelector2.SelectedIndex;
+            var addPosition = this.DicButtonSelector2.SelectedIndex;
 
             if (GetDic(b, ref dicFrom, ref dicTo, ref bikou, ref dataGrid, ref dicList) == false) return;
             if (dicFrom.Text == "")
@@ -312,20 +312,20 @@ namespace YukkuriMovieMaker_v3
                         // The index is read before the removal so the new pair goes back into the
                         // same row and the list order is kept. Remove matches the first equal
                         // item, which is the same object here unless WordPair overrides Equals.
-                        var o = dicList.IndexOf(removeOverrideWord);
+                        var index = dicList.IndexOf(removeOverrideWord);
                         dicList.Remove(removeOverrideWord);
-                        dicList.Insert(o, new WordPair{ From=dicFrom.Text, To=dicTo.Text, Bikou=bikou.Text});
+                        dicList.Insert(index, new WordPair{ From=dicFrom.Text, To=dicTo.Text, Bikou=bikou.Text});
                     }
                 }
                 else
                 {
                     // The index follows the order of the items in DicButtonSelector2: 0 is the
                     // top, 1 is below the selected row, and anything else is the end.
-                    if (i == 0)
+                    if (addPosition == 0)
                     {
                         dicList.Insert(0, new WordPair { From = dicFrom.Text, To = dicTo.Text, Bikou = bikou.Text });
                     }
-                    else if (i == 1)
+                    else if (addPosition == 1)
                     {
                         // With no row selected, SelectedIndex is -1, so this inserts at 0. It then
                         // behaves the same as "先頭に追加".
