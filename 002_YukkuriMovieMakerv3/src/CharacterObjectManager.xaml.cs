@@ -248,10 +248,10 @@ namespace YukkuriMovieMaker_v3
             {
                 foreach (var i in FaceSetData.SelectedItems)
                 {
-                    COAllPartsSet alpartsSet = i as COAllPartsSet;
-                    if (alpartsSet != null)
+                    COAllPartsSet partsSet = i as COAllPartsSet;
+                    if (partsSet != null)
                     {
-                        Parts.Add(alpartsSet);
+                        Parts.Add(partsSet);
                     }
                 }
             }
@@ -259,10 +259,10 @@ namespace YukkuriMovieMaker_v3
             {
                 foreach (var i in FaceSetData.Items)
                 {
-                    COAllPartsSet alpartsSet = i as COAllPartsSet;
-                    if (alpartsSet != null)
+                    COAllPartsSet partsSet = i as COAllPartsSet;
+                    if (partsSet != null)
                     {
-                        Parts.Add(alpartsSet);
+                        Parts.Add(partsSet);
                     }
                 }
             }
@@ -273,13 +273,13 @@ namespace YukkuriMovieMaker_v3
                 // The export runs on a background Task. Every UI change and every message box is
                 // marshalled back through the Dispatcher. The setting values are read now and
                 // boxed, so later UI edits do not affect the task.
-                Task y = new Task(x =>
+                Task exportTask = new Task(x =>
                 {
                     try
                     {
-                        object[] DatationByTask = (object[])x;
-                        createNonAnimationAllParts((Sozai)DatationByTask[0], (List<COAllPartsSet>)DatationByTask[1],
-                            (int)DatationByTask[2], (bool)DatationByTask[3], (bool)DatationByTask[4]);
+                        object[] taskArgs = (object[])x;
+                        createNonAnimationAllParts((Sozai)taskArgs[0], (List<COAllPartsSet>)taskArgs[1],
+                            (int)taskArgs[2], (bool)taskArgs[3], (bool)taskArgs[4]);
                     }
                     catch (Exception ex)
                     {
@@ -290,7 +290,7 @@ namespace YukkuriMovieMaker_v3
                 }, new object[] { sozai, Parts, OutputIndex, IgnoreSetTxt, IgnoreExistedFile });
                 // The continuation runs whether the export finished, failed or was cancelled. It
                 // resets the overlay and both flags.
-                y.ContinueWith(x =>
+                exportTask.ContinueWith(x =>
                 {
                     Application.Current.Dispatcher.Invoke((Action)(() => {
                         outputButton.IsEnabled = true;
@@ -302,7 +302,7 @@ namespace YukkuriMovieMaker_v3
                     }));
                 });
                 this.taskStarted = true;
-                y.Start();
+                exportTask.Start();
             }
         }
 
@@ -388,7 +388,7 @@ namespace YukkuriMovieMaker_v3
                             // Writes one part as its name plus a two-digit number, with "-"
                             // between parts. A null part is left out entirely. For example, Face 3
                             // and Eye 12 with everything else null give "顔03-目12".
-                            Action<string, double?> action = (string pname, double? pnum) =>
+                            Action<string, double?> writePart = (string pname, double? pnum) =>
                             {
                                 if (pnum != null)
                                 {
@@ -400,13 +400,13 @@ namespace YukkuriMovieMaker_v3
                                     isFirst = false;
                                 }
                             };
-                            action("顔", set.Face);
-                            action("眉", set.Eyebrow);
-                            action("目", set.Eye);
-                            action("口", set.Mouth);
-                            action("体", set.Body);
-                            action("後", set.Back);
-                            action("他", set.Etc);
+                            writePart("顔", set.Face);
+                            writePart("眉", set.Eyebrow);
+                            writePart("目", set.Eye);
+                            writePart("口", set.Mouth);
+                            writePart("体", set.Body);
+                            writePart("後", set.Back);
+                            writePart("他", set.Etc);
                             sw.Write("\r\n");
                             filenum++;
                         }
@@ -573,7 +573,7 @@ namespace YukkuriMovieMaker_v3
                     }));
                     var bitmaps = new Dictionary<CharacterObjectPlayer.AnimationResult, System.Drawing.Bitmap>();
                     int eyebrowY = 0;
-                    bool intval = true;
+                    bool drawEyebrowLayer = true;
                     int maxWidth = 0;
                     int maxHeight = 0;
                     foreach (var x in partslist)
@@ -595,10 +595,10 @@ namespace YukkuriMovieMaker_v3
                                 }
                                 if ((y.Info & CharacterObjectPlayer.AnimationResult.AdditionalInfo.HasMayu) == CharacterObjectPlayer.AnimationResult.AdditionalInfo.HasMayu)
                                 {
-                                    // If any part carries HasMayu, intval becomes false, and the
-                                    // separate 眉 layer is skipped in the drawing pass so the
-                                    // eyebrows are not drawn twice.
-                                    intval = false;
+                                    // If any part carries HasMayu, drawEyebrowLayer becomes false,
+                                    // and the separate 眉 layer is skipped in the drawing pass so
+                                    // the eyebrows are not drawn twice.
+                                    drawEyebrowLayer = false;
                                 }
                                 if (maxWidth < width)
                                 {
@@ -626,7 +626,7 @@ namespace YukkuriMovieMaker_v3
                                 hoseiY = eyebrowY;
                                 break;
                             case "眉":
-                                if (intval == false)
+                                if (drawEyebrowLayer == false)
                                 {
                                     continue;
                                 }
