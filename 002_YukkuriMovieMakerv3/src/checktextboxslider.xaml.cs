@@ -186,22 +186,22 @@ namespace YukkuriMovieMaker_v3
         /// rebuilt with the new format. The null check covers a change arriving before the named
         /// parts exist.
         /// </summary>
-        private static void onTextFormatChanged(DependencyObject value, DependencyPropertyChangedEventArgs e)
+        private static void onTextFormatChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            CheckTextboxSlider slider = value as CheckTextboxSlider;
-            if (slider != null && slider.DetTextbox != null)
+            CheckTextboxSlider cts = d as CheckTextboxSlider;
+            if (cts != null && cts.DetTextbox != null)
             {
                 Binding b = new Binding("Value");
                 b.ElementName = "slider";
                 b.StringFormat = (string)e.NewValue;
                 b.Mode = BindingMode.TwoWay;
-                slider.DetTextbox.SetBinding(TextBox.TextProperty, b);
+                cts.DetTextbox.SetBinding(TextBox.TextProperty, b);
 
                 Binding b2 = new Binding("Value");
                 b2.ElementName = "slider2";
                 b2.StringFormat = (string)e.NewValue;
                 b2.Mode = BindingMode.TwoWay;
-                slider.DetTextbox2.SetBinding(TextBox.TextProperty, b2);
+                cts.DetTextbox2.SetBinding(TextBox.TextProperty, b2);
             }
         }
 
