@@ -162,8 +162,8 @@ namespace YukkuriMovieMaker_v3.IME
             // CoInitialize returns S_OK when this call initialized COM on the thread, and S_FALSE
             // when COM was already initialized there; both add a count that Dispose must balance
             // with CoUninitialize. A failure leaves FInitialized false.
-            int val = CoInitialize(IntPtr.Zero);
-            if (val == S_OK || val == S_FALSE)
+            int hr = CoInitialize(IntPtr.Zero);
+            if (hr == S_OK || hr == S_FALSE)
             {
                 FInitialized = true;
             }
@@ -206,10 +206,10 @@ namespace YukkuriMovieMaker_v3.IME
             string answer = string.Empty;//戻り値用
             Guid GUID_MSIME_JAPAN;
             //clsidからGUIDを取得
-            int arg = CLSIDFromString("MSIME.Japan", out GUID_MSIME_JAPAN);
+            int hr = CLSIDFromString("MSIME.Japan", out GUID_MSIME_JAPAN);
             // Every failure path returns the input unchanged after Dispose. The first failure
             // therefore ends this instance's COM initialization.
-            if (arg != S_OK)//失敗はCoUninitialize
+            if (hr != S_OK)//失敗はCoUninitialize
             {
                 Dispose();
                 return str;
@@ -220,8 +220,8 @@ namespace YukkuriMovieMaker_v3.IME
             Guid iid = new Guid("019F7152-E6DB-11D0-83C3-00C04FDDB82E ");
             IntPtr ppv;
             //IMEオブジェクトを取得するための処理
-            arg = CoCreateInstance(GUID_MSIME_JAPAN, IntPtr.Zero, CLSCTX_SERVER, iid, out ppv);
-            if (arg != S_OK)//失敗はCoUninitialize
+            hr = CoCreateInstance(GUID_MSIME_JAPAN, IntPtr.Zero, CLSCTX_SERVER, iid, out ppv);
+            if (hr != S_OK)//失敗はCoUninitialize
             {
                 Dispose();
                 return str;
@@ -241,8 +241,8 @@ namespace YukkuriMovieMaker_v3.IME
 
             // Open must succeed before GetJMorphResult. Once it has, Close is called on every
             // path.
-            arg = IFELang.Open();//失敗はCoUninitialize
-            if (arg != S_OK)
+            hr = IFELang.Open();//失敗はCoUninitialize
+            if (hr != S_OK)
             {
                 Dispose();
                 return str;
@@ -252,9 +252,9 @@ namespace YukkuriMovieMaker_v3.IME
             IntPtr ppOutput;
             //読み仮名取得処理
             //                mode        cmode             ucchSource          szSource            pWDD        ppResult
-            arg = IFELang.GetJMorphResult(FELANG_REQ_REV, FELANG_CMODE_MONORUBY | FELANG_CMODE_HALFWIDTHOUT | FELANG_CMODE_PINYIN | FELANG_CMODE_NOINVISIBLECHAR, str.Length, str, System.IntPtr.Zero, out ppOutput);
+            hr = IFELang.GetJMorphResult(FELANG_REQ_REV, FELANG_CMODE_MONORUBY | FELANG_CMODE_HALFWIDTHOUT | FELANG_CMODE_PINYIN | FELANG_CMODE_NOINVISIBLECHAR, str.Length, str, System.IntPtr.Zero, out ppOutput);
             // A null result block counts as failure even when S_OK is returned.
-            if (arg != S_OK || ppOutput == System.IntPtr.Zero)
+            if (hr != S_OK || ppOutput == System.IntPtr.Zero)
             {
                 IFELang.Close();
                 Dispose();
@@ -282,17 +282,17 @@ namespace YukkuriMovieMaker_v3.IME
             foreach (var w in wddArray)
             {
                 //読みと表記を取得
-                string s = "";
-                string d = "";
+                string readingText = "";
+                string outputText = "";
                 // A segment whose offset plus length runs past the end of answer stays "", rather
                 // than throwing.
                 if (answer.Length >= w.OffsetOfReadingString + w.NumberOfPtchRead)
                 {
-                    s = answer.Substring((int)w.OffsetOfReadingString, (int)w.NumberOfPtchRead);
+                    readingText = answer.Substring((int)w.OffsetOfReadingString, (int)w.NumberOfPtchRead);
                 }
                 if (answer.Length >= w.OffsetOfOutputString + w.NumberOfPtchDisp)
                 {
-                    d = answer.Substring((int)w.OffsetOfOutputString, (int)w.NumberOfPtchDisp);
+                    outputText = answer.Substring((int)w.OffsetOfOutputString, (int)w.NumberOfPtchDisp);
                 }
                 // With isYokuyou, every word is prefixed with "/", except part-of-speech 0, which
                 // gets "+".
@@ -301,18 +301,19 @@ namespace YukkuriMovieMaker_v3.IME
                 // becomes "こんにちわ".
                 if (w.PartOfSpeech == 0)
                 {
-                    d = Regex.Replace(d, @"は", "わ");
+                    outputText = Regex.Replace(outputText, @"は", "わ");
                 }
 
                 // The pattern matches exactly one character. A single hiragana or punctuation mark
-                // keeps d in hiragana; longer s, such as "あい", sends d through the katakana table.
-                if (AppSetting.GetInstance().IsUnifyToHiragana == false && !Regex.IsMatch(s, "^[あ-んー、。！？\\!\\?]$"))
+                // keeps outputText in hiragana; a longer readingText, such as "あい", sends
+                // outputText through the katakana table.
+                if (AppSetting.GetInstance().IsUnifyToHiragana == false && !Regex.IsMatch(readingText, "^[あ-んー、。！？\\!\\?]$"))
                 {
                     // One Regex.Replace pass per table pair. None of these kana are regex
                     // metacharacters, so each pattern matches literally.
                     foreach (var kana in hiraganaToKatakana)
                     {
-                        d = Regex.Replace(d, kana[0], kana[1]);
+                        outputText = Regex.Replace(outputText, kana[0], kana[1]);
                     }
                 }
 
@@ -324,7 +325,7 @@ namespace YukkuriMovieMaker_v3.IME
                     prefix = isYokuyou ? "+" : "";
                 }
 
-                readWord = readWord + prefix + d;
+                readWord = readWord + prefix + outputText;
 
             }
             // Half-width 、 。 ー from the half-width output mode are turned back to full width.
