@@ -15,9 +15,9 @@ namespace YukkuriMovieMaker_v3
     {
         public event EventHandler MediaOpened;
         [DllImport("winmm.dll")]
-        private static extern int mciSendString(string s1, System.Text.StringBuilder s2, int i1, IntPtr i2);
+        private static extern int mciSendString(string command, System.Text.StringBuilder buffer, int bufferSize, IntPtr hwndCallback);
         [DllImport("winmm.dll")]
-        private static extern int mciGetErrorString(int i1, System.Text.StringBuilder s2, int i2);
+        private static extern int mciGetErrorString(int errorCode, System.Text.StringBuilder buffer, int bufferSize);
 
 
         string name = null;
