@@ -20,10 +20,10 @@ namespace YukkuriMovieMaker_v3
         /// and checkbox are converted again with the new default.
         /// </summary>
         public static readonly DependencyProperty DefValueProperty = DependencyProperty.Register(nameof(DefValue), typeof(Color), typeof(TransparentableColorPicker), new FrameworkPropertyMetadata(Colors.White, (sender, args) => { 
-            var t = (sender as TransparentableColorPicker); 
-            t.transparentableColorToBoolConverter.Default= (Color)args.NewValue; 
-            t.transparentableColorToBrushConverter.Default = (Color)args.NewValue; 
-            t.StackPanel_Loaded(null, null); 
+            var picker = (sender as TransparentableColorPicker); 
+            picker.transparentableColorToBoolConverter.Default= (Color)args.NewValue; 
+            picker.transparentableColorToBrushConverter.Default = (Color)args.NewValue; 
+            picker.StackPanel_Loaded(null, null); 
         }));
         public Color Value { get => (Color)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
         public Color DefValue { get => (Color)GetValue(DefValueProperty); set => SetValue(DefValueProperty, value); }
@@ -127,10 +127,10 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         private void rectangle_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            var color = new System.Windows.Forms.ColorDialog();
-            if(color.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            var dialog = new System.Windows.Forms.ColorDialog();
+            if(dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                ((Rectangle)sender).Fill = new SolidColorBrush(Color.FromRgb(color.Color.R, color.Color.G, color.Color.B));
+                ((Rectangle)sender).Fill = new SolidColorBrush(Color.FromRgb(dialog.Color.R, dialog.Color.G, dialog.Color.B));
             }
         }
     }
