@@ -53,10 +53,10 @@ namespace YukkuriMovieMaker_v3
             {
                 int delete = Meters.Count - ((int)(this.ActualWidth / 100.0) + 1);
                 var range = Meters.GetRange(Meters.Count - 1 - delete, delete);
-                foreach (var i in range)
+                foreach (var meter in range)
                 {
-                    body.Children.Remove(i);
-                    Meters.Remove(i);
+                    body.Children.Remove(meter);
+                    Meters.Remove(meter);
                 }
             }
             // Labels are rewritten after every resize because newly added ticks start out empty.
