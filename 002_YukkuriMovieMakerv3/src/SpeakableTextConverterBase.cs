@@ -1349,7 +1349,7 @@ new []{"y","イ"},
                 // Used to turn a small kana that cannot join the kana before it into its full-size
                 // form. A small tsu becomes '、', a short pause. Any other match gives an empty
                 // string.
-                MatchEvaluator hiragana = delegate(Match match)
+                MatchEvaluator toFullSizeKana = delegate(Match match)
                 {
                     switch (match.Value)
                     {
@@ -1452,19 +1452,19 @@ new []{"y","イ"},
                     newText = Regex.Replace(newText, "[+/_;]+(?=[ぁぃぅぇぉゃゅょァィゥェォャュョ])", "");
 
                     // Small ゃ and ょ are only valid after an i-row consonant kana or ゜.
-                    newText = Regex.Replace(newText, @"(?<![きしちにひみりぎじぴびキシチニヒミリギジピビ゜])[ゃょャョ]", hiragana);
+                    newText = Regex.Replace(newText, @"(?<![きしちにひみりぎじぴびキシチニヒミリギジピビ゜])[ゃょャョ]", toFullSizeKana);
 
-                    newText = Regex.Replace(newText, @"(?<![きしちにひみりぎじぴびキシチニヒミリギジピビでてデテ゜])[ゅュ]", hiragana);
+                    newText = Regex.Replace(newText, @"(?<![きしちにひみりぎじぴびキシチニヒミリギジピビでてデテ゜])[ゅュ]", toFullSizeKana);
 
-                    newText = Regex.Replace(newText, @"(?<![つふツフ])[ぁァ]", hiragana);
+                    newText = Regex.Replace(newText, @"(?<![つふツフ])[ぁァ]", toFullSizeKana);
 
-                    newText = Regex.Replace(newText, @"(?<![うつすてふずでウツステフズデ])[ぃィ]", hiragana);
+                    newText = Regex.Replace(newText, @"(?<![うつすてふずでウツステフズデ])[ぃィ]", toFullSizeKana);
 
-                    newText = Regex.Replace(newText, @"(?<![とどトド])[ぅゥ]", hiragana);
+                    newText = Regex.Replace(newText, @"(?<![とどトド])[ぅゥ]", toFullSizeKana);
 
-                    newText = Regex.Replace(newText, @"(?<![うきしちつにひみりぎじぴびウキシチツニヒミリギジピビうつふウツフいイ゜])[ぇェ]", hiragana);
+                    newText = Regex.Replace(newText, @"(?<![うきしちつにひみりぎじぴびウキシチツニヒミリギジピビうつふウツフいイ゜])[ぇェ]", toFullSizeKana);
 
-                    newText = Regex.Replace(newText, @"(?<![うつふウツフ])[ぉォ]", hiragana);
+                    newText = Regex.Replace(newText, @"(?<![うつふウツフ])[ぉォ]", toFullSizeKana);
 
                     // A sokuon cannot be followed by a pause. A sokuon that ends the text, or
                     // stands before another sokuon or punctuation, becomes '、'.
@@ -1473,7 +1473,7 @@ new []{"y","イ"},
 
                     newText = Regex.Replace(newText, @"[っッ](?=[っッ、。,])", "、");
 
-                    newText = Regex.Replace(newText, @"[ゎゕヮヵ]", hiragana);
+                    newText = Regex.Replace(newText, @"[ゎゕヮヵ]", toFullSizeKana);
 
                     newText = Regex.Replace(newText, "　", " ");
 
@@ -1552,9 +1552,9 @@ new []{"y","イ"},
                 }
                 else
                 {
-                    foreach (var q in patterns2)
+                    foreach (var rule in patterns2)
                     {
-                        newText = Regex.Replace(newText, q, "", RegexOptions.IgnoreCase);
+                        newText = Regex.Replace(newText, rule, "", RegexOptions.IgnoreCase);
                     }
                 }
 
