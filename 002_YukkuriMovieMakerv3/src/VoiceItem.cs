@@ -854,29 +854,29 @@ namespace YukkuriMovieMaker_v3
             }
             // Synthesis path. Without a character there is no voice API or argument to use, so the
             // method returns early and leaves the previous VoiceSpan and file in place.
-            var vc = VoiceCreatorCreater.Create(Character.Voice.API);
-            string ok = Hatsuon;
+            var creator = VoiceCreatorCreater.Create(Character.Voice.API);
+            string text = Hatsuon;
             // Text the engine cannot speak is converted first. The converted text is written back
             // through PropertySetter under the name "Hatsuon", so the stored pronunciation matches
             // what was actually rendered.
-            if (!vc.IsSpeakableText(Character.Voice.Arg, ok))
+            if (!creator.IsSpeakableText(Character.Voice.Arg, text))
             {
-                ok = vc.ConvertText(ok, Character.Voice.Arg, AppSetting.GetInstance().IsYokuyou, SpeakableTextConverterCreater.Create(AppSetting.GetInstance().SpeakableTextConverter));
+                text = creator.ConvertText(text, Character.Voice.Arg, AppSetting.GetInstance().IsYokuyou, SpeakableTextConverterCreater.Create(AppSetting.GetInstance().SpeakableTextConverter));
                 PropertySetter(x =>
                 {
                     hatsuon = x;
                     OnPropertyChanged("Hatsuon");
-                }, hatsuon, ok, "Hatsuon");
+                }, hatsuon, text, "Hatsuon");
             }
             // An empty result renders nothing. VoiceSpan, ItemEnd and VoiceFilePath keep their old
             // values.
-            if (ok == "")
+            if (text == "")
             {
                 return;
             }
             // Item values override the character's defaults only when they are set. The echo
             // values reach the engine only while UseEcho is on, and null means no echo.
-            var voi = new VoiceParameter
+            var parameter = new VoiceParameter
             {
                 EchoRate = UseEcho ? EchoRate : (int?)null,
                 EchoSpan = UseEcho ? EchoSpan : (double?)null,
@@ -901,7 +901,7 @@ namespace YukkuriMovieMaker_v3
                     // open failure moves on to the next i.
                     if(File.Exists(fileName))
                     {
-                        var isUsing = true;
+                        var isWritable = true;
                         try
                         {
                             using var fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
@@ -909,9 +909,9 @@ namespace YukkuriMovieMaker_v3
                         }
                         catch
                         {
-                            isUsing = false;
+                            isWritable = false;
                         }
-                        if(isUsing)
+                        if(isWritable)
                         {
                             break;
                         }
@@ -923,15 +923,15 @@ namespace YukkuriMovieMaker_v3
                 }
                 i++;
             }
-            var vic = vc.CreateVoice(Character.Voice.Arg, voi, ok, fileName);
-            voiceSpan = vic.VoiceLength;
+            var voice = creator.CreateVoice(Character.Voice.Arg, parameter, text, fileName);
+            voiceSpan = voice.VoiceLength;
             // Same snapping rule as in the file branch, using the interval through the property.
             if(voiceSpan.TotalSeconds == 0 || (ItemOffset.TotalSeconds == 0 && isVoiceSnapped))
             {
-                ItemEnd = vic.VoiceLength + VoiceInterval;
+                ItemEnd = voice.VoiceLength + VoiceInterval;
             }
               
-            voiceFilePath = vic.FilePath;
+            voiceFilePath = voice.FilePath;
             OnPropertyChanged("VoiceSpan");
             OnPropertyChanged("SnapLength");
         }
