@@ -56,7 +56,7 @@ namespace YukkuriMovieMaker_v3
                 long length = 0;
                 IGraphBuilder graph = null;
                 ISampleGrabber grabber = null;
-                IBaseFilter vr = null;
+                IBaseFilter renderer = null;
                 IBaseFilter sourceFilter = null;
                 try
                 {
@@ -86,45 +86,45 @@ namespace YukkuriMovieMaker_v3
                     grabber.SetBufferSamples(true);
 
                     graph.AddFilter((IBaseFilter)grabber, "SampleGrabber");
-                    var p0 = DsFindPin.ByDirection(sourceFilter, PinDirection.Output, 0);
-                    var p1 = DsFindPin.ByDirection((IBaseFilter)grabber, PinDirection.Input, 0);
+                    var outPin = DsFindPin.ByDirection(sourceFilter, PinDirection.Output, 0);
+                    var inPin = DsFindPin.ByDirection((IBaseFilter)grabber, PinDirection.Input, 0);
                     try
                     {
                         // A failed connection is ignored; the values stay zero and the later
                         // fallbacks fill them.
-                        graph.Connect(p0, p1);
+                        graph.Connect(outPin, inPin);
                     }
                     catch { }
-                    if (p0 != null)
+                    if (outPin != null)
                     {
-                        // Pins are released here because p0 and p1 are reassigned for the second
-                        // connection.
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(p0);
+                        // Pins are released here because outPin and inPin are reassigned for the
+                        // second connection.
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(outPin);
                     }
-                    if (p1 != null)
+                    if (inPin != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(p1);
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(inPin);
                     }
 
                     // The null renderer discards the frames, so building the graph shows no
                     // window.
-                    vr = (IBaseFilter)new NullRenderer();
+                    renderer = (IBaseFilter)new NullRenderer();
 
-                    graph.AddFilter(vr, "Renderer");
-                    p0 = DsFindPin.ByDirection((IBaseFilter)grabber, PinDirection.Output, 0);
-                    p1 = DsFindPin.ByDirection(vr, PinDirection.Input, 0);
+                    graph.AddFilter(renderer, "Renderer");
+                    outPin = DsFindPin.ByDirection((IBaseFilter)grabber, PinDirection.Output, 0);
+                    inPin = DsFindPin.ByDirection(renderer, PinDirection.Input, 0);
                     try
                     {
-                        graph.Connect(p0, p1);
+                        graph.Connect(outPin, inPin);
                     }
                     catch { }
-                    if (p0 != null)
+                    if (outPin != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(p0);
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(outPin);
                     }
-                    if (p1 != null)
+                    if (inPin != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(p1);
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(inPin);
                     }
 
                     AMMediaType media = new AMMediaType();
@@ -189,9 +189,9 @@ namespace YukkuriMovieMaker_v3
                 finally
                 {
                     // Filters are released before the graph that holds them.
-                    if (vr != null)
+                    if (renderer != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(vr);
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(renderer);
                     }
                     if (grabber != null)
                     {
@@ -213,22 +213,22 @@ namespace YukkuriMovieMaker_v3
                     // MCI APIを使用して情報の取得を試みる
                     try
                     {
-                        int i;
+                        int openResult;
 
                         // Device types are tried in turn; the last open has no type so MCI chooses
                         // by extension. If every open fails, the status commands below fail and
                         // leave their values at zero.
                         string command = $"open \"{filePath}\" type Mpegvideo2 alias videoitem";
-                        i = mciSendString(command, null, 0, IntPtr.Zero);
-                        if (i != 0)
+                        openResult = mciSendString(command, null, 0, IntPtr.Zero);
+                        if (openResult != 0)
                         {
                             command = $"open \"{filePath}\" type Mpegvideo alias videoitem";
-                            i = mciSendString(command, null, 0, IntPtr.Zero);
-                            if (i != 0)
+                            openResult = mciSendString(command, null, 0, IntPtr.Zero);
+                            if (openResult != 0)
                             {
                                 command = $"open \"{filePath}\" type AVIVideo alias videoitem";
-                                i = mciSendString(command, null, 0, IntPtr.Zero);
-                                if (i != 0)
+                                openResult = mciSendString(command, null, 0, IntPtr.Zero);
+                                if (openResult != 0)
                                 {
                                     command = $"open \"{filePath}\" alias videoitem";
                                     mciSendString(command, null, 0, IntPtr.Zero);
@@ -241,17 +241,17 @@ namespace YukkuriMovieMaker_v3
                             StringBuilder buff = new StringBuilder(128);
                             string cmd = "status videoitem nominal frame rate";
 
-                            int flag = mciSendString(cmd, buff, buff.Capacity, IntPtr.Zero);
+                            int result = mciSendString(cmd, buff, buff.Capacity, IntPtr.Zero);
 
-                            if (flag == 0)
+                            if (result == 0)
                             {
                                 // MCI gives the nominal rate in frames per 1000 seconds, e.g.
                                 // 29970 becomes 29.97.
-                                double slow = int.Parse(buff.ToString()) / 1000.0;
+                                double nominalFps = int.Parse(buff.ToString()) / 1000.0;
                                 // 16.67のはずが16.666666666666666
-                                double a = Math.Round(slow, 2, MidpointRounding.ToEven);
-                                if (a > 0)
-                                    fps = fps == 0 ? a : fps;
+                                double rounded = Math.Round(nominalFps, 2, MidpointRounding.ToEven);
+                                if (rounded > 0)
+                                    fps = fps == 0 ? rounded : fps;
                             }
                         }
 
@@ -260,8 +260,8 @@ namespace YukkuriMovieMaker_v3
                             StringBuilder buff = new StringBuilder(128);
 
                             string cmd = "where videoitem source";
-                            int flag = mciSendString(cmd, buff, buff.Capacity, IntPtr.Zero);
-                            if (flag == 0)
+                            int result = mciSendString(cmd, buff, buff.Capacity, IntPtr.Zero);
+                            if (result == 0)
                             {
                                 // The reply is "x y width height", so only a four-part reply is
                                 // used; text that does not parse leaves zero.
@@ -288,11 +288,11 @@ namespace YukkuriMovieMaker_v3
                             string cmd = "set videoitem format milliseconds";
                             mciSendString(cmd, null, 0, IntPtr.Zero);
                             cmd = "status videoitem length";
-                            int flag = mciSendString(cmd, buff, buff.Capacity, IntPtr.Zero);
-                            if (flag == 0)
+                            int result = mciSendString(cmd, buff, buff.Capacity, IntPtr.Zero);
+                            if (result == 0)
                             {
-                                long.TryParse(buff.ToString(), out var l);
-                                length = length == 0 ? l * 10000 : length;
+                                long.TryParse(buff.ToString(), out var milliseconds);
+                                length = length == 0 ? milliseconds * 10000 : length;
                             }
                         }
                     }
@@ -309,20 +309,20 @@ namespace YukkuriMovieMaker_v3
                 if (width != 0 || height != 0 || fps != 0 || length != 0)
                 {
                     //初回以外は記録しておく値を使用するようにする
-                    var s = new VideoStatus()
+                    var status = new VideoStatus()
                     {
                         Width = width,
                         Heignt = height,
                         FPS = fps,
                         Length = TimelineUtil.NanoSecondsToTimeSpan(length)
                     };
-                    statusDic[filePath] = s;
+                    statusDic[filePath] = status;
 
-                    return s;
+                    return status;
                 }
                 else
                 {
-                    var s = new VideoStatus()
+                    var status = new VideoStatus()
                     {
                         Width = 0,
                         Heignt = 0,
@@ -331,8 +331,8 @@ namespace YukkuriMovieMaker_v3
                     };
                     // An all-zero result is cached as well, so a file nothing could read is not
                     // probed again until RefreshStatus.
-                    statusDic[filePath] = s;
-                    return s;
+                    statusDic[filePath] = status;
+                    return status;
                 }
             }));
         }
