@@ -598,19 +598,19 @@ namespace YukkuriMovieMaker_v3
         }
 
         //XMLで無効な文字を表す文字参照を削除する
-        public static string removeUnjustString(System.Text.RegularExpressions.Match x)
+        public static string removeUnjustString(System.Text.RegularExpressions.Match match)
         {
             // The "&#x" prefix and the ";" are stripped, leaving only the hex digits. For example,
             // "&#x41;" becomes "41", which parses to 65.
-            string y = System.Text.RegularExpressions.Regex.Replace(x.Value, "(&#x|;)","");
-            int yn = Convert.ToInt32(y, 16);
+            string hex = System.Text.RegularExpressions.Regex.Replace(match.Value, "(&#x|;)","");
+            int code = Convert.ToInt32(hex, 16);
             // Only tab, line feed, carriage return and the ranges listed here are characters XML
             // allows. For example, "&#x41;" gives 65, which is kept. "&#x1F;" gives 31, which is
             // outside every range, so the reference is removed before the XmlSerializer would
             // reject the document.
-            if (yn == 9 || yn == 10 || yn == 13 || (32 <= yn && yn <= 55295) || (57344 <= yn && yn <= 65533) || (65536 <= yn && yn <= 1114111 ))
+            if (code == 9 || code == 10 || code == 13 || (32 <= code && code <= 55295) || (57344 <= code && code <= 65533) || (65536 <= code && code <= 1114111 ))
             {
-                return x.Value;
+                return match.Value;
             }
             else
             {
@@ -1544,70 +1544,70 @@ namespace YukkuriMovieMaker_v3
         /// <returns></returns>
         static FaceSetSetting XmlElement2FaceSetSetting(XmlElement xml)
         {
-            FaceSetSetting d = new FaceSetSetting();
+            FaceSetSetting setting = new FaceSetSetting();
             foreach (XmlElement x in xml.ChildNodes)
             {
                 switch (x.Name)
                 {
                     case "Face":
-                        d.Face = double.Parse(x.InnerText);
+                        setting.Face = double.Parse(x.InnerText);
                         break;
                     case "Eye":
-                        d.Eye = double.Parse(x.InnerText);
+                        setting.Eye = double.Parse(x.InnerText);
                         break;
                     case "Eyebrow":
-                        d.Mayu = double.Parse(x.InnerText);
+                        setting.Mayu = double.Parse(x.InnerText);
                         break;
                     case "Mouth":
-                        d.Mouth = double.Parse(x.InnerText);
+                        setting.Mouth = double.Parse(x.InnerText);
                         break;
                     case "Body":
-                        d.Body = double.Parse(x.InnerText);
+                        setting.Body = double.Parse(x.InnerText);
                         break;
                     case "All":
-                        d.All = double.Parse(x.InnerText);
+                        setting.All = double.Parse(x.InnerText);
                         break;
                     case "Etc":
-                        d.Etc = double.Parse(x.InnerText);
+                        setting.Etc = double.Parse(x.InnerText);
                         break;
                     case "Mark":
-                        d.Mark = double.Parse(x.InnerText);
+                        setting.Mark = double.Parse(x.InnerText);
                         break;
                     case "Haneru":
                         // Haneru, Hurueru, JumpSpeed and CushionDo are parsed as int, so a value
                         // with a decimal point throws.
-                        d.HaneTakasa = int.Parse(x.InnerText);
+                        setting.HaneTakasa = int.Parse(x.InnerText);
                         break;
                     case "Hurueru":
-                        d.HurueHaba = int.Parse(x.InnerText);
+                        setting.HurueHaba = int.Parse(x.InnerText);
                         break;
                     case "JumpSpeed":
-                        d.HaneSpeed = int.Parse(x.InnerText);
+                        setting.HaneSpeed = int.Parse(x.InnerText);
                         break;
                     case "ChakuchiMa":
-                        d.ChakuchiMa = double.Parse(x.InnerText);
+                        setting.ChakuchiMa = double.Parse(x.InnerText);
                         break;
                     case "CushionDo":
-                        d.CushionDo = int.Parse(x.InnerText);
+                        setting.CushionDo = int.Parse(x.InnerText);
                         break;
                     case "Reverse":
-                        d.IsReversed = x.InnerText == "true" ? true : false;
+                        setting.IsReversed = x.InnerText == "true" ? true : false;
                         break;
                     case "MarkReverse":
-                        d.IsMarkReversed = x.InnerText == "true" ? true : false;
+                        setting.IsMarkReversed = x.InnerText == "true" ? true : false;
                         break;
                     case "MarkZoom":
-                        d.MarkZoom = double.Parse(x.InnerText);
+                        setting.MarkZoom = double.Parse(x.InnerText);
                         break;
                     case "MarkX":
-                        d.MarkX = double.Parse(x.InnerText);
+                        setting.MarkX = double.Parse(x.InnerText);
                         break;
                     case "MarkY":
-                        d.MarkY = double.Parse(x.InnerText);
+                        setting.MarkY = double.Parse(x.InnerText);
                         break;
                 }
             }
-            return d;
+            return setting;
         }
 
         #endregion
