@@ -779,7 +779,7 @@ namespace YukkuriMovieMaker_v3
         public static YukkuriMovieMakerProject LoadProject_old2(string path)
         {
             YukkuriMovieMakerProject ret = new YukkuriMovieMakerProject();
-            Dictionary<CharacterSetting, bool> CacheDictionary = new Dictionary<CharacterSetting, bool>();
+            Dictionary<CharacterSetting, bool> usesCharacterObject = new Dictionary<CharacterSetting, bool>();
 
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
@@ -962,7 +962,7 @@ namespace YukkuriMovieMaker_v3
                                                                     // created for the character. Add throws if
                                                                     // UseCharacterObject appears twice in one
                                                                     // CharacterObject element.
-                                                                    CacheDictionary.Add(ch, b.InnerText == "true" ? true : false);
+                                                                    usesCharacterObject.Add(ch, b.InnerText == "true" ? true : false);
                                                                     break;
                                                                 case "Name":
                                                                     ch.COBaseSetting.SozaiName = b.InnerText;
@@ -1142,7 +1142,7 @@ namespace YukkuriMovieMaker_v3
                     }
                 }
             }
-            foreach (KeyValuePair<CharacterSetting,bool> c in CacheDictionary)
+            foreach (KeyValuePair<CharacterSetting,bool> c in usesCharacterObject)
             {
                 if (c.Value)
                 {
