@@ -189,12 +189,12 @@ namespace YukkuriMovieMaker_v3
             double x = (VideoWidth / 2) + dx + TimelineUtil.GetAnimationValue(setting.DrawX, setting.DrawX2, position, length, VideoFPS, setting.DrawAnm); ;
             double y = (VideoHeight / 2) + dy + TimelineUtil.GetAnimationValue(setting.DrawY, setting.DrawY2, position, length, VideoFPS, setting.DrawAnm); ;
             #endregion
-            ic.RenderTransform = (new TransformGroup()).Also(__ => {
+            ic.RenderTransform = (new TransformGroup()).Also(group => {
 
-                __.Children.Add((new ScaleTransform(zoom, zoom)));
+                group.Children.Add((new ScaleTransform(zoom, zoom)));
                 // The rotation centre (-dx, -dy) is the same anchor point in scaled coordinates,
                 // so the caption turns around the point it is positioned by.
-                __.Children.Add((new RotateTransform(TimelineUtil.GetAnimationValue(setting.RotationAngle, setting.RotationAngle2, position, length, VideoFPS, setting.RotationAngleAnm), -dx, -dy)));
+                group.Children.Add((new RotateTransform(TimelineUtil.GetAnimationValue(setting.RotationAngle, setting.RotationAngle2, position, length, VideoFPS, setting.RotationAngleAnm), -dx, -dy)));
             });
             // A NaN or infinite position would make the Canvas layout fail, so the item is hidden
             // and made non-clickable instead.
@@ -282,16 +282,16 @@ namespace YukkuriMovieMaker_v3
 
             dx = -ic.Width * zoom / 2;
             dy = -ic.Height * zoom / 2;
-            ic.RenderTransform = new TransformGroup().Also(__ =>
+            ic.RenderTransform = new TransformGroup().Also(group =>
             {
-                __.Children.Add((new ScaleTransform(zoom, zoom)));
+                group.Children.Add((new ScaleTransform(zoom, zoom)));
                 if (item.IsReversed)
                 {
                     // The mirror is applied after the zoom and around the centre of the scaled
                     // image, so flipping does not shift the image sideways.
-                    __.Children.Add((new ScaleTransform(-1, 1, (ic.Width * zoom) / 2, (ic.Height * zoom) / 2)));
+                    group.Children.Add((new ScaleTransform(-1, 1, (ic.Width * zoom) / 2, (ic.Height * zoom) / 2)));
                 }
-                __.Children.Add((new RotateTransform(rotation, (ic.Width * zoom) / 2, (ic.Height * zoom) / 2)));
+                group.Children.Add((new RotateTransform(rotation, (ic.Width * zoom) / 2, (ic.Height * zoom) / 2)));
                 });
             #region XY座標
             double x = (VideoWidth / 2) + TimelineUtil.GetAnimationValue(item.DrawX, item.DrawX2, position, length, VideoFPS, item.DrawAnm) + dx;
@@ -363,11 +363,11 @@ namespace YukkuriMovieMaker_v3
                     height = size * (aspect < 0 ? (1 + aspect / 100) : 1);
                 }
                 var rotation = TimelineUtil.GetAnimationValue(item.RotationAngle, item.RotationAngle2, position, length, VideoFPS, item.RotationAngleAnm) % 360;
-                player.RenderTransform = new TransformGroup().Also(__ =>
+                player.RenderTransform = new TransformGroup().Also(group =>
                 {
                     // The shape is rotated around its own centre, which is also the point it is
                     // positioned by through dx and dy.
-                    __.Children.Add((new RotateTransform(rotation, width / 2, height / 2)));
+                    group.Children.Add((new RotateTransform(rotation, width / 2, height / 2)));
                 });
 
                 double dx = -width / 2;
@@ -404,31 +404,31 @@ namespace YukkuriMovieMaker_v3
             double dy = 0;
             //拡大率
             double zoom = TimelineUtil.GetAnimationValue(item.Zoom, item.Zoom2, this.Position - item.TimelineX, item.Length, VideoFPS, item.ZoomAnm);
-            double dax = TimelineUtil.GetAnimationValue(item.DrawX, item.DrawX2, this.Position - item.TimelineX, item.Length, VideoFPS, item.DrawAnm);
-            double day = TimelineUtil.GetAnimationValue(item.DrawY, item.DrawY2, this.Position - item.TimelineX, item.Length, VideoFPS, item.DrawAnm);
+            double drawX = TimelineUtil.GetAnimationValue(item.DrawX, item.DrawX2, this.Position - item.TimelineX, item.Length, VideoFPS, item.DrawAnm);
+            double drawY = TimelineUtil.GetAnimationValue(item.DrawY, item.DrawY2, this.Position - item.TimelineX, item.Length, VideoFPS, item.DrawAnm);
             var rotation = TimelineUtil.GetAnimationValue(item.RotationAngle, item.RotationAngle2, this.Position - item.TimelineX, item.Length, VideoFPS, item.RotationAngleAnm);
 
             dx = -player.OriginalWidth * zoom / 2;
             dy = -player.OriginalHeight * zoom / 2;
-            player.RenderTransform = (new TransformGroup()).Also(__ =>
+            player.RenderTransform = (new TransformGroup()).Also(group =>
             {
 
-                __.Children.Add((new ScaleTransform(zoom, zoom)));
+                group.Children.Add((new ScaleTransform(zoom, zoom)));
                 if (item.IsReversed)
                 {
-                    __.Children.Add((new System.Windows.Media.ScaleTransform(-1, 1, (player.OriginalWidth * zoom) / 2, (player.OriginalHeight * zoom) / 2)));
+                    group.Children.Add((new System.Windows.Media.ScaleTransform(-1, 1, (player.OriginalWidth * zoom) / 2, (player.OriginalHeight * zoom) / 2)));
                 }
-                __.Children.Add((new RotateTransform(rotation, (player.OriginalWidth * zoom) / 2, (player.OriginalHeight * zoom) / 2)));
+                group.Children.Add((new RotateTransform(rotation, (player.OriginalWidth * zoom) / 2, (player.OriginalHeight * zoom) / 2)));
             });
             // The clip volume uses the same fade curve as the opacity and is scaled by the
             // player-wide Volume.
             player.Volume = getItemOpacity(item.FadeIn, item.FadeOut, this.Position - item.TimelineX, item.Length, TimelineUtil.GetAnimationValue(item.Volume, item.Volume2, this.Position - item.TimelineX, item.Length, VideoFPS, item.VolumeAnm)) * Volume;
             #region XY座標
-            double x = (VideoWidth / 2) + dax + dx;
-            double y = (VideoHeight / 2) + day + dy;
+            double x = (VideoWidth / 2) + drawX + dx;
+            double y = (VideoHeight / 2) + drawY + dy;
             #endregion
             // Only the animated offsets are checked here; a NaN zoom or size is not checked.
-            if (!double.IsInfinity(dax) && !double.IsInfinity(day) && !double.IsNaN(dax) && !double.IsNaN(day))
+            if (!double.IsInfinity(drawX) && !double.IsInfinity(drawY) && !double.IsNaN(drawX) && !double.IsNaN(drawY))
             {
                 player.SetValue(Panel.ZIndexProperty, item.TimelineY + hoseiY);
                 player.SetValue(Canvas.LeftProperty, x);
