@@ -22,7 +22,7 @@ namespace YukkuriMovieMaker_v3
         {
             try
             {
-                IntPtr ip;
+                IntPtr wav;
                 int size;
                 // The phont file is read fresh for every line synthesised.
                 if (File.Exists(phontPath))
@@ -35,20 +35,20 @@ namespace YukkuriMovieMaker_v3
                     }
                     // The phont bytes go into unmanaged memory for the native call, and that
                     // memory is freed right after synthesis, also when it throws.
-                    IntPtr ph = Marshal.AllocHGlobal(phontData.Length);
+                    IntPtr phontPtr = Marshal.AllocHGlobal(phontData.Length);
                     try
                     {
-                        Marshal.Copy(phontData, 0, ph, phontData.Length);
-                        ip = AquesTalk2_Synthe(serif, (int)param.Speed.Value, out size, ph);
+                        Marshal.Copy(phontData, 0, phontPtr, phontData.Length);
+                        wav = AquesTalk2_Synthe(serif, (int)param.Speed.Value, out size, phontPtr);
                     }
                     finally
                     {
-                        Marshal.FreeHGlobal(ph);
+                        Marshal.FreeHGlobal(phontPtr);
                     }
                 }
                 else
                 {
-                    ip = AquesTalk2_Synthe(serif, (int)param.Speed.Value, out size, IntPtr.Zero);
+                    wav = AquesTalk2_Synthe(serif, (int)param.Speed.Value, out size, IntPtr.Zero);
                 }
                 // A size of 0 or less means synthesis failed, and -1 is returned.
                 if (size <= 0)
@@ -60,17 +60,17 @@ namespace YukkuriMovieMaker_v3
                 // AquesTalk2_FreeWave.
                 try
                 {
-                    Marshal.Copy(ip, buf, 0, size);
+                    Marshal.Copy(wav, buf, 0, size);
                 }
                 finally
                 {
-                    AquesTalk2_FreeWave(ip);
+                    AquesTalk2_FreeWave(wav);
                 }
 
-                BufEditer(buf, param, out byte[] buf2);
+                BufEditer(buf, param, out byte[] bufout);
                 using (FileStream fout = new FileStream(filename, FileMode.Create))
                 {
-                    fout.Write(buf2, 0, buf2.Length);
+                    fout.Write(bufout, 0, bufout.Length);
                     fout.Flush();
                     fout.Close();
                 }

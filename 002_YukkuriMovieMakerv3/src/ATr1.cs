@@ -21,7 +21,7 @@ namespace YukkuriMovieMaker_v3
             try
             {
                 // A size of 0 or less means synthesis failed, and -1 is returned.
-                IntPtr ip = AquesTalk_Synthe(serif, (int)param.Speed.Value, out int size);
+                IntPtr wav = AquesTalk_Synthe(serif, (int)param.Speed.Value, out int size);
                 if (size <= 0)
                 {
                     return -1;
@@ -31,17 +31,17 @@ namespace YukkuriMovieMaker_v3
                 // FreeWave.
                 try
                 {
-                    Marshal.Copy(ip, buf, 0, size);
+                    Marshal.Copy(wav, buf, 0, size);
                 }
                 finally
                 {
-                    AquesTalk_FreeWave(ip);
+                    AquesTalk_FreeWave(wav);
                 }
 
-                BufEditer(buf, param, out byte[] buf2);
+                BufEditer(buf, param, out byte[] bufout);
                 using (FileStream fout = new FileStream(filename, FileMode.Create))
                 {
-                    fout.Write(buf2, 0, buf2.Length);
+                    fout.Write(bufout, 0, bufout.Length);
                     fout.Flush();
                     fout.Close();
                 }
