@@ -28,7 +28,7 @@ namespace YukkuriMovieMaker_v3
             get
             {
                 // MediaPlayer volume is 0 to 1; this property exposes it scaled to 0 to 100.
-                return Convert.ToDouble(_player.Volume) * 100d;
+                return _player.Volume * 100d;
             }
             set
             {
@@ -61,7 +61,7 @@ namespace YukkuriMovieMaker_v3
             get
             {
                 // Balance runs from -1 to 1 and is exposed here as -100 to 100.
-                return Convert.ToDouble(_player.Balance) * 100d;
+                return _player.Balance * 100d;
             }
             set
             {
