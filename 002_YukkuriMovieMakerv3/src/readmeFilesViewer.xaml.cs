@@ -230,7 +230,7 @@ namespace YukkuriMovieMaker_v3
                         // message and the preview stays empty.
                         using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
-                            var encode = new EncodingChecker();
+                            var encodingChecker = new EncodingChecker();
                             String text = "";
                             Byte[] buffer = new Byte[fs.Length];
                             fs.Read(buffer, 0, buffer.Length);
@@ -239,13 +239,13 @@ namespace YukkuriMovieMaker_v3
                             {
                                 // If no encoding is returned, text stays empty and a blank box is
                                 // shown.
-                                var sourceEncoding = encode.GetCode(buffer);
+                                var sourceEncoding = encodingChecker.GetCode(buffer);
                                 var destEncoding = Encoding.GetEncoding("UTF-8");
 
                                 if (sourceEncoding != null)
                                 {
-                                    var b = Encoding.Convert(sourceEncoding, destEncoding, buffer);
-                                    text = destEncoding.GetString(b);
+                                    var converted = Encoding.Convert(sourceEncoding, destEncoding, buffer);
+                                    text = destEncoding.GetString(converted);
                                     // This drops trailing CRLF runs, so "a\r\n\r\n" becomes "a". A
                                     // lone trailing \n is kept.
                                     text = Regex.Replace(text, @"(\r\n)+$", "");
@@ -273,7 +273,7 @@ namespace YukkuriMovieMaker_v3
                     openFileButton.Content = "ファイルを開く";
                     // The lambda captures this selection's path, so each button opens the file it
                     // was built for.
-                    openFileButton.Click += (s, ex) =>
+                    openFileButton.Click += (s, args) =>
                     {
                         openPath(filePath);
                     };
