@@ -460,15 +460,15 @@ namespace YukkuriMovieMaker_v3
                 if (size == value) return;
                 // The clamp works on a copy, so PropertySetter gets the clamped value as the new
                 // value and the current size as the old one.
-                int value2 = value;
+                int clamped = value;
                 // Size is kept within 0..256: -5 is stored as 0, 300 as 256, and 34 stays 34.
-                if (value2 <= 0) value2 = 0;
-                if (value2 >= 256) value2 = 256;
+                if (clamped <= 0) clamped = 0;
+                if (clamped >= 256) clamped = 256;
                 PropertySetter(x =>
                 {
                     size = x;
                     OnPropertyChanged(nameof(Size));
-                }, size, value2, nameof(Size));
+                }, size, clamped, nameof(Size));
             }
         }
 
