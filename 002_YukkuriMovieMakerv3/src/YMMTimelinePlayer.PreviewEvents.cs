@@ -55,17 +55,17 @@ namespace YukkuriMovieMaker_v3
                     // own key, not to the voice item.
                     foreach (var kv in playingAdditionalItemPlayers)
                     {
-                        var flg = false;
+                        var found = false;
                         foreach (var ikv in kv.Value.ImagePlayers)
                         {
                             if (ikv.Value == from)
                             {
                                 item = ikv.Key;
-                                flg = true;
+                                found = true;
                                 break;
                             }
                         }
-                        if (flg)
+                        if (found)
                         {
                             break;
                         }
@@ -101,17 +101,17 @@ namespace YukkuriMovieMaker_v3
                 {
                     foreach (var kv in playingAdditionalItemPlayers)
                     {
-                        var flg = false;
+                        var found = false;
                         foreach (var ikv in kv.Value.ShapePlayers)
                         {
                             if (ikv.Value == from)
                             {
                                 item = ikv.Key;
-                                flg = true;
+                                found = true;
                                 break;
                             }
                         }
-                        if (flg)
+                        if (found)
                         {
                             break;
                         }
@@ -509,8 +509,8 @@ namespace YukkuriMovieMaker_v3
                     var baseZoom = ii.COBaseSetting.Zoom == null ? (ii.Character.COBaseSetting.Zoom == null ? 1 : ii.Character.COBaseSetting.Zoom.Value) : ii.COBaseSetting.Zoom.Value;
                     var zoom = TimelineUtil.GetAnimationValue(baseZoom, ii.COBaseSetting.Zoom2, Position - ii.TimelineX, ii.Length, VideoFPS, ii.COBaseSetting.ZoomAnm);
 
-                    var baseRotaion = ii.COBaseSetting.RotationAngle == null ? (ii.Character.COBaseSetting.RotationAngle == null ? 0 : ii.Character.COBaseSetting.RotationAngle.Value) : ii.COBaseSetting.RotationAngle.Value;
-                    var rotation = TimelineUtil.GetAnimationValue(baseRotaion,ii.COBaseSetting.RotationAngle2, Position - ii.TimelineX, ii.Length, VideoFPS, ii.COBaseSetting.RotationAngleAnm);
+                    var baseRotation = ii.COBaseSetting.RotationAngle == null ? (ii.Character.COBaseSetting.RotationAngle == null ? 0 : ii.Character.COBaseSetting.RotationAngle.Value) : ii.COBaseSetting.RotationAngle.Value;
+                    var rotation = TimelineUtil.GetAnimationValue(baseRotation,ii.COBaseSetting.RotationAngle2, Position - ii.TimelineX, ii.Length, VideoFPS, ii.COBaseSetting.RotationAngleAnm);
 
                     if (zoom == 0)
                     {
