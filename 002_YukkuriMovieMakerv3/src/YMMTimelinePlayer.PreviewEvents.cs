@@ -785,13 +785,13 @@ namespace YukkuriMovieMaker_v3
             // The zoom is the smaller of the width and height ratios, so the whole video fits. For
             // example, an 800x450 control showing 1920x1080 gives min(0.4167, 0.4167), which is
             // about 0.4167.
-            if (((double)w / VideoWidth) > ((double)h / VideoHeight))
+            if ((w / VideoWidth) > (h / VideoHeight))
             {
-                z = ((double)h / VideoHeight);
+                z = (h / VideoHeight);
             }
             else
             {
-                z = ((double)w / VideoWidth);
+                z = (w / VideoWidth);
             }
             // Zoom is assigned only when it changes, which avoids raising the zoom-changed
             // handling again for nothing.
