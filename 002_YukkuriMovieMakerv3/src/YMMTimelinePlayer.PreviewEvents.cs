@@ -155,8 +155,7 @@ namespace YukkuriMovieMaker_v3
                         vi.JimakuSetting = vi.Character.JimakuItemSetting.GetClone();
                     }
                 }
-                var ji = (VoiceItem)item;
-                ji.JimakuSetting.Size += (e.Delta / 100);
+                vi.JimakuSetting.Size += (e.Delta / 100);
             }
             else if (item is ImageItem)
             {
