@@ -1764,61 +1764,61 @@ namespace YukkuriMovieMaker_v3
 					// Splits on '\n' and strips any remaining '\r', so both CRLF and LF line
 					// endings work. Lines without exactly one '=' or without an integer key are
 					// skipped.
-					var strLine = source.Split('\n');
-					foreach (var str0 in strLine)
+					var lines = source.Split('\n');
+					foreach (var rawLine in lines)
 					{
 						// Removes any '\r' left over from CRLF line endings.
-						var str = Regex.Replace(str0, @"[\r\n]", "");
-						var parameter = str.Split('=');
+						var line = Regex.Replace(rawLine, @"[\r\n]", "");
+						var parameter = line.Split('=');
 						if (parameter.Length == 2)
 						{
-							int ii;
-							if (int.TryParse(parameter[0], out ii))
+							int setNumber;
+							if (int.TryParse(parameter[0], out setNumber))
 							{
 								var PSet = new COAllPartsSet();
 								// The value holds entries joined by '-', each a one-character part
 								// name followed by an integer, such as 顔3-目2. Empty pieces,
 								// non-numeric numbers and unknown part names are ignored. Parts
 								// that are not listed keep the defaults of COAllPartsSet.
-								foreach (var p1 in parameter[1].Split('-'))
+								foreach (var entry in parameter[1].Split('-'))
 								{
-									if (p1 != "")
+									if (entry != "")
 									{
-										int jj;
-										// Substring(1) is safe here because p1 is non-empty. A
+										int partNumber;
+										// Substring(1) is safe here because entry is non-empty. A
 										// single-character entry parses "" and fails TryParse, so
 										// it is skipped.
-										if (int.TryParse(p1.Substring(1), out jj))
+										if (int.TryParse(entry.Substring(1), out partNumber))
 										{
-											switch (p1.Substring(0, 1))
+											switch (entry.Substring(0, 1))
 											{
 												case "顔":
-													PSet.Face = jj;
+													PSet.Face = partNumber;
 													break;
 												case "眉":
-													PSet.Eyebrow = jj;
+													PSet.Eyebrow = partNumber;
 													break;
 												case "目":
-													PSet.Eye = jj;
+													PSet.Eye = partNumber;
 													break;
 												case "口":
-													PSet.Mouth = jj;
+													PSet.Mouth = partNumber;
 													break;
 												case "体":
-													PSet.Body = jj;
+													PSet.Body = partNumber;
 													break;
 												case "他":
-													PSet.Etc = jj;
+													PSet.Etc = partNumber;
 													break;
 												case "後":
-													PSet.Back = jj;
+													PSet.Back = partNumber;
 													break;
 											}
 										}
 									}
 								}
 								// A key that appears more than once keeps the last line's set.
-								allPartsSet[ii] = PSet;
+								allPartsSet[setNumber] = PSet;
 							}
 						}
 					}
@@ -1878,14 +1878,14 @@ namespace YukkuriMovieMaker_v3
 						{
 							string line = sr.ReadLine();
 							string[] def = line.Split('=');
-							int i;
+							int setNumber;
 							if (def.Length == 2)
 							{
-								if (int.TryParse(def[0], out i))
+								if (int.TryParse(def[0], out setNumber))
 								{
-									if (i > num)
+									if (setNumber > num)
 									{
-										num = i;
+										num = setNumber;
 									}
 								}
 							}
@@ -1902,122 +1902,122 @@ namespace YukkuriMovieMaker_v3
 				var ret = num;//返却値
 				while (true)
 				{
-					// b records whether any image form exists for the current num. ret keeps the
+					// found records whether any image form exists for the current num. ret keeps the
 					// last number that had one.
-					bool b = false;
+					bool found = false;
 					// Numbers are padded to two digits, as in 00.png. Numbers from 100 up simply
 					// print three digits.
-					int j = 2;
-					if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + ".png"))
+					int digits = 2;
+					if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + ".png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "a.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "a.png"))
 					{
-						b = true;
-						ret = num;
-
-					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "b.png"))
-					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "k.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "b.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "z.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "k.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "-15.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "z.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "a-15.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "-15.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "k-15.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "a-15.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "u1.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "k-15.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "m1.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "u1.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "km01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "m1.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "ke01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "km01.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "kp01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "ke01.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "kt01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "kp01.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "u1kt01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "kt01.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "m01kt01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "u1kt01.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "kw01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "m01kt01.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "u1kw01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "kw01.png"))
 					{
-						b = true;
+						found = true;
 						ret = num;
 
 					}
-					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + j) + "m1kw01.png"))
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "u1kw01.png"))
 					{
-						b = true;
+						found = true;
+						ret = num;
+
+					}
+					else if (File.Exists(path + "\\" + parts + "\\" + num.ToString("D" + digits) + "m1kw01.png"))
+					{
+						found = true;
 						ret = num;
 
 					}
@@ -2025,7 +2025,7 @@ namespace YukkuriMovieMaker_v3
 					// Allows gaps of up to 10 missing numbers, so numbering like 00, 01, 05 still
 					// reaches 05. On exit num is reset to the last number found, so the return
 					// below is that number plus one.
-					if (!b && ret + 10 < num)
+					if (!found && ret + 10 < num)
 					{
 						num = ret;
 						break;
