@@ -229,7 +229,7 @@ namespace YukkuriMovieMaker_v3
                 {
                     // The inverse of the setter's logarithmic mapping, so a volume of 50 reads back
                     // as 50.
-                    return 100 * Math.Pow(1000, (double)_player.Volume - 1);
+                    return 100 * Math.Pow(1000, _player.Volume - 1);
                 }
                 return 0;
             }
