@@ -43,8 +43,7 @@ namespace YukkuriMovieMaker_v3
                 // probe on to MediaPlayer.
                 if (int.TryParse(sb.ToString(), out durationMilliseconds))
                 {
-                    TimeSpan duration = TimeSpan.FromMilliseconds(durationMilliseconds);
-                    status.Length = duration;
+                    status.Length = TimeSpan.FromMilliseconds(durationMilliseconds);
 
                     staticDic.Add(filePath, status);
 
