@@ -31,8 +31,7 @@ namespace YukkuriMovieMaker_v3
             {
                 using (var sw = new StreamWriter(AppSetting.ExeDirectory + @"\errorLog.txt", false))
                 {
-                    string logStr = " 【日付】" + DateTime.Now.ToString() + "\n" + ExceptionMessage.CreateExceptionMessage(e.Exception);
-                    sw.Write(logStr);
+                    sw.Write(" 【日付】" + DateTime.Now.ToString() + "\n" + ExceptionMessage.CreateExceptionMessage(e.Exception));
                     sw.Flush();
                 }
             }
