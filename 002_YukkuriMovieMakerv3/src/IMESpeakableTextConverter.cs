@@ -21,39 +21,39 @@ namespace YukkuriMovieMaker_v3
             // and the readings are joined.
             if (text.Length > 100)
             {
-                var devideds = new List<string>();
-                var str1 = text.Split('。');
-                foreach (var s1 in str1)
+                var pieces = new List<string>();
+                var sentences = text.Split('。');
+                foreach (var s1 in sentences)
                 {
                     if (s1.Length <= 100)
                     {
                         // The split delimiter is put back on; the one this gives the last piece is
                         // taken off below.
-                        devideds.Add(s1 + "。");
+                        pieces.Add(s1 + "。");
                         continue;
                     }
-                    var str2 = s1.Split('、');
-                    foreach (var s2 in str2)
+                    var clauses = s1.Split('、');
+                    foreach (var s2 in clauses)
                     {
                         if (s2.Length <= 100)
                         {
-                            devideds.Add(s2 + "、");
+                            pieces.Add(s2 + "、");
                             continue;
                         }
-                        var str3 = s2.Split('.');
-                        foreach (var s3 in str3)
+                        var periodParts = s2.Split('.');
+                        foreach (var s3 in periodParts)
                         {
                             if (s3.Length <= 100)
                             {
-                                devideds.Add(s3 + ".");
+                                pieces.Add(s3 + ".");
                                 continue;
                             }
-                            var str4 = s3.Split(',');
-                            foreach (var s4 in str4)
+                            var commaParts = s3.Split(',');
+                            foreach (var s4 in commaParts)
                             {
                                 if (s4.Length <= 100)
                                 {
-                                    devideds.Add(s4 + ",");
+                                    pieces.Add(s4 + ",");
                                     continue;
                                 }
                                 // A 250-character piece gives chunks of 100, 100 and 50; when the
@@ -63,7 +63,7 @@ namespace YukkuriMovieMaker_v3
                                 {
                                     if (s4.Length > j * 100)
                                     {
-                                        devideds.Add(s4.Substring(j * 100, Math.Min(100, s4.Length - j * 100)));
+                                        pieces.Add(s4.Substring(j * 100, Math.Min(100, s4.Length - j * 100)));
                                     }
                                 }
                             }
@@ -73,10 +73,10 @@ namespace YukkuriMovieMaker_v3
                 // Nothing follows the last piece in the text, so the delimiter put on it is taken
                 // off again; "あ。い" gives "あ。" and "い", and "あ。" gives "あ。" and "". A piece
                 // from the 100-character cut has no delimiter and ends in none of them.
-                var last = devideds[devideds.Count - 1];
+                var last = pieces[pieces.Count - 1];
                 if ("。、.,".IndexOf(last[last.Length - 1]) >= 0)
-                    devideds[devideds.Count - 1] = last.Substring(0, last.Length - 1);
-                foreach (var s in devideds)
+                    pieces[pieces.Count - 1] = last.Substring(0, last.Length - 1);
+                foreach (var s in pieces)
                 {
                     retText += imeLanguage.GetYomi(s, isYokuyou);
                 }
