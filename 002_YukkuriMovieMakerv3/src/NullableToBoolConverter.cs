@@ -26,9 +26,9 @@ namespace YukkuriMovieMaker_v3
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
         {
-            var tf = value as bool?;
+            var isChecked = value as bool?;
             //value as bool にするとnullを投げてしまうので、1回のnullチェックが挟まっている。
-            if (tf ?? false)
+            if (isChecked ?? false)
             {
                 // Checking the box copies the remembered default into the second value. Unchecking
                 // writes null to it.
