@@ -69,9 +69,9 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         public override CommonItem GetClone()
         {
-            var n = new JimakuItem();
-            CopyToClone(n);
-            return n;
+            var item = new JimakuItem();
+            CopyToClone(item);
+            return item;
         }
         /// <summary>
         /// クローンにパラメータをコピーする
@@ -79,10 +79,10 @@ namespace YukkuriMovieMaker_v3
         protected override void CopyToClone(CommonItem clone)
         {
             base.CopyToClone(clone);
-            var n = (JimakuItem)clone;
+            var item = (JimakuItem)clone;
             // A cloned setting is assigned so the clone and the source do not share one
             // JimakuSetting and do not raise change events for each other.
-            n.JimakuSetting = jimakuSetting.GetClone();
+            item.JimakuSetting = jimakuSetting.GetClone();
         }
         /// <summary>
         /// パラメータが等しいかどうか取得する
