@@ -211,7 +211,7 @@ namespace YukkuriMovieMaker_v3
                             {
                                 VideoItem vitem = item as VideoItem;
                                 AudioItem aitem = item as AudioItem;
-                                VoiceItem viceitem = item as VoiceItem;
+                                VoiceItem voiceItem = item as VoiceItem;
                                 this.Dispatcher.Invoke(new Action(() =>
                                 {
                                     try
@@ -303,7 +303,7 @@ namespace YukkuriMovieMaker_v3
                                             player.Open(aitem.FilePath);
                                             this.playingSoundPlayers.Add(aitem, player);
                                         }
-                                        else if (viceitem != null && viceitem.Character != null && !this.playingYukkuriVoicePlayers.ContainsKey(viceitem))
+                                        else if (voiceItem != null && voiceItem.Character != null && !this.playingYukkuriVoicePlayers.ContainsKey(voiceItem))
                                         {
                                             //ソフトモデルによるボイスの登録
                                             ISoundPlayer player = SoundPlayerCreater.Create(AppSetting.GetInstance().YukkuriVoicePreview);
@@ -317,39 +317,39 @@ namespace YukkuriMovieMaker_v3
                                                     player.Pause();
                                                     // As with the other media, it seeks to the end
                                                     // first, and the real target below replaces that.
-                                                    player.Position = viceitem.ItemOffset + viceitem.Length;
+                                                    player.Position = voiceItem.ItemOffset + voiceItem.Length;
 
-                                                    if (this.Position - viceitem.TimelineX < TimeSpan.FromSeconds(0))
+                                                    if (this.Position - voiceItem.TimelineX < TimeSpan.FromSeconds(0))
                                                     {
-                                                        player.Position = viceitem.ItemOffset;
+                                                        player.Position = voiceItem.ItemOffset;
                                                     }
                                                     else
                                                     {
-                                                        player.Position = TimeSpan.FromMilliseconds((this.Position - viceitem.TimelineX).TotalMilliseconds * viceitem.SpeedRate) + viceitem.ItemOffset;
+                                                        player.Position = TimeSpan.FromMilliseconds((this.Position - voiceItem.TimelineX).TotalMilliseconds * voiceItem.SpeedRate) + voiceItem.ItemOffset;
                                                     }
                                                     // Item settings that are null fall back to the
                                                     // character's defaults for Pan, Volume and the
                                                     // fades.
-                                                    player.Pan = viceitem.Pan ?? viceitem.Character.Pan;
+                                                    player.Pan = voiceItem.Pan ?? voiceItem.Character.Pan;
                                                     // This volume leaves out the fade and animation,
                                                     // unlike the setup done right after Open below.
-                                                    player.Volume = (viceitem.Volume ?? viceitem.Character.Volume) * this.Volume;
+                                                    player.Volume = (voiceItem.Volume ?? voiceItem.Character.Volume) * this.Volume;
 
                                                 }
                                                 catch (Exception) { }
                                             };
 
-                                            player.Open(viceitem.VoiceFilePath);
+                                            player.Open(voiceItem.VoiceFilePath);
                                             // It is paused and positioned at ItemOffset straight
                                             // after Open, so the voice starts at the top once it
                                             // comes into range.
                                             player.Pause();
-                                            player.Position = viceitem.ItemOffset;
+                                            player.Position = voiceItem.ItemOffset;
 
-                                            player.Volume = this.getItemOpacity(viceitem.FadeIn ?? viceitem.Character.FadeIn, viceitem.FadeOut ?? viceitem.Character.FadeOut, this.Position - viceitem.TimelineX, viceitem.Length, TimelineUtil.GetAnimationValue(viceitem.Volume ?? viceitem.Character.Volume, viceitem.Volume2, Position - viceitem.TimelineX, viceitem.Length, VideoFPS, viceitem.VolumeAnm)) * this.Volume;
-                                            player.Pan = TimelineUtil.GetAnimationValue(viceitem.Pan ?? viceitem.Character.Pan, viceitem.Pan2, Position - viceitem.TimelineX, viceitem.Length, VideoFPS, viceitem.PanAnm);
+                                            player.Volume = this.getItemOpacity(voiceItem.FadeIn ?? voiceItem.Character.FadeIn, voiceItem.FadeOut ?? voiceItem.Character.FadeOut, this.Position - voiceItem.TimelineX, voiceItem.Length, TimelineUtil.GetAnimationValue(voiceItem.Volume ?? voiceItem.Character.Volume, voiceItem.Volume2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.VolumeAnm)) * this.Volume;
+                                            player.Pan = TimelineUtil.GetAnimationValue(voiceItem.Pan ?? voiceItem.Character.Pan, voiceItem.Pan2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.PanAnm);
 
-                                            this.playingYukkuriVoicePlayers.Add(viceitem, player);
+                                            this.playingYukkuriVoicePlayers.Add(voiceItem, player);
                                         }
                                     }
                                     catch (Exception ex)
@@ -367,7 +367,7 @@ namespace YukkuriMovieMaker_v3
                             if (item.TimelineX <= befor && befor <= item.TimelineX + item.Length && !item.IsMuted)
                             {
                                 JimakuItem jitem = item as JimakuItem;
-                                VoiceItem viceitem = item as VoiceItem;
+                                VoiceItem voiceItem = item as VoiceItem;
                                 ImageItem iitem = item as ImageItem;
                                 ShapeItem sitem = item as ShapeItem;
                                 AudioItem aitem = item as AudioItem;
@@ -416,7 +416,7 @@ namespace YukkuriMovieMaker_v3
                                         throw new Exception("プレビュー再生中に例外が発生しました。", timerException);
                                     }
                                 }
-                                else if (viceitem != null && viceitem.Character != null)   //キャラボイス
+                                else if (voiceItem != null && voiceItem.Character != null)   //キャラボイス
                                 {
                                     this.Dispatcher.Invoke(new Action(() =>
                                     {
@@ -424,13 +424,13 @@ namespace YukkuriMovieMaker_v3
                                         {
                                             // A preloaded voice is brought up to date with the
                                             // current volume and pan and then started.
-                                            if (this.playingYukkuriVoicePlayers.ContainsKey(viceitem))
+                                            if (this.playingYukkuriVoicePlayers.ContainsKey(voiceItem))
                                             {
-                                                playingYukkuriVoicePlayers[viceitem].Volume = this.getItemOpacity(viceitem.FadeIn ?? viceitem.Character.FadeIn, viceitem.FadeOut ?? viceitem.Character.FadeOut, this.Position - viceitem.TimelineX, viceitem.Length, TimelineUtil.GetAnimationValue(viceitem.Volume ?? viceitem.Character.Volume, viceitem.Volume2, Position - viceitem.TimelineX, viceitem.Length, VideoFPS, viceitem.VolumeAnm)) * this.Volume;
-                                                playingYukkuriVoicePlayers[viceitem].Pan = TimelineUtil.GetAnimationValue(viceitem.Pan ?? viceitem.Character.Pan, viceitem.Pan2, Position - viceitem.TimelineX, viceitem.Length, VideoFPS, viceitem.PanAnm);
+                                                playingYukkuriVoicePlayers[voiceItem].Volume = this.getItemOpacity(voiceItem.FadeIn ?? voiceItem.Character.FadeIn, voiceItem.FadeOut ?? voiceItem.Character.FadeOut, this.Position - voiceItem.TimelineX, voiceItem.Length, TimelineUtil.GetAnimationValue(voiceItem.Volume ?? voiceItem.Character.Volume, voiceItem.Volume2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.VolumeAnm)) * this.Volume;
+                                                playingYukkuriVoicePlayers[voiceItem].Pan = TimelineUtil.GetAnimationValue(voiceItem.Pan ?? voiceItem.Character.Pan, voiceItem.Pan2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.PanAnm);
                                                 // Play is called on every tick while the item is in
                                                 // range.
-                                                playingYukkuriVoicePlayers[viceitem].Play();
+                                                playingYukkuriVoicePlayers[voiceItem].Play();
                                             }
                                             else
                                             {
@@ -444,32 +444,32 @@ namespace YukkuriMovieMaker_v3
                                                     try
                                                     {
                                                         player.Pause();
-                                                        player.Position = viceitem.ItemOffset + viceitem.Length;
+                                                        player.Position = voiceItem.ItemOffset + voiceItem.Length;
 
-                                                        if (Position - viceitem.TimelineX < TimeSpan.FromSeconds(0))
+                                                        if (Position - voiceItem.TimelineX < TimeSpan.FromSeconds(0))
                                                         {
-                                                            player.Position = viceitem.ItemOffset;
+                                                            player.Position = voiceItem.ItemOffset;
                                                         }
                                                         else
                                                         {
-                                                            player.Position = TimeSpan.FromMilliseconds((Position - viceitem.TimelineX).TotalMilliseconds * viceitem.SpeedRate) + viceitem.ItemOffset;
+                                                            player.Position = TimeSpan.FromMilliseconds((Position - voiceItem.TimelineX).TotalMilliseconds * voiceItem.SpeedRate) + voiceItem.ItemOffset;
                                                         }
 
-                                                        player.Pan = TimelineUtil.GetAnimationValue(viceitem.Pan ?? viceitem.Character.Pan, viceitem.Pan2, Position - viceitem.TimelineX, viceitem.Length, VideoFPS, viceitem.PanAnm);
-                                                        player.Volume = (viceitem.Volume ?? viceitem.Character.Volume) * Volume;
+                                                        player.Pan = TimelineUtil.GetAnimationValue(voiceItem.Pan ?? voiceItem.Character.Pan, voiceItem.Pan2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.PanAnm);
+                                                        player.Volume = (voiceItem.Volume ?? voiceItem.Character.Volume) * Volume;
 
                                                     }
                                                     catch (Exception) { }
                                                 };
-                                                player.Open(viceitem.VoiceFilePath);
+                                                player.Open(voiceItem.VoiceFilePath);
                                                 // The offset into the voice here is not scaled by
                                                 // SpeedRate. For example, befor 12 s, TimelineX 10 s
                                                 // and ItemOffset 0.5 s gives 2.5 s.
-                                                player.Position = befor - viceitem.TimelineX + viceitem.ItemOffset;
-                                                player.Volume = this.getItemOpacity(viceitem.FadeIn ?? viceitem.Character.FadeIn, viceitem.FadeOut ?? viceitem.Character.FadeOut, this.Position - viceitem.TimelineX, viceitem.Length, TimelineUtil.GetAnimationValue(viceitem.Volume ?? viceitem.Character.Volume, viceitem.Volume2, Position - viceitem.TimelineX, viceitem.Length, VideoFPS, viceitem.VolumeAnm)) * this.Volume;
-                                                player.Pan = TimelineUtil.GetAnimationValue(viceitem.Pan ?? viceitem.Character.Pan, viceitem.Pan2, Position - viceitem.TimelineX, viceitem.Length, VideoFPS, viceitem.PanAnm);
+                                                player.Position = befor - voiceItem.TimelineX + voiceItem.ItemOffset;
+                                                player.Volume = this.getItemOpacity(voiceItem.FadeIn ?? voiceItem.Character.FadeIn, voiceItem.FadeOut ?? voiceItem.Character.FadeOut, this.Position - voiceItem.TimelineX, voiceItem.Length, TimelineUtil.GetAnimationValue(voiceItem.Volume ?? voiceItem.Character.Volume, voiceItem.Volume2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.VolumeAnm)) * this.Volume;
+                                                player.Pan = TimelineUtil.GetAnimationValue(voiceItem.Pan ?? voiceItem.Character.Pan, voiceItem.Pan2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.PanAnm);
                                                 player.Play();
-                                                playingYukkuriVoicePlayers.Add(viceitem, player);
+                                                playingYukkuriVoicePlayers.Add(voiceItem, player);
 
                                             }
                                         }
@@ -484,17 +484,17 @@ namespace YukkuriMovieMaker_v3
                                     }
                                     // && binds tighter than ||, so this reads: NotUse, or
                                     // UseDefault while the character has subtitles turned off.
-                                    if (viceitem.UseJimaku == UseJimakuSetting.NotUse || viceitem.UseJimaku == UseJimakuSetting.UseDefault && !viceitem.Character.UseJimaku)
+                                    if (voiceItem.UseJimaku == UseJimakuSetting.NotUse || voiceItem.UseJimaku == UseJimakuSetting.UseDefault && !voiceItem.Character.UseJimaku)
                                     {
                                         //字幕不使用なら字幕画面から削除
                                         this.Dispatcher.Invoke(new Action(() =>
                                         {
                                             try
                                             {
-                                                if (this.playingImagePlayers.ContainsKey(viceitem))
+                                                if (this.playingImagePlayers.ContainsKey(voiceItem))
                                                 {
-                                                    this.preview.Children.Remove(this.playingImagePlayers[viceitem]);
-                                                    this.playingImagePlayers.Remove(viceitem);
+                                                    this.preview.Children.Remove(this.playingImagePlayers[voiceItem]);
+                                                    this.playingImagePlayers.Remove(voiceItem);
                                                 }
                                             }
                                             catch (Exception ex)
@@ -514,21 +514,21 @@ namespace YukkuriMovieMaker_v3
                                         {
                                             try
                                             {
-                                                if (this.playingImagePlayers.ContainsKey(viceitem))
+                                                if (this.playingImagePlayers.ContainsKey(voiceItem))
                                                 {
                                                     // The character's subtitle preset is used when the
                                                     // item says Use, or UseDefault while the
                                                     // character has subtitles on. UseOriginalSetting
                                                     // uses the item's own subtitle setting instead.
-                                                    if (viceitem.UseJimaku == UseJimakuSetting.Use || (viceitem.UseJimaku == UseJimakuSetting.UseDefault && viceitem.Character.UseJimaku))
+                                                    if (voiceItem.UseJimaku == UseJimakuSetting.Use || (voiceItem.UseJimaku == UseJimakuSetting.UseDefault && voiceItem.Character.UseJimaku))
                                                     {
                                                         //プリセットの取り込み
-                                                        this.setJimakuControl(viceitem, viceitem.Character.JimakuItemSetting, this.playingImagePlayers[viceitem], false, viceitem.Length, this.Position - viceitem.TimelineX, 60000);
+                                                        this.setJimakuControl(voiceItem, voiceItem.Character.JimakuItemSetting, this.playingImagePlayers[voiceItem], false, voiceItem.Length, this.Position - voiceItem.TimelineX, 60000);
                                                     }
-                                                    else if (viceitem.UseJimaku == UseJimakuSetting.UseOriginalSetting)
+                                                    else if (voiceItem.UseJimaku == UseJimakuSetting.UseOriginalSetting)
                                                     {
                                                         //アイテム本体のパラメータ取得
-                                                        this.setJimakuControl(viceitem, viceitem.JimakuSetting, this.playingImagePlayers[viceitem], false, viceitem.Length, this.Position - viceitem.TimelineX, 60000);
+                                                        this.setJimakuControl(voiceItem, voiceItem.JimakuSetting, this.playingImagePlayers[voiceItem], false, voiceItem.Length, this.Position - voiceItem.TimelineX, 60000);
                                                     }
                                                 }
                                                 else
@@ -541,19 +541,19 @@ namespace YukkuriMovieMaker_v3
 
                                                     // A new Image is added to the preview even when
                                                     // neither subtitle setting applies.
-                                                    if (viceitem.UseJimaku == UseJimakuSetting.Use || (viceitem.UseJimaku == UseJimakuSetting.UseDefault && viceitem.Character.UseJimaku))
+                                                    if (voiceItem.UseJimaku == UseJimakuSetting.Use || (voiceItem.UseJimaku == UseJimakuSetting.UseDefault && voiceItem.Character.UseJimaku))
                                                     {
                                                         //プリセットの取り込み
-                                                        this.setJimakuControl(viceitem, viceitem.Character.JimakuItemSetting, p, true, viceitem.Length, this.Position - viceitem.TimelineX, 60000);
+                                                        this.setJimakuControl(voiceItem, voiceItem.Character.JimakuItemSetting, p, true, voiceItem.Length, this.Position - voiceItem.TimelineX, 60000);
                                                     }
-                                                    else if (viceitem.UseJimaku == UseJimakuSetting.UseOriginalSetting)
+                                                    else if (voiceItem.UseJimaku == UseJimakuSetting.UseOriginalSetting)
                                                     {
                                                         //アイテム本体のパラメータ取得
-                                                        this.setJimakuControl(viceitem, viceitem.JimakuSetting, p, true, viceitem.Length, this.Position - viceitem.TimelineX, 60000);
+                                                        this.setJimakuControl(voiceItem, voiceItem.JimakuSetting, p, true, voiceItem.Length, this.Position - voiceItem.TimelineX, 60000);
                                                     }
 
                                                     this.preview.Children.Add(p);
-                                                    this.playingImagePlayers.Add(viceitem, p);
+                                                    this.playingImagePlayers.Add(voiceItem, p);
                                                 }
                                             }
                                             catch (Exception ex)
@@ -575,9 +575,9 @@ namespace YukkuriMovieMaker_v3
                                             // The face is only updated when a portrait player for
                                             // this character already exists. That player comes
                                             // from the base-item loop above.
-                                            if (this.playingCharacterObjectPlayers.ContainsKey(viceitem.Character))
+                                            if (this.playingCharacterObjectPlayers.ContainsKey(voiceItem.Character))
                                             {
-                                                var pc = this.playingCharacterObjectPlayers[viceitem.Character];
+                                                var pc = this.playingCharacterObjectPlayers[voiceItem.Character];
 
 
                                                 // The voice takes over the face when no face item
@@ -585,12 +585,12 @@ namespace YukkuriMovieMaker_v3
                                                 // is on a lower TimelineY, or when the current owner
                                                 // is out of range. Otherwise a face item on a higher
                                                 // row keeps control.
-                                                if (pc.OwnerFaceItem == null || pc.OwnerFaceItem == viceitem || pc.OwnerFaceItem.TimelineY < viceitem.TimelineY || this.Position < pc.OwnerFaceItem.TimelineX || pc.OwnerFaceItem.TimelineX + pc.OwnerFaceItem.Length < this.Position)
+                                                if (pc.OwnerFaceItem == null || pc.OwnerFaceItem == voiceItem || pc.OwnerFaceItem.TimelineY < voiceItem.TimelineY || this.Position < pc.OwnerFaceItem.TimelineX || pc.OwnerFaceItem.TimelineX + pc.OwnerFaceItem.Length < this.Position)
                                                 {
-                                                    pc.OwnerFaceItem = viceitem;
+                                                    pc.OwnerFaceItem = voiceItem;
                                                     // FacePosition is the time since this voice item
                                                     // started.
-                                                    pc.FacePosition = befor - viceitem.TimelineX;
+                                                    pc.FacePosition = befor - voiceItem.TimelineX;
                                                     pc.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                                                 }
 
@@ -608,7 +608,7 @@ namespace YukkuriMovieMaker_v3
 
 
                                     //付属アイテム
-                                    if (viceitem.UseAdditionalItems && viceitem.Character.AdditionalItems != null)
+                                    if (voiceItem.UseAdditionalItems && voiceItem.Character.AdditionalItems != null)
                                     {
                                         //キャラ付属アイテムの表示
                                         this.Dispatcher.Invoke(new Action(() =>
@@ -618,9 +618,9 @@ namespace YukkuriMovieMaker_v3
                                                 // When players already exist for this voice, each
                                                 // additional item is updated in place. Items without
                                                 // a stored player are skipped.
-                                                if (this.playingAdditionalItemPlayers.ContainsKey(viceitem))
+                                                if (this.playingAdditionalItemPlayers.ContainsKey(voiceItem))
                                                 {
-                                                    foreach (var item2 in viceitem.Character.AdditionalItems)
+                                                    foreach (var item2 in voiceItem.Character.AdditionalItems)
                                                     {
                                                         // The layer defaults to 10000. It becomes 40000 when
                                                         // shown over the character, and 70000 when shown
@@ -634,23 +634,23 @@ namespace YukkuriMovieMaker_v3
                                                                 z = 70000;
                                                         }
 
-                                                        if (item2 is ImageItem && this.playingAdditionalItemPlayers[viceitem].ImagePlayers.ContainsKey(item2))
+                                                        if (item2 is ImageItem && this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.ContainsKey(item2))
                                                         {
                                                             // Additional items are timed against the voice
                                                             // item's length and start, not against their own
                                                             // timeline values.
                                                             ImageItem img = (ImageItem)item2;
-                                                            setImageControl(img, this.playingAdditionalItemPlayers[viceitem].ImagePlayers[img], viceitem.Length, this.Position - viceitem.TimelineX, z);
+                                                            setImageControl(img, this.playingAdditionalItemPlayers[voiceItem].ImagePlayers[img], voiceItem.Length, this.Position - voiceItem.TimelineX, z);
                                                         }
-                                                        else if (item2 is JimakuItem && this.playingAdditionalItemPlayers[viceitem].ImagePlayers.ContainsKey(item2))
+                                                        else if (item2 is JimakuItem && this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.ContainsKey(item2))
                                                         {
                                                             JimakuItem jit = item2 as JimakuItem;
-                                                            setJimakuControl(jit, jit.JimakuSetting, this.playingAdditionalItemPlayers[viceitem].ImagePlayers[jit], false, viceitem.Length, this.Position - viceitem.TimelineX, z);
+                                                            setJimakuControl(jit, jit.JimakuSetting, this.playingAdditionalItemPlayers[voiceItem].ImagePlayers[jit], false, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
                                                         }
-                                                        else if (item2 is ShapeItem && this.playingAdditionalItemPlayers[viceitem].ShapePlayers.ContainsKey(item2))
+                                                        else if (item2 is ShapeItem && this.playingAdditionalItemPlayers[voiceItem].ShapePlayers.ContainsKey(item2))
                                                         {
                                                             ShapeItem sit = item2 as ShapeItem;
-                                                            setShapeControl(sit, this.playingAdditionalItemPlayers[viceitem].ShapePlayers[sit], viceitem.Length, this.Position - viceitem.TimelineX, z);
+                                                            setShapeControl(sit, this.playingAdditionalItemPlayers[voiceItem].ShapePlayers[sit], voiceItem.Length, this.Position - voiceItem.TimelineX, z);
                                                         }
                                                     }
                                                 }
@@ -659,13 +659,13 @@ namespace YukkuriMovieMaker_v3
                                                     // The holder is only created when there are items.
                                                     // With an empty list nothing is added, so this else
                                                     // branch runs again on every tick and does nothing.
-                                                    if (viceitem.Character.AdditionalItems.Count > 0)
+                                                    if (voiceItem.Character.AdditionalItems.Count > 0)
                                                     {
-                                                        this.playingAdditionalItemPlayers.Add(viceitem, new AdditionalItemPlayers());
+                                                        this.playingAdditionalItemPlayers.Add(voiceItem, new AdditionalItemPlayers());
                                                     }
                                                     // Additional items that are not an image, subtitle
                                                     // or shape are skipped.
-                                                    foreach (var item2 in viceitem.Character.AdditionalItems)
+                                                    foreach (var item2 in voiceItem.Character.AdditionalItems)
                                                     {
                                                         int z = 10000;
                                                         if (item2.IsShownOver)
@@ -684,13 +684,13 @@ namespace YukkuriMovieMaker_v3
                                                             p.MouseLeave += this.previewPlayerControl_MouseLeave;
 
                                                             var img = (ImageItem)item2;
-                                                            setImageControl(img, p, viceitem.Length, this.Position - viceitem.TimelineX, z);
+                                                            setImageControl(img, p, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
 
                                                             this.preview.Children.Add(p);
                                                             // Players are keyed by the additional item, and the
                                                             // owning voice item keys the holder. The removal
                                                             // branch later clears them all together.
-                                                            this.playingAdditionalItemPlayers[viceitem].ImagePlayers.Add(item2, p);
+                                                            this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.Add(item2, p);
                                                         }
                                                         else if (item2 is JimakuItem)
                                                         {
@@ -701,10 +701,10 @@ namespace YukkuriMovieMaker_v3
                                                             p.MouseLeave += this.previewPlayerControl_MouseLeave;
 
                                                             var jit = item2 as JimakuItem;
-                                                            this.setJimakuControl(jit, jit.JimakuSetting, p, true, viceitem.Length, this.Position - viceitem.TimelineX, z);
+                                                            this.setJimakuControl(jit, jit.JimakuSetting, p, true, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
 
                                                             this.preview.Children.Add(p);
-                                                            this.playingAdditionalItemPlayers[viceitem].ImagePlayers.Add(item2, p);
+                                                            this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.Add(item2, p);
                                                         }
                                                         else if (item2 is ShapeItem)
                                                         {
@@ -715,10 +715,10 @@ namespace YukkuriMovieMaker_v3
                                                             p.MouseLeave += this.previewPlayerControl_MouseLeave;
 
                                                             var sit = item2 as ShapeItem;
-                                                            setShapeControl(sit, p, viceitem.Length, this.Position - viceitem.TimelineX, z);
+                                                            setShapeControl(sit, p, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
 
                                                             this.preview.Children.Add(p);
-                                                            this.playingAdditionalItemPlayers[viceitem].ShapePlayers.Add(item2, p);
+                                                            this.playingAdditionalItemPlayers[voiceItem].ShapePlayers.Add(item2, p);
                                                         }
                                                     }
                                                 }
@@ -981,7 +981,7 @@ namespace YukkuriMovieMaker_v3
                             else //時間外のアイテムを削除する
                             {
                                 JimakuItem jitem = item as JimakuItem;
-                                VoiceItem viceitem = item as VoiceItem;
+                                VoiceItem voiceItem = item as VoiceItem;
                                 ImageItem iitem = item as ImageItem;
                                 ShapeItem sitem = item as ShapeItem;
                                 AudioItem aitem = item as AudioItem;
@@ -1012,48 +1012,48 @@ namespace YukkuriMovieMaker_v3
                                         throw new Exception("プレビュー再生中に例外が発生しました。", timerException);
                                     }
                                 }
-                                else if (viceitem != null)
+                                else if (voiceItem != null)
                                 {
                                     this.Dispatcher.Invoke(new Action(() =>
                                     {
                                         try
                                         {
-                                            if (this.playingYukkuriVoicePlayers.ContainsKey(viceitem))
+                                            if (this.playingYukkuriVoicePlayers.ContainsKey(voiceItem))
                                             {
                                                 // A voice player is only stopped when the item is
                                                 // not starting within (0, 5 s]. A preloaded voice
                                                 // that is about to start stays loaded.
                                                 if (TimeSpan.FromSeconds(5) < item.TimelineX - befor || item.TimelineX - befor <= TimeSpan.Zero)
                                                 {
-                                                    this.playingYukkuriVoicePlayers[viceitem].Stop();
-                                                    this.playingYukkuriVoicePlayers[viceitem].Close();
-                                                    this.playingYukkuriVoicePlayers.Remove(viceitem);
+                                                    this.playingYukkuriVoicePlayers[voiceItem].Stop();
+                                                    this.playingYukkuriVoicePlayers[voiceItem].Close();
+                                                    this.playingYukkuriVoicePlayers.Remove(voiceItem);
                                                 }
                                             }
                                             // Voice subtitles are removed right away, even when
                                             // the voice player is kept for preloading.
-                                            if (this.playingImagePlayers.ContainsKey(viceitem))
+                                            if (this.playingImagePlayers.ContainsKey(voiceItem))
                                             {
-                                                this.preview.Children.Remove(this.playingImagePlayers[viceitem]);
-                                                this.playingImagePlayers.Remove(viceitem);
+                                                this.preview.Children.Remove(this.playingImagePlayers[voiceItem]);
+                                                this.playingImagePlayers.Remove(voiceItem);
                                             }
 
 
-                                            if (viceitem.Character != null && this.playingCharacterObjectPlayers.ContainsKey(viceitem.Character))
+                                            if (voiceItem.Character != null && this.playingCharacterObjectPlayers.ContainsKey(voiceItem.Character))
                                             {
-                                                var pc = this.playingCharacterObjectPlayers[viceitem.Character];
+                                                var pc = this.playingCharacterObjectPlayers[voiceItem.Character];
                                                 // The face is only released if this voice owns it.
                                                 // Then the portrait redraws without it.
-                                                if (pc.OwnerFaceItem == viceitem)
+                                                if (pc.OwnerFaceItem == voiceItem)
                                                 {
                                                     pc.OwnerFaceItem = null;
                                                     pc.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                                                 }
                                             }
 
-                                            if (viceitem.Character != null && this.playingAdditionalItemPlayers.ContainsKey(viceitem))
+                                            if (voiceItem.Character != null && this.playingAdditionalItemPlayers.ContainsKey(voiceItem))
                                             {
-                                                var pc = this.playingAdditionalItemPlayers[viceitem];
+                                                var pc = this.playingAdditionalItemPlayers[voiceItem];
                                                 foreach (var item2 in pc.ImagePlayers)
                                                 {
                                                     this.preview.Children.Remove(item2.Value);
@@ -1066,7 +1066,7 @@ namespace YukkuriMovieMaker_v3
                                                 // before the holder is dropped.
                                                 pc.ImagePlayers.Clear();
                                                 pc.ShapePlayers.Clear();
-                                                this.playingAdditionalItemPlayers.Remove(viceitem);
+                                                this.playingAdditionalItemPlayers.Remove(voiceItem);
                                             }
 
                                         }
