@@ -620,36 +620,36 @@ namespace YukkuriMovieMaker_v3
                                                 // a stored player are skipped.
                                                 if (this.playingAdditionalItemPlayers.ContainsKey(voiceItem))
                                                 {
-                                                    foreach (var item2 in voiceItem.Character.AdditionalItems)
+                                                    foreach (var additionalItem in voiceItem.Character.AdditionalItems)
                                                     {
                                                         // The layer defaults to 10000. It becomes 40000 when
                                                         // shown over the character, and 70000 when shown
                                                         // over subtitles.
                                                         int z = 10000;
-                                                        if(item2.IsShownOver)
+                                                        if(additionalItem.IsShownOver)
                                                         {
-                                                            if (item2.OverThan == OverThan.CharacterSozai)
+                                                            if (additionalItem.OverThan == OverThan.CharacterSozai)
                                                                 z = 40000;
-                                                            if (item2.OverThan == OverThan.Jimaku)
+                                                            if (additionalItem.OverThan == OverThan.Jimaku)
                                                                 z = 70000;
                                                         }
 
-                                                        if (item2 is ImageItem && this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.ContainsKey(item2))
+                                                        if (additionalItem is ImageItem && this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.ContainsKey(additionalItem))
                                                         {
                                                             // Additional items are timed against the voice
                                                             // item's length and start, not against their own
                                                             // timeline values.
-                                                            ImageItem img = (ImageItem)item2;
+                                                            ImageItem img = (ImageItem)additionalItem;
                                                             setImageControl(img, this.playingAdditionalItemPlayers[voiceItem].ImagePlayers[img], voiceItem.Length, this.Position - voiceItem.TimelineX, z);
                                                         }
-                                                        else if (item2 is JimakuItem && this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.ContainsKey(item2))
+                                                        else if (additionalItem is JimakuItem && this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.ContainsKey(additionalItem))
                                                         {
-                                                            JimakuItem jit = item2 as JimakuItem;
+                                                            JimakuItem jit = additionalItem as JimakuItem;
                                                             setJimakuControl(jit, jit.JimakuSetting, this.playingAdditionalItemPlayers[voiceItem].ImagePlayers[jit], false, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
                                                         }
-                                                        else if (item2 is ShapeItem && this.playingAdditionalItemPlayers[voiceItem].ShapePlayers.ContainsKey(item2))
+                                                        else if (additionalItem is ShapeItem && this.playingAdditionalItemPlayers[voiceItem].ShapePlayers.ContainsKey(additionalItem))
                                                         {
-                                                            ShapeItem sit = item2 as ShapeItem;
+                                                            ShapeItem sit = additionalItem as ShapeItem;
                                                             setShapeControl(sit, this.playingAdditionalItemPlayers[voiceItem].ShapePlayers[sit], voiceItem.Length, this.Position - voiceItem.TimelineX, z);
                                                         }
                                                     }
@@ -665,17 +665,17 @@ namespace YukkuriMovieMaker_v3
                                                     }
                                                     // Additional items that are not an image, subtitle
                                                     // or shape are skipped.
-                                                    foreach (var item2 in voiceItem.Character.AdditionalItems)
+                                                    foreach (var additionalItem in voiceItem.Character.AdditionalItems)
                                                     {
                                                         int z = 10000;
-                                                        if (item2.IsShownOver)
+                                                        if (additionalItem.IsShownOver)
                                                         {
-                                                            if (item2.OverThan == OverThan.CharacterSozai)
+                                                            if (additionalItem.OverThan == OverThan.CharacterSozai)
                                                                 z = 40000;
-                                                            if (item2.OverThan == OverThan.Jimaku)
+                                                            if (additionalItem.OverThan == OverThan.Jimaku)
                                                                 z = 70000;
                                                         }
-                                                        if (item2 is ImageItem)
+                                                        if (additionalItem is ImageItem)
                                                         {
                                                             System.Windows.Controls.Image p = new System.Windows.Controls.Image();
                                                             p.PreviewMouseLeftButtonDown += this.previewPlayerControl_PreviewMouseLeftButtonDown;
@@ -683,16 +683,16 @@ namespace YukkuriMovieMaker_v3
                                                             p.MouseEnter += this.previewPlayerControl_MouseEnter;
                                                             p.MouseLeave += this.previewPlayerControl_MouseLeave;
 
-                                                            var img = (ImageItem)item2;
+                                                            var img = (ImageItem)additionalItem;
                                                             setImageControl(img, p, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
 
                                                             this.preview.Children.Add(p);
                                                             // Players are keyed by the additional item, and the
                                                             // owning voice item keys the holder. The removal
                                                             // branch later clears them all together.
-                                                            this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.Add(item2, p);
+                                                            this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.Add(additionalItem, p);
                                                         }
-                                                        else if (item2 is JimakuItem)
+                                                        else if (additionalItem is JimakuItem)
                                                         {
                                                             System.Windows.Controls.Image p = new System.Windows.Controls.Image();
                                                             p.PreviewMouseLeftButtonDown += this.previewPlayerControl_PreviewMouseLeftButtonDown;
@@ -700,13 +700,13 @@ namespace YukkuriMovieMaker_v3
                                                             p.MouseEnter += this.previewPlayerControl_MouseEnter;
                                                             p.MouseLeave += this.previewPlayerControl_MouseLeave;
 
-                                                            var jit = item2 as JimakuItem;
+                                                            var jit = additionalItem as JimakuItem;
                                                             this.setJimakuControl(jit, jit.JimakuSetting, p, true, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
 
                                                             this.preview.Children.Add(p);
-                                                            this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.Add(item2, p);
+                                                            this.playingAdditionalItemPlayers[voiceItem].ImagePlayers.Add(additionalItem, p);
                                                         }
-                                                        else if (item2 is ShapeItem)
+                                                        else if (additionalItem is ShapeItem)
                                                         {
                                                             ShapePlayer p = new ShapePlayer();
                                                             p.PreviewMouseLeftButtonDown += this.previewPlayerControl_PreviewMouseLeftButtonDown;
@@ -714,11 +714,11 @@ namespace YukkuriMovieMaker_v3
                                                             p.MouseEnter += this.previewPlayerControl_MouseEnter;
                                                             p.MouseLeave += this.previewPlayerControl_MouseLeave;
 
-                                                            var sit = item2 as ShapeItem;
+                                                            var sit = additionalItem as ShapeItem;
                                                             setShapeControl(sit, p, voiceItem.Length, this.Position - voiceItem.TimelineX, z);
 
                                                             this.preview.Children.Add(p);
-                                                            this.playingAdditionalItemPlayers[voiceItem].ShapePlayers.Add(item2, p);
+                                                            this.playingAdditionalItemPlayers[voiceItem].ShapePlayers.Add(additionalItem, p);
                                                         }
                                                     }
                                                 }
@@ -1054,13 +1054,13 @@ namespace YukkuriMovieMaker_v3
                                             if (voiceItem.Character != null && this.playingAdditionalItemPlayers.ContainsKey(voiceItem))
                                             {
                                                 var pc = this.playingAdditionalItemPlayers[voiceItem];
-                                                foreach (var item2 in pc.ImagePlayers)
+                                                foreach (var imageEntry in pc.ImagePlayers)
                                                 {
-                                                    this.preview.Children.Remove(item2.Value);
+                                                    this.preview.Children.Remove(imageEntry.Value);
                                                 }
-                                                foreach (var item2 in pc.ShapePlayers)
+                                                foreach (var shapeEntry in pc.ShapePlayers)
                                                 {
-                                                    this.preview.Children.Remove(item2.Value);
+                                                    this.preview.Children.Remove(shapeEntry.Value);
                                                 }
                                                 // The child controls are removed from the preview
                                                 // before the holder is dropped.
