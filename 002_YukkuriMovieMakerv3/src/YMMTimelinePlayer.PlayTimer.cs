@@ -34,10 +34,10 @@ namespace YukkuriMovieMaker_v3
                 // follows each call.
                 Exception timerException = null;
 
-                // befor holds the play position for this whole tick. Later visibility, preload and
+                // currentPosition holds the play position for this whole tick. Later visibility, preload and
                 // removal checks compare against it, so they agree with each other even if
                 // Position changes meanwhile.
-                TimeSpan befor = TimeSpan.Zero, maxLength = TimeSpan.Zero;
+                TimeSpan currentPosition = TimeSpan.Zero, maxLength = TimeSpan.Zero;
 
                 // A stop request takes priority over a pause request, and either one ends the tick
                 // without re-enabling the timer, so playback halts.
@@ -98,7 +98,7 @@ namespace YukkuriMovieMaker_v3
                             this.Position = startedPosition + stopWatch.Elapsed;
                             // Position and MaxLength are copied inside the UI-thread call, and the
                             // rest of the tick uses these copies.
-                            befor = this.Position;
+                            currentPosition = this.Position;
                             maxLength = this.MaxLength;
                         }
                         catch (Exception ex)
@@ -123,7 +123,7 @@ namespace YukkuriMovieMaker_v3
                             {
                                 // Both ends are inclusive, so an item is live at exactly TimelineX
                                 // and at exactly TimelineX + Length.
-                                if (cbi.TimelineX <= befor && befor <= cbi.TimelineX + cbi.Length && !cbi.IsMuted)
+                                if (cbi.TimelineX <= currentPosition && currentPosition <= cbi.TimelineX + cbi.Length && !cbi.IsMuted)
                                 {
                                     this.Dispatcher.Invoke(new Action(() =>
                                     {
@@ -157,9 +157,9 @@ namespace YukkuriMovieMaker_v3
                                                 player.Owner = cbi;
                                             }
                                             // BasePosition is the time since this base item
-                                            // started. For example, befor 12 s and TimelineX 10 s
+                                            // started. For example, currentPosition 12 s and TimelineX 10 s
                                             // gives 2 s.
-                                            player.BasePosition = befor - cbi.TimelineX;
+                                            player.BasePosition = currentPosition - cbi.TimelineX;
                                             player.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                                         }
                                         catch (Exception ex)
@@ -207,7 +207,7 @@ namespace YukkuriMovieMaker_v3
                         if (item != null)
                         {
                             //5秒先までに始まるアイテムを先に読み込み
-                            if (TimeSpan.FromSeconds(5) >= item.TimelineX - befor && item.TimelineX - befor > TimeSpan.Zero)
+                            if (TimeSpan.FromSeconds(5) >= item.TimelineX - currentPosition && item.TimelineX - currentPosition > TimeSpan.Zero)
                             {
                                 VideoItem vitem = item as VideoItem;
                                 AudioItem aitem = item as AudioItem;
@@ -364,7 +364,7 @@ namespace YukkuriMovieMaker_v3
                             }
 
                             //領域内のアイテムをリアルタイムに表示
-                            if (item.TimelineX <= befor && befor <= item.TimelineX + item.Length && !item.IsMuted)
+                            if (item.TimelineX <= currentPosition && currentPosition <= item.TimelineX + item.Length && !item.IsMuted)
                             {
                                 JimakuItem jitem = item as JimakuItem;
                                 VoiceItem voiceItem = item as VoiceItem;
@@ -463,9 +463,9 @@ namespace YukkuriMovieMaker_v3
                                                 };
                                                 player.Open(voiceItem.VoiceFilePath);
                                                 // The offset into the voice here is not scaled by
-                                                // SpeedRate. For example, befor 12 s, TimelineX 10 s
+                                                // SpeedRate. For example, currentPosition 12 s, TimelineX 10 s
                                                 // and ItemOffset 0.5 s gives 2.5 s.
-                                                player.Position = befor - voiceItem.TimelineX + voiceItem.ItemOffset;
+                                                player.Position = currentPosition - voiceItem.TimelineX + voiceItem.ItemOffset;
                                                 player.Volume = this.getItemOpacity(voiceItem.FadeIn ?? voiceItem.Character.FadeIn, voiceItem.FadeOut ?? voiceItem.Character.FadeOut, this.Position - voiceItem.TimelineX, voiceItem.Length, TimelineUtil.GetAnimationValue(voiceItem.Volume ?? voiceItem.Character.Volume, voiceItem.Volume2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.VolumeAnm)) * this.Volume;
                                                 player.Pan = TimelineUtil.GetAnimationValue(voiceItem.Pan ?? voiceItem.Character.Pan, voiceItem.Pan2, Position - voiceItem.TimelineX, voiceItem.Length, VideoFPS, voiceItem.PanAnm);
                                                 player.Play();
@@ -590,7 +590,7 @@ namespace YukkuriMovieMaker_v3
                                                     pc.OwnerFaceItem = voiceItem;
                                                     // FacePosition is the time since this voice item
                                                     // started.
-                                                    pc.FacePosition = befor - voiceItem.TimelineX;
+                                                    pc.FacePosition = currentPosition - voiceItem.TimelineX;
                                                     pc.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                                                 }
 
@@ -961,7 +961,7 @@ namespace YukkuriMovieMaker_v3
                                                 if (pc.OwnerFaceItem == null || pc.OwnerFaceItem == fitem || pc.OwnerFaceItem.TimelineY < fitem.TimelineY || this.Position < pc.OwnerFaceItem.TimelineX || pc.OwnerFaceItem.TimelineX + pc.OwnerFaceItem.Length < this.Position)
                                                 {
                                                     pc.OwnerFaceItem = fitem;
-                                                    pc.FacePosition = befor - fitem.TimelineX;
+                                                    pc.FacePosition = currentPosition - fitem.TimelineX;
                                                     pc.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                                                 }
 
@@ -1023,7 +1023,7 @@ namespace YukkuriMovieMaker_v3
                                                 // A voice player is only stopped when the item is
                                                 // not starting within (0, 5 s]. A preloaded voice
                                                 // that is about to start stays loaded.
-                                                if (TimeSpan.FromSeconds(5) < item.TimelineX - befor || item.TimelineX - befor <= TimeSpan.Zero)
+                                                if (TimeSpan.FromSeconds(5) < item.TimelineX - currentPosition || item.TimelineX - currentPosition <= TimeSpan.Zero)
                                                 {
                                                     this.playingYukkuriVoicePlayers[voiceItem].Stop();
                                                     this.playingYukkuriVoicePlayers[voiceItem].Close();
@@ -1134,7 +1134,7 @@ namespace YukkuriMovieMaker_v3
                                             {
                                                 // Audio uses the same five-second keep window as
                                                 // voice.
-                                                if (TimeSpan.FromSeconds(5) < item.TimelineX - befor || item.TimelineX - befor <= TimeSpan.Zero)
+                                                if (TimeSpan.FromSeconds(5) < item.TimelineX - currentPosition || item.TimelineX - currentPosition <= TimeSpan.Zero)
                                                 {
                                                     this.playingSoundPlayers[aitem].Stop();
                                                     this.playingSoundPlayers[aitem].Close();
@@ -1163,7 +1163,7 @@ namespace YukkuriMovieMaker_v3
                                                 // While the video is still inside the preload
                                                 // window, its control keeps being updated. Otherwise
                                                 // it is stopped, closed and removed.
-                                                if (TimeSpan.FromSeconds(5) >= item.TimelineX - befor && item.TimelineX - befor > TimeSpan.Zero)
+                                                if (TimeSpan.FromSeconds(5) >= item.TimelineX - currentPosition && item.TimelineX - currentPosition > TimeSpan.Zero)
                                                 {
                                                     this.setVideoControl(vitem, playingMoviePlayers[item], this.getBaseLayer(vitem));
                                                 }
@@ -1224,10 +1224,10 @@ namespace YukkuriMovieMaker_v3
 
 
                     // まだ最後まで再生していないなら続行
-                    if (befor < maxLength)
+                    if (currentPosition < maxLength)
                     {
                         // The timer is re-enabled once per tick, so ticks never overlap. It keeps
-                        // going while befor < maxLength.
+                        // going while currentPosition < maxLength.
                         playTimer.Enabled = true;
                     }
                     else
