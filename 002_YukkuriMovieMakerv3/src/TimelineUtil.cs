@@ -958,17 +958,17 @@ namespace YukkuriMovieMaker_v3
             // s at 30 fps gives 3000, which divides evenly, so the result is 31. At 1.01 s it
             // gives 3030, so 30.3 + 2 truncates to 32.
             int tick = (int)(from.TotalSeconds * 100);
-            double hoge = tick * fps;
-            if (hoge % 100 == 0)
+            double frame = tick * fps;
+            if (frame % 100 == 0)
             {
-                hoge /= 100;
-                hoge ++;
+                frame /= 100;
+                frame ++;
             }else
             {
-                hoge /= 100;
-                hoge += 2.0;
+                frame /= 100;
+                frame += 2.0;
             }
-            return (int)hoge;
+            return (int)frame;
         }
         public static string CreateVoicePath(VoiceItem item)
         {
