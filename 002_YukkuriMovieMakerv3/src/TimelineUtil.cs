@@ -211,42 +211,42 @@ namespace YukkuriMovieMaker_v3
             {
 
                 var tempDragTime = DragTime;
-                bool noSnap = false;
+                bool snappedToCursor = false;
 
                 //先頭或いは終端が現在時刻に一致するアイテムがあるならスナップ
                 foreach (var draggedItem in DraggedItems)
                 {
                     // Snapping to the cursor is tried first and stops at the first item whose
-                    // start or end is within snapSpan. Here noSnap means "did snap to the cursor".
+                    // start or end is within snapSpan. Here snappedToCursor means "did snap to the cursor".
                     if (currentPosition - snapSpan <= draggedItem.TimelineX + DragTime && draggedItem.TimelineX + DragTime <= currentPosition + snapSpan)
                     {
                         DragTime = DragTime - (draggedItem.TimelineX + DragTime - currentPosition);
-                        noSnap = true;
+                        snappedToCursor = true;
                         break;
                     }
                     if (currentPosition - snapSpan <= draggedItem.TimelineX + draggedItem.Length + DragTime && draggedItem.TimelineX + draggedItem.Length + + DragTime <= currentPosition + snapSpan)
                     {
                         DragTime = DragTime - (draggedItem.TimelineX + draggedItem.Length + DragTime - currentPosition);
-                        noSnap = true;
+                        snappedToCursor = true;
                         break;
                     }
                 }
 
-                if (noSnap)
+                if (snappedToCursor)
                 {
                     //スナップした結果、0秒よりも左にアイテムが出るならスナップ取りやめ
                     foreach (var draggedItem in DraggedItems)
                     {
                         if (draggedItem.TimelineX + DragTime < TimeSpan.FromSeconds(0))
                         {
-                            noSnap = false;
+                            snappedToCursor = false;
                             DragTime = tempDragTime;
                             break;
                         }
                     }
                 }
 
-                if (!noSnap)
+                if (!snappedToCursor)
                 {
                     TimeSpan maxDeltaTime = TimeSpan.MaxValue;
                     bool isSnaped = false;
