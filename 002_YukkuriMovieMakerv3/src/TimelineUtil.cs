@@ -591,8 +591,8 @@ namespace YukkuriMovieMaker_v3
 
                 var renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)width, (int)height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
 
-                var test = new System.Windows.Media.DrawingVisual();
-                using (var dc = test.RenderOpen())
+                var textVisual = new System.Windows.Media.DrawingVisual();
+                using (var dc = textVisual.RenderOpen())
                 {
                     // Vertical columns are laid out from right to left, starting at the right
                     // edge.
@@ -659,17 +659,17 @@ namespace YukkuriMovieMaker_v3
                     }
                     dc.Close();
                     var blur = new System.Windows.Media.DrawingVisual();
-                    blur.Children.Add(test);
+                    blur.Children.Add(textVisual);
                     // The soft shadows are glows with zero depth. The dark style stacks two, one
                     // on the inner visual and one on the outer.
                     if (setting.Style == TextStyle.SoftShadowDark)
                     {
-                        test.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
+                        textVisual.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
                         blur.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 16 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
                     }
                     if (setting.Style == TextStyle.SoftShadow)
                     {
-                        test.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
+                        textVisual.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
                     }
                     if (setting.Style == TextStyle.SoftShadowLight)
                     {
@@ -816,8 +816,8 @@ namespace YukkuriMovieMaker_v3
 
                 var renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)width, (int)height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
 
-                var test = new System.Windows.Media.DrawingVisual();
-                using(var dc = test.RenderOpen())
+                var textVisual = new System.Windows.Media.DrawingVisual();
+                using(var dc = textVisual.RenderOpen())
                 {
                     double x = width;
                     for (int i = 0; i < FormattedTextList.Count; i++)
@@ -872,15 +872,15 @@ namespace YukkuriMovieMaker_v3
                     }
                     dc.Close();
                     var blur = new System.Windows.Media.DrawingVisual();
-                    blur.Children.Add(test);
+                    blur.Children.Add(textVisual);
                     if (setting.Style == TextStyle.SoftShadowDark)
                     {
-                        test.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
+                        textVisual.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
                         blur.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 16 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
                     }
                     if (setting.Style == TextStyle.SoftShadow)
                     {
-                        test.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
+                        textVisual.Effect = new System.Windows.Media.Effects.DropShadowEffect() { Color = setting.StyleColor, BlurRadius = setting.Size / 8 * 1.7, ShadowDepth = 0, Direction = 0, Opacity = 1 };
                     }
                     if (setting.Style == TextStyle.SoftShadowLight)
                     {
