@@ -976,12 +976,12 @@ namespace YukkuriMovieMaker_v3
             // Newlines are removed, and the text goes through Shift-JIS and back so characters it
             // cannot hold are replaced before the file name is built.
             text = System.Text.RegularExpressions.Regex.Replace(text, "[\r\n]", "");
-            System.Text.Encoding ect = System.Text.Encoding.GetEncoding("UTF-8");
-            System.Text.Encoding uct = System.Text.Encoding.GetEncoding("SHIFT-JIS");
-            Byte[] inbt = ect.GetBytes(text);
-            Byte[] outbt = System.Text.Encoding.Convert(ect, uct, inbt);
-            Byte[] afterUTF8String = System.Text.Encoding.Convert(uct, ect, outbt);
-            text = ect.GetString(afterUTF8String);
+            System.Text.Encoding utf8 = System.Text.Encoding.GetEncoding("UTF-8");
+            System.Text.Encoding shiftJis = System.Text.Encoding.GetEncoding("SHIFT-JIS");
+            Byte[] utf8Bytes = utf8.GetBytes(text);
+            Byte[] shiftJisBytes = System.Text.Encoding.Convert(utf8, shiftJis, utf8Bytes);
+            Byte[] roundTripBytes = System.Text.Encoding.Convert(shiftJis, utf8, shiftJisBytes);
+            text = utf8.GetString(roundTripBytes);
             char[] invalidFileNameChars = System.IO.Path.GetInvalidFileNameChars();
             foreach (char c in invalidFileNameChars)
             {
