@@ -178,13 +178,13 @@ namespace YukkuriMovieMaker_v3
                         }
                     }
 
-                    bool onlyoutce = false;
+                    bool onlyOnce = false;
                     if (filename == "updateonce")
                     {
-                        onlyoutce = true;
+                        onlyOnce = true;
                     }
 
-                    data.FileList.Add(new FileData() { OnlyOnce = onlyoutce, Hash = hash, Path = fileurl, URL = "data/" + Uri.EscapeUriString(System.Text.RegularExpressions.Regex.Replace(fileurl, @"\\", @"/")) });
+                    data.FileList.Add(new FileData() { OnlyOnce = onlyOnce, Hash = hash, Path = fileurl, URL = "data/" + Uri.EscapeUriString(System.Text.RegularExpressions.Regex.Replace(fileurl, @"\\", @"/")) });
 
                 }
 
