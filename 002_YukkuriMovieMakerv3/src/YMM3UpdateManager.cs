@@ -95,11 +95,11 @@ namespace YukkuriMovieMaker_v3
             this.updateChecker.ProgressChanged += new ProgressChangedEventHandler(bgw_ProgressChanged);
         }
 
-        private void OnPropertyChanged(string propretyName)
+        private void OnPropertyChanged(string propertyName)
         {
             if (this.PropertyChanged != null)
             {
-                this.PropertyChanged(this, new PropertyChangedEventArgs(propretyName));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
