@@ -21,11 +21,11 @@ namespace YukkuriMovieMaker_v3
     /// </summary>
     public partial class ExceptionMessage : Window
     {
-        YukkuriMovieMakerProject projecet = null;
+        YukkuriMovieMakerProject project = null;
         public ExceptionMessage(YukkuriMovieMakerProject prj)
         {
             this.InitializeComponent();
-            this.projecet = prj;
+            this.project = prj;
             this.Title = "不具合報告テンプレート";
             this.Message.Text = "不具合報告テンプレート";
             errorIcon.Visibility = System.Windows.Visibility.Collapsed;
@@ -56,7 +56,7 @@ namespace YukkuriMovieMaker_v3
         public ExceptionMessage(Exception ex, YukkuriMovieMakerProject prj, bool isCatched)
         {
             this.InitializeComponent();
-            this.projecet = prj;
+            this.project = prj;
             if (isCatched)
             {
                 this.Title = "エラーが発生しました。";
@@ -291,7 +291,7 @@ namespace YukkuriMovieMaker_v3
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
             // There is nothing to save when the window was opened without a project.
-            if (this.projecet != null)
+            if (this.project != null)
             {
                 System.Windows.Forms.SaveFileDialog saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
 
@@ -301,7 +301,7 @@ namespace YukkuriMovieMaker_v3
                 if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // The true flag's meaning is defined by SaveProject.
-                    YukkuriMovieMakerProject.SaveProject(saveFileDialog1.FileName, this.projecet, true);
+                    YukkuriMovieMakerProject.SaveProject(saveFileDialog1.FileName, this.project, true);
                 }
             }
             else
