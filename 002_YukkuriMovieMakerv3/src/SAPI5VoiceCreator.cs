@@ -112,7 +112,7 @@ namespace YukkuriMovieMaker_v3
             // Echo runs when any one echo setting is present. Missing time and span become 0, and
             // a missing strength becomes 30.
             if (param.EchoRate != null || param.EchoSpan != null || param.EchoTime != null)
-                data.EffectEcho((double)(param.EchoTime ?? 0), (double)(param.EchoSpan ?? 0), (int)(param.EchoRate ?? 30));
+                data.EffectEcho(param.EchoTime ?? 0, param.EchoSpan ?? 0, param.EchoRate ?? 30);
             data.WriteFile(filePath);
 
             // The length is taken after the rate and echo edits.
