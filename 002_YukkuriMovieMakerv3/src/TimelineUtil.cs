@@ -28,8 +28,8 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         public static double GetJimakuZoom(double VideoWidth, double VideoHeight, string filePath, JimakuSetting JimakuSetting)
         {
-            double zoom = JimakuSetting.Zoom;
-            double zoom2 = JimakuSetting.Zoom;
+            double widthZoom = JimakuSetting.Zoom;
+            double heightZoom = JimakuSetting.Zoom;
 
             // Only images already measured by CreateJimakuImage have an entry here; otherwise the
             // configured Zoom is returned unchanged.
@@ -76,7 +76,7 @@ namespace YukkuriMovieMaker_v3
                      // Auto resize only ever shrinks: a fit larger than the configured Zoom is
                      // ignored.
                      if (JimakuSetting.Zoom > newZoom)
-                        zoom = newZoom;
+                        widthZoom = newZoom;
                 }
                 if (JimakuSetting.AutoResize == AutoResize.Both || JimakuSetting.AutoResize == AutoResize.HeightOnly)
                 {
@@ -111,17 +111,17 @@ namespace YukkuriMovieMaker_v3
                     // w·|sin θ|).
                     double newZoom = lessVideoHeight / (jimakuSize.Height * Math.Abs(Math.Cos(JimakuSetting.RotationAngle / 180 * Math.PI)) + jimakuSize.Width * Math.Abs(Math.Sin(JimakuSetting.RotationAngle / 180 * Math.PI)));
                     if (JimakuSetting.Zoom > newZoom)
-                        zoom2 = newZoom;
+                        heightZoom = newZoom;
                 }
             }
             // The floor of 0.001 keeps a negative or zero budget from producing a zero or negative
             // zoom.
-            if (zoom < 0.001) zoom = 0.001;
-            if (zoom2 < 0.001) zoom2 = 0.001;
+            if (widthZoom < 0.001) widthZoom = 0.001;
+            if (heightZoom < 0.001) heightZoom = 0.001;
             // The smaller of the width and height fits wins, so the caption fits both ways.
-            if(zoom > zoom2)
-                return zoom2;
-            return zoom;
+            if(widthZoom > heightZoom)
+                return heightZoom;
+            return widthZoom;
         }
         /// <summary>
         /// True only for a non-null, non-empty string with no invalid path characters. It does not
