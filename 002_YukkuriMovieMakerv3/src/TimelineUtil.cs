@@ -217,7 +217,7 @@ namespace YukkuriMovieMaker_v3
                 foreach (var draggedItem in DraggedItems)
                 {
                     // Snapping to the cursor is tried first and stops at the first item whose
-                    // start or end is within snapSpan. Here snappedToCursor means "did snap to the cursor".
+                    // start or end is within snapSpan.
                     if (currentPosition - snapSpan <= draggedItem.TimelineX + DragTime && draggedItem.TimelineX + DragTime <= currentPosition + snapSpan)
                     {
                         DragTime = DragTime - (draggedItem.TimelineX + DragTime - currentPosition);
