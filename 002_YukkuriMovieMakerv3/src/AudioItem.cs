@@ -10,7 +10,7 @@ namespace YukkuriMovieMaker_v3
     /// </summary>
     public class AudioItem : CommonItem
     {
-        private double volulme = 100;
+        private double volume = 100;
         /// <summary>
         /// The optional second value pairs with VolumeAnm. Null means no second value is set, and
         /// it is then left out of the XML.
@@ -31,12 +31,12 @@ namespace YukkuriMovieMaker_v3
         [DefaultValue(100d)]
         public double Volume
         {
-            get { return volulme; }
+            get { return volume; }
             set
             {
-                if (volulme == value) return;
+                if (volume == value) return;
 
-                PropertySetter(x => { volulme = x; OnPropertyChanged("Volume"); }, this.volulme, value);
+                PropertySetter(x => { volume = x; OnPropertyChanged("Volume"); }, this.volume, value);
             }
         }
 
@@ -144,7 +144,7 @@ namespace YukkuriMovieMaker_v3
 
             var item = (AudioItem)clone;
 
-            item.volulme = this.volulme;
+            item.volume = this.volume;
             item.volume2 = this.volume2;
             item.volumeAnm = this.volumeAnm;
             item.filePath = this.filePath;
