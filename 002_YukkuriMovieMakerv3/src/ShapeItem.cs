@@ -29,9 +29,9 @@ namespace YukkuriMovieMaker_v3
                 {
                     // The assignment and the notification run only when PropertySetter invokes
                     // this delegate. Changing a field directly elsewhere bypasses both.
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.drawX = _;
+                        this.drawX = x;
                         this.OnPropertyChanged("DrawX");
                     }, this.drawX, value, "DrawX");
                 }
@@ -50,9 +50,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.drawY != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                      {
-                         this.drawY = _;
+                         this.drawY = x;
                          this.OnPropertyChanged("DrawY");
                      }, this.drawY, value, "DrawY");
                 }
@@ -73,9 +73,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.drawX2 != value)
                 {
-                    this.PropertySetter<double?>(delegate (double? _)
+                    this.PropertySetter<double?>(delegate (double? x)
                     {
-                        this.drawX2 = _;
+                        this.drawX2 = x;
                         this.OnPropertyChanged("DrawX2");
                     }, this.drawX2, value, "DrawX2");
                 }
@@ -101,9 +101,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.drawY2 != value)
                 {
-                    this.PropertySetter<double?>(delegate (double? _)
+                    this.PropertySetter<double?>(delegate (double? x)
                     {
-                        this.drawY2 = _;
+                        this.drawY2 = x;
                         this.OnPropertyChanged("DrawY2");
                     }, this.drawY2, value, "DrawY2");
                 }
@@ -126,9 +126,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.drawAnm != value)
                 {
-                    this.PropertySetter<AnimationMode>(delegate (AnimationMode _)
+                    this.PropertySetter<AnimationMode>(delegate (AnimationMode x)
                     {
-                        this.drawAnm = _;
+                        this.drawAnm = x;
                         this.OnPropertyChanged("DrawAnm");
                     }, this.drawAnm, value, "DrawAnm");
                 }
@@ -147,9 +147,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.opacity != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.opacity = _;
+                        this.opacity = x;
                         this.OnPropertyChanged("Opacity");
                     }, this.opacity, value, "Opacity");
                 }
@@ -167,9 +167,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.opacity2 != value)
                 {
-                    this.PropertySetter<double?>(delegate (double? _)
+                    this.PropertySetter<double?>(delegate (double? x)
                     {
-                        this.opacity2 = _;
+                        this.opacity2 = x;
                         this.OnPropertyChanged("Opacity2");
                     }, this.opacity2, value, "Opacity2");
                 }
@@ -193,9 +193,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.opacityAnm != value)
                 {
-                    this.PropertySetter<AnimationMode>(delegate (AnimationMode _)
+                    this.PropertySetter<AnimationMode>(delegate (AnimationMode x)
                     {
-                        this.opacityAnm = _;
+                        this.opacityAnm = x;
                         this.OnPropertyChanged("OpacityAnm");
                     }, this.opacityAnm, value, "OpacityAnm");
                 }
@@ -214,9 +214,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.fadeIn != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.fadeIn = _;
+                        this.fadeIn = x;
                         this.OnPropertyChanged("FadeIn");
                     }, this.fadeIn, value, "FadeIn");
                 }
@@ -235,9 +235,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.fadeOut != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.fadeOut = _;
+                        this.fadeOut = x;
                         this.OnPropertyChanged("FadeOut");
                     }, this.fadeOut, value, "FadeOut");
                 }
@@ -256,9 +256,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.rotationAngle != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.rotationAngle = _;
+                        this.rotationAngle = x;
                         this.OnPropertyChanged("RotationAngle");
                     }, this.rotationAngle, value, "RotationAngle");
                 }
@@ -276,9 +276,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.rotationAngle2 != value)
                 {
-                    this.PropertySetter<double?>(delegate (double? _)
+                    this.PropertySetter<double?>(delegate (double? x)
                     {
-                        this.rotationAngle2 = _;
+                        this.rotationAngle2 = x;
                         this.OnPropertyChanged("RotationAngle2");
                     }, this.rotationAngle2, value, "RotationAngle2");
                 }
@@ -301,9 +301,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.rotationAngleAnm != value)
                 {
-                    this.PropertySetter<AnimationMode>(delegate (AnimationMode _)
+                    this.PropertySetter<AnimationMode>(delegate (AnimationMode x)
                     {
-                        this.rotationAngleAnm = _;
+                        this.rotationAngleAnm = x;
                         this.OnPropertyChanged("RotationAngleAnm");
                     }, this.rotationAngleAnm, value, "RotationAngleAnm");
                 }
@@ -327,9 +327,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.size != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.size = _;
+                        this.size = x;
                         this.OnPropertyChanged("Size");
                     }, this.size, value, "Size");
                 }
@@ -347,9 +347,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.size2 != value)
                 {
-                    this.PropertySetter<double?>(delegate (double? _)
+                    this.PropertySetter<double?>(delegate (double? x)
                     {
-                        this.size2 = _;
+                        this.size2 = x;
                         this.OnPropertyChanged("Size2");
                     }, this.size2, value, "Size2");
                 }
@@ -372,9 +372,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.sizeAnm != value)
                 {
-                    this.PropertySetter<AnimationMode>(delegate (AnimationMode _)
+                    this.PropertySetter<AnimationMode>(delegate (AnimationMode x)
                     {
-                        this.sizeAnm = _;
+                        this.sizeAnm = x;
                         this.OnPropertyChanged("SizeAnm");
                     }, this.sizeAnm, value, "SizeAnm");
                 }
@@ -397,9 +397,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.aspect != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.aspect = _;
+                        this.aspect = x;
                         this.OnPropertyChanged("Aspect");
                     }, this.aspect, value, "Aspect");
                 }
@@ -417,9 +417,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.aspect2 != value)
                 {
-                    this.PropertySetter<double?>(delegate (double? _)
+                    this.PropertySetter<double?>(delegate (double? x)
                     {
-                        this.aspect2 = _;
+                        this.aspect2 = x;
                         this.OnPropertyChanged("Aspect2");
                     }, this.aspect2, value, "Aspect2");
                 }
@@ -442,9 +442,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.aspectAnm != value)
                 {
-                    this.PropertySetter<AnimationMode>(delegate (AnimationMode _)
+                    this.PropertySetter<AnimationMode>(delegate (AnimationMode x)
                     {
-                        this.aspectAnm = _;
+                        this.aspectAnm = x;
                         this.OnPropertyChanged("AspectAnm");
                     }, this.aspectAnm, value, "AspectAnm");
                 }
@@ -467,9 +467,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.strokeThickness != value)
                 {
-                    this.PropertySetter<double>(delegate (double _)
+                    this.PropertySetter<double>(delegate (double x)
                     {
-                        this.strokeThickness = _;
+                        this.strokeThickness = x;
                         this.OnPropertyChanged("StrokeThickness");
                     }, this.strokeThickness, value, "StrokeThickness");
                 }
@@ -487,9 +487,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.strokeThickness2 != value)
                 {
-                    this.PropertySetter<double?>(delegate (double? _)
+                    this.PropertySetter<double?>(delegate (double? x)
                     {
-                        this.strokeThickness2 = _;
+                        this.strokeThickness2 = x;
                         this.OnPropertyChanged("StrokeThickness2");
                     }, this.strokeThickness2, value, "StrokeThickness2");
                 }
@@ -512,9 +512,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.strokeThicknessAnm != value)
                 {
-                    this.PropertySetter<AnimationMode>(delegate (AnimationMode _)
+                    this.PropertySetter<AnimationMode>(delegate (AnimationMode x)
                     {
-                        this.strokeThicknessAnm = _;
+                        this.strokeThicknessAnm = x;
                         this.OnPropertyChanged("StrokeThicknessAnm");
                     }, this.strokeThicknessAnm, value, "StrokeThicknessAnm");
                 }
@@ -536,9 +536,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.stroke != value)
                 {
-                    this.PropertySetter<Color>(delegate (Color _)
+                    this.PropertySetter<Color>(delegate (Color x)
                     {
-                        this.stroke = _;
+                        this.stroke = x;
                         this.OnPropertyChanged("Stroke");
                     }, this.stroke, value, "Stroke");
                 }
@@ -560,9 +560,9 @@ namespace YukkuriMovieMaker_v3
             {
                 if (this.shapeType != value)
                 {
-                    this.PropertySetter<ShapeType>(delegate (ShapeType _)
+                    this.PropertySetter<ShapeType>(delegate (ShapeType x)
                     {
-                        this.shapeType = _;
+                        this.shapeType = x;
                         this.OnPropertyChanged("ShapeType");
                     }, this.shapeType, value, "ShapeType");
                 }
