@@ -18,7 +18,7 @@ namespace YukkuriMovieMaker_v3
         public double VideoWidth { get { return (double)GetValue(ShapePlayer.VideoWidthProperty); } set { SetValue(ShapePlayer.VideoWidthProperty, value); } }
         public static readonly DependencyProperty VideoHeightProperty = DependencyProperty.Register(nameof(VideoHeight), typeof(double), typeof(ShapePlayer), new PropertyMetadata((double)(0)));
         public double VideoHeight { get { return (double)GetValue(ShapePlayer.VideoHeightProperty); } set { SetValue(ShapePlayer.VideoHeightProperty, value); } }
-        public static readonly DependencyProperty AspectProperty = DependencyProperty.Register(nameof(Aspect), typeof(double), typeof(ShapePlayer), new PropertyMetadata((double)(1.0)));
+        public static readonly DependencyProperty AspectProperty = DependencyProperty.Register(nameof(Aspect), typeof(double), typeof(ShapePlayer), new PropertyMetadata(1.0));
         public double Aspect { get { return (double)GetValue(ShapePlayer.AspectProperty); } set { SetValue(ShapePlayer.AspectProperty, value); } }
         public static readonly DependencyProperty StrokeThicknessProperty = DependencyProperty.Register(nameof(StrokeThickness), typeof(double), typeof(ShapePlayer), new PropertyMetadata((double)(4000)));
         public double StrokeThickness { get { return (double)GetValue(ShapePlayer.StrokeThicknessProperty); } set { SetValue(ShapePlayer.StrokeThicknessProperty, value); } }
