@@ -28,13 +28,13 @@ namespace YukkuriMovieMaker_v3
 
         private void setMarker()
         {
-            double tmp = 6;
+            double markerSize = 6;
             List<Shape> elements = new List<Shape>() { markerLB, markerLT, markerRB, markerRT };
             foreach (Shape s in elements)
             {
                 // At zoom 2 and itemZoom 1.5 a handle is 6 * 3 = 18 units wide with a 3-unit
                 // stroke.
-                double width = tmp * zoom * itemZoom;
+                double width = markerSize * zoom * itemZoom;
                 double strokeThickness = zoom * itemZoom;
 
                 // NaN, infinite or non-positive sizes would break layout, so the handle collapses
