@@ -40,8 +40,8 @@ namespace YukkuriMovieMaker_v3
         /// </summary>
         private void ColorPickerRectangle_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            var sd = sender as Rectangle;
-            if (sd != null)
+            var rectangle = sender as Rectangle;
+            if (rectangle != null)
             {
                 using (var colorDiag = new System.Windows.Forms.ColorDialog())
                 {
@@ -51,7 +51,7 @@ namespace YukkuriMovieMaker_v3
                         // FromRgb always yields an opaque colour with alpha 255. For example, a picked
                         // R=10, G=20, B=30 becomes #FF0A141E. The swatch shows it through its binding.
                         var color = Color.FromRgb(colorDiag.Color.R, colorDiag.Color.G, colorDiag.Color.B);
-                        if (sd == HeadColorRec) HeadColor = color; else FootColor = color;
+                        if (rectangle == HeadColorRec) HeadColor = color; else FootColor = color;
                     }
                 }
             }
