@@ -73,11 +73,11 @@ namespace YukkuriMovieMaker_v3
         /// <summary>
         /// ビジュアルツリーを深さ優先でたどり、最初に見つかったT型の子孫を返す（無ければnull）
         /// </summary>
-        public static T FindVisualChild<T>(DependencyObject obj) where T : DependencyObject
+        public static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
         {
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
             {
-                DependencyObject child = VisualTreeHelper.GetChild(obj, i);
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
                 T found = child as T ?? FindVisualChild<T>(child);
                 if (found != null)
                     return found;
