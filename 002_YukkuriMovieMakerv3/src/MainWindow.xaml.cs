@@ -835,12 +835,12 @@ namespace YukkuriMovieMaker_v3
             {
                 // The main window is made owner of the tool windows only once it appears in
                 // Application.Windows. Setting Owner to a window not yet shown would throw.
-                bool isModal = false;
+                bool isInApplicationWindows = false;
                 foreach (System.Windows.Window w in System.Windows.Application.Current.Windows)
                 {
                     if (w == this)
                     {
-                        isModal = true;
+                        isInApplicationWindows = true;
                         break;
                     }
                 }
@@ -848,7 +848,7 @@ namespace YukkuriMovieMaker_v3
                 // 各ウインドウの初期化
                 // タイムラインウインドウ
                 TLWindow.Content = TLControl;
-                if (isModal) TLWindow.Owner = this;
+                if (isInApplicationWindows) TLWindow.Owner = this;
                 TLWindow.ShowInTaskbar = false;
                 TLWindow.WindowStyle = WindowStyle.ToolWindow;
                 TLWindow.Width = 700;
@@ -865,7 +865,7 @@ namespace YukkuriMovieMaker_v3
                 // アイテム編集ウインドウ
                 EditWindow.Content = EditControl;
                 EditWindow.Title = "アイテム編集";
-                if (isModal) EditWindow.Owner = this;
+                if (isInApplicationWindows) EditWindow.Owner = this;
                 EditWindow.ShowInTaskbar = false;
                 EditWindow.WindowStyle = WindowStyle.ToolWindow;
                 EditWindow.Width = 530;
@@ -902,7 +902,7 @@ namespace YukkuriMovieMaker_v3
                 // キャラクター編集ウインドウ
                 CEWindow.Content = CharacterEditControl;
                 CEWindow.Title = "キャラクター編集";
-                if (isModal) CEWindow.Owner = this;
+                if (isInApplicationWindows) CEWindow.Owner = this;
                 CEWindow.ShowInTaskbar = false;
                 CEWindow.WindowStyle = WindowStyle.ToolWindow;
                 CEWindow.Width = 640;
@@ -918,7 +918,7 @@ namespace YukkuriMovieMaker_v3
                 // バージョン情報ウインドウ
                 VIWindow.Content = VersionInfo;
                 VIWindow.Title = "バージョン情報";
-                if (isModal) VIWindow.Owner = this;
+                if (isInApplicationWindows) VIWindow.Owner = this;
                 VIWindow.ShowInTaskbar = false;
                 VIWindow.WindowStyle = WindowStyle.ToolWindow;
                 VIWindow.Width = 500;
@@ -929,7 +929,7 @@ namespace YukkuriMovieMaker_v3
                 UMWindow.Content = UMControl;
                 UMWindow.DataContext = updateManager;
                 UMWindow.Title = "更新確認";
-                if (isModal) UMWindow.Owner = this;
+                if (isInApplicationWindows) UMWindow.Owner = this;
                 UMWindow.ShowInTaskbar = false;
                 UMWindow.WindowStyle = WindowStyle.ToolWindow;
                 UMWindow.Width = 300;
@@ -941,7 +941,7 @@ namespace YukkuriMovieMaker_v3
                 DEWindow.Content = DEControl;
                 DEControl.WordDic = AppSetting.GetInstance().Dictionary;
                 DEWindow.Title = "辞書";
-                if (isModal) DEWindow.Owner = this;
+                if (isInApplicationWindows) DEWindow.Owner = this;
                 DEWindow.ShowInTaskbar = false;
                 DEWindow.WindowStyle = WindowStyle.ToolWindow;
                 DEWindow.Width = 480;
@@ -949,13 +949,13 @@ namespace YukkuriMovieMaker_v3
                 DEWindow.Closing += new CancelEventHandler(Window_Closing);
 
                 //キャラクターオブジェクト管理ウインドウ
-                if (isModal) COMWindow.Owner = this;
+                if (isInApplicationWindows) COMWindow.Owner = this;
                 COMWindow.ShowInTaskbar = false;
                 COMWindow.WindowStyle = WindowStyle.ToolWindow;
                 COMWindow.Closing += new CancelEventHandler(Window_Closing);
 
                 // データの反映
-                if (isModal)
+                if (isInApplicationWindows)
                 {
                     // ウインドウの大きさと初期座標を前回終了時のものに復元
                     if (AppSetting.GetInstance().WindowStatus.ContainsKey("MainWindow"))
@@ -1042,8 +1042,8 @@ namespace YukkuriMovieMaker_v3
                 {
                     // バックアップ自動保存が有効
                     // 前回の起動時に異常終了フラグが立っている場合は、バックアップファイルをロードしようかと尋ねるw
-                    RememberMessageBox pmsgb = new RememberMessageBox(this, 7, AppSetting.GetInstance().RememberDialog, "確認", "ソフトウェアの異常終了を検知しました。\n保存済みのバックアップファイルをロードしますか？", new string[] { "はい", "いいえ" });
-                    if (pmsgb.ShowRememberDialog() == 0)
+                    RememberMessageBox confirmDialog = new RememberMessageBox(this, 7, AppSetting.GetInstance().RememberDialog, "確認", "ソフトウェアの異常終了を検知しました。\n保存済みのバックアップファイルをロードしますか？", new string[] { "はい", "いいえ" });
+                    if (confirmDialog.ShowRememberDialog() == 0)
                     {
                         // バックアップと保存済みプロジェクトファイル履歴から、日付時刻順に並べて最新のものをロードする
                         string[] files = Directory.GetFiles(AppSetting.GetInstance().BackupPath, "YMMBackup_*.ymmp");
@@ -1226,9 +1226,9 @@ namespace YukkuriMovieMaker_v3
         /// <param name="e">イベント引数</param>
         void updateManager_FoundUpdate(object sender, EventArgs e)
         {
-            RememberMessageBox mb = new RememberMessageBox(this, 4, AppSetting.GetInstance().RememberDialog, "確認", "利用可能な更新が見つかりました。\nダウンロードしますか？", new string[] { "はい", "いいえ" });
+            RememberMessageBox confirmDialog = new RememberMessageBox(this, 4, AppSetting.GetInstance().RememberDialog, "確認", "利用可能な更新が見つかりました。\nダウンロードしますか？", new string[] { "はい", "いいえ" });
             // The question is always built, but it is shown only when update checking is enabled.
-            if (AppSetting.GetInstance().IsCheckUpdate && mb.ShowRememberDialog() == 0)
+            if (AppSetting.GetInstance().IsCheckUpdate && confirmDialog.ShowRememberDialog() == 0)
             {
                 updateManager.Update();
             }
@@ -1530,32 +1530,32 @@ namespace YukkuriMovieMaker_v3
         /// <param name="e">イベント引数</param>
         private void ViewMenu_Click(object sender, RoutedEventArgs e)
         {
-            Window p = null;
+            Window window = null;
 
             // 操作したメニュー項目によって、再表示するウインドウを切り換える
             if (sender == ViewMenuTimeline)
             {
-                p = TLWindow;
+                window = TLWindow;
             }
             else if (sender == ViewMenuEditor)
             {
-                p = EditWindow;
+                window = EditWindow;
             }
             else if (sender == ViewMenuUMWindow)
             {
-                p = UMWindow;
+                window = UMWindow;
             }
             else if (sender == ViewMenuCEditor)
             {
-                p = CEWindow;
+                window = CEWindow;
             }
             else if (sender == ViewMenuDEditor)
             {
-                p = DEWindow;
+                window = DEWindow;
             }
             else if (sender == ViewMenuCOMWindow)
             {
-                p = COMWindow;
+                window = COMWindow;
             }
             else
             {
@@ -1575,15 +1575,15 @@ namespace YukkuriMovieMaker_v3
                 return;
             }
 
-            if (p != null)
+            if (window != null)
             {
-                if (!p.IsVisible)
+                if (!window.IsVisible)
                 {
-                    p.Show();
+                    window.Show();
                 }
                 else
                 {
-                    p.Hide();
+                    window.Hide();
                 }
             }
         }
@@ -1975,8 +1975,8 @@ namespace YukkuriMovieMaker_v3
                                     // character object.
                                     Dispatcher.Invoke(new Action(() =>
                                     {
-                                        RememberMessageBox mbox3 = new RememberMessageBox(this, 3, AppSetting.GetInstance().RememberDialog, "キャラクターの上書き確認", "設定の違う同名キャラクターが存在します。（" + c.Name + "）", new string[] { "現在のキャラクター設定を優先する", "プロジェクトファイルのキャラクター設定で上書き", "プロジェクトファイルのキャラクターを別名で追加する" });
-                                        result = mbox3.ShowRememberDialog();
+                                        RememberMessageBox confirmDialog = new RememberMessageBox(this, 3, AppSetting.GetInstance().RememberDialog, "キャラクターの上書き確認", "設定の違う同名キャラクターが存在します。（" + c.Name + "）", new string[] { "現在のキャラクター設定を優先する", "プロジェクトファイルのキャラクター設定で上書き", "プロジェクトファイルのキャラクターを別名で追加する" });
+                                        result = confirmDialog.ShowRememberDialog();
                                     }));
 
                                     switch (result)
@@ -2488,9 +2488,9 @@ namespace YukkuriMovieMaker_v3
             });
             ChangeAddModeCommand = new DelegateCommand(() =>
             {
-                VoiceAddMode nmd = AppSetting.GetInstance().AddMode;
+                VoiceAddMode addMode = AppSetting.GetInstance().AddMode;
                 // AddMode cycles through the enum and wraps from Tan back to None.
-                if (nmd < VoiceAddMode.Tan)
+                if (addMode < VoiceAddMode.Tan)
                 {
                     AppSetting.GetInstance().AddMode += 1;
                 }
@@ -2550,24 +2550,24 @@ namespace YukkuriMovieMaker_v3
             });
             PasteItemCommand = new DelegateCommand(() =>
             {
-                List<CommonItem> Copys = ViewModel.CopyedItems;
+                List<CommonItem> copies = ViewModel.CopyedItems;
                 // The closure captures the project parameter. Paste and cut therefore target the
                 // project that was current when these commands were built; they are rebuilt on
                 // every load.
-                if (project != null && URManager != null && TLControl != null && Copys != null && Copys.Count > 0)
+                if (project != null && URManager != null && TLControl != null && copies != null && copies.Count > 0)
                 {
                     int clipY = -1;
                     // IsReserving wraps the whole paste, so the additions are presumably grouped
                     // in URManager; it is switched off again before the selection changes.
                     URManager.IsReserving = true;
                     List<CommonItem> addedList = new List<CommonItem>();
-                    foreach (CommonItem co in Copys)
+                    foreach (CommonItem copy in copies)
                     {
-                        CommonItem c = co.GetClone();
+                        CommonItem c = copy.GetClone();
                         // Relative timing is kept. Each clone is shifted so the first copied item
                         // lands at the playhead. For example, copies at frames 100 and 130 pasted
                         // at 500 land at 500 and 530.
-                        c.TimelineX = project.CurrentPosition + c.TimelineX - Copys[0].TimelineX;
+                        c.TimelineX = project.CurrentPosition + c.TimelineX - copies[0].TimelineX;
                         if (clipY == -1)
                         {
                             // The first clone takes the first free layer from 0 upward. Later
@@ -2578,7 +2578,7 @@ namespace YukkuriMovieMaker_v3
                         }
                         else
                         {
-                            c.TimelineY = TimelineUtil.GetTimelineY(project.TimelineItems, c, c.TimelineY - Copys[0].TimelineY + clipY, c.TimelineX, false);
+                            c.TimelineY = TimelineUtil.GetTimelineY(project.TimelineItems, c, c.TimelineY - copies[0].TimelineY + clipY, c.TimelineX, false);
                         }
                         addedList.Add(c);
                         URManager.Add(c, project.TimelineItems);
@@ -3179,8 +3179,8 @@ namespace YukkuriMovieMaker_v3
         /// <param name="e">イベント引数</param>
         private void SeekSlider_PreviewMouseMove(object sender, MouseEventArgs e)
         {
-            Slider l_sender = sender as Slider;
-            if (l_sender != null)
+            Slider slider = sender as Slider;
+            if (slider != null)
             {
                 if (e.LeftButton == MouseButtonState.Pressed)
                 {
@@ -3305,8 +3305,8 @@ namespace YukkuriMovieMaker_v3
                     try
                     {
                         MenuItem item = new MenuItem();
-                        string version = System.Text.RegularExpressions.Regex.Match(file, @"(?<=YMMBackup_)[0-9]+(?=.ymmp)").Value;
-                        DateTime time = DateTime.ParseExact(version, "yyyyMMddHHmmssff", null);
+                        string timestamp = System.Text.RegularExpressions.Regex.Match(file, @"(?<=YMMBackup_)[0-9]+(?=.ymmp)").Value;
+                        DateTime time = DateTime.ParseExact(timestamp, "yyyyMMddHHmmssff", null);
                         item.Header = time.ToString("yyyy/MM/dd HH:mm");
                         item.Click += (s, a) =>
                         {
@@ -3330,13 +3330,13 @@ namespace YukkuriMovieMaker_v3
                 else{
                     BackupedProjectFilesMenu.Items.Add(new Separator());
                 }
-                MenuItem clear = new MenuItem();
-                clear.Header = "バックアップフォルダを開く";
-                clear.Click += (s, a) =>
+                MenuItem openFolderItem = new MenuItem();
+                openFolderItem.Header = "バックアップフォルダを開く";
+                openFolderItem.Click += (s, a) =>
                 {
                     openDirectory(AppSetting.GetInstance().BackupPath);
                 };
-                BackupedProjectFilesMenu.Items.Add(clear);
+                BackupedProjectFilesMenu.Items.Add(openFolderItem);
             }
         }
 
