@@ -229,8 +229,7 @@ namespace YukkuriMovieMaker_v3
             }
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
             {
-                var v = (double)value == 0 ? false : true;
-                return v;
+                return (double)value == 0 ? false : true;
             }
         }
         NullableBoolToBoolConverter NullableBoolToBoolConv = new NullableBoolToBoolConverter();
