@@ -1730,7 +1730,7 @@ namespace YukkuriMovieMaker_v3
                         // Each row is a reading pair: key, then reading. Rows need at least two
                         // entries, and the third is never read. The order here does not matter,
                         // because rows are re-sorted by key length below.
-                        string[][] templete =
+                        string[][] wordTable =
                                 {
                                     new string[]{"山田花子", "ヤマダハナコ"},
                                     new string[]{"鏡音", "カガミネ"},
@@ -1803,7 +1803,7 @@ namespace YukkuriMovieMaker_v3
                         // because the third one is read into Bikou. Replacements refer back to
                         // capture groups of their own pattern with $1 and $2, so a pattern and its
                         // replacement must be edited together.
-                        string[][] templete2 =
+                        string[][] regWordTable =
                                 {
                                     new string[]{"88888*", "パチパチパチ", ""},
                                     new string[]{@"([^A-Z])W$", "$1、ワラ", ""},
@@ -1817,8 +1817,6 @@ namespace YukkuriMovieMaker_v3
                                 };
 
 
-                        string[][] test = templete;
-                        string[][] test2 = templete2;
                         // The spoken-word tables are empty, so SpeakWordDic and RegSpeakWordDic
                         // start as empty lists.
                         string[][] speak = new string[0][];
@@ -1827,7 +1825,7 @@ namespace YukkuriMovieMaker_v3
                         // any shorter key it contains. For example "うp主" (3 chars) precedes "うp"
                         // (2). OrderByDescending is stable, so keys of equal length, like "win7"
                         // and "win8" (4 each), keep their table order.
-                        foreach (string[] temp in test.OrderByDescending(x => x[0].Length))
+                        foreach (string[] temp in wordTable.OrderByDescending(x => x[0].Length))
                         {
                             instance.Dictionary.WordDic.Add(new WordPair() { From = temp[0], To = temp[1] });
                         }
@@ -1838,7 +1836,7 @@ namespace YukkuriMovieMaker_v3
                         // brackets, closing brackets), then the add-final-period rule (7), the
                         // repeated-8 rule (6) and the W-run rule (4). Editing a pattern can move
                         // it in this order.
-                        foreach (string[] temp in test2.OrderByDescending(x => x[0].Length))
+                        foreach (string[] temp in regWordTable.OrderByDescending(x => x[0].Length))
                         {
                             instance.Dictionary.RegWordDic.Add(new WordPair() { From = temp[0], To = temp[1], Bikou = temp[2] });
                         }
@@ -1862,16 +1860,16 @@ namespace YukkuriMovieMaker_v3
                     // is added again at the next start.
                     foreach (CustomAnimation def in CustomAnimation.DefaultCustomAnimations)
                     {
-                        bool b = false;
+                        bool exists = false;
                         foreach (CustomAnimation c in instance.CustomAnimations)
                         {
                             if (c.Moji == def.Moji && c.Parts == def.Parts)
                             {
-                                b = true;
+                                exists = true;
                                 break;
                             }
                         }
-                        if (!b)
+                        if (!exists)
                             instance.CustomAnimations.Add(def);
                     }
                 }
