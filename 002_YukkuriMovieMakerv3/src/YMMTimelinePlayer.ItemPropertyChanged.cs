@@ -27,22 +27,22 @@ namespace YukkuriMovieMaker_v3
             // Only one of these casts matches a given item. The branches below test them in a
             // fixed order, so an item that matches two types is handled by the first branch that
             // fits.
-            JimakuItem Jimakuitem = sender as JimakuItem;
+            JimakuItem jimakuItem = sender as JimakuItem;
             VoiceItem voiceItem = sender as VoiceItem;
-            ImageItem imageitem = sender as ImageItem;
+            ImageItem imageItem = sender as ImageItem;
             ShapeItem shapeItem = sender as ShapeItem;
             AudioItem audioItem = sender as AudioItem;
             VideoItem videoItem = sender as VideoItem;
             CharacterBaseItem characterBaseItem = sender as CharacterBaseItem;
             FaceSetItem faceSetItem = sender as FaceSetItem;
 
-            if (Jimakuitem != null)
+            if (jimakuItem != null)
             {
                 //プレビュー画像の生成
                 if(e.PropertyName == "JimakuSetting" ||e.PropertyName == "ALL")
                 {
                     //字幕画像生成
-                    createJimakuFile(Jimakuitem);
+                    createJimakuFile(jimakuItem);
                 }
             }
             // A voice's subtitle follows the character's setting under Default, is forced on under
@@ -77,11 +77,11 @@ namespace YukkuriMovieMaker_v3
                     // enumeration.
                     if (voiceItem.Character.AdditionalItems != null)
                     {
-                        foreach (CommonItem ii in voiceItem.Character.AdditionalItems)
+                        foreach (CommonItem additionalItem in voiceItem.Character.AdditionalItems)
                         {
-                            if (ii is JimakuItem JimakuItem)
+                            if (additionalItem is JimakuItem additionalJimakuItem)
                             {
-                                createJimakuFile(JimakuItem);
+                                createJimakuFile(additionalJimakuItem);
                             }
                         }
                     }
@@ -103,7 +103,7 @@ namespace YukkuriMovieMaker_v3
                     // Seeking waits for MovieOpened because the position can only be set once the
                     // media is open. Errors inside the handler are swallowed, so a failed seek
                     // leaves the player at its default position.
-                    player.MovieOpened += new System.EventHandler((sener,arg)=> {
+                    player.MovieOpened += new System.EventHandler((s,arg)=> {
                         try
                         {
                             player.PlayBackRate = videoItem.SpeedRate;
@@ -185,14 +185,14 @@ namespace YukkuriMovieMaker_v3
             {
                 // The first match in this chain wins. A subtitle item only gets an image control;
                 // its content is set later by setJimakuControl.
-                if(Jimakuitem != null && !playingImagePlayers.ContainsKey(Jimakuitem))
+                if(jimakuItem != null && !playingImagePlayers.ContainsKey(jimakuItem))
                 {
                     Image imagePlayerControl = new Image();
                     imagePlayerControl.PreviewMouseLeftButtonDown += previewPlayerControl_PreviewMouseLeftButtonDown;
                     imagePlayerControl.PreviewMouseWheel += previewPlayerControl_PreviewMouseWheel;
                     imagePlayerControl.MouseEnter += previewPlayerControl_MouseEnter;
                     imagePlayerControl.MouseLeave += previewPlayerControl_MouseLeave;
-                    playingImagePlayers.Add(Jimakuitem, imagePlayerControl);
+                    playingImagePlayers.Add(jimakuItem, imagePlayerControl);
                     preview.Children.Add(imagePlayerControl);
                 }
                 else if (voiceItem != null && voiceItem.Character != null)
@@ -298,42 +298,42 @@ namespace YukkuriMovieMaker_v3
                             playingAdditionalItemPlayers.Add(voiceItem, new AdditionalItemPlayers());
                         }
                         AdditionalItemPlayers additionalPlayersControl = playingAdditionalItemPlayers[voiceItem];
-                        foreach (CommonItem item2 in voiceItem.Character.AdditionalItems)
+                        foreach (CommonItem additionalItem in voiceItem.Character.AdditionalItems)
                         {
                             // Subtitle and image extras share one Image dictionary. Shape extras
                             // use a separate ShapePlayer dictionary. The later update code indexes
                             // them that way.
-                            if (item2 is JimakuItem || item2 is ImageItem)
+                            if (additionalItem is JimakuItem || additionalItem is ImageItem)
                             {
-                                if (!additionalPlayersControl.ImagePlayers.ContainsKey(item2))
+                                if (!additionalPlayersControl.ImagePlayers.ContainsKey(additionalItem))
                                 {
                                     Image imagePlayerControl = new Image();
                                     imagePlayerControl.PreviewMouseLeftButtonDown += previewPlayerControl_PreviewMouseLeftButtonDown;
                                     imagePlayerControl.PreviewMouseWheel += previewPlayerControl_PreviewMouseWheel;
                                     imagePlayerControl.MouseEnter += previewPlayerControl_MouseEnter;
                                     imagePlayerControl.MouseLeave += previewPlayerControl_MouseLeave;
-                                    additionalPlayersControl.ImagePlayers.Add(item2, imagePlayerControl);
+                                    additionalPlayersControl.ImagePlayers.Add(additionalItem, imagePlayerControl);
                                     preview.Children.Add(imagePlayerControl);
                                 }
                             }
 
-                            if (item2 is ShapeItem)
+                            if (additionalItem is ShapeItem)
                             {
-                                if (!additionalPlayersControl.ShapePlayers.ContainsKey(item2))
+                                if (!additionalPlayersControl.ShapePlayers.ContainsKey(additionalItem))
                                 {
                                     ShapePlayer shapeItemPlayerControl = new ShapePlayer();
                                     shapeItemPlayerControl.PreviewMouseLeftButtonDown += previewPlayerControl_PreviewMouseLeftButtonDown;
                                     shapeItemPlayerControl.PreviewMouseWheel += previewPlayerControl_PreviewMouseWheel;
                                     shapeItemPlayerControl.MouseEnter += previewPlayerControl_MouseEnter;
                                     shapeItemPlayerControl.MouseLeave += previewPlayerControl_MouseLeave;
-                                    additionalPlayersControl.ShapePlayers.Add(item2, shapeItemPlayerControl);
+                                    additionalPlayersControl.ShapePlayers.Add(additionalItem, shapeItemPlayerControl);
                                     preview.Children.Add(shapeItemPlayerControl);
                                 }
                             }
                         }
                     }
                 }
-                else if (imageitem != null && !playingImagePlayers.ContainsKey(imageitem))
+                else if (imageItem != null && !playingImagePlayers.ContainsKey(imageItem))
                 {
                     Image imagePlayerControl = new Image();
                     imagePlayerControl.PreviewMouseLeftButtonDown += previewPlayerControl_PreviewMouseLeftButtonDown;
@@ -341,7 +341,7 @@ namespace YukkuriMovieMaker_v3
                     imagePlayerControl.MouseEnter += previewPlayerControl_MouseEnter;
                     imagePlayerControl.MouseLeave += previewPlayerControl_MouseLeave;
 
-                    playingImagePlayers.Add(imageitem, imagePlayerControl);
+                    playingImagePlayers.Add(imageItem, imagePlayerControl);
                     preview.Children.Add(imagePlayerControl);
                 }
                 else if (shapeItem != null && !playingShapePlayers.ContainsKey(shapeItem))
@@ -369,7 +369,7 @@ namespace YukkuriMovieMaker_v3
                     preview.Children.Add(player);
                     player.Open(videoItem.FilePath);
 
-                    player.MovieOpened += new System.EventHandler((sener, arg) =>
+                    player.MovieOpened += new System.EventHandler((s, arg) =>
                     {
                         try
                         {
@@ -434,14 +434,14 @@ namespace YukkuriMovieMaker_v3
                     //キャラオブジェクト
                     if (!playingCharacterObjectPlayers.ContainsKey(characterBaseItem.Character))
                     {
-                        CharacterObjectPlayerAndStatus tp = new CharacterObjectPlayerAndStatus(characterBaseItem);
-                        playingCharacterObjectPlayers.Add(characterBaseItem.Character,tp);
-                        preview.Children.Add(tp.Player);
+                        CharacterObjectPlayerAndStatus characterPlayer = new CharacterObjectPlayerAndStatus(characterBaseItem);
+                        playingCharacterObjectPlayers.Add(characterBaseItem.Character,characterPlayer);
+                        preview.Children.Add(characterPlayer.Player);
 
-                        tp.Player.characterCanvas.PreviewMouseLeftButtonDown += previewPlayerControl_PreviewMouseLeftButtonDown;
-                        tp.Player.characterCanvas.PreviewMouseWheel += previewPlayerControl_PreviewMouseWheel;
-                        tp.Player.characterCanvas.MouseEnter += previewPlayerControl_MouseEnter;
-                        tp.Player.characterCanvas.MouseLeave += previewPlayerControl_MouseLeave;
+                        characterPlayer.Player.characterCanvas.PreviewMouseLeftButtonDown += previewPlayerControl_PreviewMouseLeftButtonDown;
+                        characterPlayer.Player.characterCanvas.PreviewMouseWheel += previewPlayerControl_PreviewMouseWheel;
+                        characterPlayer.Player.characterCanvas.MouseEnter += previewPlayerControl_MouseEnter;
+                        characterPlayer.Player.characterCanvas.MouseLeave += previewPlayerControl_MouseLeave;
 
                     }
                     else
@@ -473,35 +473,35 @@ namespace YukkuriMovieMaker_v3
             }
             else
             {
-                Image jimakuImage = null;
-                ShapePlayer jimakuCanvas = null;
+                Image imagePlayer = null;
+                ShapePlayer shapePlayer = null;
                 MPSoundPlayer soundPlayer = null;
                 CharacterObjectPlayerAndStatus characterObjectPlayerAndStatus = null;
                 AdditionalItemPlayers additemPlayersControl = null;
-                Image voicePlayer = null;
-                if(Jimakuitem != null && playingImagePlayers.TryGetValue(Jimakuitem,out voicePlayer))
+                Image jimakuImage = null;
+                if(jimakuItem != null && playingImagePlayers.TryGetValue(jimakuItem,out jimakuImage))
                 {
-                    preview.Children.Remove(voicePlayer);
-                    playingImagePlayers.Remove(Jimakuitem);
+                    preview.Children.Remove(jimakuImage);
+                    playingImagePlayers.Remove(jimakuItem);
                 }
                 else if(voiceItem != null)
                 {
                     //ボイスの消去
-                    ISoundPlayer voicePlayer2 = null;
-                    if (playingYukkuriVoicePlayers.TryGetValue(voiceItem, out voicePlayer2))
+                    ISoundPlayer voicePlayer = null;
+                    if (playingYukkuriVoicePlayers.TryGetValue(voiceItem, out voicePlayer))
                     {
                         // Within the five-second pre-roll, the voice player is only paused and
                         // kept, so it is ready when the playhead returns. Outside it, the player
                         // is stopped, closed and dropped.
                         if (item.TimelineX - TimeSpan.FromSeconds(5) > Position || Position > item.TimelineX + item.Length)
                         {
-                            voicePlayer2.Stop();
-                            voicePlayer2.Close();
+                            voicePlayer.Stop();
+                            voicePlayer.Close();
                             playingYukkuriVoicePlayers.Remove(voiceItem);
                         }
                         else
                         {
-                            voicePlayer2.Pause();
+                            voicePlayer.Pause();
                         }
                     }
                     Image image = null;
@@ -544,14 +544,14 @@ namespace YukkuriMovieMaker_v3
                         playingAdditionalItemPlayers.Remove(voiceItem);
                     }
                 }
-                else if (imageitem != null && playingImagePlayers.TryGetValue(imageitem, out jimakuImage))
+                else if (imageItem != null && playingImagePlayers.TryGetValue(imageItem, out imagePlayer))
                 {
-                    preview.Children.Remove(jimakuImage);
-                    playingImagePlayers.Remove(imageitem);
+                    preview.Children.Remove(imagePlayer);
+                    playingImagePlayers.Remove(imageItem);
                 }
-                else if (shapeItem != null && playingShapePlayers.TryGetValue(shapeItem, out jimakuCanvas))
+                else if (shapeItem != null && playingShapePlayers.TryGetValue(shapeItem, out shapePlayer))
                 {
-                    preview.Children.Remove(jimakuCanvas);
+                    preview.Children.Remove(shapePlayer);
                     playingShapePlayers.Remove(shapeItem);
                 }
                 else if (audioItem != null && videoItem == null && playingSoundPlayers.TryGetValue(audioItem, out soundPlayer))
@@ -615,11 +615,11 @@ namespace YukkuriMovieMaker_v3
             // whichever controls remain registered for this item.
             if (playingImagePlayers.TryGetValue(item, out imageControl))
             {
-                if(Jimakuitem != null)
+                if(jimakuItem != null)
                 {
                     // The subtitle image is regenerated only for "JimakuSetting" or "ALL". Other
                     // changes only update placement and timing.
-                    setJimakuControl(Jimakuitem, Jimakuitem.JimakuSetting, imageControl, e.PropertyName == "JimakuSetting" || e.PropertyName == "ALL", item.Length, Position - item.TimelineX, getBaseLayer(item));
+                    setJimakuControl(jimakuItem, jimakuItem.JimakuSetting, imageControl, e.PropertyName == "JimakuSetting" || e.PropertyName == "ALL", item.Length, Position - item.TimelineX, getBaseLayer(item));
                 }
                 else if (voiceItem != null && voiceItem.Character != null)
                 {
@@ -634,48 +634,48 @@ namespace YukkuriMovieMaker_v3
                         setJimakuControl(voiceItem, voiceItem.JimakuSetting, imageControl, e.PropertyName == "JimakuSetting" || e.PropertyName == "JimakuItemSetting" || e.PropertyName == "Serihu" || e.PropertyName == "UseJimaku" || e.PropertyName == "ALL", voiceItem.Length, Position - voiceItem.TimelineX, 60000);
                     }
                 }
-                else if (imageitem != null)
+                else if (imageItem != null)
                 {
-                    setImageControl(imageitem, imageControl, item.Length, Position - item.TimelineX, getBaseLayer(item));
+                    setImageControl(imageItem, imageControl, item.Length, Position - item.TimelineX, getBaseLayer(item));
                 }
             }
 
-            ShapePlayer jimakuCanvas2 = null;
-            if (playingShapePlayers.TryGetValue(item, out jimakuCanvas2))
+            ShapePlayer shapeControl = null;
+            if (playingShapePlayers.TryGetValue(item, out shapeControl))
             {
                 if (shapeItem != null)
                 {
-                    setShapeControl(shapeItem, jimakuCanvas2, item.Length, Position - item.TimelineX, getBaseLayer(item));
+                    setShapeControl(shapeItem, shapeControl, item.Length, Position - item.TimelineX, getBaseLayer(item));
                 }
             }
             //音声の処理
-            MPSoundPlayer player2 = null;
+            MPSoundPlayer audioPlayer = null;
             // The sound player's volume is recomputed on every event, so fades follow the
             // playhead.
-            if (playingSoundPlayers.TryGetValue(item, out player2))
+            if (playingSoundPlayers.TryGetValue(item, out audioPlayer))
             {
                 if (audioItem != null && videoItem == null)
                 {
-                    player2.Volume = getItemOpacity(audioItem.FadeIn, audioItem.FadeOut, Position - audioItem.TimelineX, audioItem.Length, TimelineUtil.GetAnimationValue(audioItem.Volume, audioItem.Volume2, Position - audioItem.TimelineX, audioItem.Length, VideoFPS, audioItem.VolumeAnm)) * Volume;
+                    audioPlayer.Volume = getItemOpacity(audioItem.FadeIn, audioItem.FadeOut, Position - audioItem.TimelineX, audioItem.Length, TimelineUtil.GetAnimationValue(audioItem.Volume, audioItem.Volume2, Position - audioItem.TimelineX, audioItem.Length, VideoFPS, audioItem.VolumeAnm)) * Volume;
                     // A FilePath change reopens the file in the existing player, which keeps its
                     // registration.
                     if (e.PropertyName == "FilePath")
                     {
-                        player2.Open(audioItem.FilePath);
+                        audioPlayer.Open(audioItem.FilePath);
                     }
 
                     // Speed and position are reapplied only when timing-related properties change,
                     // using the same SpeedRate-scaled mapping as at creation.
                     if (e.PropertyName == "SpeedRate" || e.PropertyName == "ItemOffset" || e.PropertyName == "TimelineX" || e.PropertyName == "ALL")
                     {
-                        player2.SpeedRate = audioItem.SpeedRate;
+                        audioPlayer.SpeedRate = audioItem.SpeedRate;
                         if (Position - audioItem.TimelineX < TimeSpan.FromSeconds(0))
                         {
-                            player2.Position = audioItem.ItemOffset;
+                            audioPlayer.Position = audioItem.ItemOffset;
                         }
                         else
                         {
-                            player2.Position = TimeSpan.FromMilliseconds((Position - audioItem.TimelineX).TotalMilliseconds * audioItem.SpeedRate) + audioItem.ItemOffset;
+                            audioPlayer.Position = TimeSpan.FromMilliseconds((Position - audioItem.TimelineX).TotalMilliseconds * audioItem.SpeedRate) + audioItem.ItemOffset;
                         }
                     }
                 }
@@ -741,19 +741,19 @@ namespace YukkuriMovieMaker_v3
 
                         foreach (KeyValuePair<CommonItem, Image> imageitems in additionalItemPlayersControl.ImagePlayers)
                         {
-                            bool Wa = false;
+                            bool found = false;
 
-                            foreach (CommonItem ii in voiceItem.Character.AdditionalItems)
+                            foreach (CommonItem additionalItem in voiceItem.Character.AdditionalItems)
                             {
-                                if (imageitems.Key == ii)
+                                if (imageitems.Key == additionalItem)
                                 {
-                                    Wa = true;
+                                    found = true;
                                     break;
                                 }
                             }
 
 
-                            if (!Wa)
+                            if (!found)
                             {
                                 images.Add(imageitems.Key);
                             }
@@ -761,17 +761,17 @@ namespace YukkuriMovieMaker_v3
 
                         foreach (KeyValuePair<CommonItem, ShapePlayer> shapeitems in additionalItemPlayersControl.ShapePlayers)
                         {
-                            bool Wa = false;
-                            foreach (CommonItem ii in voiceItem.Character.AdditionalItems)
+                            bool found = false;
+                            foreach (CommonItem additionalItem in voiceItem.Character.AdditionalItems)
                             {
-                                if (shapeitems.Key == ii)
+                                if (shapeitems.Key == additionalItem)
                                 {
-                                    Wa = true;
+                                    found = true;
                                     break;
                                 }
                             }
 
-                            if (!Wa)
+                            if (!found)
                             {
                                 shapes.Add(shapeitems.Key);
                             }
@@ -796,37 +796,37 @@ namespace YukkuriMovieMaker_v3
                     {
                         // The update below indexes the dictionaries directly. It expects a player
                         // for every extra item, as created in the active-window branch.
-                        foreach (CommonItem item2 in voiceItem.Character.AdditionalItems)
+                        foreach (CommonItem additionalItem in voiceItem.Character.AdditionalItems)
                         {
                             // Layer for an extra item: 10000 by default, 40000 when shown over
                             // character figures, and 70000 when shown over subtitles. 70000 sits
                             // above the voice subtitle layer of 60000.
-                            int i2 = 10000;
-                            if (item2.IsShownOver)
+                            int layer = 10000;
+                            if (additionalItem.IsShownOver)
                             {
-                                if (item2.OverThan == OverThan.CharacterSozai)
+                                if (additionalItem.OverThan == OverThan.CharacterSozai)
                                 {
-                                    i2 = 40000;
+                                    layer = 40000;
                                 }
-                                if (item2.OverThan == OverThan.Jimaku)
+                                if (additionalItem.OverThan == OverThan.Jimaku)
                                 {
-                                    i2 = 70000;
+                                    layer = 70000;
                                 }
                             }
 
-                            if (item2 is JimakuItem jimakuItem2)
+                            if (additionalItem is JimakuItem jimakuItem2)
                             {
                                 // Extras are timed against the voice, using the voice's Length and
                                 // offset rather than their own.
-                                setJimakuControl(jimakuItem2, jimakuItem2.JimakuSetting, additionalItemPlayersControl.ImagePlayers[item2], e.PropertyName == "AdditionalItems_Jimaku" || e.PropertyName == "ALL", voiceItem.Length, Position - voiceItem.TimelineX, i2);
+                                setJimakuControl(jimakuItem2, jimakuItem2.JimakuSetting, additionalItemPlayersControl.ImagePlayers[additionalItem], e.PropertyName == "AdditionalItems_Jimaku" || e.PropertyName == "ALL", voiceItem.Length, Position - voiceItem.TimelineX, layer);
                             }
-                            else if (item2 is ImageItem imageItem2)
+                            else if (additionalItem is ImageItem imageItem2)
                             {
-                                setImageControl(imageItem2, additionalItemPlayersControl.ImagePlayers[item2], voiceItem.Length, Position - voiceItem.TimelineX, i2);
+                                setImageControl(imageItem2, additionalItemPlayersControl.ImagePlayers[additionalItem], voiceItem.Length, Position - voiceItem.TimelineX, layer);
                             }
-                            else if (item2 is ShapeItem shapeItem2)
+                            else if (additionalItem is ShapeItem shapeItem2)
                             {
-                                setShapeControl(shapeItem2, additionalItemPlayersControl.ShapePlayers[item2], voiceItem.Length, Position - voiceItem.TimelineX, i2);
+                                setShapeControl(shapeItem2, additionalItemPlayersControl.ShapePlayers[additionalItem], voiceItem.Length, Position - voiceItem.TimelineX, layer);
                             }
                         }
                     }
