@@ -267,23 +267,22 @@ namespace YukkuriMovieMaker_v3
                     }
 
                     //キャラプレイヤー
-                    CharacterObjectPlayerAndStatus itr = null;
+                    CharacterObjectPlayerAndStatus characterPlayer = null;
                     // A character figure is only updated here if it already exists. Voice items
                     // never create one; only a CharacterBaseItem does.
-                    if (playingCharacterObjectPlayers.TryGetValue(voiceItem.Character,out itr))
+                    if (playingCharacterObjectPlayers.TryGetValue(voiceItem.Character,out characterPlayer))
                     {
-                        CharacterObjectPlayerAndStatus ic = itr;
                         // This voice takes over the figure's face when: there is no face owner; it
                         // is already the owner; the owner has a smaller TimelineY; or the playhead
                         // is outside the owner's time range. Otherwise the current owner keeps the
                         // face.
-                        if (ic.OwnerFaceItem == null || ic.OwnerFaceItem == voiceItem || ic.OwnerFaceItem.TimelineY < voiceItem.TimelineY || Position < ic.OwnerFaceItem.TimelineX || (ic.OwnerFaceItem.TimelineX + ic.OwnerFaceItem.Length) < Position )
+                        if (characterPlayer.OwnerFaceItem == null || characterPlayer.OwnerFaceItem == voiceItem || characterPlayer.OwnerFaceItem.TimelineY < voiceItem.TimelineY || Position < characterPlayer.OwnerFaceItem.TimelineX || (characterPlayer.OwnerFaceItem.TimelineX + characterPlayer.OwnerFaceItem.Length) < Position )
                         {
-                            ic.OwnerFaceItem = voiceItem;
+                            characterPlayer.OwnerFaceItem = voiceItem;
                             // FacePosition is relative to the new owner's start, so the face
                             // animation plays from that item's beginning.
-                            ic.FacePosition = Position - voiceItem.TimelineX;
-                            ic.RefreshPlayer(VideoWidth,VideoHeight, VideoFPS);
+                            characterPlayer.FacePosition = Position - voiceItem.TimelineX;
+                            characterPlayer.RefreshPlayer(VideoWidth,VideoHeight, VideoFPS);
                         }
                     }
 
@@ -457,16 +456,15 @@ namespace YukkuriMovieMaker_v3
                 }
                 else if (faceSetItem != null && faceSetItem.Character != null)
                 {
-                    CharacterObjectPlayerAndStatus itr = null;
-                    if (playingCharacterObjectPlayers.TryGetValue(faceSetItem.Character, out itr))
+                    CharacterObjectPlayerAndStatus characterPlayer = null;
+                    if (playingCharacterObjectPlayers.TryGetValue(faceSetItem.Character, out characterPlayer))
                     {
-                        CharacterObjectPlayerAndStatus ic = itr;
                         // This uses the same takeover rules for the face as for voices above.
-                        if (ic.OwnerFaceItem == null || ic.OwnerFaceItem == faceSetItem || ic.OwnerFaceItem.TimelineY < faceSetItem.TimelineY || Position < ic.OwnerFaceItem.TimelineX || (ic.OwnerFaceItem.TimelineX + ic.OwnerFaceItem.Length) < Position)
+                        if (characterPlayer.OwnerFaceItem == null || characterPlayer.OwnerFaceItem == faceSetItem || characterPlayer.OwnerFaceItem.TimelineY < faceSetItem.TimelineY || Position < characterPlayer.OwnerFaceItem.TimelineX || (characterPlayer.OwnerFaceItem.TimelineX + characterPlayer.OwnerFaceItem.Length) < Position)
                         {
-                            ic.OwnerFaceItem = faceSetItem;
-                            ic.FacePosition = Position - faceSetItem.TimelineX;
-                            ic.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
+                            characterPlayer.OwnerFaceItem = faceSetItem;
+                            characterPlayer.FacePosition = Position - faceSetItem.TimelineX;
+                            characterPlayer.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                         }
                     }
                 }
@@ -511,36 +509,33 @@ namespace YukkuriMovieMaker_v3
                         playingImagePlayers.Remove(voiceItem);
                     }
 
-                    CharacterObjectPlayerAndStatus characterObjectPlayerAndStatus2 = null;
-                    if (voiceItem.Character != null && playingCharacterObjectPlayers.TryGetValue(voiceItem.Character, out characterObjectPlayerAndStatus2))
+                    CharacterObjectPlayerAndStatus characterPlayer = null;
+                    if (voiceItem.Character != null && playingCharacterObjectPlayers.TryGetValue(voiceItem.Character, out characterPlayer))
                     {
-                        CharacterObjectPlayerAndStatus ic = characterObjectPlayerAndStatus2;
                         // The face is released only if this voice owns it. Another item's face
                         // stays.
-                        if (ic.OwnerFaceItem == voiceItem)
+                        if (characterPlayer.OwnerFaceItem == voiceItem)
                         {
-                            ic.OwnerFaceItem = null;
-                            ic.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
+                            characterPlayer.OwnerFaceItem = null;
+                            characterPlayer.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                         }
                     }
-                    AdditionalItemPlayers additionalItemPlayers2 = null;
-                    if (playingAdditionalItemPlayers.TryGetValue(voiceItem, out additionalItemPlayers2))
+                    AdditionalItemPlayers additionalPlayersControl = null;
+                    if (playingAdditionalItemPlayers.TryGetValue(voiceItem, out additionalPlayersControl))
                     {
-                        AdditionalItemPlayers additionalItemPlayersControl2 = additionalItemPlayers2;
-
                         // The extras' controls must leave the preview before the dictionaries are
                         // cleared. After Clear the controls can no longer be reached to remove
                         // them.
-                        foreach (KeyValuePair<CommonItem, Image> imageitems in additionalItemPlayersControl2.ImagePlayers)
+                        foreach (KeyValuePair<CommonItem, Image> imageitems in additionalPlayersControl.ImagePlayers)
                         {
                             preview.Children.Remove(imageitems.Value);
                         }
-                        foreach (KeyValuePair<CommonItem, ShapePlayer> shapeitems in additionalItemPlayersControl2.ShapePlayers)
+                        foreach (KeyValuePair<CommonItem, ShapePlayer> shapeitems in additionalPlayersControl.ShapePlayers)
                         {
                             preview.Children.Remove(shapeitems.Value);
                         }
-                        additionalItemPlayersControl2.ImagePlayers.Clear();
-                        additionalItemPlayersControl2.ShapePlayers.Clear();
+                        additionalPlayersControl.ImagePlayers.Clear();
+                        additionalPlayersControl.ShapePlayers.Clear();
                         playingAdditionalItemPlayers.Remove(voiceItem);
                     }
                 }
@@ -580,15 +575,14 @@ namespace YukkuriMovieMaker_v3
                 }
                 else if (faceSetItem != null && faceSetItem.Character != null)
                 {
-                    CharacterObjectPlayerAndStatus characterObjectPlayerAndStatus2 = null;
-                    if (playingCharacterObjectPlayers.TryGetValue(faceSetItem.Character, out characterObjectPlayerAndStatus2))
+                    CharacterObjectPlayerAndStatus characterPlayer = null;
+                    if (playingCharacterObjectPlayers.TryGetValue(faceSetItem.Character, out characterPlayer))
                     {
-                        CharacterObjectPlayerAndStatus ic = characterObjectPlayerAndStatus2;
                         // The face is released only if this face item owns it.
-                        if (ic.OwnerFaceItem == faceSetItem)
+                        if (characterPlayer.OwnerFaceItem == faceSetItem)
                         {
-                            ic.OwnerFaceItem = null;
-                            ic.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
+                            characterPlayer.OwnerFaceItem = null;
+                            characterPlayer.RefreshPlayer(VideoWidth, VideoHeight, VideoFPS);
                         }
                     }
                 }
