@@ -354,12 +354,12 @@ public partial class YMMTimelinePlayer : TimelinePlayer
 
                         // When the end angle is null, it is treated as 0. The computed result is
                         // stored only if an end value exists.
-                        double rotation = item.JimakuSetting.RotationAngle + angle; double _2rot = (item.JimakuSetting.RotationAngle2 ?? 0) + angle;
+                        double rotation = item.JimakuSetting.RotationAngle + angle; double rotation2 = (item.JimakuSetting.RotationAngle2 ?? 0) + angle;
                         // Start and end angles are wrapped together by one turn, so the gap
                         // between them is kept. For example, 350 + 20 = 370 becomes 10, and the
                         // end angle also drops by 360. Only one turn is removed per move.
-                        if (rotation > 360 || _2rot > 360) { rotation -= 360; _2rot -= 360; }
-                        if (rotation < -360 || _2rot < -360) { rotation += 360; _2rot += 360; }
+                        if (rotation > 360 || rotation2 > 360) { rotation -= 360; rotation2 -= 360; }
+                        if (rotation < -360 || rotation2 < -360) { rotation += 360; rotation2 += 360; }
 
                         // The snap applies only when Shift is the only modifier held, since the
                         // test uses ==.
@@ -376,8 +376,8 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                             if (item.JimakuSetting.RotationAngle2 != null)
                             {
                                 //Mod2修飾＝45度単位
-                                if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
-                                ((JimakuItem)draggingItem).JimakuSetting.RotationAngle2 = _2rot;
+                                if (Keyboard.Modifiers == ModifierKeys.Shift) rotation2 = fixAngle(rotation2);
+                                ((JimakuItem)draggingItem).JimakuSetting.RotationAngle2 = rotation2;
                             }
                         }
                     }
@@ -456,9 +456,9 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                         angle = Vector.AngleBetween(sAVector, cAVector);
 
                         // The end angle starts from 0 when it is null.
-                        double rotation = item.JimakuSetting.RotationAngle + angle; double _2rot = (item.JimakuSetting.RotationAngle2 ?? 0) + angle;
-                        if (rotation > 360 || _2rot > 360) { rotation -= 360; _2rot -= 360; }
-                        if (rotation < -360 || _2rot < -360) { rotation += 360; _2rot += 360; }
+                        double rotation = item.JimakuSetting.RotationAngle + angle; double rotation2 = (item.JimakuSetting.RotationAngle2 ?? 0) + angle;
+                        if (rotation > 360 || rotation2 > 360) { rotation -= 360; rotation2 -= 360; }
+                        if (rotation < -360 || rotation2 < -360) { rotation += 360; rotation2 += 360; }
 
                         if (EnumEx.IsMoveVal1(item.JimakuSetting.RotationAngleAnm))
                         {
@@ -471,29 +471,29 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                             if (item.JimakuSetting.RotationAngle2 != null)
                             {
                                 //Mod2修飾＝45度単位
-                                if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
-                                item.JimakuSetting.RotationAngle2 = _2rot;
+                                if (Keyboard.Modifiers == ModifierKeys.Shift) rotation2 = fixAngle(rotation2);
+                                item.JimakuSetting.RotationAngle2 = rotation2;
                             }
                         }
                     }
                     else if (draggingItem is ImageItem)
                     {
                         ImageItem item = (ImageItem)draggingItem;
-                        double rotation = item.RotationAngle; double _2rot = item.RotationAngle2 ?? 0;
+                        double rotation = item.RotationAngle; double rotation2 = item.RotationAngle2 ?? 0;
                         // For a mirrored item, a drag turns the other way on screen, so the angle
                         // is subtracted.
                         if (item.IsReversed)
                         {
                             rotation -= angle;
-                            _2rot -= angle;
+                            rotation2 -= angle;
                         }
                         else
                         {
                             rotation += angle;
-                            _2rot += angle;
+                            rotation2 += angle;
                         }
-                        if (rotation > 360 || _2rot > 360) { rotation -= 360; _2rot -= 360; }
-                        if (rotation < -360 || _2rot < -360) { rotation += 360; _2rot += 360; }
+                        if (rotation > 360 || rotation2 > 360) { rotation -= 360; rotation2 -= 360; }
+                        if (rotation < -360 || rotation2 < -360) { rotation += 360; rotation2 += 360; }
 
                         if (EnumEx.IsMoveVal1(item.RotationAngleAnm))
                         {
@@ -506,8 +506,8 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                             if (item.RotationAngle2 != null)
                             {
                                 //Mod2修飾＝45度単位
-                                if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
-                                ((ImageItem)draggingItem).RotationAngle2 = _2rot;
+                                if (Keyboard.Modifiers == ModifierKeys.Shift) rotation2 = fixAngle(rotation2);
+                                ((ImageItem)draggingItem).RotationAngle2 = rotation2;
                             }
                         }
                     }
@@ -515,9 +515,9 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                     {
                         ShapeItem item = (ShapeItem)draggingItem;
                         // Shapes add the angle directly. There is no mirroring here.
-                        double rotation = item.RotationAngle + angle; double _2rot = (item.RotationAngle2 ?? 0) + angle;
-                        if (rotation > 360 || _2rot > 360) { rotation -= 360; _2rot -= 360; }
-                        if (rotation < -360 || _2rot < -360) { rotation += 360; _2rot += 360; }
+                        double rotation = item.RotationAngle + angle; double rotation2 = (item.RotationAngle2 ?? 0) + angle;
+                        if (rotation > 360 || rotation2 > 360) { rotation -= 360; rotation2 -= 360; }
+                        if (rotation < -360 || rotation2 < -360) { rotation += 360; rotation2 += 360; }
 
                         if (EnumEx.IsMoveVal1(item.RotationAngleAnm))
                         {
@@ -530,27 +530,27 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                             if (item.RotationAngle2 != null)
                             {
                                 //Mod2修飾＝45度単位
-                                if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
-                                ((ShapeItem)draggingItem).RotationAngle2 = _2rot;
+                                if (Keyboard.Modifiers == ModifierKeys.Shift) rotation2 = fixAngle(rotation2);
+                                ((ShapeItem)draggingItem).RotationAngle2 = rotation2;
                             }
                         }
                     }
                     else if (draggingItem is VideoItem)
                     {
                         VideoItem item = (VideoItem)draggingItem;
-                        double rotation = item.RotationAngle; double _2rot = item.RotationAngle2 ?? 0;
+                        double rotation = item.RotationAngle; double rotation2 = item.RotationAngle2 ?? 0;
                         if (item.IsReversed)
                         {
                             rotation -= angle;
-                            _2rot -= angle;
+                            rotation2 -= angle;
                         }
                         else
                         {
                             rotation += angle;
-                            _2rot += angle;
+                            rotation2 += angle;
                         }
-                        if (rotation > 360 || _2rot > 360) { rotation -= 360; _2rot -= 360; }
-                        if (rotation < -360 || _2rot < -360) { rotation += 360; _2rot += 360; }
+                        if (rotation > 360 || rotation2 > 360) { rotation -= 360; rotation2 -= 360; }
+                        if (rotation < -360 || rotation2 < -360) { rotation += 360; rotation2 += 360; }
 
                         if (EnumEx.IsMoveVal1(item.RotationAngleAnm))
                         {
@@ -563,8 +563,8 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                             if (item.RotationAngle2 != null)
                             {
                                 //Mod2修飾＝45度単位
-                                if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
-                                ((VideoItem)draggingItem).RotationAngle2 = _2rot;
+                                if (Keyboard.Modifiers == ModifierKeys.Shift) rotation2 = fixAngle(rotation2);
+                                ((VideoItem)draggingItem).RotationAngle2 = rotation2;
                             }
                         }
                     }
@@ -586,19 +586,19 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                                 isReversed = !isReversed;
                         }
                         // A null start angle falls back to the character's angle, and then to 0.
-                        double rotation = item.COBaseSetting.RotationAngle ?? item.Character.COBaseSetting.RotationAngle ?? 0; double _2rot = item.COBaseSetting.RotationAngle2 ?? 0;
+                        double rotation = item.COBaseSetting.RotationAngle ?? item.Character.COBaseSetting.RotationAngle ?? 0; double rotation2 = item.COBaseSetting.RotationAngle2 ?? 0;
                         if (isReversed)
                         {
                             rotation -= angle;
-                            _2rot -= angle;
+                            rotation2 -= angle;
                         }
                         else
                         {
                             rotation += angle;
-                            _2rot += angle;
+                            rotation2 += angle;
                         }
-                        if (rotation > 360 || _2rot > 360) { rotation -= 360; _2rot -= 360; }
-                        if (rotation < -360 || _2rot < -360) { rotation += 360; _2rot += 360; }
+                        if (rotation > 360 || rotation2 > 360) { rotation -= 360; rotation2 -= 360; }
+                        if (rotation < -360 || rotation2 < -360) { rotation += 360; rotation2 += 360; }
 
                         if (EnumEx.IsMoveVal1(item.COBaseSetting.RotationAngleAnm))
                         {
@@ -611,8 +611,8 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                             if (item.COBaseSetting.RotationAngle2 != null)
                             {
                                 //Mod2修飾＝45度単位
-                                if (Keyboard.Modifiers == ModifierKeys.Shift) _2rot = fixAngle(_2rot);
-                                ((CharacterBaseItem)draggingItem).COBaseSetting.RotationAngle2 = _2rot;
+                                if (Keyboard.Modifiers == ModifierKeys.Shift) rotation2 = fixAngle(rotation2);
+                                ((CharacterBaseItem)draggingItem).COBaseSetting.RotationAngle2 = rotation2;
                             }
                         }
                     }
@@ -656,17 +656,17 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                 }
                 else if (resizeMarkerTargetItem is VoiceItem)
                 {
-                    JimakuSetting o = null;
+                    JimakuSetting jimakuSetting = null;
                     VoiceItem item = (VoiceItem)resizeMarkerTargetItem;
                     // A voice item reads whichever setting is in effect: its own, or its
                     // character's.
-                    if (item.UseJimaku == UseJimakuSetting.UseOriginalSetting) o = item.JimakuSetting;
-                    else o = item.Character.JimakuItemSetting;
-                    if (o != null)
+                    if (item.UseJimaku == UseJimakuSetting.UseOriginalSetting) jimakuSetting = item.JimakuSetting;
+                    else jimakuSetting = item.Character.JimakuItemSetting;
+                    if (jimakuSetting != null)
                     {
                         double z = TimelineUtil.GetAnimationValue(
-                            TimelineUtil.GetJimakuZoom(VideoWidth, VideoHeight, AppSetting.GetInstance().TmpPath + item.ID + ".png", o),
-                            o.Zoom2, Position - item.TimelineX, item.Length, VideoFPS, o.ZoomAnm);
+                            TimelineUtil.GetJimakuZoom(VideoWidth, VideoHeight, AppSetting.GetInstance().TmpPath + item.ID + ".png", jimakuSetting),
+                            jimakuSetting.Zoom2, Position - item.TimelineX, item.Length, VideoFPS, jimakuSetting.ZoomAnm);
                         if (z == 0) zoom = 0;
                         else zoom = 1 / z;
                     }
