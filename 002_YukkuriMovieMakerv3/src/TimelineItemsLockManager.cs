@@ -27,10 +27,10 @@ namespace YukkuriMovieMaker_v3
             {
                 this.layerLocks.Add(false);
             }
-            this.layerLocks.CollectionChanged += this.layerFilter_CollectionChanged;
+            this.layerLocks.CollectionChanged += this.layerLocks_CollectionChanged;
         }
 
-        void layerFilter_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        void layerLocks_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             // Any add, remove or replace of a lock is reported as a change to LayerLocks.
             this.OnPropertyChanged("LayerLocks");
