@@ -32,14 +32,12 @@ namespace YukkuriMovieMaker_v3
                 if (!File.Exists(AppSetting.ExeDirectory + @"dic\" + mode + @"\sys.dic"))
                     mode = "ipadic";
                 param.DicDir = AppSetting.ExeDirectory + @"dic\" + mode;
-                var t = MeCabTagger.Create(param);
-                Tagger = t;
+                Tagger = MeCabTagger.Create(param);
             }
 
             // The tagger is built lazily on the first parse, so a missing or broken dictionary
             // only fails here, not in the constructor.
-            var result = Tagger.Parse(str);
-            return result;
+            return Tagger.Parse(str);
         }
 
         private bool isStringEquals(string a, string b)
@@ -47,9 +45,7 @@ namespace YukkuriMovieMaker_v3
             // IgnoreKanaType makes hiragana and katakana spellings of the same sound compare
             // equal, so a kana surface can be kept as written when it matches the katakana
             // reading.
-            CompareInfo comp = CompareInfo.GetCompareInfo("ja-JP");
-
-            return comp.Compare(a, b, CompareOptions.IgnoreKanaType) == 0;
+            return CompareInfo.GetCompareInfo("ja-JP").Compare(a, b, CompareOptions.IgnoreKanaType) == 0;
         }
 
         public MecabSpeakableTextConverter(string dictionary)
@@ -81,7 +77,7 @@ namespace YukkuriMovieMaker_v3
             if (mode == "unidic")
             {
                 var parsed = new List<string[]>();
-                var pas = new List<List<string[]>>();
+                var phrases = new List<List<string[]>>();
                 var accents = new List<List<accent>>();
                 //品詞で文節を分ける
                 //-------------------------------
@@ -109,16 +105,16 @@ namespace YukkuriMovieMaker_v3
                     parsed.Add(tmpParsedArray);
                 }
 
-                var t = 0;
+                var phraseIndex = 0;
                 for (var i = 0; i < parsed.Count; i++)
                 {
-                    if (pas.Count == 0)
+                    if (phrases.Count == 0)
                     {
-                        pas.Add(new List<string[]>());
+                        phrases.Add(new List<string[]>());
                         accents.Add(new List<accent>());
                     }
 
-                    var ac = new accent();
+                    var wordAccent = new accent();
                     // Only full unidic rows (more than 11 columns) have accent data, in fields 24
                     // (accent positions) and 25 (connection rules); shorter rows keep accent
                     // position 0 and no rules.
@@ -126,7 +122,7 @@ namespace YukkuriMovieMaker_v3
                     {
                         //アクセント結合規則
                         var acs = Regex.Replace(parsed[i][24], "\"", "").Split(',');
-                        int.TryParse(acs[0], out ac.accentPos);
+                        int.TryParse(acs[0], out wordAccent.accentPos);
 
                         foreach (var a in Regex.Replace(parsed[i][25], "\"", "").Split(','))
                         {
@@ -160,7 +156,7 @@ namespace YukkuriMovieMaker_v3
                                     int.TryParse(d[1], out connect.num2);
 
                             }
-                            ac.connects.Add(connect);
+                            wordAccent.connects.Add(connect);
                         }
                     }
 
@@ -171,8 +167,8 @@ namespace YukkuriMovieMaker_v3
                     if (parsed[i][1] == "助詞" || parsed[i][1] == "助動詞" || parsed[i][1] == "係助詞" || parsed[i][1] == "接尾辞" || parsed[i][1] == "補助記号" || parsed[i][2] == "助動詞語幹" ||
                        (i > 0 && (parsed[i - 1][1] == "接頭辞" || (parsed[i - 1][1] == "動詞" && parsed[i - 1][2] == "非自立可能" && parsed[i][1] == "動詞" && parsed[i][2] == "非自立可能" || parsed[i - 1][1] == "記号" && parsed[i][1] == "記号"))))
                     {
-                        pas[t].Add(parsed[i]);
-                        accents[t].Add(ac);
+                        phrases[phraseIndex].Add(parsed[i]);
+                        accents[phraseIndex].Add(wordAccent);
                     }
                     else
                     {
@@ -193,43 +189,43 @@ namespace YukkuriMovieMaker_v3
                                     // A サ変 noun joins only when no earlier word in the phrase
                                     // shares its subtype and fewer than two ordinary or
                                     // adjective-like words are already present.
-                                    var pi = pas[t].GetRange(0, pas[t].Count - 1);
+                                    var pi = phrases[phraseIndex].GetRange(0, phrases[phraseIndex].Count - 1);
                                     var p1 = from x in pi where x[3] == parsed[i][3] select x;
-                                    var p2 = from x in pas[t] where x[3] == "一般" || x[1] == "形状詞" || x[1] == "接頭辞"|| x[3]=="形状詞可能" || x[3]=="副詞可能" select x;
+                                    var p2 = from x in phrases[phraseIndex] where x[3] == "一般" || x[1] == "形状詞" || x[1] == "接頭辞"|| x[3]=="形状詞可能" || x[3]=="副詞可能" select x;
                                     if (p1.Count() == 0 && p2.Count() < 2)
                                     {
-                                        pas[t].Add(parsed[i]);
-                                        accents[t].Add(ac);
+                                        phrases[phraseIndex].Add(parsed[i]);
+                                        accents[phraseIndex].Add(wordAccent);
                                         continue;
                                     }
                                 }
                                 else
                                 {
-                                    pas[t].Add(parsed[i]);
-                                    accents[t].Add(ac);
+                                    phrases[phraseIndex].Add(parsed[i]);
+                                    accents[phraseIndex].Add(wordAccent);
                                     continue;
                                 }
 
                             }
                         }
-                        t++;
-                        pas.Add(new List<string[]>());
+                        phraseIndex++;
+                        phrases.Add(new List<string[]>());
                         accents.Add(new List<accent>());
 
-                        pas[t].Add(parsed[i]);
-                        accents[t].Add(ac);
+                        phrases[phraseIndex].Add(parsed[i]);
+                        accents[phraseIndex].Add(wordAccent);
                     }
                 }
                 //---------------------------------
 
-                for (var i = 0; i < pas.Count; i++)
+                for (var i = 0; i < phrases.Count; i++)
                 {
                     var nAc = 0;
                     var apr = "";
                     var str = "";
                     // apr becomes the part of speech of the first content word in the phrase, with
                     // 形状詞 treated as 名詞; later words do not change it once it is set.
-                    foreach (var pas1 in pas[i])
+                    foreach (var word in phrases[i])
                     {
                         switch (apr)
                         {
@@ -241,28 +237,28 @@ namespace YukkuriMovieMaker_v3
                             case "接尾辞":
                             case "補助記号":
                             case "記号":
-                                if (pas1[1] == "形状詞")
+                                if (word[1] == "形状詞")
                                     apr = "名詞";
                                 else
-                                    apr = pas1[1];
+                                    apr = word[1];
                                 break;
                             default:
                                 break;
                         }
                     }
 
-                    var langACs = 0;
+                    var skipCount = 0;
 
                     for (var j = 0; j < accents[i].Count; j++)
                     {
-                        // langACs skips the next word after a P-type rule, because that rule has
+                        // skipCount skips the next word after a P-type rule, because that rule has
                         // already taken in the following word's accent.
-                        if (langACs > 0)
+                        if (skipCount > 0)
                         {
-                            langACs--;
+                            skipCount--;
                             continue;
                         }
-                        connect pa = null;
+                        connect rule = null;
                         foreach (var con in accents[i][j].connects)
                         {
                             // A rule matches when it has no target, when it is not a P type and
@@ -270,16 +266,16 @@ namespace YukkuriMovieMaker_v3
                             // is a P type and its target is the next word's part of speech.
                             if (con.target == "" ||
                                 (j > 0 && (con.target == apr && !Regex.IsMatch(con.type, "^P")) ||
-                                          (pas[i].Count > j + 1 &&
-                                          con.target == pas[i][j + 1][1] && Regex.IsMatch(con.type, "^P"))))
+                                          (phrases[i].Count > j + 1 &&
+                                          con.target == phrases[i][j + 1][1] && Regex.IsMatch(con.type, "^P"))))
                             {
-                                pa = con;
+                                rule = con;
                                 break;
                             }
                         }
-                        if (pa != null)
+                        if (rule != null)
                         {
-                            if (!Regex.IsMatch(pa.type, "^P") && j == 0)
+                            if (!Regex.IsMatch(rule.type, "^P") && j == 0)
                             {
                                 nAc = accents[i][j].accentPos;
                             }
@@ -288,30 +284,30 @@ namespace YukkuriMovieMaker_v3
                                 // nacM is the length of the readings before word j; for example,
                                 // two earlier words read as 3 and 2 characters give 5, so accent
                                 // positions become offsets inside the whole phrase.
-                                var nacM = pas[i].GetRange(0, j).Sum(x => x.Length > 10 ? x[10].Length : x[0].Length);
-                                switch (pa.type)
+                                var nacM = phrases[i].GetRange(0, j).Sum(x => x.Length > 10 ? x[10].Length : x[0].Length);
+                                switch (rule.type)
                                 {
                                     default:
                                         break;
                                     case "F2":
                                         if (nAc == 0)
-                                            nAc = nacM + pa.num1;
+                                            nAc = nacM + rule.num1;
                                         break;
                                     case "F3":
                                         if (nAc != 0)
-                                            nAc = nacM + pa.num1;
+                                            nAc = nacM + rule.num1;
                                         break;
                                     case "F4":
-                                        nAc = nacM + pa.num1;
+                                        nAc = nacM + rule.num1;
                                         break;
                                     case "F5":
                                         nAc = 0;
                                         break;
                                     case "F6":
                                         if (nAc == 0)
-                                            nAc = nacM + pa.num1;
+                                            nAc = nacM + rule.num1;
                                         else
-                                            nAc = nacM + pa.num2;
+                                            nAc = nacM + rule.num2;
                                         break;
                                     case "C1":
                                         nAc = nacM + accents[i][j].accentPos;
@@ -330,30 +326,30 @@ namespace YukkuriMovieMaker_v3
                                             // A P1 or P2 rule on the last word has no next word,
                                             // so the continue moves on to the next word without
                                             // changing the accent.
-                                            if (pas[i].Count <= j + 1) continue;
+                                            if (phrases[i].Count <= j + 1) continue;
                                             if (accents[i][j + 1].accentPos == 0)
                                             {
                                                 nAc = 0;
                                             }
                                             else
                                             {
-                                                nAc = nacM + (pas[i][j].Length > 10 ? pas[i][j][10].Length : pas[i][j][0].Length) + accents[i][j + 1].accentPos;
+                                                nAc = nacM + (phrases[i][j].Length > 10 ? phrases[i][j][10].Length : phrases[i][j][0].Length) + accents[i][j + 1].accentPos;
                                             }
-                                            langACs++;
+                                            skipCount++;
                                             break;
                                         }
                                     case "P2":
                                         {
-                                            if (pas[i].Count <= j + 1) continue;
+                                            if (phrases[i].Count <= j + 1) continue;
                                             if (accents[i][j + 1].accentPos == 0)
                                             {
-                                                nAc = nacM + (pas[i][j].Length > 10 ? pas[i][j][10].Length : pas[i][j][0].Length) + 1;
+                                                nAc = nacM + (phrases[i][j].Length > 10 ? phrases[i][j][10].Length : phrases[i][j][0].Length) + 1;
                                             }
                                             else
                                             {
-                                                nAc = nacM + (pas[i][j].Length > 10 ? pas[i][j][10].Length : pas[i][j][0].Length) + accents[i][j + 1].accentPos;
+                                                nAc = nacM + (phrases[i][j].Length > 10 ? phrases[i][j][10].Length : phrases[i][j][0].Length) + accents[i][j + 1].accentPos;
                                             }
-                                            langACs++;
+                                            skipCount++;
                                             break;
                                         }
                                     case "P4":
@@ -363,14 +359,14 @@ namespace YukkuriMovieMaker_v3
                                         nAc = 0;
                                         break;
                                     case "P13":
-                                        langACs++;
+                                        skipCount++;
                                         break;
                                     case "P14":
                                         // As with P1 and P2, a P14 rule on the last word has
                                         // no next word, so the accent is left unchanged.
-                                        if (accents[i][j].accentPos != 0 && pas[i].Count > j + 1)
+                                        if (accents[i][j].accentPos != 0 && phrases[i].Count > j + 1)
                                         {
-                                            nAc = nacM + (pas[i][j].Length > 10 ? pas[i][j][10].Length : pas[i][j][0].Length) + accents[i][j + 1].accentPos;
+                                            nAc = nacM + (phrases[i][j].Length > 10 ? phrases[i][j][10].Length : phrases[i][j][0].Length) + accents[i][j + 1].accentPos;
                                         }
                                         break;
                                 }
@@ -380,15 +376,15 @@ namespace YukkuriMovieMaker_v3
                     // nAc counts down through the phrase: after each word its length is taken
                     // away, so the apostrophe goes into the word that contains the accent
                     // position.
-                    for (var j = 0; j < pas[i].Count; j++)
+                    for (var j = 0; j < phrases[i].Count; j++)
                     {
-                        var fe = pas[i][j];
+                        var fe = phrases[i][j];
                         var pss = j == 0 ? "" : suf;
 
                         // Because nAc is reduced after every word, this -1 test holds only when
                         // the accent fell exactly one character past the end of the previous word.
                         if (j > 0 && nAc == -1)
-                            switch (pas[i][j][1])
+                            switch (phrases[i][j][1])
                             {
                                 case "助詞":
                                 case "助動詞":
