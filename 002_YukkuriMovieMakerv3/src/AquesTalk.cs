@@ -34,7 +34,7 @@ namespace YukkuriMovieMaker_v3
             // Echo is applied only when all three echo parameters are set. If any one is null, the
             // clip is left dry.
             if (param.EchoTime!=null&& param.EchoSpan != null && param.EchoRate != null)
-                data.EffectEcho((double)param.EchoTime.Value, (double)param.EchoSpan.Value, (int)param.EchoRate.Value);
+                data.EffectEcho(param.EchoTime.Value, param.EchoSpan.Value, param.EchoRate.Value);
 
             // 生成された音声の長さを取得しておく。
             GetLastCreatedVoiceTimeSpan = data.GetVoiceSpan();
@@ -131,12 +131,12 @@ namespace YukkuriMovieMaker_v3
             /// </summary>
             /// <param name="buf"></param>
             /// <param name="bufPos"></param>
-            /// <param name="Array"></param>
-            private void AddBuf(ref byte[] buf, ref int bufPos, byte[] Array)
+            /// <param name="bytes"></param>
+            private void AddBuf(ref byte[] buf, ref int bufPos, byte[] bytes)
             {
-                for (int i = 0; i < Array.Length; i++)
+                for (int i = 0; i < bytes.Length; i++)
                 {
-                    buf[bufPos] = Array[i];
+                    buf[bufPos] = bytes[i];
                     bufPos++;
                 }
             }
@@ -148,11 +148,10 @@ namespace YukkuriMovieMaker_v3
             internal int GetLength()
             {
                 // 44 header bytes plus the data length.
-                int l = this.RIFFHeader.Length + this.FileSize.Length + this.WAVEHeader.Length +
+                return this.RIFFHeader.Length + this.FileSize.Length + this.WAVEHeader.Length +
                     this.FMTChunk.Length + this.FMTCByte.Length + this.FormatID.Length + this.Channel.Length +
                     this.SamplingRate.Length + this.DataRate.Length + this.BlockSize.Length + this.BitPerSample.Length +
                     this.DATAChuck.Length + this.DATACByte.Length + this.DATA.Length;
-                return l;
             }
 
             /// <summary>
@@ -238,29 +237,29 @@ namespace YukkuriMovieMaker_v3
                     }
                 }
 
-                int l = 0;
-                int s;
+                int peak = 0;
+                int sign;
                 // Finds the peak absolute value of the mixed signal.
-                foreach (int t in TmpData)
+                foreach (int sample in TmpData)
                 {
-                    s = t > 0 ? 1 : -1;
-                    if (l < t * s)
+                    sign = sample > 0 ? 1 : -1;
+                    if (peak < sample * sign)
                     {
-                        l = t * s;
+                        peak = sample * sign;
                     }
                 }
 
-                foreach (int t2 in TmpData)
+                foreach (int sample in TmpData)
                 {
                     // Scales the whole signal down only when the peak would clip. Example: a peak
                     // of 65534 halves every sample.
-                    if (l > 32767)
+                    if (peak > 32767)
                     {
-                        NewData.Add((Int16)(t2 * (32767.0 / l)));
+                        NewData.Add((Int16)(sample * (32767.0 / peak)));
                     }
                     else
                     {
-                        NewData.Add((Int16)t2);
+                        NewData.Add((Int16)sample);
                     }
 
                 }
