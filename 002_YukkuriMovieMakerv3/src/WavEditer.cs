@@ -123,61 +123,61 @@ namespace YukkuriMovieMaker_v3
                 if (A == 0) return;
                 // This counts the copies including the original. RevSec 1 and SpanSec 0.25 give 5
                 // copies. A value of 1 means no echo, so the method returns early.
-                int NPerSec = (int)(RevSec / SpanSec) + 1;
-                if (NPerSec == 1) return;
+                int copyCount = (int)(RevSec / SpanSec) + 1;
+                if (copyCount == 1) return;
 
                 int samplingRate = ByteToInt(SamplingRate);
                 int channels = ByteToInt(Channel);
 
-                List<short> L = new List<short>();
-                List<int> L2 = new List<int>();
+                List<short> samples = new List<short>();
+                List<int> mixed = new List<int>();
                 List<short> output = new List<short>();
 
-                // The buffer holds the original samples plus a tail of SpanSec * NPerSec seconds
+                // The buffer holds the original samples plus a tail of SpanSec * copyCount seconds
                 // for the last echoes. Samples are 16-bit values interleaved by channel, so a
                 // delay in frames spans that many samples times the channel count.
-                for (int i = 0; i < Data.Length / 2 + (int)(samplingRate * SpanSec * NPerSec) * channels; i++) L2.Add(0); //領域確保
-                for (int i = 0; i < (Data.Length / 2); i++) L.Add(ByteToShort(new byte[] { Data[i * 2], Data[i * 2 + 1] })); //変換
+                for (int i = 0; i < Data.Length / 2 + (int)(samplingRate * SpanSec * copyCount) * channels; i++) mixed.Add(0); //領域確保
+                for (int i = 0; i < (Data.Length / 2); i++) samples.Add(ByteToShort(new byte[] { Data[i * 2], Data[i * 2 + 1] })); //変換
 
                 //重ね合わせ
-                for (int i = 0; i < L.Count; i++)
+                for (int i = 0; i < samples.Count; i++)
                 {
-                    for (int k = 0; k < NPerSec; k++)
+                    for (int k = 0; k < copyCount; k++)
                     {
                         // Copy k is scaled by (A/100)^k. With A = 50 the gains are 1, 0.5, 0.25,
                         // and so on.
-                        double exponent = Math.Pow(A * 0.01, k);
+                        double gain = Math.Pow(A * 0.01, k);
                         // The sum is kept in int so overlapping copies can exceed the 16-bit range
                         // before normalizing.
-                        int A2 = (int)(L2[i + (int)(samplingRate * SpanSec * k) * channels] + (L[i] * (exponent)));
-                        L2[i + (int)(samplingRate * SpanSec * k) * channels] = A2;
+                        int sum = (int)(mixed[i + (int)(samplingRate * SpanSec * k) * channels] + (samples[i] * (gain)));
+                        mixed[i + (int)(samplingRate * SpanSec * k) * channels] = sum;
                     }
                 }
                 //最大値探索
                 int max = 0;
-                foreach (int i in L2)
+                foreach (int sample in mixed)
                 {
-                    int sign = i >= 0 ? 1 : -1;
-                    if (max < (i * sign)) max = i * sign;
+                    int sign = sample >= 0 ? 1 : -1;
+                    if (max < (sample * sign)) max = sample * sign;
                 }
-                foreach (int i in L2)
+                foreach (int sample in mixed)
                 {
                     // Scaling applies only when the peak exceeds 32767. Every sample then gets the
                     // same factor, so a peak of 40000 gives about 0.819 and the relative levels
                     // are kept.
-                    if (max > 32767) output.Add((short)(i * (32767.0 / max)));
-                    else output.Add((short)(i));
+                    if (max > 32767) output.Add((short)(sample * (32767.0 / max)));
+                    else output.Add((short)(sample));
                 }
-                byte[] b = new byte[output.Count * 2];
+                byte[] newData = new byte[output.Count * 2];
                 for (int i = 0; i < output.Count; i++)
                 {
                     byte[] OutputByte = ShortToByte((output[i]), 2);
                     // ShortToByte returns the high byte first. The bytes are swapped here so the
                     // data is stored low byte first, the same order ByteToShort reads.
-                    b[i * 2 + 1] = OutputByte[0];
-                    b[i * 2] = OutputByte[1];
+                    newData[i * 2 + 1] = OutputByte[0];
+                    newData[i * 2] = OutputByte[1];
                 }
-                this.Data = b;
+                this.Data = newData;
                 // The data chunk size now includes the echo tail.
                 DATAChunkByte = IntToByte(this.Data.Length, 4);
             }
@@ -201,8 +201,7 @@ namespace YukkuriMovieMaker_v3
 
             short ByteToShort(byte[] buf)
             {
-                short num = (short)((buf[1] << 8) + buf[0]);
-                return num;
+                return (short)((buf[1] << 8) + buf[0]);
             }
 
             internal int ByteToInt(byte[] buf)
