@@ -38,10 +38,10 @@ namespace YukkuriMovieMaker_v3
                 {
                     // Deserialize moves the reader past one whole item. The loop ends at the
                     // parent's end tag. Results that are not Tvalue are skipped.
-                    object obj = valueSerializer.Deserialize(reader);
-                    if (obj is Tvalue && obj != null)
+                    object item = valueSerializer.Deserialize(reader);
+                    if (item is Tvalue && item != null)
                     {
-                        Add((Tvalue)obj);
+                        Add((Tvalue)item);
                     }
                 }
                 catch (Exception ex)
@@ -65,9 +65,9 @@ namespace YukkuriMovieMaker_v3
         {
             XmlSerializer valueSerializer = new XmlSerializer(typeof(Tvalue));
 
-            foreach (Tvalue obj in this)
+            foreach (Tvalue item in this)
             {
-                valueSerializer.Serialize(writer, obj);
+                valueSerializer.Serialize(writer, item);
             }
         }
 
