@@ -28,8 +28,7 @@ namespace YukkuriMovieMaker_v3
         {
             if (UndoPointCreated != null)
             {
-                UndoPointCreatedArgs args = new UndoPointCreatedArgs() { Command = command };
-                UndoPointCreated(this, args);
+                UndoPointCreated(this, new UndoPointCreatedArgs() { Command = command });
             }
         }
 
@@ -39,8 +38,7 @@ namespace YukkuriMovieMaker_v3
         {
             if (PropertyChanged != null)
             {
-                PropertyChangedEventArgs arg = new PropertyChangedEventArgs(propertyName);
-                PropertyChanged(this, arg);
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
     }
