@@ -393,14 +393,14 @@ namespace YukkuriMovieMaker_v3
         {
             // The marker is added only once. Entering a second control while it is shown does not
             // retarget it.
-            if (isResizeMakerViewed == false)
+            if (isResizeMarkerViewed == false)
             {
                 FrameworkElement control = sender as FrameworkElement;
                 resizeMarkerTargetControl = control;
                 resizeMarkerTargetItem = getCommonItemByUIElement(control);
 
                 preview.Children.Add(resizeMarker);
-                isResizeMakerViewed = true;
+                isResizeMarkerViewed = true;
                 setResizeMarkerStatus();
             }
         }
@@ -408,10 +408,10 @@ namespace YukkuriMovieMaker_v3
         {
             // While the left button is held, the mouse is captured for a drag. The marker is kept
             // during that time so it still follows the item when the pointer leaves the control.
-            if (e.LeftButton == MouseButtonState.Released && isResizeMakerViewed)
+            if (e.LeftButton == MouseButtonState.Released && isResizeMarkerViewed)
             {
                 preview.Children.Remove(resizeMarker);
-                isResizeMakerViewed = false;
+                isResizeMarkerViewed = false;
                 resizeMarkerTargetControl = null;
                 resizeMarkerTargetItem = null;
                 Cursor = Cursors.Arrow;

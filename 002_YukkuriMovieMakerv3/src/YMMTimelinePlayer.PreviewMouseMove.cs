@@ -15,7 +15,7 @@ public partial class YMMTimelinePlayer : TimelinePlayer
         /// </summary>
         void preview_PreviewMouseMove(object sender, MouseEventArgs e)
         {
-            if (isResizeMakerViewed)
+            if (isResizeMarkerViewed)
             {
                 // The marker is stale once its target is no longer on screen. A character item
                 // counts as on screen only while its character has a playing player. Any other
@@ -27,7 +27,7 @@ public partial class YMMTimelinePlayer : TimelinePlayer
                     // This clears the marker and any drag together, so the drag block below cannot
                     // act on an item that is no longer shown.
                     preview.Children.Remove(resizeMarker);
-                    isResizeMakerViewed = false;
+                    isResizeMarkerViewed = false;
                     resizeMarkerTargetControl = null;
                     resizeMarkerTargetItem = null;
                     Cursor = Cursors.Arrow;

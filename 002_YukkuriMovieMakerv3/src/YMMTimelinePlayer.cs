@@ -51,7 +51,7 @@ namespace YukkuriMovieMaker_v3
         private ResizeMarker resizeMarker = new ResizeMarker();
         private FrameworkElement resizeMarkerTargetControl = null;
         private CommonItem resizeMarkerTargetItem = null;
-        private bool isResizeMakerViewed = false;
+        private bool isResizeMarkerViewed = false;
 
         private bool isLoadingProject;
 
@@ -196,7 +196,7 @@ namespace YukkuriMovieMaker_v3
             draggingControl = null;
             draggingItem = null;
 
-            if (isResizeMakerViewed)
+            if (isResizeMarkerViewed)
             {
                 var p = e.GetPosition(resizeMarkerTargetControl);
                 // The marker is hidden only when the button is released outside the bounds of its
@@ -204,7 +204,7 @@ namespace YukkuriMovieMaker_v3
                 if (p.X < 0 || p.Y < 0 || resizeMarkerTargetControl.Width < p.X || resizeMarkerTargetControl.Height < p.Y)
                 {
                     preview.Children.Remove(resizeMarker);
-                    isResizeMakerViewed = false;
+                    isResizeMarkerViewed = false;
                     resizeMarkerTargetControl = null;
                     resizeMarkerTargetItem = null;
                     this.Cursor = Cursors.Arrow;
