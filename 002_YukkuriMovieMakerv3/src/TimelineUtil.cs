@@ -462,7 +462,7 @@ namespace YukkuriMovieMaker_v3
                 List<string> jimakuList = new List<string>();
                 // Enum values above 8 are the vertical layouts. Each line becomes its own column
                 // with one character per line.
-                if (((int)setting.PosBase) > 8)
+                if (setting.PosBase > PosBase.RightBottom)
                 {
                     //縦書きモード。この場合は適当に"\n"を"あ\n"のようにに偽装する。
                     var texts = jimakuText.Split('\n');
@@ -602,7 +602,7 @@ namespace YukkuriMovieMaker_v3
                         var formattedText = FormattedTextList[i];
                         var pen = penList[i];
                         System.Windows.Point p;
-                        if ((int)setting.PosBase < 9)
+                        if (setting.PosBase < PosBase.VTopRight)
                         {
                             // With centered or right alignment, the drawing origin is the
                             // alignment anchor, so X is shifted by the text width (or half of it).
@@ -701,7 +701,7 @@ namespace YukkuriMovieMaker_v3
             try
             {
                 List<string> jimakuList = new List<string>();
-                if (((int)setting.PosBase) > 8)
+                if (setting.PosBase > PosBase.RightBottom)
                 {
                     //縦書きモード。この場合は適当に"\n"を"あ\n"のようにに偽装する。
                     var texts = jimakuText.Split('\n');
@@ -825,7 +825,7 @@ namespace YukkuriMovieMaker_v3
                         var formattedText = FormattedTextList[i];
                         var pen = penList[i];
                         System.Windows.Point p;
-                        if ((int)setting.PosBase < 9)
+                        if (setting.PosBase < PosBase.VTopRight)
                         {
                             if (formattedText.TextAlignment == System.Windows.TextAlignment.Center)
                                 p = new Point((formattedText.Width / 2) + style, 0 + style);
