@@ -58,10 +58,10 @@ namespace YukkuriMovieMaker_v3
                 double base_y1 = TimelineUtil.GetAnimationValue(cObj.DrawY ?? cChara.DrawY ?? 0, cObj.DrawY2, this.BasePosition, this._owner.Length, videoFPS, cObj.DrawAnm);
 
                 // Offset of the animated position from the start position, e.g. start X 100
-                // animated to 130 gives eye_x 30; mark coordinates subtract it so marks keep their
+                // animated to 130 gives offset_x 30; mark coordinates subtract it so marks keep their
                 // place while the body moves.
-                double eye_x = (base_x1 - (cObj.DrawX ?? cChara.DrawX ?? 0));
-                double eye_y = (base_y1 - (cObj.DrawY ?? cChara.DrawY ?? 0));
+                double offset_x = (base_x1 - (cObj.DrawX ?? cChara.DrawX ?? 0));
+                double offset_y = (base_y1 - (cObj.DrawY ?? cChara.DrawY ?? 0));
 
 
                 // Batches the many property writes below; it must be cleared again after the last
@@ -233,17 +233,17 @@ namespace YukkuriMovieMaker_v3
 
                     // Mark positions are given relative to the unanimated position, so the
                     // animated offset is removed.
-                    this.Player.MarkX = faceSetSetting.MarkX - eye_x;
+                    this.Player.MarkX = faceSetSetting.MarkX - offset_x;
 
-                    this.Player.MarkY = faceSetSetting.MarkY - eye_y;
+                    this.Player.MarkY = faceSetSetting.MarkY - offset_y;
 
                     this.Player.MarkZoom = faceSetSetting.MarkZoom;
 
                     this.Player.MarkEffect = faceSetSetting.MarkEffect;
 
-                    this.Player.MarkEffectBaseX = faceSetSetting.MarkFromX - eye_x;
+                    this.Player.MarkEffectBaseX = faceSetSetting.MarkFromX - offset_x;
 
-                    this.Player.MarkEffectBaseY = faceSetSetting.MarkFromY - eye_y;
+                    this.Player.MarkEffectBaseY = faceSetSetting.MarkFromY - offset_y;
 
                     this.Player.MarkEffectAngle = faceSetSetting.MarkYureKakudo;
 
